@@ -1,0 +1,58 @@
+using UnityEngine;
+
+namespace ElroMex.Passives
+{
+	/// <summary>
+	/// Same as tier II; parameters [0] and [1] are required.
+	/// </summary>
+	public struct Prisoner_Combat_Battle_Instinct_III : IPassiveAbility
+	{
+		Character m_Owner;
+		float     m_APBonus;
+		int       m_VolArmorBonus;
+
+		public void Init(PassiveData data)
+		{
+			m_APBonus        = data.FloatParameters[0];
+			m_VolArmorBonus  = (int)data.FloatParameters[1];
+		}
+
+		public void Apply(Character character)
+		{
+			this.m_Owner                     =  character;
+			
+			// Each hit gives stamina and volatile armor; a guard gives stamina.
+			this.m_Owner.Hooks.OnAttackHit   += this._GrantAP;
+			this.m_Owner.Hooks.OnAttackHit   += this._GrantVolatileArmor;
+			this.m_Owner.Hooks.OnGuard       += this.GrantAP;
+		}
+
+		public void Remove()
+		{
+			// The same handlers are removed that Apply added.
+			this.m_Owner.Hooks.OnAttackHit   -= this._GrantAP;
+			this.m_Owner.Hooks.OnAttackHit   -= this._GrantVolatileArmor;
+			this.m_Owner.Hooks.OnGuard       -= this.GrantAP;
+		}
+
+		void GrantAP()
+		{
+			this.m_Owner.Stamina += m_APBonus;
+		}
+
+		void GrantVolatileArmor()
+		{
+			this.m_Owner.VolatileArmor += m_VolArmorBonus;
+		}
+
+		void _GrantAP(Character victim)
+		{
+			GrantAP();
+		}
+
+		void _GrantVolatileArmor(Character victim)
+		{
+			GrantVolatileArmor();
+		}
+	}
+}

@@ -1,0 +1,11 @@
+using UnityEngine;
+
+namespace ElroMex
+{
+    /// <summary>
+    /// Kept so ranged enemies can be told apart by type.
+    /// </summary>
+    public class RangedEnemy : Enemy
+    {
+    }
+}

@@ -1,0 +1,8 @@
+using ElroMex;
+using UnityEngine;
+using Character = global::ElroMex.Character;
+
+public class InstaKill : MonoBehaviour
+{
+
+}

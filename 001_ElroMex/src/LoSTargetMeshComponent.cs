@@ -1,0 +1,10 @@
+using ElroMex;
+using Unity.Entities;
+
+/// <summary>
+/// Shared component, so entities with equal LoSRenderData share chunks.
+/// </summary>
+public class LoSTargetMeshComponent : SharedComponentDataWrapper<LoSRenderData>
+{
+
+}

@@ -1,0 +1,4 @@
+using Unity.Entities;
+using ElroMex.Components;
+
+public class NonLethalResponseComponent : ComponentDataWrapper<NonLethalAttack> { }

@@ -1,0 +1,4 @@
+using Unity.Entities;
+using ElroMex;
+
+public class RankComponent : ComponentDataWrapper<RankData> { }

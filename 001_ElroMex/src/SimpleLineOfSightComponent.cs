@@ -1,0 +1,5 @@
+using UnityEngine;
+using Unity.Entities;
+using ElroMex;
+
+public class SimpleLineOfSightComponent : ComponentDataWrapper<SimpleLineOfSightData> { }

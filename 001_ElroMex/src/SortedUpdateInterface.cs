@@ -1,0 +1,8 @@
+public interface SortedUpdateInterface
+{
+  /// <summary>
+  /// Priority used to sort implementers before SortedUpdate is called on each.
+  /// </summary>
+  int SortedUpdatePriority {get;}
+  void SortedUpdate();
+}
