@@ -11,6 +11,7 @@ using UnityEngine.UI;
 [System.Flags]
 public enum INPUTFLAG
 {
+  NONE = 0,
   // Standard
   UP = 1,
   DOWN = 2,
@@ -54,6 +55,10 @@ public enum INPUTFLAG
   DPAD_DOWN = 16777216,
   DPAD_RIGHT = 33554432,
   DPAD_LEFT = 67108864,
+
+  // AI and mobile
+  THINK = 134217728,
+  MOBILE_B = 268435456,
 
   // Negative Inputs
   NEGATIVE = int.MinValue,

@@ -117,7 +117,7 @@ public class InputHistory : MonoBehaviour
             if (m_MovementEvaluated)
                 return m_Movement;
 
-            float2 m = float2.zero;
+            float2 m = Unity.Mathematics.float2.zero;
             if (m_ActiveInputDevice == INPUTTYPE.KBM)
             {
                 var keyboard = Keyboard.current;
@@ -163,7 +163,7 @@ public class InputHistory : MonoBehaviour
             if (m_CameraEvaluated)
                 return m_Camera;
 
-            float2 m = float2.zero;
+            float2 m = Unity.Mathematics.float2.zero;
             // On keyboard and mouse this returns the normalized cursor position rather than a
             // delta.
             if (m_ActiveInputDevice == INPUTTYPE.KBM && Mouse.current != null)

@@ -511,7 +511,7 @@ namespace ElroMex {
 		bool ShouldGuardExit (NavigationSystem.Exit exit, TEAM ally, int maxTileID) {
 			
 			// High drops with no travel method are skipped because they cannot be reached.
-			if (exit.distance.y >= 9f && exit.method == Components.NavTile.TRAVELMETHOD.NONE) return false;
+			if (exit.distance.y >= 9f && exit.method == NavigationDataGenerator.Entry.Method.NONE) return false;
 			
 			// Probes 5 units rightward from two tiles before the exit's landing tile. The exit is
 			// worth guarding only while fewer than 3 allies are already there.

@@ -39,6 +39,7 @@ namespace ElroMex
             VELOCITY,               // Defines a direction and magnitude velocity and animations respond to determine which animation to play
             HOLD,                   // Hold a button to maintain an effect or movement. Release button to end the ability.
             CHARGE,                 // Charge this ability to get a more powerful effect.
+            TIMED,                  // Spawns live for TimeToLive seconds.
 
         }
 
@@ -75,6 +76,13 @@ namespace ElroMex
         public int                  MinSpawnCount;
         [Tooltip("Maximum amount to spawn")]
         public int                  MaxSpawnCount;
+        [Tooltip("How long a TIMED ability's spawns live, in seconds.")]
+        public float                TimeToLive;
+
+        // One spawn object, rolled between MinSpawnCount and MaxSpawnCount on each read.
+        public int[]                MinionAmounts => new[] { UnityEngine.Random.Range(MinSpawnCount, MaxSpawnCount + 1) };
+        public GameObject           GetSpawnObject(int index) => SpawnObject;
+        public Entity               GetTarget(Character caster) => caster.TryGetEntityData(out Components.TargetData t) ? t.Value : Entity.Null;
 
         // Incase the ability asset is referenced more than once, we give the instance a unique ID
         public int                  HashCode { get; private set; }

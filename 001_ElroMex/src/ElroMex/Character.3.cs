@@ -827,7 +827,7 @@ namespace ElroMex
 		/// </summary>
 		/// <param name="minionObject"></param>
 		/// <param name="amount"></param>
-		public void Summon(GameObject minionObject, int amount, float spawnDistance, AbilityData ability = null, PostSummonAction summonAction = null)
+		public void Summon(GameObject minionObject, int amount = 1, float spawnDistance = 0f, AbilityData ability = null, PostSummonAction summonAction = null)
 		{
 			StartCoroutine(instantiationProcess());
 
@@ -932,7 +932,7 @@ namespace ElroMex
 
 					if (summonAction != null)
 					{
-						summonAction(minion);
+						summonAction(minion.GetComponent<Character>());
 					}
 
 					yield return new WaitForSeconds(.25f);

@@ -177,7 +177,7 @@ namespace ElroMex
             CanBlock                = loadout.CanBlock;
             CanSlide                = loadout.CanSlide;
             DodgeType               = loadout.DodgeType;
-            CanDodge                = DodgeType != CharacterDodgeType.None;
+            CanDodge                = DodgeType != DODGETYPE.NONE;
             CanStalk                = loadout.AltRunAnimation;
 
             m_Animator.SetBool(Property.Boolean.BasicResets, loadout.ResetBasics);
@@ -334,7 +334,7 @@ namespace ElroMex
             CanSlide = loadoutData.CanSlide;
             m_Animator.SetBool(Property.Boolean.BasicResets, loadoutData.ResetBasics);
             DodgeType = loadoutData.DodgeType;
-            CanDodge = DodgeType != CharacterDodgeType.None;
+            CanDodge = DodgeType != DODGETYPE.NONE;
 
             UpdateLightingData(loadoutData.NormalMapAtlas, loadoutData.EmissionMapAtlas);
 
@@ -915,7 +915,7 @@ namespace ElroMex
 
         public void EVENT_FORCE_JOYSTICK_INPUT(float multiplier)
         {
-            DangerInput = multiplier * (float2)Facing.Value;
+            DangerInput = multiplier * (float)Facing.Value;
         }
 
         public void EVENT_SPEND_STAMINA()

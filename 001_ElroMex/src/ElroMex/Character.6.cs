@@ -12,7 +12,7 @@ using UnityEngine;
 using UnityEngine.Events;
 using FMOD;
 using FMOD.Studio;
-using FMODAudioEvent.Data;
+using static ElroMex.FMODAudioEvent.Data;
 using Unity.Collections;
 using Unity.Entities;
 using Unity.Mathematics;

@@ -187,8 +187,6 @@ namespace ElroMex
         public virtual bool m_UseFixedUpdate => true;
         public virtual bool m_UseLateUpdate => true;
 
-        protected enum CLASSTYPE
-        { BASIC, ATHLETIC, PATIENT, TACTICAL, OPERATIVE, INSTINCTIVE, SEDITIOUS, RAPID}
         protected CLASSTYPE ClassType { get; set; }
 
         public Transform Transform => m_Transform;
@@ -818,7 +816,7 @@ namespace ElroMex
             Destroy(phantomObject);
         }
 
-        public void LeaveGhost(Color srcColor, Color dstColor, float duration)
+        public void LeaveGhost(Color srcColor, Color dstColor, float duration = 0.5f)
         {
             StartCoroutine(CreatePhantom(srcColor, dstColor, duration));
         }
@@ -883,12 +881,12 @@ namespace ElroMex
         {
             // Range is copied from Interaction when the interaction is enabled, so changing Range
             // afterwards needs another call.
-            this.AddEntityData(new Interactable { Range = Interaction.Range });
+            this.AddEntityData(new Components.Interactable { Range = Interaction.Range });
         }
 
         public void ClearInteraction()
         {
-            this.RemoveEntityData<Interactable>();
+            this.RemoveEntityData<Components.Interactable>();
         }
 
         public void Interact(Character character)

@@ -55,6 +55,11 @@ namespace ElroMex
     HALBERDIER,
     KNIGHT,
     SENTRY,
-    CAPTAIN
+    CAPTAIN,
+    GUARD = 17,
+    // Below zero: the IDs SpawnOverhead skips as "at or below ENEMY_TEST".
+    PLAYER = -3,
+    HERO = -2,
+    ENEMY_TEST = -1
   }
 }

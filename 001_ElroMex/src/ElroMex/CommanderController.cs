@@ -102,7 +102,7 @@ namespace ElroMex
                 // the distance after one velocity step is smaller than the current one.
                 if ((m_Player.IsPlayingAnimation("Player_Monster_Stampede_Intro") || m_Player.IsPlayingAnimation("Player_Monster_Stampede_Loop")) && m_AI.GetEntityData<Location>().platformId == m_Player.GetEntityData<Location>().platformId
                     && distance < 600f
-                    && distance > math.distancesq((float2)(Vector2)(m_Player.Transform.position) + m_Player.Velocity, (float2)(Vector2)(m_AI.Transform.position)))
+                    && distance > math.distancesq((float2)(Vector2)(m_Player.Transform.position) + (float2)m_Player.Velocity, (float2)(Vector2)(m_AI.Transform.position)))
                 {
                     // The reaction timer is shared by both brace checks. It counts down only while
                     // a threat lasts and is reset only through the queued-brace branch.

@@ -49,7 +49,6 @@ namespace ElroMex
             public Action<Character, Character> Interaction;
         }
         public delegate float GuardDelegate(float damage, Vector2 force = default);
-        public enum PhysMatMode { NONE, DEFAULT, FULLFRICTION }
         public delegate void PostSummonAction(Character newSummon);
     }
     [SharedBetweenAnimators]

@@ -27,6 +27,11 @@ namespace ElroMex
                 DYNAMIC_RANGE
             }
 
+            // Named audioPriority values: NORMAL/HIGH match the 1 and 3 used for ordinary and important
+            // speech elsewhere; GENERAL is the field's default.
+            public enum SpeechPriority { NORMAL = 1, HIGH = 3 }
+            public static class AudioPriority { public const int GENERAL = 0; }
+
             /// <summary>
             /// EventRef lets the inspector pick an FMOD event path for this string.
             /// </summary>

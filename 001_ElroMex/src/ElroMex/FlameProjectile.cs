@@ -136,7 +136,7 @@ namespace ElroMex
                 {
                     m_Target.Add(newTarget);
 
-                    m_Screams.Add(newTarget.EVENT_PLAY_AUDIO(new()
+                    m_Screams.Add(newTarget.EVENT_PLAY_AUDIO(new FMODAudioEvent.Data()
                     {
                         attached = true,
                         alertType = FMODAudioEvent.Data.AlertSourceType.STATIC_RANGE,

@@ -278,7 +278,7 @@ namespace ElroMex
             float2 pos = (Vector2)position.position;
             character.UpdateEntityData<Objective>(new Objective()
             {
-                Type = OBJECTIVETYPE.GOTO | (haste ? OBJECTIVETYPE.HASTE : OBJECTIVETYPE.NONE),
+                Type = OBJECTIVETYPE.GOTO | (haste ? OBJECTIVETYPE.WITH_HASTE : OBJECTIVETYPE.NONE),
                 Position = pos,
                 Location = (m_LastMoveLocation = m_NavData.GetLocation(pos, m_LastMoveLocation)),
                 Distance = 2f

@@ -614,7 +614,7 @@ namespace ElroMex
 			for(int i = 0; i < results.exits.Length; ++i)
 			{
 				// Walk exits with a vertical distance of 9 or more are left out of the safe list.
-				if(results.exits[i].method != NavigationSystem.NavType.WALK ||
+				if(results.exits[i].method != NavigationDataGenerator.Entry.Method.WALK ||
 					results.exits[i].distance.y < 9f)
 				{
 					m_SafeExits.Add(results.exits[i]);

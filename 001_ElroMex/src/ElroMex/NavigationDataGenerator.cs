@@ -1068,7 +1068,7 @@ namespace ElroMex
         [System.Serializable]
         public class Entry
         {
-            public enum Method { FALL, JUMP, CLIMB, LADDER }
+            public enum Method { FALL, JUMP, CLIMB, LADDER, NONE, WALK }
             /// <summary>
             /// Both indices point into m_Platforms, so removing or reordering platforms changes
             /// what they refer to.

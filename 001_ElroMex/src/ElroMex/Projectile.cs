@@ -182,7 +182,7 @@ namespace ElroMex
                 var                collider = m_DangerBox.Collider;
                 m_DangerBox.Owner = owner;
                 m_DangerBox.gameObject.layer = layer + 10;
-                m_DangerBox.Feed( collider.size, collider.offset, GetUniqueProjectileId(), ProjectileAnimID, HitboxType.DANGER );
+                m_DangerBox.Feed( collider.size, collider.offset, GetUniqueProjectileId(), ProjectileAnimID, HitboxType.DANGER, new() );
             }
         }
 

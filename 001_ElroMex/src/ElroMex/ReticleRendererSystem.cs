@@ -73,7 +73,7 @@ namespace ElroMex
                     PostUpdateCommands.SetComponent( reticle,
                         new RenderLight
                         {
-                            Matrix = float4x4.TRS( position.Value, quaternion.identity, m_Config.Scale.Value )
+                            Matrix = Unity.Mathematics.float4x4.TRS( position.Value, Unity.Mathematics.quaternion.identity, m_Config.Scale.Value )
                         } );
                     PostUpdateCommands.SetComponent( reticle, new Alpha { Value = 1.0f } );
                     PostUpdateCommands.SetComponent( reticle, new Parent { Value = entity } );
@@ -239,7 +239,7 @@ namespace ElroMex
             }
 
             // 0.03125 is 1/32 scale for each guide dot.
-            float4x4 dotMatrix = float4x4.Scale( new float3( 0.03125f, 0.03125f, 1.0f ) );
+            float4x4 dotMatrix = Unity.Mathematics.float4x4.Scale( new float3( 0.03125f, 0.03125f, 1.0f ) );
             Entities.WithNone<Dead, Enemy>().ForEach(
                 ( ref ActiveReticle reticle, ref Position position, ref Facing facing ) =>
                 {

@@ -9,7 +9,7 @@ using Unity.Jobs;
 using Unity.Mathematics;
 using Unity.Transforms;
 using UnityEngine;
-using static NavigationSystem;
+using static ElroMex.NavigationSystem;
 
 namespace ElroMex
 {

@@ -114,7 +114,9 @@ namespace ElroMex.Components
       NONE = 0,
       SUSPICIOUS = 1,
       ALERT = 2,
-      COME_HERE = 4
+      COME_HERE = 4,
+      CANCELED = 8,
+      WILL_ALERT = 16
     }
   }
 
@@ -176,7 +178,9 @@ namespace ElroMex.Components
       COMMANDER_LOST = 1024,
       VANISH = 2048,
       SUDDENLY_APPEAR = 4096,
-      RAISE_SUSPICION = 8192
+      RAISE_SUSPICION = 8192,
+      DIRECT_LOS_TO_SOURCE = 16384,
+      BELOW_33_PERCENT_HEALTH = 32768
     }
   }
 

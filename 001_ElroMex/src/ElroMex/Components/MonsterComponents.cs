@@ -32,6 +32,7 @@ namespace ElroMex
     VOLLEY,
     STAGGER_BY_COLUMN,
     STAGGER_BY_ROW,
-    ONE_AT_A_TIME
+    ONE_AT_A_TIME,
+    STATIC
   }
 }

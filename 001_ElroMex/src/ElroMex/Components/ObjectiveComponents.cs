@@ -29,7 +29,7 @@ namespace ElroMex.Components
   /// sits among smaller ones. Check every existing value before adding a new one.
   /// </summary>
   [System.Flags]
-  public enum OBJECTIVETYPE
+  public enum OBJECTIVETYPE : long
   {
     NONE = 0,
     GOTO = 1,
@@ -61,10 +61,20 @@ namespace ElroMex.Components
     BREAK_IF_TERRIFIED = 67108864,
     WAIT_FOR_THINK = 134217728,
     HOLD_INPUTS = 268435456,
-    /// <summary>
-    /// WATCH_LOCATION is bit 29. Only bits 30 and 31 of an int remain free.
-    /// </summary>
-    WATCH_LOCATION = 536870912
+    WATCH_LOCATION = 536870912,
+    WARN = 1073741824,
+    LIGHT_ALARM = 2147483648,
+    WITNESS = 4294967296,
+    IGNORE_VISIBILITY = 8589934592,
+    ART = 17179869184,
+    CHAIN = 34359738368,
+    BREAK_IF_HOSTILE = 68719476736,
+    BREAK_IF_SPOTS = 137438953472,
+    BREAK_IF_SEARCHING = 274877906944,
+    BREAK_IF_INVESTIGATING = 549755813888,
+    BREAK_IF_BERSERK = 1099511627776,
+    BREAK_IF_TARGETS = 2199023255552,
+    WAIT_FOR_OVERRIDE = 4398046511104
   }
 
   [System.Serializable]

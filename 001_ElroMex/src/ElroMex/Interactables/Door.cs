@@ -84,7 +84,7 @@ namespace ElroMex.Interactables
 			Position = position.Value.xy;
 			// Position has to be read from the entity before the navigation location can be looked
 			// up.
-			m_GameObjectEntity.EntityManager.AddComponentData(m_GameObjectEntity.Entity, NavigationDataGenerator.instance.GetLocation(Position));
+			m_GameObjectEntity.EntityManager.AddComponentData(m_GameObjectEntity.Entity, NavigationDataGenerator.instance.GetLocation(Position, Location.Null));
 		}
 
 		private void StartUnlock()

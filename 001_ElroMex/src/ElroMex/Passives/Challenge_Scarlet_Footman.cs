@@ -434,7 +434,7 @@ namespace ElroMex.Passives
 
                             for (int i = 0; i < player.Minions.Count; i++)
                             {
-                                Minion minion = player.Minions[i];
+                                Character.Minion minion = player.Minions[i];
 
                                 // Terrified minions keep their flee behaviour and are skipped.
                                 if (minion.Character.HasEntityData<Terrified>())
