@@ -497,7 +497,7 @@ namespace ElroMex
 				manager.AddComponentData<T>(entity, data);
 			}
 		}
-		public void UpdateEntityData<T>(T data) where T : struct, IComponentData
+		public void UpdateEntityData<T>(T data = default) where T : struct, IComponentData
 		{
 			if (GetEntity(out Entity entity, out EntityManager manager))
 			{

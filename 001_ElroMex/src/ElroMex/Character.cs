@@ -595,7 +595,7 @@ namespace ElroMex
         }
 
         public ref float2 JumpApex => ref m_LeftGroundAt;
-        public bool Grounded => m_Grounded;
+        public bool Grounded { get => m_Grounded; set => SetGrounded(value); }
 
         public TentacleManager TentacleManager { get; set; }
 
