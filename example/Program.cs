@@ -46,6 +46,8 @@ namespace ElroMex.Example
             {
                 while (next < presses.Count && presses[next].Frame <= frame) presses[next++].Apply();
                 EngineLoop.RunFrame();
+                PlayerAnimation.Step();
+                CombatAnimation.Step();
                 SubmitSelected();
                 if (frame % StateEvery == 0) Console.WriteLine(StateLine(frame));
             }
@@ -65,16 +67,42 @@ namespace ElroMex.Example
             EngineLoop.RunInitializeOnLoadMethods(RuntimeInitializeLoadType.AfterSceneLoad, assemblies);
         }
 
-        // What the scene's UI input module does: Enter or the gamepad's south button submits the selected control.
+        // What the scene's UI input module does: the arrow keys move the selection (automatic navigation, below);
+        // Enter or the gamepad's south button submits the selected control.
         public static void SubmitSelected()
         {
             var system = EventSystem.current;
             if (system == null || system.currentSelectedGameObject == null) return;
+            MoveSelection(system);
             bool submit = Keyboard.current != null && Keyboard.current[Key.Enter].wasPressedThisFrame;
             submit |= Gamepad.current != null && Gamepad.current[GamepadButton.South].wasPressedThisFrame;
             if (!submit) return;
             var data = new BaseEventData(system);
             foreach (var handler in system.currentSelectedGameObject.GetComponents<ISubmitHandler>()) handler.OnSubmit(data);
+        }
+
+        // Selects the nearest active, interactable selectable in the arrow's direction, scored like Unity's
+        // automatic navigation (distance along the direction over squared distance).
+        static void MoveSelection(EventSystem system)
+        {
+            var keyboard = Keyboard.current;
+            if (keyboard == null) return;
+            var move = keyboard[Key.UpArrow].wasPressedThisFrame ? Vector2.up : keyboard[Key.DownArrow].wasPressedThisFrame ? Vector2.down
+                : keyboard[Key.LeftArrow].wasPressedThisFrame ? Vector2.left : keyboard[Key.RightArrow].wasPressedThisFrame ? Vector2.right : Vector2.zero;
+            if (move == Vector2.zero) return;
+            var from = system.currentSelectedGameObject;
+            UnityEngine.UI.Selectable best = null;
+            float bestScore = 0f;
+            foreach (var candidate in UnityEngine.Object.FindObjectsOfType<UnityEngine.UI.Selectable>())
+            {
+                if (candidate.gameObject == from || !candidate.isActiveAndEnabled || !candidate.interactable) continue;
+                Vector2 offset = candidate.transform.position - from.transform.position;
+                float along = Vector2.Dot(move, offset);
+                if (along <= 0f) continue;
+                float score = along / offset.sqrMagnitude;
+                if (score > bestScore) { bestScore = score; best = candidate; }
+            }
+            if (best != null) best.Select();
         }
 
         static string StateLine(int frame)

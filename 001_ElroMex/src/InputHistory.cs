@@ -453,6 +453,10 @@ public class InputHistory : MonoBehaviour
             if (m_AuxiliaryPlayer && Instance != null)
             {
                 int gamepads = Gamepad.all.Count;
+                // The auxiliary player takes the first gamepad the primary player does not hold.
+                for (int i = 0; i < gamepads && m_CurrentGamepad == null; i++)
+                    if (Gamepad.all[i] != Instance.m_CurrentGamepad)
+                        CurrentGamepad = Gamepad.all[i];
             }
         }
     }

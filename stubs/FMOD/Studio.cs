@@ -19,7 +19,7 @@ namespace FMOD.Studio
         public readonly Dictionary<string, float> Parameters = new Dictionary<string, float>();
     }
 
-    // A handle: the default value is invalid. Started sounds "play" until stop(); a released instance is freed
+    // A handle: the default value is invalid. Started sounds "play" until stop() or RuntimeManager.EndPlaying; a released instance is freed
     // (isValid() turns false) once it is stopped, or at once if it is not playing.
     public struct EventInstance
     {

@@ -27,7 +27,8 @@ public class NetworkCameraNetworkObject : NetworkObject
     public NetworkCameraNetworkObject(NetWorker networker, uint id, FrameStream frame) : base(networker, id, frame) { }
 }
 
-public class PlayerControllerNetworkObject : NetworkObject
+// The factory's name for the player's network object, which characters hold by its generated name.
+public class PlayerControllerNetworkObject : BeardedManStudios.Forge.Networking.Generated.PlayerControllerNetworkObject
 {
     public PlayerControllerNetworkObject(NetWorker networker, uint id, FrameStream frame) : base(networker, id, frame) { }
 }

@@ -59,7 +59,8 @@ namespace Unity.Entities
         }
     }
 
-    public class ComponentDataWrapper<T> : MonoBehaviour, IComponentDataWrapper where T : struct
+    // The authoring components: the serialized Value goes onto the GameObject's entity.
+    public abstract class ComponentDataWrapperBase<T> : MonoBehaviour, IComponentDataWrapper where T : struct
     {
         [SerializeField] T m_SerializedData;
 
@@ -77,33 +78,21 @@ namespace Unity.Entities
         protected void UpdateComponentData(EntityManager manager, Entity entity)
         {
             if (manager == null || !manager.Exists(entity)) return;
-            manager.AddComponentData(entity, m_SerializedData);
+            Write(manager, entity, m_SerializedData);
         }
+
+        private protected abstract void Write(EntityManager manager, Entity entity, T value);
 
         void IComponentDataWrapper.UpdateEntity(EntityManager manager, Entity entity) => UpdateComponentData(manager, entity);
     }
 
-    public class SharedComponentDataWrapper<T> : MonoBehaviour, IComponentDataWrapper where T : struct
+    public class ComponentDataWrapper<T> : ComponentDataWrapperBase<T> where T : struct
     {
-        [SerializeField] T m_SerializedData;
+        private protected override void Write(EntityManager manager, Entity entity, T value) => manager.AddComponentData(entity, value);
+    }
 
-        public T Value
-        {
-            get => m_SerializedData;
-            set
-            {
-                m_SerializedData = value;
-                var owner = GetComponent<GameObjectEntity>();
-                if (owner != null && owner.TryGetEntity(out var manager, out var entity)) UpdateComponentData(manager, entity);
-            }
-        }
-
-        protected void UpdateComponentData(EntityManager manager, Entity entity)
-        {
-            if (manager == null || !manager.Exists(entity)) return;
-            manager.AddSharedComponentData(entity, m_SerializedData);
-        }
-
-        void IComponentDataWrapper.UpdateEntity(EntityManager manager, Entity entity) => UpdateComponentData(manager, entity);
+    public class SharedComponentDataWrapper<T> : ComponentDataWrapperBase<T> where T : struct
+    {
+        private protected override void Write(EntityManager manager, Entity entity, T value) => manager.AddSharedComponentData(entity, value);
     }
 }

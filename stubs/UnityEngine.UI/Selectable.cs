@@ -33,7 +33,7 @@ namespace UnityEngine.UI
 
     public class Button : Selectable, ISubmitHandler
     {
-        public class ButtonClickedEvent : UnityEvent { }
+        [System.Serializable] public class ButtonClickedEvent : UnityEvent { }
 
         public ButtonClickedEvent onClick { get; set; } = new ButtonClickedEvent();
 

@@ -226,14 +226,14 @@ namespace ElroMex
 
             if (networkObject == null)
             {
-                // As with hits, the target must be non-null because its NetworkId is read on both
-                // paths.
-                onattack(new RpcArgs(new object[] { apgain, to.NetworkId }, default(RPCInfo)));
+                // Without a target (a scripted hit) no character has id 0, so the handler's hooks
+                // get a null victim.
+                onattack(new RpcArgs(new object[] { apgain, to?.NetworkId ?? 0u }, default(RPCInfo)));
                 return;
             }
 
             if (networkObject.IsOwner)
-                SendRPC(RPCAction.OnAttack, Receivers.All, apgain, to.NetworkId);
+                SendRPC(RPCAction.OnAttack, Receivers.All, apgain, to?.NetworkId ?? 0u);
         }
         #endregion
 

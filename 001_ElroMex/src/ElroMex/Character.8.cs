@@ -414,6 +414,14 @@ namespace ElroMex
 
         void Die()
         {
+            // EntityUpdater stops copying an enemy's stats once it is Dead, so the copy that the
+            // AI reads (a dead ally, a dead target) gets its last health here.
+            if (GetEntity(out var self, out var manager) && manager.HasComponent<CharacterData>(self))
+            {
+                var data = manager.GetComponentData<CharacterData>(self);
+                data.health = m_Health;
+                manager.SetComponentData(self, data);
+            }
             this.UpdateEntityData(new Dead());
 
             IsGuarding = false;

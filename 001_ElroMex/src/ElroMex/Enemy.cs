@@ -29,6 +29,8 @@ namespace ElroMex
         {
             ClassType = CLASSTYPE.ENEMY;
             base.Awake();
+            // A PersonalityComponent on the enemy only overwrites this rolled personality.
+            this.UpdateEntityData(Personality.Random());
 
             AliveCount++;
             OnDeath += OnEnemyDeath;

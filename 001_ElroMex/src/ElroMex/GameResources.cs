@@ -44,6 +44,14 @@ namespace ElroMex
             RegisterAbility("Abilities/Prisoner", "Prisoner_Assimilate", "Assimilate");
             RegisterAbility("Abilities/Prisoner", "Prisoner_Disguise", "Disguise");
             RegisterAbility("Abilities/Monster", "Monster_Shove", "Shove");
+            // Sold in the skill tree.
+            RegisterAbility("Abilities/Prisoner", "Prisoner_Vanish", "Vanish");
+
+            // Passives sold in the skill tree; each asset name is a class in ElroMex.Passives (ApplyPassives).
+            RegisterPassive("Prisoner_Combat_Tough_Skin_I", "Tough Skin", 2f);
+            RegisterPassive("Prisoner_Agility_RegenerativeArmor", "Regenerative Armor", 5f, 1f);
+            RegisterPassive("Monster_Combat_Unholy_Pact_III", "Unholy Pact", 2f, 0.25f);
+            RegisterPassive("Monster_Combat_Murderous_Strength_II", "Murderous Strength", 1.5f);
 
             Resources.Register("UI/Lifebar", EngineLoop.BuildPrefab(NewLifebar).gameObject);
         }
@@ -103,6 +111,16 @@ namespace ElroMex
             // Awake ran at creation, before DisplayName was set; it derives the ability's id from it.
             ability.Awake();
             Resources.Register(folder + "/" + name, ability);
+        }
+
+        static void RegisterPassive(string name, string displayName, params float[] parameters)
+        {
+            var passive = ScriptableObject.CreateInstance<PassiveData>();
+            passive.name = name;
+            passive.DisplayName = displayName;
+            passive.FloatParameters = parameters;
+            passive.ObjectParameters = new UnityEngine.Object[0];
+            Resources.Register("Passives/" + name, passive);
         }
 
         // The player's HUD. Lifebar.Awake needs the red_splash child, a CanvasGroup, an Animator,
@@ -165,6 +183,9 @@ namespace ElroMex
             lifebar.Portraits = new[] { new Lifebar.PortraitData { Name = "", Visibility = NewSprites("Portrait", 4) } };
 
             lifebar.Death = NewUI<RectTransform>(t, "Death").gameObject;
+            // The death screen: a random tip and the way back to the title (BlackOut).
+            NewUI<Text>(lifebar.Death.transform, "Tip").gameObject.AddComponent<DeathTip>();
+            NewUI<Button>(lifebar.Death.transform, "Return").onClick.AddListener(lifebar.BlackOut);
             lifebar.Death.SetActive(false);
             lifebar.BlackFade = NewUI<Image>(t, "BlackFade");
             lifebar.BlackFade.gameObject.SetActive(false);

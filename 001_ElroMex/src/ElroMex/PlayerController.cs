@@ -445,6 +445,13 @@ namespace ElroMex
                     PauseMenu.Toggle(DisableInputs, EnableInputs);
                 }
             }
+            // Read once per frame: HideHUD holds only for the frame H is released.
+            if (m_Input.HideHUD)
+            {
+                // The toggle result is stored in HUDVisible, and SpawnTutorialTip suppresses tips
+                // while the HUD is hidden.
+                m_Lifebar.gameObject.SetActive(HUDVisible = !m_Lifebar.gameObject.activeSelf);
+            }
             base.UpdateMe();
             // Line-of-sight is held for 0.5s after each InLineOfSight call, then decays to 0.
             m_LineOfSightTime = clamp(m_LineOfSightTime - Time.deltaTime, 0, 1);
@@ -460,13 +467,6 @@ namespace ElroMex
 
         public override void FixedUpdateMe()
         {
-            if (m_Input.HideHUD)
-            {
-                // The toggle result is stored in HUDVisible, and SpawnTutorialTip suppresses tips
-                // while the HUD is hidden.
-                m_Lifebar.gameObject.SetActive(HUDVisible = !m_Lifebar.gameObject.activeSelf);
-            }
-
             // Fires once each time the no-damage timer crosses a whole second. For example, going
             // from 2.98 to 3.00 invokes the hook with 3.
             if (floor(DamageTakenTimer) != floor(DamageTakenTimer += Time.fixedDeltaTime))

@@ -111,7 +111,7 @@ namespace ElroMex
             {
                 // Each saved hash is tried against both dictionaries, so abilities and passives
                 // can share one array; a hash matching neither is dropped without notice.
-                if (AbilityDict.TryGetValue(data.SkillSelections[i], out AbilityData ability)) PurchasedAbilities.Add(ability);
+                if (AbilityDict.TryGetValue(data.SkillSelections[i], out AbilityData ability)) PurchasedAbilities.TryUniqueAdd(ability);
                 if (PassiveDict.TryGetValue(data.SkillSelections[i], out PassiveData passive)) Passives.Add(passive);
             };
 

@@ -7,7 +7,9 @@ namespace ElroMex
     // multiplier under its id; the stat combines them as its MODE says and keeps the result within
     // its range:
     //   ADDITIVE - multipliers around 1 whose differences from 1 add up: start + sum(m - 1).
-    //              With start 1, multipliers 1.2 and 0.9 give 1.1.
+    //              With start 1, multipliers 1.2 and 0.9 give 1.1. Multiplier is the factor the
+    //              modifiers make, 1 + (Value - start): with start 0 (a bonus) and no modifier it
+    //              is 1, so attack force times the knockback bonus keeps the force.
     //   SUM      - plain amounts that add up: start + sum(m).
     public class Stat
     {
@@ -33,7 +35,7 @@ namespace ElroMex
         }
 
         public float Value => m_Value;
-        public float Multiplier => m_Value;
+        public float Multiplier => m_Mode == MODE.ADDITIVE ? 1f + m_Value - m_Start : m_Value;
 
         public void SetMultiplier(int id, float multiplier)
         {

@@ -53,9 +53,8 @@ namespace ElroMex
 
         protected override void OnUpdate()
         {
-            // Range(0, 8) can return 0, and a modulo by 0 throws DivideByZeroException. Otherwise
-            // only indices divisible by IdSkip are checked, since frameId stays 0.
-            int IdSkip = UnityEngine.Random.Range(0, 8);
+            // Only indices divisible by IdSkip (1 to 7) are checked, since frameId stays 0.
+            int IdSkip = UnityEngine.Random.Range(1, 8);
             int frameId = 0;
 
             // A fixed step per check, not elapsed time: 40 unseen checks add up to the 2-unit

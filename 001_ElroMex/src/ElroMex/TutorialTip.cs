@@ -82,10 +82,11 @@ namespace ElroMex
         }
 
         // Input events carry the buttons pressed this frame; releases have the NEGATIVE bit set.
+        // CurrentState is still last frame's while the event runs, so this frame's presses are added.
         void OnInput(INPUTFLAG input)
         {
             if ((input & INPUTFLAG.NEGATIVE) != 0 || (input & m_Button) == 0) return;
-            if ((m_Input.CurrentState & m_Button) == m_Button)
+            if (((m_Input.CurrentState | input) & m_Button) == m_Button)
             {
                 Clear();
             }

@@ -232,6 +232,7 @@ namespace UnityEngine
                 body.m_Force = Vector2.zero;
                 body.m_Torque = 0f;
                 body.velocity = v;
+                if (body.bodyType == RigidbodyType2D.Dynamic) { PushOut(body, shapes); v = body.velocity; }
                 if (v.x == 0f && v.y == 0f) continue;
 
                 if (body.bodyType == RigidbodyType2D.Kinematic) { body.position += v * dt; }
@@ -243,6 +244,47 @@ namespace UnityEngine
                 foreach (var s in shapes) if (s.Body == body) s.Refresh(PhysicsBox.Everywhere);
             }
             SendContactMessages(shapes);
+        }
+
+        // A dynamic body whose box overlaps a static or kinematic solid (its transform or collider was moved into it)
+        // is pushed out along the axis of least penetration and stops moving into it, as Unity's solver separates them.
+        static void PushOut(Rigidbody2D body, List<Shape> shapes)
+        {
+            foreach (var own in shapes)
+            {
+                if (own.Body != body || own.Collider.isTrigger) continue;
+                foreach (var other in shapes)
+                {
+                    if (other.Body == body || other.Collider.isTrigger || !LayersCollide(own.Collider, other.Collider)) continue;
+                    if (other.Body != null && other.Body.bodyType == RigidbodyType2D.Dynamic) continue;
+                    foreach (var b in other.Boxes)
+                        for (int i = 0; i < own.Boxes.Count; i++)
+                        {
+                            var a = own.Boxes[i];
+                            float left = a.MaxX - b.MinX, right = b.MaxX - a.MinX, down = a.MaxY - b.MinY, up = b.MaxY - a.MinY;
+                            if (left <= Skin || right <= Skin || down <= Skin || up <= Skin) continue;
+                            float dx = left < right ? -left : right, dy = down < up ? -down : up;
+                            Vector2 push = System.Math.Abs(dx) < System.Math.Abs(dy) ? new Vector2(dx, 0f) : new Vector2(0f, dy);
+                            Shift(body, shapes, push);
+                            Vector2 v = body.velocity;
+                            body.velocity = new Vector2(push.x * v.x < 0f ? 0f : v.x, push.y * v.y < 0f ? 0f : v.y);
+                        }
+                }
+            }
+        }
+
+        // Moves a body's transform and its shapes' boxes by `delta`.
+        static void Shift(Rigidbody2D body, List<Shape> shapes, Vector2 delta)
+        {
+            Vector3 p = body.transform.position;
+            body.transform.position = new Vector3(p.x + delta.x, p.y + delta.y, p.z);
+            foreach (var s in shapes)
+                if (s.Body == body)
+                    for (int i = 0; i < s.Boxes.Count; i++)
+                    {
+                        var b = s.Boxes[i];
+                        s.Boxes[i] = new PhysicsBox(b.MinX + delta.x, b.MinY + delta.y, b.MaxX + delta.x, b.MaxY + delta.y);
+                    }
         }
 
         // Moves a dynamic body along one axis, stopping at the first solid box in the way.
@@ -284,15 +326,7 @@ namespace UnityEngine
                 }
             }
 
-            Vector3 p = body.transform.position;
-            body.transform.position = axis == 0 ? new Vector3(p.x + delta, p.y, p.z) : new Vector3(p.x, p.y + delta, p.z);
-            foreach (var s in shapes)
-                if (s.Body == body)
-                    for (int i = 0; i < s.Boxes.Count; i++)
-                    {
-                        var b = s.Boxes[i];
-                        s.Boxes[i] = axis == 0 ? new PhysicsBox(b.MinX + delta, b.MinY, b.MaxX + delta, b.MaxY) : new PhysicsBox(b.MinX, b.MinY + delta, b.MaxX, b.MaxY + delta);
-                    }
+            Shift(body, shapes, axis == 0 ? new Vector2(delta, 0f) : new Vector2(0f, delta));
             if (hitOwn == null) return;
 
             Vector2 v = body.velocity;

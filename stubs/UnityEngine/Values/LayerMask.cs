@@ -4,12 +4,13 @@ namespace UnityEngine
     public struct LayerMask
     {
         // Host API (not Unity's): the project's layer names by index; the host or a test may overwrite entries.
-        // Numbered layers the game uses without naming them: 11, 14, 15, 16 (ignored by projectiles etc.), 24 (footstep zones).
+        // Numbered layers the game uses without naming them: 11, 14, 17 (a character passing through platforms), 24 (footstep zones).
+        // The passable platforms are 15 and 16: Character's passable filter is the mask 98304.
         public static readonly string[] LayerNames =
         {
             "Default", "TransparentFX", "Ignore Raycast", "", "Water", "UI", "", "",
-            "Monster", "Hunter", "Guard", "", "Neutral", "NoCollide", "", "",
-            "", "Foreground", "Monster_Hitbox", "Hunter_Hitbox", "Guard_Hitbox", "Passable_Terrain", "Neutral_Hitbox", "Passable_Foreground",
+            "Monster", "Hunter", "Guard", "", "Neutral", "NoCollide", "", "Passable_Terrain",
+            "Passable_Foreground", "", "Monster_Hitbox", "Hunter_Hitbox", "Guard_Hitbox", "Foreground", "Neutral_Hitbox", "",
             "", "Ladder", "Path", "BuildingApex", "", "", "", "",
         };
 

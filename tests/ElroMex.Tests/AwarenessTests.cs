@@ -1,0 +1,370 @@
+using System;
+using System.IO;
+using System.Linq;
+using ElroMex.Components;
+using ElroMex.Interactables;
+using Unity.Entities;
+using Unity.Mathematics;
+using UnityEngine;
+using UnityEngine.InputSystem;
+using Xunit;
+
+namespace ElroMex.Tests
+{
+    // J21-J26 in the level: a guard patrols around x 6, a sentry holds its post at x 12 (facing the
+    // patrol, inside a guards-only area), the player starts at x -12.
+    public class AwarenessTests : IDisposable
+    {
+        // An exception in a game callback or a fixed-step system fails the test instead of being logged.
+        public AwarenessTests() { EngineLoop.ThrowExceptions = true; }
+
+        public void Dispose() { EngineLoop.ThrowExceptions = false; }
+
+        static EntityManager Manager => World.DefaultGameObjectInjectionWorld.EntityManager;
+
+        static Enemy Guard(string name) => UnityEngine.Object.FindObjectsOfType<Enemy>().First(e => e.Transform.name == name);
+
+        static bool Has<T>(Character c) => Manager.HasComponent<T>(c.Entity);
+
+        static T Get<T>(Character c) where T : struct, IComponentData => Manager.GetComponentData<T>(c.Entity);
+
+        static void Set<T>(Character c, T data) where T : struct, IComponentData => Manager.SetComponentData(c.Entity, data);
+
+        static bool RunUntil(Func<bool> done, int frames)
+        {
+            for (int i = 0; i < frames; i++)
+            {
+                Harness.Frames(1);
+                if (done()) return true;
+            }
+            return false;
+        }
+
+        // Holds the key until the player has walked past x (or the frames run out).
+        static void Walk(Key key, float x)
+        {
+            var player = PlayerController.Instance;
+            Keyboard.current.Press(key);
+            RunUntil(() => key == Key.D ? player.Transform.position.x > x : player.Transform.position.x < x, 600);
+            Keyboard.current.Release(key);
+        }
+
+        static T[] All<T>() where T : struct, IComponentData
+        {
+            var array = Manager.CreateEntityQuery(typeof(T)).ToComponentDataArray<T>(Unity.Collections.Allocator.Temp);
+            var result = new T[array.Length];
+            for (int i = 0; i < result.Length; i++) result[i] = array[i];
+            array.Dispose();
+            return result;
+        }
+
+        static float SuspicionOf(Character guard, Character target)
+        {
+            var buffer = Manager.GetBuffer<Suspicion>(guard.Entity);
+            return Suspicion.Get(ref buffer, target.Entity).Value;
+        }
+
+        // ---- J21 sight and target acquisition ----
+
+        [Fact]
+        public void J21_AGuardThatSeesThePlayerTargetsItAndLosesItWhenItVanishes()
+        {
+            Harness.Boot(8);
+            var player = PlayerController.Instance;
+            Keyboard.current.Press(Key.D);
+            Enemy guard = null;
+            Assert.True(RunUntil(() => (guard = UnityEngine.Object.FindObjectsOfType<Enemy>().FirstOrDefault(e => Has<TargetData>(e))) != null, 600));
+            Keyboard.current.Release(Key.D);
+
+            Assert.Equal(player.Entity, Get<TargetData>(guard).Value);
+            Assert.True(Get<Alerted>(guard).Duration > 85f);
+            Assert.True(Has<SightedEnemy>(guard) && Has<LastKnownTargetLocationData>(guard));
+            Assert.True(SuspicionOf(guard, player) >= 1f);
+            Assert.Contains(All<SoundNotification>(), s => s.Owner == guard.Entity && s.Range == 20f && s.Target.Value == player.Entity);
+
+            // While it is in sight the HUD shows the line-of-sight icon.
+            Assert.True(RunUntil(() => UnityEngine.Object.FindObjectOfType<Lifebar>().LosState == 1, 60));
+
+            // What the vanish ability's animation event calls: the guard drops its target and plans a search.
+            player.EVENT_GO_INVISIBLE();
+            Assert.True(RunUntil(() => !Has<TargetData>(guard), 120));
+            Assert.True(Has<NeedPlan>(guard) || Has<SearchPlan>(guard));
+        }
+
+        [Fact]
+        public void J21_AGuardThatSeesADeadAllyWarnsAndStopsToThink()
+        {
+            Harness.Boot(8);
+            var guard = Guard("Guard");
+            var sentry = Guard("Sentry");
+            Harness.Frames(5);
+            // What falling off the map does to a character.
+            sentry.OnHitReceived(9999f, 0f, Vector2.zero, sentry);
+
+            // The patrol walks toward the sentry's post and sees the body.
+            Assert.True(RunUntil(() => Has<WitnessedDead>(guard), 300));
+            Assert.True(Get<CharacterData>(sentry).health <= 0f);
+            Assert.True(Has<Thinking>(guard));
+            Assert.False(Has<TargetData>(guard));
+        }
+
+        // ---- J22 awareness ----
+
+        [Fact]
+        public void J22_WhenTheGuardSpotsThePlayerTheSentryThatHearsItGrowsAlertAndWatches()
+        {
+            Harness.Boot(8);
+            var player = PlayerController.Instance;
+            var guard = Guard("Guard");
+            var sentry = Guard("Sentry");
+            // The sentry guards its area: only guards may enter.
+            Harness.Frames(1);
+            var restrict = typeof(Enemy).Assembly.GetType("ElroMex.Components.RestrictArea");
+            Assert.True(Manager.HasComponent(sentry.Entity, restrict));
+            Assert.False(Manager.HasComponent(guard.Entity, restrict));
+
+            // The player stops where the patrol sees it and the sentry (10 units of sight) does not.
+            Walk(Key.D, 0f);
+            Assert.True(RunUntil(() => Has<TargetData>(guard), 900));
+            Assert.Equal(0f, SuspicionOf(sentry, player));
+
+            // The guard's shout makes the sentry suspect the player, alerts it and sets it watching.
+            Assert.True(RunUntil(() => Has<Alerted>(sentry) && Has<Objective>(sentry), 180));
+            Assert.True(SuspicionOf(sentry, player) >= 0.5f);
+            Assert.True(Get<Alertness>(sentry).Value >= 0.9f);
+            var watch = Get<Objective>(sentry);
+            Assert.True(watch.Type.HasFlag(OBJECTIVETYPE.FOLLOW_FOR_DURATION) || watch.Type.HasFlag(OBJECTIVETYPE.WATCH_LOCATION));
+            Assert.False(Has<TargetData>(sentry));
+            // Every activity is handled once.
+            Assert.Empty(All<SuspiciousActivity>());
+        }
+
+        [Fact]
+        public void J22_AlertnessPastTheThresholdAlertsAndOtherwiseDecaysAfterItsCooldown()
+        {
+            Harness.Boot(8);
+            var sentry = Guard("Sentry");
+            var guard = Guard("Guard");
+            var player = PlayerController.Instance;
+            Harness.Frames(2);
+            Set(sentry, new Alertness { Value = 1.2f });
+            Set(guard, new Alertness { Value = 0.5f, Cooldown = 0.5f });
+            var buffer = Manager.GetBuffer<Suspicion>(guard.Entity);
+            Suspicion.Save(ref buffer, -1, new Suspicion { Target = player.Entity, Value = 0.6f, Cooldown = 0.5f });
+
+            Harness.Frames(3);
+            Assert.Equal(30f, Get<Alerted>(sentry).Duration, 0);
+            Assert.Equal(0.9f, Get<Alertness>(sentry).Value, 3);
+            // Inside its cooldown nothing decays.
+            Assert.Equal(0.5f, Get<Alertness>(guard).Value, 3);
+            Assert.Equal(0.6f, SuspicionOf(guard, player), 3);
+
+            Harness.Frames(120);
+            Assert.False(Has<Alerted>(guard));
+            Assert.InRange(Get<Alertness>(guard).Value, 0.4f, 0.49f);
+            Assert.InRange(SuspicionOf(guard, player), 0.5f, 0.59f);
+            Assert.Equal(SuspicionOf(guard, player), Get<SuspicionData>(guard).Value, 3);
+        }
+
+        [Fact]
+        public void J22_ANoiseAlarmsTheGuardsInRangeOnlyAndAnUnknownRangeParameterIsReported()
+        {
+            Harness.Boot(8);
+            var guard = Guard("Guard");
+            var sentry = Guard("Sentry");
+            var player = PlayerController.Instance;
+            Harness.Frames(2);
+            // A suspicious noise of range 5 from the player's spot: the guard at x 6 hears nothing.
+            player.EVENT_PLAY_AUDIO(new FMODAudioEvent.Data { eventName = "event:/SFX/Crate_Break", alertType = FMODAudioEvent.Data.AlertSourceType.STATIC_RANGE, staticAlertRange = 5f, isSuspicious = true });
+            // A range taken from a character audio parameter the player does not have: no noise, an error.
+            var log = new StringWriter();
+            var console = Console.Out;
+            Console.SetOut(log);
+            try { sentry.EVENT_PLAY_AUDIO(new FMODAudioEvent.Data { eventName = "event:/SFX/Crate_Break", alertType = FMODAudioEvent.Data.AlertSourceType.DYNAMIC_RANGE, staticAlertRange = 10f, dynamicAlertRange = "Loudness", isSuspicious = true }); }
+            finally { Console.SetOut(console); }
+            Assert.Contains("PARAMETER \"Loudness\" DOES NOT EXIST", log.ToString());
+            Assert.Single(All<SoundNotification>());
+
+            Harness.Frames(60);
+            Assert.Empty(All<SoundNotification>());
+            Assert.Equal(0f, Get<Alertness>(guard).Value);
+
+            // The same noise with the range to reach the guard.
+            player.EVENT_PLAY_AUDIO(new FMODAudioEvent.Data { eventName = "event:/SFX/Crate_Break", alertType = FMODAudioEvent.Data.AlertSourceType.STATIC_RANGE, staticAlertRange = 30f, isSuspicious = true });
+            Assert.True(RunUntil(() => Get<Alertness>(guard).Value > 0f, 60));
+            Assert.True(Has<LastKnownTargetLocationData>(guard));
+            Assert.Equal(-12f, Get<LastKnownTargetLocationData>(guard).Position.x, 0);
+        }
+
+        // ---- J23 guard chatter ----
+
+        [Fact]
+        public void J23_TheSentryGreetsThePassingPatrolWhichAnswersAfterAPause()
+        {
+            Harness.Boot(8);
+            var guard = Guard("Guard");
+            var sentry = Guard("Sentry");
+            Assert.True(RunUntil(() => All<Greeting>().Length > 0, 1200));
+
+            var greeting = All<Greeting>().Single();
+            Assert.Equal(guard.Entity, greeting.From);
+            Assert.Equal(sentry.Entity, greeting.To);
+            Assert.Equal(1.25f, All<CooldownData>().Max(c => c.Duration), 1);
+            Assert.True(Has<VoiceCooldown>(sentry));
+            var greeted = Manager.GetBuffer<Greeted>(sentry.Entity);
+            Assert.Equal(guard.Entity, greeted[0].Who);
+            Assert.Equal(0, greeted[0].Responded);
+
+            // The reply comes when the greeting's cooldown runs out; both remember it.
+            Assert.True(RunUntil(() => All<Greeting>().Length == 0, 120));
+            Assert.Equal(1, Manager.GetBuffer<Greeted>(sentry.Entity)[0].Responded);
+            Assert.Equal(sentry.Entity, Manager.GetBuffer<Greeted>(guard.Entity)[0].Who);
+        }
+
+        // ---- J24 morale ----
+
+        [Fact]
+        public void J24_VanishingBeforeTheGuardBreaksItsMoraleAndItRunsToRaiseTheAlarm()
+        {
+            Harness.Boot(8);
+            // The bell's last ring, as at a fresh start (a static that other tests' rings leave behind).
+            MoraleSystem.m_LastAlarmSounded = -20f;
+            var guard = Guard("Guard");
+            var player = PlayerController.Instance;
+            // What the vanish ability's animation event calls; the player walks up unseen.
+            player.EVENT_GO_INVISIBLE();
+            Walk(Key.D, 0f);
+
+            // Each vanish the guard sees costs it 20 morale, scaled by its bravery (0.6): 16, less what
+            // the two guards' auras give back meanwhile (up to 2 in half a second). Unseen ones cost nothing.
+            for (int i = 0; i < 30 && !Has<Terrified>(guard); i++)
+            {
+                float before = Get<Morale>(guard).Value;
+                player.EVENT_GO_INVISIBLE();
+                Harness.Frames(30);
+                Assert.Empty(All<MoraleEvent>());
+                float now = Get<Morale>(guard).Value;
+                Assert.True(now >= before || (before - now > 13.9f && before - now < 16.1f) || now <= 2f, before + " -> " + now);
+            }
+            Assert.True(Has<Terrified>(guard));
+            Assert.True(Get<Terrified>(guard).Duration > 5f);
+
+            var bell = UnityEngine.Object.FindObjectOfType<AlarmBell>().GetComponent<GameObjectEntity>().Entity;
+            Assert.True(RunUntil(() => Has<Objective>(guard), 60));
+            var run = Get<Objective>(guard);
+            Assert.True(run.Type.HasFlag(OBJECTIVETYPE.RAISE_ALARM | OBJECTIVETYPE.RUN));
+            Assert.Equal(bell, run.Entity);
+        }
+
+        [Fact]
+        public void J24_ACorneredTerrifiedGuardMakesALastStand()
+        {
+            Harness.Boot(8);
+            var sentry = Guard("Sentry");
+            // The player comes up to the sentry, who faces it with the wall behind.
+            Walk(Key.D, 5.5f);
+            Assert.True(RunUntil(() => Has<TargetData>(sentry), 300));
+            // An aggressive sentry (as its PersonalityComponent would roll it) with no morale left.
+            var personality = Get<Personality>(sentry);
+            personality.Aggression = 0.8f;
+            Set(sentry, personality);
+            Set(sentry, new Morale { Value = 0f });
+            // What the morale-test animation event calls: the test fails, the sentry is terrified.
+            sentry.EVENT_MORALE_TEST();
+            Assert.True(RunUntil(() => Has<Terrified>(sentry), 60));
+            // With nowhere to flee it stands its ground: terror gone, morale full.
+            Assert.True(RunUntil(() => !Has<Terrified>(sentry), 120));
+            Assert.True(Get<Morale>(sentry).Value >= 99f);
+        }
+
+        [Fact]
+        public void J24_AnAuraSlowlyRestoresTheMoraleOfAlliesInRange()
+        {
+            Harness.Boot(8);
+            var guard = Guard("Guard");
+            var sentry = Guard("Sentry");
+            Harness.Frames(2);
+            Set(guard, new Morale { Value = 50f });
+            Set(sentry, new Morale { Value = 50f });
+            Harness.Frames(60);
+            // A second of the two guards' auras (2 a second each, range 10) reaching both of them; the
+            // player's aura lifts only its own team.
+            Assert.InRange(Get<Morale>(sentry).Value, 53.5f, 54.5f);
+            Assert.InRange(Get<Morale>(guard).Value, 53.5f, 54.5f);
+        }
+
+        // ---- J25 patrol ----
+
+        [Fact]
+        public void J25_ThePatrolWalksToTheEndOfItsRangeTurnsAndPauses()
+        {
+            Harness.Boot(8);
+            var guard = Guard("Guard");
+            Harness.Frames(5);
+            Assert.Equal(1f, Get<JoystickData>(guard).Value.x);
+            // Past half its range (2 units from x 6) it turns and stands a while.
+            Assert.True(RunUntil(() => Has<PausePatrolData>(guard), 120));
+            Assert.True(guard.Transform.position.x > 8f);
+            Assert.Equal(-1f, Get<PatrolData>(guard).direction);
+            Assert.Equal(0f, Get<JoystickData>(guard).Value.x);
+            Assert.InRange(Get<PausePatrolData>(guard).timeRemaining, 0f, 5f);
+
+            Assert.True(RunUntil(() => !Has<PausePatrolData>(guard), 320));
+            Harness.Frames(5);
+            Assert.True(Get<JoystickData>(guard).Value.x <= -0.75f);
+            Assert.True(RunUntil(() => Has<PausePatrolData>(guard), 300));
+            Assert.True(guard.Transform.position.x < 4f);
+            Assert.Equal(1f, Get<PatrolData>(guard).direction);
+        }
+
+        [Fact]
+        public void J25_AGuardKnockedOntoAnotherPlatformHeadsBackToItsOrigin()
+        {
+            Harness.Boot(8);
+            var guard = Guard("Guard");
+            Harness.Frames(2);
+            // Thrown onto the ledge (x -11..-7, top 5).
+            guard.Transform.position = new Vector3(-9f, 5f, 0f);
+            Assert.True(RunUntil(() => Has<Objective>(guard), 120));
+            var back = Get<Objective>(guard);
+            Assert.True(back.Type.HasFlag(OBJECTIVETYPE.GOTO));
+            Assert.Equal(6f, back.Position.x, 1);
+            Assert.Equal(0, back.Location.platformId);
+        }
+
+        // ---- J26 close combat ----
+
+        [Fact]
+        public void J26_AGuardClosesInOnItsTargetAndStrikesWhenInReach()
+        {
+            Harness.Boot(8);
+            var player = PlayerController.Instance;
+            Keyboard.current.Press(Key.D);
+            Enemy guard = null;
+            Assert.True(RunUntil(() => (guard = UnityEngine.Object.FindObjectsOfType<Enemy>().FirstOrDefault(e => Has<TargetData>(e))) != null, 600));
+            Keyboard.current.Release(Key.D);
+
+            // It walks toward the player...
+            Assert.True(RunUntil(() => Has<AttackCooldown>(guard), 300));
+            // ...and strikes with the move whose reach fits: its cooldown is rolled within the move's bounds.
+            var moves = Manager.GetBuffer<AttackData>(guard.Entity);
+            var used = Enumerable.Range(0, moves.Length).Select(i => moves[i]).Where(m => m.cooldown > 0f).ToArray();
+            Assert.Single(used);
+            Assert.InRange(used[0].cooldown, used[0].minCooldown - 0.1f, used[0].maxCooldown);
+            Assert.Equal(used[0].attackDuration, Get<AttackCooldown>(guard).Duration, 1);
+            float distance = math.abs(guard.Transform.position.x - player.Transform.position.x);
+            Assert.True(distance <= used[0].maxDistance + player.CombatSize + 1f, "struck from " + distance);
+
+            // Both guards on the player: they take ranks, the nearer one the front row.
+            var guards = new[] { Guard("Guard"), Guard("Sentry") };
+            Assert.True(RunUntil(() => guards.All(g => Has<TargetData>(g) && Get<RankData>(g).row >= 0), 300));
+            var nearer = guards.OrderBy(g => math.abs(g.Transform.position.x - player.Transform.position.x)).ToArray();
+            Assert.Equal(0, Get<RankData>(nearer[0]).row);
+            Assert.Equal(1, Get<RankData>(nearer[1]).row);
+            // Its footing steps toward its lane while it keeps standing on the floor.
+            Assert.True(RunUntil(() => nearer[0].Footing > 0f, 60));
+            Harness.Frames(60);
+            Assert.True(nearer[0].Transform.position.y > -0.01f && nearer[0].Health > 0f);
+        }
+    }
+}

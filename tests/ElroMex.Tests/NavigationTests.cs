@@ -1,0 +1,328 @@
+using System;
+using System.Linq;
+using ElroMex.Components;
+using ElroMex.Example;
+using Unity.Collections;
+using Unity.Entities;
+using Unity.Mathematics;
+using UnityEngine;
+using UnityEngine.InputSystem;
+using UnityEngine.InputSystem.LowLevel;
+using Xunit;
+
+namespace ElroMex.Tests
+{
+    // J27-J32: objectives and search plans, navigation, scent tracking, AI actuation, the lieutenant
+    // and player two, in the level (scene 8; scene 12 adds the lieutenant).
+    public class NavigationTests
+    {
+        EntityManager em;
+
+        Enemy Boot(int scene = Scenes.GameScene, string name = "Guard")
+        {
+            Harness.Boot(scene);
+            Harness.Frames(3);
+            var enemy = UnityEngine.Object.FindObjectsOfType<Enemy>().First(e => e.Transform.name == name);
+            enemy.GetEntity(out _, out em);
+            return enemy;
+        }
+
+        static Entity E(Character c) { c.GetEntity(out var e, out _); return e; }
+
+        // Runs frames until the condition holds; false if it never does within the limit.
+        static bool Until(int frames, Func<bool> done)
+        {
+            for (int i = 0; i < frames; i++)
+            {
+                Harness.Frames(1);
+                if (done()) return true;
+            }
+            return false;
+        }
+
+        static Location At(float x, float y) => NavigationDataGenerator.instance.GetLocation(new float2(x, y), Location.Null);
+
+        [Fact]
+        public void J27_ScriptedGotoSteersTheGuardThereThenItsSearchPlanIsDispatched()
+        {
+            var guard = Boot();
+            var goal = new GameObject("Goal").transform;
+            var scripted = guard.gameObject.AddComponent<ScriptedObjectiveComponent>();
+            var trigger = typeof(ScriptedObjectiveComponent).GetField("m_ObjectiveTrigger", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+            trigger.SetValue(scripted, Enum.ToObject(trigger.FieldType, 1)); // ON_SPAWN
+            Scenes.SetField(scripted, "m_Objective", new UnitObjective { type = OBJECTIVETYPE.GOTO | OBJECTIVETYPE.SEARCH_AREA, location = goal, distance = 2f });
+            Harness.Frames(2);
+
+            Assert.Equal(OBJECTIVETYPE.GOTO | OBJECTIVETYPE.SEARCH_AREA, em.GetComponentData<Objective>(E(guard)).Type);
+            Assert.True(em.GetComponentData<JoystickData>(E(guard)).Value.x < 0f);
+
+            // On arrival the objective completes; its search follow-up plans a search, and the plan's
+            // first step (watch the spot) is handed out while the other three wait.
+            Assert.True(Until(300, () => em.HasComponent<SearchPlan>(E(guard)) && em.HasComponent<Objective>(E(guard))));
+            Assert.InRange(guard.Transform.position.x, -0.5f, 2.5f);
+            Assert.True(em.GetComponentData<Objective>(E(guard)).Type.HasFlag(OBJECTIVETYPE.WATCH_LOCATION));
+            Assert.Equal(3, em.GetBuffer<SearchPlan>(E(guard)).Length);
+            Assert.False(em.HasComponent<NeedPlan>(E(guard)));
+        }
+
+        [Fact]
+        public void J27_MinionBeyondRangeHeadsForItsMasterWhoCentresItsPatrol()
+        {
+            var guard = Boot();
+            var master = PlayerController.Instance;
+            int alive = Enemy.AliveCount;
+            guard.gameObject.AddComponent<MinionComponent>().Value = new MinionData { Master = E(master), MaxRange = 5f };
+            Harness.Frames(2);
+
+            Assert.Equal(alive - 1, Enemy.AliveCount);
+            var objective = em.GetComponentData<Objective>(E(guard));
+            Assert.Equal(OBJECTIVETYPE.GOTO, objective.Type);
+            Assert.Equal(em.GetComponentData<Location>(E(master)), objective.Location);
+            Assert.Equal(-12f, objective.Position.x, 1);
+            Assert.Equal(-12f, em.GetComponentData<PatrolData>(E(guard)).origin.x, 1);
+        }
+
+        [Fact]
+        public void J28_GuardOnTheLedgeDropsToTheGroundThroughTravelAndEntryData()
+        {
+            var guard = Boot();
+            guard.Transform.position = new Vector3(-13f, 5f, 0f);
+            Harness.Frames(3);
+            Assert.Equal(new Location(1, 2), em.GetComponentData<Location>(E(guard)));
+
+            em.AddComponentData(E(guard), Objective.GoTo(new float2(-7f, 0f), At(-7f, 0f)));
+            Assert.True(Until(30, () => em.HasComponent<TravelData>(E(guard))));
+            var travel = em.GetComponentData<TravelData>(E(guard));
+            Assert.Equal(NavigationDataGenerator.Entry.Method.FALL, travel.method);
+            Assert.Equal(new Location(1, 4), travel.origin);
+            Assert.Equal(new Location(0, 10), travel.dest);
+
+            Assert.True(Until(120, () => em.HasComponent<EntryData>(E(guard))));
+            Assert.True(Until(240, () => !em.HasComponent<EntryData>(E(guard)) && em.GetComponentData<Location>(E(guard)).platformId == 0));
+            Assert.True(Until(240, () => !em.HasComponent<Objective>(E(guard))));
+            Harness.Frames(60);
+            Assert.Equal(0f, guard.Transform.position.y, 1);
+        }
+
+        [Fact]
+        public void J28_GuardBelowTheLedgeWalksToTheLinkAndJumps()
+        {
+            var guard = Boot();
+            guard.Transform.position = new Vector3(-4f, 0f, 0f);
+            Harness.Frames(2);
+            em.AddComponentData(E(guard), Objective.GoTo(new float2(-13f, 5f), At(-13f, 5f)));
+
+            Assert.True(Until(30, () => em.HasComponent<TravelData>(E(guard))));
+            Assert.Equal(new Location(0, 12), em.GetComponentData<TravelData>(E(guard)).origin);
+            Assert.True(Until(240, () => em.HasComponent<EntryData>(E(guard)) && guard.InputState.HasFlag(INPUTFLAG.JUMP)));
+            Assert.Equal(NavigationDataGenerator.Entry.Method.JUMP, em.GetComponentData<EntryData>(E(guard)).method);
+            Assert.Equal(-7f, guard.Transform.position.x, 0);
+            Assert.True(guard.JumpVector.x < 0f && guard.JumpVector.y >= 0.3f);
+        }
+
+        [Fact]
+        public void J28_ObjectiveOnAPlatformWithNoRouteIsDropped()
+        {
+            // The ledge's links are cleared, as the editor's clear_links marker does, and the paths baked again.
+            var guard = Boot();
+            var nav = NavigationDataGenerator.instance;
+            for (int tile = 0; tile < 5; tile++) nav.ClearEntries(new Location(1, tile));
+            nav.CalculateAllPaths();
+            Assert.Null(nav.Platforms[0].pathTo[1]);
+
+            em.AddComponentData(E(guard), Objective.GoTo(new float2(-13f, 5f), At(-13f, 5f)));
+            Assert.True(Until(20, () => !em.HasComponent<Objective>(E(guard))));
+            Assert.False(em.HasComponent<TravelData>(E(guard)));
+            Assert.True(em.HasComponent<VoiceCooldown>(E(guard)));
+        }
+
+        [Fact]
+        public void J28_CharactersAreLocatedAndVisibilityFollowsALightModifier()
+        {
+            var guard = Boot();
+            var player = PlayerController.Instance;
+            Assert.Equal(new Location(0, 25), em.GetComponentData<Location>(E(guard)));   // x 6 on tiles from x -19
+            Assert.Equal(new Location(0, 7), em.GetComponentData<Location>(E(player)));   // x -12
+            Harness.Frames(8);
+            Assert.Equal(VISIBILITY.NORMAL, em.GetComponentData<Visibility>(E(player)).Value);
+
+            // A lamp beside the player lifts its tile's NORMAL light to FAR; switched off, it no longer does.
+            var lamp = new GameObject("Lamp", typeof(GameObjectEntity));
+            lamp.transform.position = new Vector3(-13f, 1f, 0f);
+            lamp.AddComponent<PositionComponent>().Value = new Position(new float2(-13f, 1f));
+            var light = lamp.AddComponent<VisibilityModifierComponent>();
+            light.Value = new VisibilityModifierData { NearVisibilityDistance = 1f, NormalVisibilityDistance = 2f, FarVisiblityDistance = 3f };
+            Assert.True(Until(16, () => em.GetComponentData<Visibility>(E(player)).Value == VISIBILITY.FAR));
+            light.enabled = false;
+            Assert.True(Until(16, () => em.GetComponentData<Visibility>(E(player)).Value == VISIBILITY.NORMAL));
+        }
+
+        [Fact]
+        public void J29_TrackerFollowsTheScentTrailAndAccusesItsOwner()
+        {
+            var guard = Boot();
+            var player = PlayerController.Instance;
+            player.gameObject.AddComponent<StenchComponent>().Value = new Stench();
+            Scenes.SetField(guard.gameObject.AddComponent<ScentTrackingComponent>(), "m_TrackAnimation", new AnimationClip { name = "Track" });
+            Keyboard.current.Press(Key.A);
+            Harness.Frames(60);
+            Keyboard.current.Release(Key.A);
+
+            // The stench carrier left a scent on every tile it walked off.
+            var scents = em.CreateEntityQuery(typeof(Scent)).ToEntityArray(Allocator.Temp);
+            Assert.True(scents.Length >= 4);
+            foreach (var s in scents) Assert.Equal(E(player), em.GetComponentData<Scent>(s).Owner);
+            Assert.Equal(INPUTFLAG.ABILITY1, em.GetComponentData<ScentTracker>(E(guard)).Input);
+
+            guard.Transform.position = new Vector3(-7f, 0f, 0f);
+            Assert.True(Until(20, () => em.HasComponent<Objective>(E(guard))));
+            Assert.Equal(OBJECTIVEISSUER.SCENT_TRACKER, em.GetComponentData<Objective>(E(guard)).Issuer);
+            Assert.True(Until(80, () => em.HasComponent<Accuse>(E(guard))));
+            Assert.Equal(E(player), em.GetComponentData<Accuse>(E(guard)).Value);
+            Assert.True(guard.Transform.position.x < -8f);
+
+            // A scent whose lifetime runs out is destroyed.
+            var old = scents[0];
+            em.SetComponentData(old, new Scent { Owner = E(player), Team = TEAM.MONSTER, Lifetime = 0.01f });
+            Harness.Frames(3);
+            Assert.False(em.Exists(old));
+        }
+
+        [Fact]
+        public void J30_AiInputReachesTheGuardOnceAndIsConsumedAndThinkingHoldsTheJoystick()
+        {
+            var guard = Boot();
+            em.SetComponentData(E(guard), new InputData { Value = INPUTFLAG.GUARD });
+            Harness.Frames(1);
+            Assert.True(guard.IsGuarding);
+            Assert.Equal(INPUTFLAG.GUARD, guard.InputState);
+            Assert.Equal(INPUTFLAG.NONE, em.GetComponentData<InputData>(E(guard)).Value);
+
+            // The same input on the next frame repeats the last one and is dropped.
+            guard.IsGuarding = false;
+            em.SetComponentData(E(guard), new InputData { Value = INPUTFLAG.GUARD });
+            Harness.Frames(1);
+            Assert.False(guard.IsGuarding);
+            Assert.Equal(INPUTFLAG.NONE, em.GetComponentData<InputData>(E(guard)).Value);
+
+            em.AddComponentData(E(guard), new Thinking { Duration = 0.5f });
+            Harness.Frames(20);
+            Assert.Equal(0f, em.GetComponentData<JoystickData>(E(guard)).Value.x);
+            Assert.True(Until(20, () => !em.HasComponent<Thinking>(E(guard))));
+
+            // A scripted button presser presses its button within ten seconds.
+            Scenes.SetField(guard.Transform.gameObject.AddComponent<RandomButtonPress>(), "m_Button", INPUTFLAG.GUARD);
+            Assert.True(Until(610, () => guard.IsGuarding));
+        }
+
+        [Fact]
+        public void J30_StuckGuardTurnsAwayFromTheWallSwapsLoadoutWhenAlertedAndTakesOverrides()
+        {
+            var guard = Boot();
+            em.RemoveComponent<PatrolData>(E(guard));
+            guard.Transform.position = new Vector3(18.5f, 0f, 0f);
+            guard.FlipX = false;
+            em.SetComponentData(E(guard), new JoystickData());
+            Assert.True(Until(70, () => em.GetComponentData<JoystickData>(E(guard)).Value.x == -1f));
+
+            em.AddComponentData(E(guard), new PatrolLoadout { Value = guard.CurrentLoadout });
+            em.AddComponentData(E(guard), new Alerted { Duration = 5f });
+            Harness.Frames(1);
+            Assert.True(em.HasComponent<CooldownData>(E(guard)));
+            Assert.True(guard.InputState.HasFlag(INPUTFLAG.TRANSFORM));
+
+            em.AddComponentData(E(guard), new OverrideData { Type = OVERRIDETYPE.SHUFFLE | OVERRIDETYPE.FOOTING | OVERRIDETYPE.SORTORDER, Shuffle = 1, Footing = 1.5f, SortOrder = 9 });
+            Harness.Frames(60);
+            Assert.True(guard.Shuffle);
+            Assert.Equal(1.5f, guard.Footing, 1);
+            Assert.Equal(9, guard.SortingOrder);
+        }
+
+        [Fact]
+        public void J31_LieutenantSummonsHisGuardsHoldsThemInFormationAndOrdersACharge()
+        {
+            var lieutenant = Boot(Scenes.LieutenantScene, "Lieutenant");
+            Harness.Frames(10);
+            var guards = UnityEngine.Object.FindObjectsOfType<Enemy>().Where(e => e.Transform.name.StartsWith("Footman")).ToArray();
+            Assert.True(em.HasComponent<Fearless>(E(lieutenant)));
+            Assert.Equal(2, guards.Length);
+            foreach (var g in guards)
+            {
+                Assert.InRange(em.GetComponentData<Alerted>(E(g)).Duration, 59f, 60f);
+                var order = em.GetComponentData<Objective>(E(g));
+                Assert.Equal(OBJECTIVETYPE.GOTO | OBJECTIVETYPE.STRICT, order.Type);
+                Assert.InRange(math.abs(order.Position.x - lieutenant.Transform.position.x), 1.5f, 3.5f);
+            }
+
+            // Once he has a target, the charge order sends the guards to flank the player.
+            var player = PlayerController.Instance;
+            lieutenant.SetTarget(player);
+            Assert.True(Until(600, () => guards.All(g => math.abs(em.GetComponentData<Objective>(E(g)).Position.x - player.Transform.position.x) < 4f)));
+            var sides = guards.Select(g => math.sign(em.GetComponentData<Objective>(E(g)).Position.x - player.Transform.position.x)).ToArray();
+            Assert.Contains(-1f, sides);
+            Assert.Contains(1f, sides);
+        }
+
+        [Fact]
+        public void J32_PlayerTwoPressesAButtonAndDrivesTheGuard()
+        {
+            foreach (var pad in Gamepad.all.ToArray()) InputSystem.RemoveDevice(pad);
+            var guard = Boot();
+            var pad1 = InputSystem.AddDevice<Gamepad>();
+            Harness.Frames(1);
+            var pad2 = InputSystem.AddDevice<Gamepad>();
+            try
+            {
+                var two = Scenes.NewPlayerTwo(guard);
+                Harness.Frames(2);
+                Assert.Same(pad1, InputHistory.Instance.CurrentGamepad);
+                Assert.Same(pad2, two.CurrentGamepad);
+                Assert.False(em.HasComponent<OverrideControls>(E(guard)));
+
+                pad2.Press(GamepadButton.South);
+                Harness.Frames(2);
+                pad2.Release(GamepadButton.South);
+                Assert.True(em.HasComponent<OverrideControls>(E(guard)));
+
+                // The guard now walks where player two's stick points, whatever its patrol wants.
+                float x = guard.Transform.position.x;
+                pad2.SetLeftStick(Vector2.left);
+                Harness.Frames(30);
+                Assert.True(guard.JoystickInput.x < 0f);
+                Assert.True(guard.Transform.position.x < x - 1f);
+                pad2.Press(GamepadButton.RightShoulder);
+                Harness.Frames(2);
+                Assert.True(guard.InputState.HasFlag(INPUTFLAG.GUARD));
+                Assert.True(guard.IsGuarding);
+            }
+            finally
+            {
+                InputSystem.RemoveDevice(pad1);
+                InputSystem.RemoveDevice(pad2);
+            }
+        }
+
+        [Fact]
+        public void J32_DeadGuardIsNotTakenOver()
+        {
+            foreach (var pad in Gamepad.all.ToArray()) InputSystem.RemoveDevice(pad);
+            var guard = Boot();
+            var pad1 = InputSystem.AddDevice<Gamepad>();
+            Harness.Frames(1);
+            var pad2 = InputSystem.AddDevice<Gamepad>();
+            try
+            {
+                Scenes.NewPlayerTwo(guard);
+                guard.Health = 0f;
+                pad2.Press(GamepadButton.South);
+                Harness.Frames(2);
+                Assert.False(em.HasComponent<OverrideControls>(E(guard)));
+            }
+            finally
+            {
+                InputSystem.RemoveDevice(pad1);
+                InputSystem.RemoveDevice(pad2);
+            }
+        }
+    }
+}
