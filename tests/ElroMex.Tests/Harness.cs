@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Runtime.CompilerServices;
 using ElroMex.Example;
 using UnityEngine;
 using Xunit;
@@ -12,6 +13,12 @@ namespace ElroMex.Tests
     // Starts the game the way the example does, on a fresh loop and a fresh data folder.
     static class Harness
     {
+        // A player process runs the AfterAssembliesLoaded load point before any game code can run; a test may touch
+        // the game (e.g. ProgressionSelections.Clear) before its first Boot, so the test process does it as it loads.
+        [ModuleInitializer]
+        internal static void AssembliesLoaded() =>
+            EngineLoop.RunInitializeOnLoadMethods(RuntimeInitializeLoadType.AfterAssembliesLoaded, typeof(EngineLoop).Assembly, typeof(MainMenu).Assembly);
+
         public static void Boot(int scene)
         {
             EngineLoop.Reset();
