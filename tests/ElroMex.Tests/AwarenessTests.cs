@@ -30,32 +30,13 @@ namespace ElroMex.Tests
 
         static void Set<T>(Character c, T data) where T : struct, IComponentData => Manager.SetComponentData(c.Entity, data);
 
-        static bool RunUntil(Func<bool> done, int frames)
-        {
-            for (int i = 0; i < frames; i++)
-            {
-                Harness.Frames(1);
-                if (done()) return true;
-            }
-            return false;
-        }
-
         // Holds the key until the player has walked past x (or the frames run out).
         static void Walk(Key key, float x)
         {
             var player = PlayerController.Instance;
             Keyboard.current.Press(key);
-            RunUntil(() => key == Key.D ? player.Transform.position.x > x : player.Transform.position.x < x, 600);
+            Harness.Until(600, () => key == Key.D ? player.Transform.position.x > x : player.Transform.position.x < x);
             Keyboard.current.Release(key);
-        }
-
-        static T[] All<T>() where T : struct, IComponentData
-        {
-            var array = Manager.CreateEntityQuery(typeof(T)).ToComponentDataArray<T>(Unity.Collections.Allocator.Temp);
-            var result = new T[array.Length];
-            for (int i = 0; i < result.Length; i++) result[i] = array[i];
-            array.Dispose();
-            return result;
         }
 
         static float SuspicionOf(Character guard, Character target)
@@ -73,21 +54,21 @@ namespace ElroMex.Tests
             var player = PlayerController.Instance;
             Keyboard.current.Press(Key.D);
             Enemy guard = null;
-            Assert.True(RunUntil(() => (guard = UnityEngine.Object.FindObjectsOfType<Enemy>().FirstOrDefault(e => Has<TargetData>(e))) != null, 600));
+            Assert.True(Harness.Until(600, () => (guard = UnityEngine.Object.FindObjectsOfType<Enemy>().FirstOrDefault(e => Has<TargetData>(e))) != null));
             Keyboard.current.Release(Key.D);
 
             Assert.Equal(player.Entity, Get<TargetData>(guard).Value);
             Assert.True(Get<Alerted>(guard).Duration > 85f);
             Assert.True(Has<SightedEnemy>(guard) && Has<LastKnownTargetLocationData>(guard));
             Assert.True(SuspicionOf(guard, player) >= 1f);
-            Assert.Contains(All<SoundNotification>(), s => s.Owner == guard.Entity && s.Range == 20f && s.Target.Value == player.Entity);
+            Assert.Contains(Harness.All<SoundNotification>(), s => s.Owner == guard.Entity && s.Range == 20f && s.Target.Value == player.Entity);
 
             // While it is in sight the HUD shows the line-of-sight icon.
-            Assert.True(RunUntil(() => UnityEngine.Object.FindObjectOfType<Lifebar>().LosState == 1, 60));
+            Assert.True(Harness.Until(60, () => UnityEngine.Object.FindObjectOfType<Lifebar>().LosState == 1));
 
             // What the vanish ability's animation event calls: the guard drops its target and plans a search.
             player.EVENT_GO_INVISIBLE();
-            Assert.True(RunUntil(() => !Has<TargetData>(guard), 120));
+            Assert.True(Harness.Until(120, () => !Has<TargetData>(guard)));
             Assert.True(Has<NeedPlan>(guard) || Has<SearchPlan>(guard));
         }
 
@@ -102,7 +83,7 @@ namespace ElroMex.Tests
             sentry.OnHitReceived(9999f, 0f, Vector2.zero, sentry);
 
             // The patrol walks toward the sentry's post and sees the body.
-            Assert.True(RunUntil(() => Has<WitnessedDead>(guard), 300));
+            Assert.True(Harness.Until(300, () => Has<WitnessedDead>(guard)));
             Assert.True(Get<CharacterData>(sentry).health <= 0f);
             Assert.True(Has<Thinking>(guard));
             Assert.False(Has<TargetData>(guard));
@@ -125,18 +106,18 @@ namespace ElroMex.Tests
 
             // The player stops where the patrol sees it and the sentry (10 units of sight) does not.
             Walk(Key.D, 0f);
-            Assert.True(RunUntil(() => Has<TargetData>(guard), 900));
+            Assert.True(Harness.Until(900, () => Has<TargetData>(guard)));
             Assert.Equal(0f, SuspicionOf(sentry, player));
 
             // The guard's shout makes the sentry suspect the player, alerts it and sets it watching.
-            Assert.True(RunUntil(() => Has<Alerted>(sentry) && Has<Objective>(sentry), 180));
+            Assert.True(Harness.Until(180, () => Has<Alerted>(sentry) && Has<Objective>(sentry)));
             Assert.True(SuspicionOf(sentry, player) >= 0.5f);
             Assert.True(Get<Alertness>(sentry).Value >= 0.9f);
             var watch = Get<Objective>(sentry);
             Assert.True(watch.Type.HasFlag(OBJECTIVETYPE.FOLLOW_FOR_DURATION) || watch.Type.HasFlag(OBJECTIVETYPE.WATCH_LOCATION));
             Assert.False(Has<TargetData>(sentry));
             // Every activity is handled once.
-            Assert.Empty(All<SuspiciousActivity>());
+            Assert.Empty(Harness.All<SuspiciousActivity>());
         }
 
         [Fact]
@@ -183,15 +164,15 @@ namespace ElroMex.Tests
             try { sentry.EVENT_PLAY_AUDIO(new FMODAudioEvent.Data { eventName = "event:/SFX/Crate_Break", alertType = FMODAudioEvent.Data.AlertSourceType.DYNAMIC_RANGE, staticAlertRange = 10f, dynamicAlertRange = "Loudness", isSuspicious = true }); }
             finally { Console.SetOut(console); }
             Assert.Contains("PARAMETER \"Loudness\" DOES NOT EXIST", log.ToString());
-            Assert.Single(All<SoundNotification>());
+            Assert.Single(Harness.All<SoundNotification>());
 
             Harness.Frames(60);
-            Assert.Empty(All<SoundNotification>());
+            Assert.Empty(Harness.All<SoundNotification>());
             Assert.Equal(0f, Get<Alertness>(guard).Value);
 
             // The same noise with the range to reach the guard.
             player.EVENT_PLAY_AUDIO(new FMODAudioEvent.Data { eventName = "event:/SFX/Crate_Break", alertType = FMODAudioEvent.Data.AlertSourceType.STATIC_RANGE, staticAlertRange = 30f, isSuspicious = true });
-            Assert.True(RunUntil(() => Get<Alertness>(guard).Value > 0f, 60));
+            Assert.True(Harness.Until(60, () => Get<Alertness>(guard).Value > 0f));
             Assert.True(Has<LastKnownTargetLocationData>(guard));
             Assert.Equal(-12f, Get<LastKnownTargetLocationData>(guard).Position.x, 0);
         }
@@ -204,19 +185,19 @@ namespace ElroMex.Tests
             Harness.Boot(8);
             var guard = Guard("Guard");
             var sentry = Guard("Sentry");
-            Assert.True(RunUntil(() => All<Greeting>().Length > 0, 1200));
+            Assert.True(Harness.Until(1200, () => Harness.All<Greeting>().Length > 0));
 
-            var greeting = All<Greeting>().Single();
+            var greeting = Harness.All<Greeting>().Single();
             Assert.Equal(guard.Entity, greeting.From);
             Assert.Equal(sentry.Entity, greeting.To);
-            Assert.Equal(1.25f, All<CooldownData>().Max(c => c.Duration), 1);
+            Assert.Equal(1.25f, Harness.All<CooldownData>().Max(c => c.Duration), 1);
             Assert.True(Has<VoiceCooldown>(sentry));
             var greeted = Manager.GetBuffer<Greeted>(sentry.Entity);
             Assert.Equal(guard.Entity, greeted[0].Who);
             Assert.Equal(0, greeted[0].Responded);
 
             // The reply comes when the greeting's cooldown runs out; both remember it.
-            Assert.True(RunUntil(() => All<Greeting>().Length == 0, 120));
+            Assert.True(Harness.Until(120, () => Harness.All<Greeting>().Length == 0));
             Assert.Equal(1, Manager.GetBuffer<Greeted>(sentry.Entity)[0].Responded);
             Assert.Equal(sentry.Entity, Manager.GetBuffer<Greeted>(guard.Entity)[0].Who);
         }
@@ -242,7 +223,7 @@ namespace ElroMex.Tests
                 float before = Get<Morale>(guard).Value;
                 player.EVENT_GO_INVISIBLE();
                 Harness.Frames(30);
-                Assert.Empty(All<MoraleEvent>());
+                Assert.Empty(Harness.All<MoraleEvent>());
                 float now = Get<Morale>(guard).Value;
                 Assert.True(now >= before || (before - now > 13.9f && before - now < 16.1f) || now <= 2f, before + " -> " + now);
             }
@@ -250,7 +231,7 @@ namespace ElroMex.Tests
             Assert.True(Get<Terrified>(guard).Duration > 5f);
 
             var bell = UnityEngine.Object.FindObjectOfType<AlarmBell>().GetComponent<GameObjectEntity>().Entity;
-            Assert.True(RunUntil(() => Has<Objective>(guard), 60));
+            Assert.True(Harness.Until(60, () => Has<Objective>(guard)));
             var run = Get<Objective>(guard);
             Assert.True(run.Type.HasFlag(OBJECTIVETYPE.RAISE_ALARM | OBJECTIVETYPE.RUN));
             Assert.Equal(bell, run.Entity);
@@ -263,7 +244,7 @@ namespace ElroMex.Tests
             var sentry = Guard("Sentry");
             // The player comes up to the sentry, who faces it with the wall behind.
             Walk(Key.D, 5.5f);
-            Assert.True(RunUntil(() => Has<TargetData>(sentry), 300));
+            Assert.True(Harness.Until(300, () => Has<TargetData>(sentry)));
             // An aggressive sentry (as its PersonalityComponent would roll it) with no morale left.
             var personality = Get<Personality>(sentry);
             personality.Aggression = 0.8f;
@@ -271,9 +252,9 @@ namespace ElroMex.Tests
             Set(sentry, new Morale { Value = 0f });
             // What the morale-test animation event calls: the test fails, the sentry is terrified.
             sentry.EVENT_MORALE_TEST();
-            Assert.True(RunUntil(() => Has<Terrified>(sentry), 60));
+            Assert.True(Harness.Until(60, () => Has<Terrified>(sentry)));
             // With nowhere to flee it stands its ground: terror gone, morale full.
-            Assert.True(RunUntil(() => !Has<Terrified>(sentry), 120));
+            Assert.True(Harness.Until(120, () => !Has<Terrified>(sentry)));
             Assert.True(Get<Morale>(sentry).Value >= 99f);
         }
 
@@ -303,16 +284,16 @@ namespace ElroMex.Tests
             Harness.Frames(5);
             Assert.Equal(1f, Get<JoystickData>(guard).Value.x);
             // Past half its range (2 units from x 6) it turns and stands a while.
-            Assert.True(RunUntil(() => Has<PausePatrolData>(guard), 120));
+            Assert.True(Harness.Until(120, () => Has<PausePatrolData>(guard)));
             Assert.True(guard.Transform.position.x > 8f);
             Assert.Equal(-1f, Get<PatrolData>(guard).direction);
             Assert.Equal(0f, Get<JoystickData>(guard).Value.x);
             Assert.InRange(Get<PausePatrolData>(guard).timeRemaining, 0f, 5f);
 
-            Assert.True(RunUntil(() => !Has<PausePatrolData>(guard), 320));
+            Assert.True(Harness.Until(320, () => !Has<PausePatrolData>(guard)));
             Harness.Frames(5);
             Assert.True(Get<JoystickData>(guard).Value.x <= -0.75f);
-            Assert.True(RunUntil(() => Has<PausePatrolData>(guard), 300));
+            Assert.True(Harness.Until(300, () => Has<PausePatrolData>(guard)));
             Assert.True(guard.Transform.position.x < 4f);
             Assert.Equal(1f, Get<PatrolData>(guard).direction);
         }
@@ -325,7 +306,7 @@ namespace ElroMex.Tests
             Harness.Frames(2);
             // Thrown onto the ledge (x -11..-7, top 5).
             guard.Transform.position = new Vector3(-9f, 5f, 0f);
-            Assert.True(RunUntil(() => Has<Objective>(guard), 120));
+            Assert.True(Harness.Until(120, () => Has<Objective>(guard)));
             var back = Get<Objective>(guard);
             Assert.True(back.Type.HasFlag(OBJECTIVETYPE.GOTO));
             Assert.Equal(6f, back.Position.x, 1);
@@ -341,11 +322,11 @@ namespace ElroMex.Tests
             var player = PlayerController.Instance;
             Keyboard.current.Press(Key.D);
             Enemy guard = null;
-            Assert.True(RunUntil(() => (guard = UnityEngine.Object.FindObjectsOfType<Enemy>().FirstOrDefault(e => Has<TargetData>(e))) != null, 600));
+            Assert.True(Harness.Until(600, () => (guard = UnityEngine.Object.FindObjectsOfType<Enemy>().FirstOrDefault(e => Has<TargetData>(e))) != null));
             Keyboard.current.Release(Key.D);
 
             // It walks toward the player...
-            Assert.True(RunUntil(() => Has<AttackCooldown>(guard), 300));
+            Assert.True(Harness.Until(300, () => Has<AttackCooldown>(guard)));
             // ...and strikes with the move whose reach fits: its cooldown is rolled within the move's bounds.
             var moves = Manager.GetBuffer<AttackData>(guard.Entity);
             var used = Enumerable.Range(0, moves.Length).Select(i => moves[i]).Where(m => m.cooldown > 0f).ToArray();
@@ -357,12 +338,12 @@ namespace ElroMex.Tests
 
             // Both guards on the player: they take ranks, the nearer one the front row.
             var guards = new[] { Guard("Guard"), Guard("Sentry") };
-            Assert.True(RunUntil(() => guards.All(g => Has<TargetData>(g) && Get<RankData>(g).row >= 0), 300));
+            Assert.True(Harness.Until(300, () => guards.All(g => Has<TargetData>(g) && Get<RankData>(g).row >= 0)));
             var nearer = guards.OrderBy(g => math.abs(g.Transform.position.x - player.Transform.position.x)).ToArray();
             Assert.Equal(0, Get<RankData>(nearer[0]).row);
             Assert.Equal(1, Get<RankData>(nearer[1]).row);
             // Its footing steps toward its lane while it keeps standing on the floor.
-            Assert.True(RunUntil(() => nearer[0].Footing > 0f, 60));
+            Assert.True(Harness.Until(60, () => nearer[0].Footing > 0f));
             Harness.Frames(60);
             Assert.True(nearer[0].Transform.position.y > -0.01f && nearer[0].Health > 0f);
         }

@@ -66,10 +66,7 @@ namespace ElroMex.Tests
             finally { EngineLoop.FrameDeltaTime = 1f / 60f; }
         }
 
-        static string[] Labels(Lifebar lifebar) => Field<Text[]>(lifebar.GetComponentInChildren<AbilityPetal>(), "m_Labels").Select(t => t.text).ToArray();
-
-        static T Field<T>(object target, string name) =>
-            (T)target.GetType().GetField(name, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public).GetValue(target);
+        static string[] Labels(Lifebar lifebar) => Harness.Field<Text[]>(lifebar.GetComponentInChildren<AbilityPetal>(), "m_Labels").Select(t => t.text).ToArray();
 
         static bool EffectShown(int id) => Object.FindObjectsOfType<SpriteRenderer>().Any(r => r.name == "Effect" + id + "(Clone)");
 
@@ -231,8 +228,8 @@ namespace ElroMex.Tests
             Assert.Contains("Basic Attack", Labels(lifebar)[0]);
             Assert.Contains("Impale", Labels(lifebar)[0]);
             var special = lifebar.SpecialControls[0];
-            Assert.Contains("Impale", Field<Text>(special, "m_Label").text);
-            Assert.NotEqual("", Field<Text>(special, "m_Icon").text);
+            Assert.Contains("Impale", Harness.Field<Text>(special, "m_Label").text);
+            Assert.NotEqual("", Harness.Field<Text>(special, "m_Icon").text);
             Assert.Same(lifebar.Portraits[0].Visibility[(int)player.GetEntityData<Visibility>().Value], lifebar.Portrait.sprite);
 
             Strike(Guard, player, Blow(4f, 0.5f));
@@ -278,14 +275,6 @@ namespace ElroMex.Tests
             Harness.Frames(1);
         }
 
-        static void Tap(Key key)
-        {
-            Keyboard.current.Press(key);
-            Harness.Frames(2);
-            Keyboard.current.Release(key);
-            Harness.Frames(2);
-        }
-
         static string SaveFile => System.IO.Path.Combine(Application.persistentDataPath, "save.dat");
 
         [Fact]
@@ -308,13 +297,13 @@ namespace ElroMex.Tests
 
             // "1" (ability 1: the left shift set) starts binding the left slots, "1" again binds slot 0; Impale moves out.
             var impale = ProgressionSelections.Abilities[0][0];
-            Tap(Key.Digit1);
-            Tap(Key.Digit1);
+            Harness.Press(Key.Digit1, 2, settle: 2);
+            Harness.Press(Key.Digit1, 2, settle: 2);
             Assert.Same(vanish, ProgressionSelections.Abilities[0][0]);
             Assert.Same(impale, ProgressionSelections.Abilities[0][2]);
             Assert.Equal("Vanish", GameObject.Find("LevelUpCanvas/SkillTree/LeftBind0").GetComponent<Text>().text);
 
-            Tap(Key.Escape);   // done: on to the next level; the tree saves as it closes
+            Harness.Press(Key.Escape, 2, settle: 2);   // done: on to the next level; the tree saves as it closes
             Harness.Frames(120);
             Assert.Equal(1f, Time.timeScale);
             Assert.Contains("\"SkillPoints\":5", System.IO.File.ReadAllText(SaveFile));
@@ -343,7 +332,7 @@ namespace ElroMex.Tests
             var oldPlayer = Player;
             var oldEntity = oldPlayer.Entity;
             var exit = Object.FindObjectsOfType<CutsceneTriggers>().First(t => t.name == "Exit Cutscene");
-            Field<CutsceneTriggers.EnterZoneEvent>(exit, "m_OnPlayerEnterZone").Event.Invoke();   // the player walks into the way out
+            Harness.Field<CutsceneTriggers.EnterZoneEvent>(exit, "m_OnPlayerEnterZone").Event.Invoke();   // the player walks into the way out
             Assert.Equal(1f, MusicManager.Parameters.LevelComplete);
 
             Harness.Frames(6 * 60 + 10);   // held for six (unscaled) seconds, then the skill screen comes up over the level
@@ -351,7 +340,7 @@ namespace ElroMex.Tests
             Assert.Equal(12, ProgressionSelections.Points);
             Assert.Equal(2f, MusicManager.Parameters.InMenu);
 
-            Tap(Key.Escape);
+            Harness.Press(Key.Escape, 2, settle: 2);
             Harness.Frames(120);
             Assert.Equal(9, ProgressionSelections.Scene);
             Assert.Equal("Level9", SceneManager.GetActiveScene().name);
@@ -369,7 +358,7 @@ namespace ElroMex.Tests
             Harness.Boot(Scenes.SkillScreenScene);
             foreach (var name in new[] { "Prisoner_Combat_Tough_Skin_I", "Monster_Combat_Murderous_Strength_II", "Monster_Combat_Unholy_Pact_III" })
                 ProgressionSelections.Passives.Add(Resources.Load<PassiveData>("Passives/" + name));
-            Tap(Key.Escape);
+            Harness.Press(Key.Escape, 2, settle: 2);
             Harness.Frames(90);
             var player = Player;
 

@@ -31,14 +31,6 @@ namespace ElroMex.Tests
 
         static string Label(string row) => Menu.Find("Settings").Find(row).Find("Label").GetComponent<Text>().text;
 
-        static void Tap(Key key)
-        {
-            Keyboard.current.Press(key);
-            Harness.Frames(1);
-            Keyboard.current.Release(key);
-            Harness.Frames(2);
-        }
-
         static void LoadMenu()
         {
             SceneManager.LoadScene(Scenes.MainMenuScene);
@@ -61,7 +53,7 @@ namespace ElroMex.Tests
             Assert.Equal(Scenes.GameScene, ProgressionSelections.Scene);
             Assert.True(File.Exists(DataFile("playerprefs.json")));
 
-            Tap(Key.Enter);                                  // New Game is selected
+            Harness.Press(Key.Enter, 1, settle: 2);          // New Game is selected
             Assert.True(GameObject.Find("ScenePreviewer").GetComponent<Image>().color.a > 0f);
             Harness.Frames(40);
             Assert.Equal(Scenes.GameScene, SceneManager.GetActiveScene().buildIndex);
@@ -197,14 +189,14 @@ namespace ElroMex.Tests
                 input.Rumble(0.5f, 0.8f, 5);
                 input.Rumble(0.1f, 0.1f, 1);                 // a lower priority waits its turn
                 Assert.Equal(0.5f, pad.LowFrequencyMotorSpeed);
-                Tap(Key.A);                                  // keyboard again: the rumble stops
+                Harness.Press(Key.A, 1, settle: 2);          // keyboard again: the rumble stops
                 Assert.Equal(InputHistory.INPUTTYPE.KBM, input.ActiveInputDevice);
                 Assert.Equal(0f, pad.LowFrequencyMotorSpeed);
             }
             finally
             {
                 InputSystem.RemoveDevice(pad);
-                Tap(Key.A);                                  // on keyboard and mouse for the next test
+                Harness.Press(Key.A, 1, settle: 2);          // on keyboard and mouse for the next test
             }
         }
 
@@ -227,7 +219,7 @@ namespace ElroMex.Tests
             Assert.Equal(Key.I, InputHistory.KeyControls[INPUTFLAG.DPAD_LEFT]);
             var events = new List<INPUTFLAG>();
             InputHistory.Instance.Subscribe(events.Add);
-            Tap(Key.J);
+            Harness.Press(Key.J, 1, settle: 2);
             Assert.Contains(INPUTFLAG.JUMP, events);
         }
 
@@ -248,7 +240,7 @@ namespace ElroMex.Tests
             Harness.Frames(10);
             Assert.False(keyButton.interactable);
             Assert.Equal("10", keyLabel.text);
-            Tap(Key.K);
+            Harness.Press(Key.K, 1, settle: 2);
             Assert.Equal("k", keyLabel.text);
             Assert.Equal(Key.K, InputHistory.KeyControls[INPUTFLAG.BASICATTACK]);
             Assert.False(InputHistory.MouseControls.ContainsKey(INPUTFLAG.BASICATTACK));
@@ -289,29 +281,29 @@ namespace ElroMex.Tests
             Harness.Boot(Scenes.GameScene);
             Harness.Frames(10);
             var player = PlayerController.Instance;
-            Tap(Key.Escape);
+            Harness.Press(Key.Escape, 1, settle: 2);
             Assert.True(PauseMenu.IsOpen);
             Assert.Equal(0f, Time.timeScale);
-            Tap(Key.Escape);
+            Harness.Press(Key.Escape, 1, settle: 2);
             Assert.False(PauseMenu.IsOpen);
             Assert.Equal(1f, Time.timeScale);
 
-            Tap(Key.H);
+            Harness.Press(Key.H, 1, settle: 2);
             Assert.False(player.HUDVisible);
             Assert.False(player.Lifebar.gameObject.activeSelf);
             Assert.Null(player.SpawnTutorialTip(2f, "Jump!", (int)INPUTFLAG.JUMP, 0f));
-            Tap(Key.H);
+            Harness.Press(Key.H, 1, settle: 2);
             Assert.True(player.Lifebar.gameObject.activeSelf);
             var tip = player.SpawnTutorialTip(2f, "Jump!", (int)INPUTFLAG.JUMP, 0f);
             Assert.Equal("Jump!", tip.GetComponent<Text>().text);
-            Tap(Key.Space);
+            Harness.Press(Key.Space, 1, settle: 2);
             Assert.True(tip == null);                        // its button was pressed
 
             player.Prompt(new Sprite { name = "Tutorial" });
             Assert.Equal(0f, Time.timeScale);
             Harness.Frames(5);
             Assert.NotNull(Object.FindObjectOfType<TutorialPrompt>());
-            Tap(Key.Space);
+            Harness.Press(Key.Space, 1, settle: 2);
             Assert.Null(Object.FindObjectOfType<TutorialPrompt>());
             Assert.Equal(1f, Time.timeScale);
         }

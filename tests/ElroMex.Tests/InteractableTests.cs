@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Linq;
-using System.Reflection;
 using ElroMex.Components;
 using ElroMex.Interactables;
 using FMODUnity;
@@ -19,36 +18,11 @@ namespace ElroMex.Tests
     {
         static EntityManager Manager => World.DefaultGameObjectInjectionWorld.EntityManager;
         static PlayerController Player => PlayerController.Instance;
-        static Entity EntityOf(Component c) => c.GetComponent<GameObjectEntity>().Entity;
         static T Find<T>(string name) where T : Component => Object.FindObjectsOfType<T>().First(c => c.name == name);
-        static object Field(object target, string name) => target.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(target);
         static Entity PlayerEntity { get { Player.GetEntity(out var e, out _); return e; } }
 
-        static List<T> All<T>() where T : struct, IComponentData
-        {
-            var array = Manager.CreateEntityQuery(ComponentType.ReadOnly<T>()).ToComponentDataArray<T>(Unity.Collections.Allocator.Temp);
-            var list = new List<T>();
-            for (int i = 0; i < array.Length; i++) list.Add(array[i]);
-            array.Dispose();
-            return list;
-        }
-
-        static void Walk(Key key, int frames)
-        {
-            Keyboard.current.Press(key);
-            Harness.Frames(frames);
-            Keyboard.current.Release(key);
-            Harness.Frames(20);
-        }
-
         // F is the keyboard's Interact (DPAD_UP).
-        static void Interact(int framesAfter = 5)
-        {
-            Keyboard.current.Press(Key.F);
-            Harness.Frames(2);
-            Keyboard.current.Release(Key.F);
-            Harness.Frames(framesAfter);
-        }
+        static void Interact(int framesAfter = 5) => Harness.Press(Key.F, 2, framesAfter);
 
         static void Boot()
         {
@@ -59,7 +33,7 @@ namespace ElroMex.Tests
         // Walks left to the bell and rings it; returns the time of the ring.
         static float RingBell()
         {
-            Walk(Key.A, 45);
+            Harness.Press(Key.A, 45, settle: 20);
             Assert.IsType<AlarmBell>(Player.CurrentInteractable);
             Keyboard.current.Press(Key.F);
             Harness.Frames(1);
@@ -78,37 +52,37 @@ namespace ElroMex.Tests
             Boot();
             var lever = Find<Toggleable>("Lever");
             var log = new List<string>();
-            ((UnityEvent)Field(lever, "m_OnInteraction")).AddListener(() => log.Add("interaction"));
+            Harness.Field<UnityEvent>(lever, "m_OnInteraction").AddListener(() => log.Add("interaction"));
             var activity = new List<SuspiciousActivity>();
             // The lever's suspicion is raised before its toggle events, and the awareness systems use it up in the same frame.
-            ((UnityEvent)Field(lever, "m_ToggledOn")).AddListener(() => { log.Add("on"); activity.AddRange(All<SuspiciousActivity>()); });
-            ((UnityEvent)Field(lever, "m_ToggledOff")).AddListener(() => log.Add("off"));
+            Harness.Field<UnityEvent>(lever, "m_ToggledOn").AddListener(() => { log.Add("on"); activity.AddRange(Harness.All<SuspiciousActivity>()); });
+            Harness.Field<UnityEvent>(lever, "m_ToggledOff").AddListener(() => log.Add("off"));
             Assert.Null(Player.CurrentInteractable);
 
-            Walk(Key.D, 25);
+            Harness.Press(Key.D, 25, settle: 20);
             Assert.Same(lever, Player.CurrentInteractable);
-            Assert.Equal(EntityOf(lever), Manager.GetComponentData<CurrentInteractable>(PlayerEntity).Entity);
+            Assert.Equal(Harness.EntityOf(lever), Manager.GetComponentData<CurrentInteractable>(PlayerEntity).Entity);
             Assert.Contains(Object.FindObjectsOfType<TutorialTip>(), tip => tip.GetComponent<Text>().text == "Pull Lever");
 
             Interact();
             Assert.Equal(new[] { "interaction", "on" }, log);
-            Assert.True((bool)Field(lever, "m_State"));
+            Assert.True(Harness.Field<bool>(lever, "m_State"));
             Assert.Contains(activity, a => a.Exclude == PlayerEntity && a.Amount == 0.25f && a.Team == TEAM.MONSTER);
 
             Interact();
             Assert.Equal(new[] { "interaction", "on", "interaction", "off" }, log);
-            Assert.False((bool)Field(lever, "m_State"));
+            Assert.False(Harness.Field<bool>(lever, "m_State"));
         }
 
         [Fact]
         public void J33_CurrentInteractableFollowsTheNearestInRangeAndIsClearedOutOfRange()
         {
             Boot();
-            Walk(Key.A, 25);
+            Harness.Press(Key.A, 25, settle: 20);
             Assert.Equal("Pickup Key", Player.CurrentInteractable.Label);
-            Walk(Key.A, 20);
+            Harness.Press(Key.A, 20, settle: 20);
             Assert.Equal("Ring Bell", Player.CurrentInteractable.Label);
-            Assert.Equal(EntityOf(Find<AlarmBell>("AlarmBell")), Manager.GetComponentData<CurrentInteractable>(PlayerEntity).Entity);
+            Assert.Equal(Harness.EntityOf(Find<AlarmBell>("AlarmBell")), Manager.GetComponentData<CurrentInteractable>(PlayerEntity).Entity);
 
             // Walking back right: the key is nearest again, then nothing is in range, then the lever.
             var labels = new List<string>();
@@ -135,12 +109,12 @@ namespace ElroMex.Tests
         {
             Boot();
             var gate = Find<Door>("Gate");
-            var entity = EntityOf(gate);
+            var entity = Harness.EntityOf(gate);
             var collider = gate.GetComponent<BoxCollider2D>();
             var key = Find<Pickup>("Key");
             int sounds = RuntimeManager.PlayedOneShots.Count;
 
-            Walk(Key.A, 25);
+            Harness.Press(Key.A, 25, settle: 20);
             Assert.Same(key, Player.CurrentInteractable);
             Interact();
             Assert.Equal(1, Player.Keys);
@@ -148,7 +122,7 @@ namespace ElroMex.Tests
             Assert.True(key == null);
             Assert.Contains(RuntimeManager.PlayedOneShots.Skip(sounds), s => s.Path == "event:/SFX/Key_Pickup");
 
-            Walk(Key.A, 40);
+            Harness.Press(Key.A, 40, settle: 20);
             Assert.Same(gate, Player.CurrentInteractable);
             Assert.Equal("LOCKED", gate.Label);
             Interact();
@@ -189,8 +163,8 @@ namespace ElroMex.Tests
             Assert.True(gate.Locked);
 
             // Without the key the gate stays locked: a harmless mistake the door checks for.
-            Walk(Key.A, 25);
-            Walk(Key.A, 40);
+            Harness.Press(Key.A, 25, settle: 20);
+            Harness.Press(Key.A, 40, settle: 20);
             Assert.Same(gate, Player.CurrentInteractable);
             Interact();
             Assert.Equal(0, Player.Keys);
@@ -204,7 +178,7 @@ namespace ElroMex.Tests
         {
             Boot();
             var warp = Find<WarpDoor>("WarpDoor");
-            Walk(Key.D, 60);
+            Harness.Press(Key.D, 60, settle: 20);
             Assert.Same(warp, Player.CurrentInteractable);
             Interact(2);
             var fader = GameObject.Find("ScenePreviewer").GetComponent<Image>();
@@ -238,7 +212,7 @@ namespace ElroMex.Tests
             Assert.True(key == null);
             var dropped = Assert.Single(Object.FindObjectsOfType<Pickup>());
             Assert.Equal(x, dropped.transform.position.x, 1);
-            Assert.True(Manager.HasComponent<ElroMex.Components.Interactable>(EntityOf(dropped)));
+            Assert.True(Manager.HasComponent<ElroMex.Components.Interactable>(Harness.EntityOf(dropped)));
         }
 
         [Fact]
@@ -255,7 +229,7 @@ namespace ElroMex.Tests
             }
             Assert.True(door.Opened);
             Assert.True(thought);
-            Assert.True(Manager.HasComponent<Open>(EntityOf(door)));
+            Assert.True(Manager.HasComponent<Open>(Harness.EntityOf(door)));
             Assert.Equal("Close Door", door.Label);
         }
 
@@ -264,7 +238,7 @@ namespace ElroMex.Tests
         {
             Boot();
             var bell = Find<AlarmBell>("AlarmBell");
-            var waves = (WaveManager)Field(bell, "m_GuardsToAnswerAlarm");
+            var waves = Harness.Field<WaveManager>(bell, "m_GuardsToAnswerAlarm");
             var guard = LevelGuard();
             Assert.False(waves.gameObject.activeSelf);
 
@@ -306,7 +280,7 @@ namespace ElroMex.Tests
         public void J36_WaveSpawnsAtTheHiddenSpawnerAndReportsItsCompletion()
         {
             Boot();
-            var waves = (WaveManager)Field(Find<AlarmBell>("AlarmBell"), "m_GuardsToAnswerAlarm");
+            var waves = Harness.Field<WaveManager>(Find<AlarmBell>("AlarmBell"), "m_GuardsToAnswerAlarm");
             var reported = new List<string>();
             waves.OnWaveComplete.AddListener(i => reported.Add("wave " + i));
             waves.OnAllWavesComplete.AddListener(() => reported.Add("all"));
@@ -327,7 +301,7 @@ namespace ElroMex.Tests
             spawned[1].OnHitReceived(100f, 0f, Vector2.zero, Player);
             Harness.Frames(5);
             Assert.Equal(new[] { "wave 0", "wave 1", "all" }, reported);
-            Assert.Equal(1, ((Dictionary<string, object>)Field(Player, "m_PlayerStats"))["waves_completed"]);
+            Assert.Equal(1, Harness.Field<Dictionary<string, object>>(Player, "m_PlayerStats")["waves_completed"]);
         }
 
         [Fact]

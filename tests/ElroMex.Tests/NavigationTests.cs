@@ -29,17 +29,6 @@ namespace ElroMex.Tests
 
         static Entity E(Character c) { c.GetEntity(out var e, out _); return e; }
 
-        // Runs frames until the condition holds; false if it never does within the limit.
-        static bool Until(int frames, Func<bool> done)
-        {
-            for (int i = 0; i < frames; i++)
-            {
-                Harness.Frames(1);
-                if (done()) return true;
-            }
-            return false;
-        }
-
         static Location At(float x, float y) => NavigationDataGenerator.instance.GetLocation(new float2(x, y), Location.Null);
 
         [Fact]
@@ -58,7 +47,7 @@ namespace ElroMex.Tests
 
             // On arrival the objective completes; its search follow-up plans a search, and the plan's
             // first step (watch the spot) is handed out while the other three wait.
-            Assert.True(Until(300, () => em.HasComponent<SearchPlan>(E(guard)) && em.HasComponent<Objective>(E(guard))));
+            Assert.True(Harness.Until(300, () => em.HasComponent<SearchPlan>(E(guard)) && em.HasComponent<Objective>(E(guard))));
             Assert.InRange(guard.Transform.position.x, -0.5f, 2.5f);
             Assert.True(em.GetComponentData<Objective>(E(guard)).Type.HasFlag(OBJECTIVETYPE.WATCH_LOCATION));
             Assert.Equal(3, em.GetBuffer<SearchPlan>(E(guard)).Length);
@@ -91,15 +80,15 @@ namespace ElroMex.Tests
             Assert.Equal(new Location(1, 2), em.GetComponentData<Location>(E(guard)));
 
             em.AddComponentData(E(guard), Objective.GoTo(new float2(-7f, 0f), At(-7f, 0f)));
-            Assert.True(Until(30, () => em.HasComponent<TravelData>(E(guard))));
+            Assert.True(Harness.Until(30, () => em.HasComponent<TravelData>(E(guard))));
             var travel = em.GetComponentData<TravelData>(E(guard));
             Assert.Equal(NavigationDataGenerator.Entry.Method.FALL, travel.method);
             Assert.Equal(new Location(1, 4), travel.origin);
             Assert.Equal(new Location(0, 10), travel.dest);
 
-            Assert.True(Until(120, () => em.HasComponent<EntryData>(E(guard))));
-            Assert.True(Until(240, () => !em.HasComponent<EntryData>(E(guard)) && em.GetComponentData<Location>(E(guard)).platformId == 0));
-            Assert.True(Until(240, () => !em.HasComponent<Objective>(E(guard))));
+            Assert.True(Harness.Until(120, () => em.HasComponent<EntryData>(E(guard))));
+            Assert.True(Harness.Until(240, () => !em.HasComponent<EntryData>(E(guard)) && em.GetComponentData<Location>(E(guard)).platformId == 0));
+            Assert.True(Harness.Until(240, () => !em.HasComponent<Objective>(E(guard))));
             Harness.Frames(60);
             Assert.Equal(0f, guard.Transform.position.y, 1);
         }
@@ -112,9 +101,9 @@ namespace ElroMex.Tests
             Harness.Frames(2);
             em.AddComponentData(E(guard), Objective.GoTo(new float2(-13f, 5f), At(-13f, 5f)));
 
-            Assert.True(Until(30, () => em.HasComponent<TravelData>(E(guard))));
+            Assert.True(Harness.Until(30, () => em.HasComponent<TravelData>(E(guard))));
             Assert.Equal(new Location(0, 12), em.GetComponentData<TravelData>(E(guard)).origin);
-            Assert.True(Until(240, () => em.HasComponent<EntryData>(E(guard)) && guard.InputState.HasFlag(INPUTFLAG.JUMP)));
+            Assert.True(Harness.Until(240, () => em.HasComponent<EntryData>(E(guard)) && guard.InputState.HasFlag(INPUTFLAG.JUMP)));
             Assert.Equal(NavigationDataGenerator.Entry.Method.JUMP, em.GetComponentData<EntryData>(E(guard)).method);
             Assert.Equal(-7f, guard.Transform.position.x, 0);
             Assert.True(guard.JumpVector.x < 0f && guard.JumpVector.y >= 0.3f);
@@ -131,7 +120,7 @@ namespace ElroMex.Tests
             Assert.Null(nav.Platforms[0].pathTo[1]);
 
             em.AddComponentData(E(guard), Objective.GoTo(new float2(-13f, 5f), At(-13f, 5f)));
-            Assert.True(Until(20, () => !em.HasComponent<Objective>(E(guard))));
+            Assert.True(Harness.Until(20, () => !em.HasComponent<Objective>(E(guard))));
             Assert.False(em.HasComponent<TravelData>(E(guard)));
             Assert.True(em.HasComponent<VoiceCooldown>(E(guard)));
         }
@@ -152,9 +141,9 @@ namespace ElroMex.Tests
             lamp.AddComponent<PositionComponent>().Value = new Position(new float2(-13f, 1f));
             var light = lamp.AddComponent<VisibilityModifierComponent>();
             light.Value = new VisibilityModifierData { NearVisibilityDistance = 1f, NormalVisibilityDistance = 2f, FarVisiblityDistance = 3f };
-            Assert.True(Until(16, () => em.GetComponentData<Visibility>(E(player)).Value == VISIBILITY.FAR));
+            Assert.True(Harness.Until(16, () => em.GetComponentData<Visibility>(E(player)).Value == VISIBILITY.FAR));
             light.enabled = false;
-            Assert.True(Until(16, () => em.GetComponentData<Visibility>(E(player)).Value == VISIBILITY.NORMAL));
+            Assert.True(Harness.Until(16, () => em.GetComponentData<Visibility>(E(player)).Value == VISIBILITY.NORMAL));
         }
 
         [Fact]
@@ -175,9 +164,9 @@ namespace ElroMex.Tests
             Assert.Equal(INPUTFLAG.ABILITY1, em.GetComponentData<ScentTracker>(E(guard)).Input);
 
             guard.Transform.position = new Vector3(-7f, 0f, 0f);
-            Assert.True(Until(20, () => em.HasComponent<Objective>(E(guard))));
+            Assert.True(Harness.Until(20, () => em.HasComponent<Objective>(E(guard))));
             Assert.Equal(OBJECTIVEISSUER.SCENT_TRACKER, em.GetComponentData<Objective>(E(guard)).Issuer);
-            Assert.True(Until(80, () => em.HasComponent<Accuse>(E(guard))));
+            Assert.True(Harness.Until(80, () => em.HasComponent<Accuse>(E(guard))));
             Assert.Equal(E(player), em.GetComponentData<Accuse>(E(guard)).Value);
             Assert.True(guard.Transform.position.x < -8f);
 
@@ -208,11 +197,11 @@ namespace ElroMex.Tests
             em.AddComponentData(E(guard), new Thinking { Duration = 0.5f });
             Harness.Frames(20);
             Assert.Equal(0f, em.GetComponentData<JoystickData>(E(guard)).Value.x);
-            Assert.True(Until(20, () => !em.HasComponent<Thinking>(E(guard))));
+            Assert.True(Harness.Until(20, () => !em.HasComponent<Thinking>(E(guard))));
 
             // A scripted button presser presses its button within ten seconds.
             Scenes.SetField(guard.Transform.gameObject.AddComponent<RandomButtonPress>(), "m_Button", INPUTFLAG.GUARD);
-            Assert.True(Until(610, () => guard.IsGuarding));
+            Assert.True(Harness.Until(610, () => guard.IsGuarding));
         }
 
         [Fact]
@@ -223,7 +212,7 @@ namespace ElroMex.Tests
             guard.Transform.position = new Vector3(18.5f, 0f, 0f);
             guard.FlipX = false;
             em.SetComponentData(E(guard), new JoystickData());
-            Assert.True(Until(70, () => em.GetComponentData<JoystickData>(E(guard)).Value.x == -1f));
+            Assert.True(Harness.Until(70, () => em.GetComponentData<JoystickData>(E(guard)).Value.x == -1f));
 
             em.AddComponentData(E(guard), new PatrolLoadout { Value = guard.CurrentLoadout });
             em.AddComponentData(E(guard), new Alerted { Duration = 5f });
@@ -257,7 +246,7 @@ namespace ElroMex.Tests
             // Once he has a target, the charge order sends the guards to flank the player.
             var player = PlayerController.Instance;
             lieutenant.SetTarget(player);
-            Assert.True(Until(600, () => guards.All(g => math.abs(em.GetComponentData<Objective>(E(g)).Position.x - player.Transform.position.x) < 4f)));
+            Assert.True(Harness.Until(600, () => guards.All(g => math.abs(em.GetComponentData<Objective>(E(g)).Position.x - player.Transform.position.x) < 4f)));
             var sides = guards.Select(g => math.sign(em.GetComponentData<Objective>(E(g)).Position.x - player.Transform.position.x)).ToArray();
             Assert.Contains(-1f, sides);
             Assert.Contains(1f, sides);

@@ -5,7 +5,6 @@ using ElroMex.Behaviours;
 using ElroMex.Components;
 using ElroMex.Example;
 using ElroMex.Interactables;
-using Unity.Collections;
 using Unity.Entities;
 using Unity.Mathematics;
 using UnityEngine;
@@ -39,7 +38,7 @@ namespace ElroMex.Tests
             ReleaseControls();
             Harness.Boot(Scenes.MainMenuScene);
             Harness.Frames(2);
-            Tap(Key.Enter);
+            Harness.Press(Key.Enter, 1, settle: 1);
             Harness.Frames(60);
         }
 
@@ -51,21 +50,6 @@ namespace ElroMex.Tests
             Mouse.current.Release(MouseButton.Right);
         }
 
-        static void Tap(Key key)
-        {
-            Keyboard.current.Press(key);
-            Harness.Frames(1);
-            Keyboard.current.Release(key);
-            Harness.Frames(1);
-        }
-
-        static void Hold(Key key, int frames)
-        {
-            Keyboard.current.Press(key);
-            Harness.Frames(frames);
-            Keyboard.current.Release(key);
-        }
-
         // An animation event: the clip calls the method by name on its animator's object.
         static void AnimationEvent(Component target, string method, object argument = null)
         {
@@ -75,18 +59,8 @@ namespace ElroMex.Tests
 
         static bool Triggered(Character c, int trigger) => c.Animator.GetBool(trigger);
 
-        static List<T> All<T>() where T : struct, IComponentData
-        {
-            var found = new List<T>();
-            var entities = Manager.GetAllEntities(Allocator.Temp);
-            for (int i = 0; i < entities.Length; i++)
-                if (Manager.HasComponent<T>(entities[i])) found.Add(Manager.GetComponentData<T>(entities[i]));
-            entities.Dispose();
-            return found;
-        }
-
         static bool MoraleEventCast(Character owner, float delta, MoraleEvent.CONDITION condition) =>
-            All<MoraleEvent>().Any(e => e.Owner == owner.Entity && e.Delta == delta && e.Condition.HasFlag(condition));
+            Harness.All<MoraleEvent>().Any(e => e.Owner == owner.Entity && e.Delta == delta && e.Condition.HasFlag(condition));
 
         static void WalkTo(float x)
         {
@@ -106,7 +80,7 @@ namespace ElroMex.Tests
             var player = Player;
             var body = player.RigidBody;
 
-            Hold(Key.A, 10);
+            Harness.Press(Key.A, 10);
             Assert.True(player.FlipX);
             Assert.Equal(-1, player.GetEntityData<Facing>().Value);
 
@@ -161,7 +135,7 @@ namespace ElroMex.Tests
                 Harness.Frames(20);
             }
             finally { InputSystem.RemoveDevice(pad); }
-            Hold(Key.S, 2);
+            Harness.Press(Key.S, 2);
             Harness.Frames(1);
             Assert.True(player.IsClimbing);
             Assert.Equal(LayerMask.NameToLayer("Ladder"), body.gameObject.layer);
@@ -178,9 +152,9 @@ namespace ElroMex.Tests
             // The level's ledge block: jumping up beside it, the body catches its top and hangs there.
             var ledge = GameObject.Find("Ledge").GetComponent<Collider2D>().bounds;
             player.Transform.position = new Vector3(ledge.min.x - 0.5f, 0f, 0f);
-            Hold(Key.D, 2);
+            Harness.Press(Key.D, 2);
             Harness.Frames(120);   // no catch within two seconds of the last ledge break
-            Tap(Key.Space);
+            Harness.Press(Key.Space, 1, settle: 1);
             AnimationEvent(player, "EVENT_JUMP");
             player.Animator.Play(State.JumpIdle);
             for (int i = 0; i < 60 && !player.LedgeCaught; i++) Harness.Frames(1);
@@ -238,7 +212,7 @@ namespace ElroMex.Tests
             Harness.Frames(1);
             Assert.False(player.Animator.GetBool(Character.Property.Boolean.Guarding));
 
-            Tap(Key.LeftShift);
+            Harness.Press(Key.LeftShift, 1, settle: 1);
             Assert.True(Triggered(player, Trigger.Dodge));
             float meter = player.GuardMeter;
             AnimationEvent(player, "EVENT_SPEND_STAMINA");
@@ -267,12 +241,12 @@ namespace ElroMex.Tests
             Harness.Frames(2);
             Assert.False(player.IsGuarding);
             Keyboard.current.Release(Key.LeftCtrl);
-            Tap(Key.LeftShift);
+            Harness.Press(Key.LeftShift, 1, settle: 1);
             Assert.False(Triggered(player, Trigger.Dodge));
 
             Harness.Frames(90);    // a second after the last action the meter refills
             Assert.True(player.GuardMeter >= 0.2f);
-            Tap(Key.LeftShift);
+            Harness.Press(Key.LeftShift, 1, settle: 1);
             Assert.True(Triggered(player, Trigger.Dodge));
         }
 
@@ -293,7 +267,7 @@ namespace ElroMex.Tests
                 BootLevel();
                 var player = Player;
 
-                Tap(Key.Digit3);
+                Harness.Press(Key.Digit3, 1, settle: 1);
                 Assert.Equal(5, summon.CooldownRemaining);
                 Assert.True(Triggered(player, Trigger.Special) && Triggered(player, Trigger.Specials[2]));
                 var overrides = (AnimatorOverrideController)player.Animator.runtimeAnimatorController;
@@ -312,7 +286,7 @@ namespace ElroMex.Tests
                 AnimationEvent(player, "EVENT_CLEAR_INPUTS");
                 player.Stamina = 1f;
                 float cast = summon.LastCast;
-                Tap(Key.Digit3);
+                Harness.Press(Key.Digit3, 1, settle: 1);
                 Assert.Equal(cast, summon.LastCast);
                 Assert.False(Triggered(player, Trigger.Specials[2]));
             }
@@ -424,7 +398,7 @@ namespace ElroMex.Tests
             var accuse = player.GetEntityData<Accuse>();
             Assert.Equal((guard.Entity, 10f), (accuse.Value, accuse.Duration));
             AnimationEvent(player, "EVENT_ACCUSE_TARGET", 0.5f);
-            Assert.Contains(All<SuspiciousActivity>(), a => a.Target == guard.Entity && a.Filter == SuspiciousActivity.TEAMFILTER.NONE_BUT && a.Team == TEAM.HUNTER && a.Amount == 0.5f);
+            Assert.Contains(Harness.All<SuspiciousActivity>(), a => a.Target == guard.Entity && a.Filter == SuspiciousActivity.TEAMFILTER.NONE_BUT && a.Team == TEAM.HUNTER && a.Amount == 0.5f);
 
             Harness.Frames(3);                                      // the guard meter runs dry on the ground
             Assert.False(player.IsDisguised);
@@ -492,14 +466,14 @@ namespace ElroMex.Tests
             Assert.True(MoraleEventCast(player, 0f, MoraleEvent.CONDITION.VANISH));
             spot.Interact(player);                                  // already inside: nothing more
             player.EVENT_HIDE();
-            Assert.Single(All<MoraleEvent>(), e => e.Owner == player.Entity);
-            Hold(Key.D, 30);
+            Assert.Single(Harness.All<MoraleEvent>(), e => e.Owner == player.Entity);
+            Harness.Press(Key.D, 30);
             Assert.Equal(x, player.Transform.position.x, 1);      // hidden: the controls don't move the body
 
             player.Transform.position += new Vector3(4f, 0f, 0f);  // knocked away from the spot
             Harness.Frames(2);
             Assert.False(player.IsInvisible || player.HasEntityData<Invisible>());
-            Hold(Key.D, 30);
+            Harness.Press(Key.D, 30);
             Assert.True(player.Transform.position.x > x + 5f);
 
             spot.Interact(player);                                  // out of its range the spot lets go at once
@@ -519,7 +493,7 @@ namespace ElroMex.Tests
             Assert.True(guard.HasEntityData<Dead>());
             WalkTo(guard.Transform.position.x - 2.5f);
 
-            Tap(Key.Digit2);                                        // left shift + heavy attack: Assimilate
+            Harness.Press(Key.Digit2, 1, settle: 1);                // left shift + heavy attack: Assimilate
             Assert.True(Triggered(player, Trigger.Specials[1]));
             AnimationEvent(player, "EVENT_ABSORB_BODY");
             Assert.Equal(0f, player.Stamina, 3);

@@ -24,13 +24,11 @@ namespace ElroMex.Tests
         static GameObject Find(string path) => GameObject.Find(path);
         static int Id(string property) => Shader.PropertyToID(property);
         static EntityManager Manager => World.DefaultGameObjectInjectionWorld.EntityManager;
-        static Entity EntityOf(Component c) => c.GetComponent<GameObjectEntity>().Entity;
         static Enemy Guard => Find("Guard/Sprite").GetComponent<Enemy>();
 
         // The game's internal ECS data, read by name.
         static Type Data(string name) => typeof(Character).Assembly.GetType("ElroMex.Components." + name);
         static object Get(Entity e, string type) => typeof(EntityManager).GetMethod("GetComponentData").MakeGenericMethod(Data(type)).Invoke(Manager, new object[] { e });
-        static T Field<T>(object o, string field) => (T)o.GetType().GetField(field).GetValue(o);
         static Entity[] With(Type type)
         {
             var all = Manager.CreateEntityQuery(type).ToEntityArray(Unity.Collections.Allocator.Temp);
@@ -44,14 +42,6 @@ namespace ElroMex.Tests
             var block = new MaterialPropertyBlock();
             renderer.GetPropertyBlock(block);
             return block;
-        }
-
-        static void Walk(Key key, int frames)
-        {
-            Keyboard.current.Press(key);
-            Harness.Frames(frames);
-            Keyboard.current.Release(key);
-            Harness.Frames(10);
         }
 
         // ---- J37 ----
@@ -106,8 +96,8 @@ namespace ElroMex.Tests
             Assert.Equal(Find("Lighting Zone").GetComponent<CharacterLightingZone>().Color, player.DefaultColor);
 
             // In plain sight the halo stays dark; in a patch of shade it comes up, and fades when the shade goes.
-            var halo = Field<Entity>(Get(EntityOf(player), "HaloLight"), "Value");
-            float Alpha() => Field<float>(Get(halo, "Alpha"), "Value");
+            var halo = Harness.Field<Entity>(Get(Harness.EntityOf(player), "HaloLight"), "Value");
+            float Alpha() => Harness.Field<float>(Get(halo, "Alpha"), "Value");
             Assert.Equal(0f, Alpha());
             GameObject shade = null;
             EngineLoop.Build(() =>
@@ -118,7 +108,7 @@ namespace ElroMex.Tests
                 Scenes.SetField(shade.AddComponent<VisibilityModifierComponent>(), "m_SerializedData", new VisibilityModifierData { NearVisibilityDistance = 3f, NormalVisibilityDistance = 5f, FarVisiblityDistance = 7f, Conditions = VISIBILITYMODIFIERCONDITIONS.NEGATIVE });
             });
             Harness.Frames(70);
-            Assert.Equal(VISIBILITY.NEAR, Manager.GetComponentData<Visibility>(EntityOf(player)).Value);
+            Assert.Equal(VISIBILITY.NEAR, Manager.GetComponentData<Visibility>(Harness.EntityOf(player)).Value);
             Assert.Equal(1f, Alpha());
             UnityEngine.Object.Destroy(shade);
             Harness.Frames(70);
@@ -172,7 +162,7 @@ namespace ElroMex.Tests
             var tendrils = Find("Player_Monster/Tendrils").GetComponent<TentacleManager>();
 
             player.SendMessage("EVENT_SUMMON_TENTACLE_DEFENSE");
-            var morale = With(typeof(MoraleEvent)).Select(e => Manager.GetComponentData<MoraleEvent>(e)).Single(m => m.Owner == EntityOf(player));
+            var morale = With(typeof(MoraleEvent)).Select(e => Manager.GetComponentData<MoraleEvent>(e)).Single(m => m.Owner == Harness.EntityOf(player));
             Assert.Equal(-10f, morale.Delta);
             Harness.Frames(32);
             var whips = tendrils.GetComponentsInChildren<LineRenderer>();
@@ -268,7 +258,7 @@ namespace ElroMex.Tests
             Assert.False(grunt.isValid());
 
             // Walking onto the stone floor: footsteps carry its ground type.
-            Walk(Key.D, 50);
+            Harness.Press(Key.D, 50, settle: 10);
             var step = player.EVENT_PLAY_AUDIO(Sound("event:/SFX/Footstep", FMODAudioEvent.Data.AudioCategory.NONE, 0, "GroundType"));
             step.getParameterByName("GroundType", out float ground);
             Assert.Equal((float)FootstepTypeZone.GROUNDTYPE.STONE, ground);
@@ -282,7 +272,7 @@ namespace ElroMex.Tests
             var heard = With(typeof(SoundNotification)).Single();
             Assert.Equal(8f, Manager.GetComponentData<SoundNotification>(heard).Range);
             Assert.Equal(1.3f, Manager.GetComponentData<CooldownData>(heard).Duration, 3);
-            Manager.AddComponentData(EntityOf(player), new Silent());
+            Manager.AddComponentData(Harness.EntityOf(player), new Silent());
             Assert.False(player.EVENT_PLAY_AUDIO(noise).isValid());
             Assert.Single(With(typeof(SoundNotification)));
 
@@ -348,10 +338,10 @@ namespace ElroMex.Tests
             Assert.Equal(new Vector3(10f, 3f, 0f), Find("Gate Frame/Gate").transform.position);
 
             // Through the warp door and on to the exit: the level ends and the skill screen loads over it.
-            Walk(Key.D, 60);
+            Harness.Press(Key.D, 60, settle: 10);
             Keyboard.current.Press(Key.F); Harness.Frames(2); Keyboard.current.Release(Key.F);
             Harness.Frames(60);
-            Walk(Key.D, 40);
+            Harness.Press(Key.D, 40, settle: 10);
             Assert.Equal(0f, Time.timeScale);
             Assert.Equal(1f, MusicManager.Parameters.LevelComplete);
             Assert.False(player.Transform.gameObject.activeSelf);
@@ -434,7 +424,7 @@ namespace ElroMex.Tests
             Harness.Boot(Scenes.GameScene);
             Harness.Frames(2);
             var player = PlayerController.Instance;
-            var entity = EntityOf(player);
+            var entity = Harness.EntityOf(player);
 
             player.OnHitReceived(5f, 0f, Vector2.zero, Guard);
             Harness.Frames(1);
@@ -452,7 +442,7 @@ namespace ElroMex.Tests
             Assert.False(Manager.HasComponent<ArmorRegen>(entity));
 
             // Leaving the level destroys every entity it had.
-            var guard = EntityOf(Guard);
+            var guard = Harness.EntityOf(Guard);
             SceneManager.LoadScene(Scenes.MainMenuScene);
             Harness.Frames(2);
             Assert.False(Manager.Exists(entity));
@@ -476,14 +466,14 @@ namespace ElroMex.Tests
 
             // A one-shot request gives it a target: it shows itself again and the request is gone.
             var request = Manager.CreateEntity();
-            Manager.AddComponentData(request, new SetTargetData { target = entity, Value = new TargetData(EntityOf(PlayerController.Instance)) });
+            Manager.AddComponentData(request, new SetTargetData { target = entity, Value = new TargetData(Harness.EntityOf(PlayerController.Instance)) });
             Harness.Frames(32);
             Assert.False(Manager.Exists(request));
             Assert.True(Manager.HasComponent<TargetData>(entity));
             Assert.False(Manager.HasComponent<Invisible>(entity));
 
             // An alertness past 1.1 turns into a 30 s alert; a cooldown runs out.
-            var guard = EntityOf(Guard);
+            var guard = Harness.EntityOf(Guard);
             Manager.SetComponentData(guard, new Alertness { Value = 1.2f });
             Manager.AddComponentData(entity, new CooldownData(0.1f));
             Harness.Frames(10);
@@ -491,7 +481,7 @@ namespace ElroMex.Tests
             Assert.False(Manager.HasComponent<CooldownData>(entity));
 
             // The guard gone, its halo light is an orphan and goes within 60 frames.
-            var halo = Field<Entity>(Get(guard, "HaloLight"), "Value");
+            var halo = Harness.Field<Entity>(Get(guard, "HaloLight"), "Value");
             UnityEngine.Object.Destroy(Guard.transform.parent.gameObject);
             Harness.Frames(61);
             Assert.False(Manager.Exists(halo));
