@@ -37,6 +37,17 @@ namespace ElroMex.Example
             return guard;
         }
 
+        // A huntress as her prefab holds her: a guard with a sword and a crossbow loadout and her combat controller.
+        public static Enemy NewHuntress(float x)
+        {
+            var huntress = NewGuard("Huntress", x, new PatrolData(new float2(x, 0f), 0f, -1f));
+            SetField(huntress, "m_Loadouts", new[] { NewLoadout("Huntress_Sword", false), NewLoadout("Huntress_Crossbow", false) });
+            var controller = huntress.gameObject.AddComponent<ElroMex.AI.HuntressCombatController>();
+            SetField(controller, "m_SwordAbilities", new AbilityData[0]);
+            SetField(controller, "m_CrossbowAbilities", new AbilityData[0]);
+            return huntress;
+        }
+
         static PersonalityComponent ArmGuard(Enemy guard)
         {
             var personality = guard.gameObject.AddComponent<PersonalityComponent>();

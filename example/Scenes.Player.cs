@@ -92,6 +92,34 @@ namespace ElroMex.Example
             return disguise;
         }
 
+        // An AI fighter as its prefab holds it: a summoned creature's body with a move list, a preset ability
+        // ("Pounce": cooldown 1-2 s, reach 0-3, 0.5 s long, forced when ready), a taunt and a special clip.
+        public static GameObject NewPresetFighterPrefab()
+        {
+            return EngineLoop.BuildPrefab(() =>
+            {
+                var go = new GameObject("Fighter", typeof(Rigidbody2D), typeof(CapsuleCollider2D), typeof(SpriteRenderer), typeof(Animator), typeof(GameObjectEntity), typeof(TeamComponent)) { layer = MonsterLayer };
+                var loadout = NewLoadout("Fighter", false);
+                go.GetComponent<CapsuleCollider2D>().size = loadout.BodySize;
+                go.GetComponent<Animator>().runtimeAnimatorController = loadout.AnimatorOverride.runtimeAnimatorController;
+                SetField(go.GetComponent<TeamComponent>(), "m_SerializedData", new Team { Value = TEAM.MONSTER });
+                go.AddComponent<MovelistComponent>().Movelist = new MovelistData(new[] { new AttackData(INPUTFLAG.BASICATTACK, 0f, 1f, 1f, 2f) });
+                var presetType = typeof(PresetAbilities).GetNestedType("PresetAbilityData", System.Reflection.BindingFlags.NonPublic);
+                var preset = Activator.CreateInstance(presetType);
+                foreach (var (field, value) in new (string, object)[] { ("Ability", NewAbility("Fighter_Pounce", "Pounce")), ("Cooldown", new Vector2(1f, 2f)), ("Distance", new Vector2(0f, 3f)), ("Duration", 0.5f), ("AlwaysActivateWhenReady", true) })
+                    presetType.GetField(field).SetValue(preset, value);
+                var presets = Array.CreateInstance(presetType, 1);
+                presets.SetValue(preset, 0);
+                SetField(go.AddComponent<PresetAbilities>(), "m_Presets", presets);
+                SetField(go.AddComponent<TauntComponent>(), "m_TauntAnimation", Blank<AnimationClip>("Fighter_Taunt"));
+                SetField(go.AddComponent<SpecialAttackComponent>(), "m_SpecialAnimation", new[] { Blank<AnimationClip>("Fighter_Special") });
+                var character = go.AddComponent<Character>();
+                SetField(character, "m_Loadouts", new[] { loadout });
+                SetField(character, "m_GroundLayer", (LayerMask)GroundMask);
+                return go;
+            });
+        }
+
         // A summoned creature as its prefab holds it: one object with the body, the sprite and the character.
         public static GameObject NewMinionPrefab(string name)
         {

@@ -202,6 +202,38 @@ namespace ElroMex.Tests
             Assert.Equal(sentry.Entity, Manager.GetBuffer<Greeted>(guard.Entity)[0].Who);
         }
 
+        [Fact]
+        public void J23_APursuingGuardCallsOutAndSummonsAllies()
+        {
+            Harness.Boot(8);
+            var player = PlayerController.Instance;
+            var guard = Guard("Guard");
+            Walk(Key.D, 0f);
+            Assert.True(Harness.Until(900, () => Has<TargetData>(guard)));
+            // The spotting lines (about a second long) reach their end, as the sound would.
+            FMODUnity.RuntimeManager.EndPlaying("event:/NPC/Speech/Threat_Detected");
+            FMODUnity.RuntimeManager.EndPlaying("event:/NPC/Speech/Begin_Pursuit");
+
+            // The player keeps 9-13 units ahead, so the guard runs flat out for many seconds.
+            SoundNotification call = default;
+            Assert.True(Harness.Until(1200, () =>
+            {
+                float gx = guard.Transform.position.x, ahead = math.sign(player.Transform.position.x - gx) * 13f;
+                if (math.abs(player.Transform.position.x - gx) < 9f)
+                    player.Transform.position = new Vector3(math.abs(gx + ahead) > 19f ? gx - ahead : gx + ahead, 0f, 0f);
+                // A call-out marks where the target is (a sighting marks where the guard stood).
+                call = Harness.All<SoundNotification>().FirstOrDefault(s => s.Owner != Entity.Null && math.abs(s.LastKnownLocation.Position.x - player.Transform.position.x) < 1f);
+                return call.Owner != Entity.Null;
+            }));
+            Assert.Equal(player.Entity, call.Target.Value);
+            Assert.Equal(20f, call.Range);
+            Assert.Equal(SoundNotification.FLAGS.SUSPICIOUS | SoundNotification.FLAGS.ALERT, call.Flags);
+            var caller = UnityEngine.Object.FindObjectsOfType<Enemy>().Single(e => e.Entity == call.Owner);
+            Assert.InRange(Get<VoiceCooldown>(caller).Value, 2.9f, 6f);
+            // The call lives 1.5 s (a frame of it has passed).
+            Assert.Contains(Harness.All<CooldownData>(), c => c.Duration > 1.45f && c.Duration <= 1.5f);
+        }
+
         // ---- J24 morale ----
 
         [Fact]
@@ -346,6 +378,35 @@ namespace ElroMex.Tests
             Assert.True(Harness.Until(60, () => nearer[0].Footing > 0f));
             Harness.Frames(60);
             Assert.True(nearer[0].Transform.position.y > -0.01f && nearer[0].Health > 0f);
+        }
+
+        [Fact]
+        public void J26_TheHuntressTakesUpHerCrossbowAndShootsFromAfar()
+        {
+            Harness.Boot(8);
+            var player = PlayerController.Instance;
+            Enemy huntress = null;
+            EngineLoop.Build(() => huntress = ElroMex.Example.Scenes.NewHuntress(-3f));
+            Harness.Frames(3);
+            // What the Outro state's behaviour calls when her change of form ends.
+            huntress.ChangeLoadout();
+            Assert.Equal(10f, huntress.m_CombatDistance);
+            // As her sight would leave it: the player, 9 units off, is her target.
+            Manager.AddComponentData(huntress.Entity, new TargetData(player.Entity));
+            Assert.True(Harness.Until(60, () => Has<AttackCooldown>(huntress)));
+
+            // Beyond the sword's reach she shoots the bolt her controller adds (1-50 units), its cooldown rolled in [0.5, 2).
+            var moves = Manager.GetBuffer<AttackData>(huntress.Entity);
+            Assert.Equal(1, moves.Length);
+            Assert.Equal(INPUTFLAG.BASICATTACK, moves[0].input);
+            Assert.Equal(50f, moves[0].maxDistance);
+            Assert.InRange(moves[0].cooldown, 0.45f, 2f);
+
+            // Back to the sword: its two moves return, ready.
+            huntress.ChangeLoadout();
+            moves = Manager.GetBuffer<AttackData>(huntress.Entity);
+            Assert.Equal(new[] { 1f, 2.5f }, Enumerable.Range(0, moves.Length).Select(i => moves[i].maxDistance));
+            Assert.All(Enumerable.Range(0, moves.Length), i => Assert.Equal(0f, moves[i].cooldown));
         }
     }
 }

@@ -322,6 +322,25 @@ namespace ElroMex.Tests
             Assert.True(ability.CanCast(player));
         }
 
+        // An AI fighter's prefab: its preset, taunt and special each take the next ability slot, and the
+        // preset forced when ready pulses its input once the longest cooldown has passed.
+        [Fact]
+        public void J08_AnAiFightersPresetsTakeTheNextSlotsAndTheReadyPresetFires()
+        {
+            BootLevel();
+            var fighter = UnityEngine.Object.Instantiate(Scenes.NewPresetFighterPrefab(), new Vector3(-16f, 0f, 0f), Quaternion.identity).GetComponent<Character>();
+            Harness.Frames(1);
+            float start = Time.time;
+            Assert.Equal(new[] { "Fighter_Pounce", "Fighter_Taunt", "Fighter_Special" }, fighter.Abilities.Select(a => a.Animation.name));
+            var attacks = fighter.GetEntityBuffer<AttackData>();
+            Assert.Equal(2, attacks.Length);                        // the move list's strike, then the preset
+            var pounce = attacks[1];
+            Assert.Equal((INPUTFLAG.ABILITY1, 1f, 2f, 0f, 3f, 0.5f), (pounce.input, pounce.minCooldown, pounce.maxCooldown, pounce.minDistance, pounce.maxDistance, pounce.attackDuration));
+            Assert.Equal(INPUTFLAG.ABILITY2, fighter.GetEntityData<Taunt>().Input);
+            Assert.True(Harness.Until(180, () => fighter.HasEntityData<InputData>() && fighter.GetEntityData<InputData>().Value == INPUTFLAG.ABILITY1));
+            Assert.InRange(Time.time - start, 1.95f, 2.05f);
+        }
+
         // ---- J09 human and monster morph ----
 
         [Fact]
@@ -550,6 +569,35 @@ namespace ElroMex.Tests
             Assert.Equal(10f, creature.Xp, 1);
             Harness.Frames(60);
             Assert.InRange(UnityEngine.Object.FindObjectsOfType<Character>().Count(c => c.name == "Evolution(Clone)"), 1, 3);
+        }
+
+        [Fact]
+        public void J12_FeedAssimilateOnlyLicksTheNearbyCorpses_MassAssimilateEatsThemAll()
+        {
+            BootThroughMenu();
+            var player = Player;
+            var corpses = new Character[] { Guard, UnityEngine.Object.FindObjectsOfType<Enemy>().First(e => e.transform.parent.name == "Sentry") };
+            foreach (var corpse in corpses) corpse.OnHitReceived(9999f, 0f, Vector2.zero, player);
+            player.Transform.position = new Vector3(9f, 0f, 0f);    // between the two, within 5 units of each
+            Harness.Frames(60);                                     // the bodies come to rest
+
+            Harness.Press(Key.Digit2, 1, settle: 1);                // a cast: its clip's events spend energy once
+            int sounds = FMODUnity.RuntimeManager.PlayedOneShots.Count;
+            AnimationEvent(player, "EVENT_FEED_ASSIMILATE");
+            Harness.Frames(15);                                     // a lick every 0.1 s, then the energy
+            var licks = UnityEngine.Object.FindObjectsOfType<ScriptableAnimationAction>();
+            Assert.Equal(corpses.Select(c => c.Transform.position.x).OrderBy(x => x), licks.Select(l => l.transform.position.x).OrderBy(x => x));
+            Assert.InRange(player.Stamina, 0f, 0.02f);
+            foreach (var lick in licks) AnimationEvent(lick, "InvokeAction");
+            Assert.Equal(2, FMODUnity.RuntimeManager.PlayedOneShots.Skip(sounds).Count(s => s.Path == "event:/SFX/Characters/Skam/Eat"));
+            Harness.Frames(30);
+            Assert.True(corpses.All(c => c != null));               // feeding leaves the bodies
+
+            AnimationEvent(player, "EVENT_MASS_ASSIMILATE");
+            Harness.Frames(15);
+            foreach (var lick in UnityEngine.Object.FindObjectsOfType<ScriptableAnimationAction>().Except(licks)) AnimationEvent(lick, "InvokeAction");
+            Harness.Frames(30);
+            Assert.True(corpses.All(c => c == null));               // faded out and gone
         }
     }
 }
