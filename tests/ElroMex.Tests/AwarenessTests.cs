@@ -45,6 +45,16 @@ namespace ElroMex.Tests
             return Suspicion.Get(ref buffer, target.Entity).Value;
         }
 
+        // Walks the player right until a guard has it as its target; that guard.
+        static Enemy WalkRightUntilAGuardTargetsThePlayer()
+        {
+            Keyboard.current.Press(Key.D);
+            Enemy guard = null;
+            Assert.True(Harness.Until(600, () => (guard = UnityEngine.Object.FindObjectsOfType<Enemy>().FirstOrDefault(e => Has<TargetData>(e))) != null));
+            Keyboard.current.Release(Key.D);
+            return guard;
+        }
+
         // ---- J21 sight and target acquisition ----
 
         [Fact]
@@ -52,10 +62,7 @@ namespace ElroMex.Tests
         {
             Harness.Boot(8);
             var player = PlayerController.Instance;
-            Keyboard.current.Press(Key.D);
-            Enemy guard = null;
-            Assert.True(Harness.Until(600, () => (guard = UnityEngine.Object.FindObjectsOfType<Enemy>().FirstOrDefault(e => Has<TargetData>(e))) != null));
-            Keyboard.current.Release(Key.D);
+            var guard = WalkRightUntilAGuardTargetsThePlayer();
 
             Assert.Equal(player.Entity, Get<TargetData>(guard).Value);
             Assert.True(Get<Alerted>(guard).Duration > 85f);
@@ -352,10 +359,7 @@ namespace ElroMex.Tests
         {
             Harness.Boot(8);
             var player = PlayerController.Instance;
-            Keyboard.current.Press(Key.D);
-            Enemy guard = null;
-            Assert.True(Harness.Until(600, () => (guard = UnityEngine.Object.FindObjectsOfType<Enemy>().FirstOrDefault(e => Has<TargetData>(e))) != null));
-            Keyboard.current.Release(Key.D);
+            var guard = WalkRightUntilAGuardTargetsThePlayer();
 
             // It walks toward the player...
             Assert.True(Harness.Until(300, () => Has<AttackCooldown>(guard)));

@@ -252,14 +252,21 @@ namespace ElroMex.Tests
             Assert.Contains(1f, sides);
         }
 
-        [Fact]
-        public void J32_PlayerTwoPressesAButtonAndDrivesTheGuard()
+        // Boots the level with no pad, then player one's pad, then a second pad for player two.
+        Enemy BootWithTwoPads(out Gamepad pad1, out Gamepad pad2)
         {
             foreach (var pad in Gamepad.all.ToArray()) InputSystem.RemoveDevice(pad);
             var guard = Boot();
-            var pad1 = InputSystem.AddDevice<Gamepad>();
+            pad1 = InputSystem.AddDevice<Gamepad>();
             Harness.Frames(1);
-            var pad2 = InputSystem.AddDevice<Gamepad>();
+            pad2 = InputSystem.AddDevice<Gamepad>();
+            return guard;
+        }
+
+        [Fact]
+        public void J32_PlayerTwoPressesAButtonAndDrivesTheGuard()
+        {
+            var guard = BootWithTwoPads(out var pad1, out var pad2);
             try
             {
                 var two = Scenes.NewPlayerTwo(guard);
@@ -294,11 +301,7 @@ namespace ElroMex.Tests
         [Fact]
         public void J32_DeadGuardIsNotTakenOver()
         {
-            foreach (var pad in Gamepad.all.ToArray()) InputSystem.RemoveDevice(pad);
-            var guard = Boot();
-            var pad1 = InputSystem.AddDevice<Gamepad>();
-            Harness.Frames(1);
-            var pad2 = InputSystem.AddDevice<Gamepad>();
+            var guard = BootWithTwoPads(out var pad1, out var pad2);
             try
             {
                 Scenes.NewPlayerTwo(guard);
