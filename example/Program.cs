@@ -45,10 +45,7 @@ namespace ElroMex.Example
             for (int frame = 1; frame <= frames && !EngineLoop.QuitRequested; frame++)
             {
                 while (next < presses.Count && presses[next].Frame <= frame) presses[next++].Apply();
-                EngineLoop.RunFrame();
-                PlayerAnimation.Step();
-                CombatAnimation.Step();
-                SubmitSelected();
+                RunFrame();
                 if (frame % StateEvery == 0) Console.WriteLine(StateLine(frame));
             }
             Console.WriteLine(EngineLoop.QuitRequested ? "quit after frame " + Time.frameCount : "stopped after frame " + Time.frameCount);
@@ -65,6 +62,14 @@ namespace ElroMex.Example
             EngineLoop.RunInitializeOnLoadMethods(RuntimeInitializeLoadType.BeforeSceneLoad, assemblies);
             SceneManager.LoadScene(firstScene);
             EngineLoop.RunInitializeOnLoadMethods(RuntimeInitializeLoadType.AfterSceneLoad, assemblies);
+        }
+
+        // One frame as the player runs it: the engine's frame, the animation system's step, the UI input module's submit.
+        public static void RunFrame()
+        {
+            EngineLoop.RunFrame();
+            PlayerAnimation.Step();
+            SubmitSelected();
         }
 
         // What the scene's UI input module does: the arrow keys move the selection (automatic navigation, below);

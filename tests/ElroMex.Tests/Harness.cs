@@ -30,14 +30,10 @@ namespace ElroMex.Tests
             Program.Boot(scene);
         }
 
-        // Runs frames as the example does, the UI input module's submit included.
+        // Runs frames as the example does: the animation step and the UI input module's submit included.
         public static void Frames(int count)
         {
-            for (int i = 0; i < count; i++)
-            {
-                EngineLoop.RunFrame();
-                Program.SubmitSelected();
-            }
+            for (int i = 0; i < count; i++) Program.RunFrame();
         }
 
         // Runs frames until the condition holds; false if it never does within the limit.

@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.Animator (working, no playback): parameters by hash, the current state set by Play with a clock on Time.time, state behaviours told of state changes.
+// Stand-in for UnityEngine.Animator (working, no playback): parameters by hash, the controller's default state on being given a controller, the current state set by Play with a clock on Time.time at the state's speed, state behaviours told of state changes.
 using System.Collections.Generic;
 
 namespace UnityEngine
@@ -14,9 +14,21 @@ namespace UnityEngine
         float m_StateTime, m_PendingTime, m_LastClock;
         bool m_Changing;
         float m_Speed = 1f;
+        RuntimeAnimatorController m_Controller;
 
         public bool fireEvents { get; set; } = true;
-        public RuntimeAnimatorController runtimeAnimatorController { get; set; }
+
+        // Given a controller, the animator starts over in the controller's default state.
+        public RuntimeAnimatorController runtimeAnimatorController
+        {
+            get => m_Controller;
+            set
+            {
+                m_Controller = value;
+                m_State = 0;
+                if (value != null && value.DefaultState != 0) ChangeState(value.DefaultState, 0f, false);
+            }
+        }
 
         public float speed
         {
@@ -34,7 +46,7 @@ namespace UnityEngine
             return result;
         }
 
-        public float GetFloat(int id) => m_Floats.TryGetValue(id, out var v) ? v : 0f;
+        public float GetFloat(int id) => m_Floats.TryGetValue(id, out var v) ? v : m_Controller != null ? m_Controller.DefaultFloat(id) : 0f;
         public int GetInteger(int id) => m_Integers.TryGetValue(id, out var v) ? v : 0;
         public bool GetBool(int id) => m_Bools.TryGetValue(id, out var v) && v;
         public bool GetBool(string name) => GetBool(StringToHash(name));
@@ -89,11 +101,11 @@ namespace UnityEngine
             foreach (var b in behaviours) b.OnStateEnter(this, Info(m_State, m_StateTime), 0);
         }
 
-        // The state clock follows Time.time (scaled) times speed; Update(dt) adds dt on top.
+        // The state clock follows Time.time (scaled) times speed and the state's speed; Update(dt) adds dt on top.
         void Advance(float extra)
         {
             float now = Time.time;
-            m_StateTime += (System.Math.Max(0f, now - m_LastClock) + extra) * m_Speed;
+            m_StateTime += (System.Math.Max(0f, now - m_LastClock) + extra) * m_Speed * StateSpeed(m_State);
             m_LastClock = now;
         }
 
@@ -106,9 +118,11 @@ namespace UnityEngine
                 m_FullPathHash = FullHash(hash),
                 m_Length = length,
                 m_NormalizedTime = length > 0f ? time / length : 0f,
-                m_Speed = 1f,
+                m_Speed = StateSpeed(hash),
             };
         }
+
+        float StateSpeed(int hash) => m_Controller != null ? m_Controller.StateSpeed(hash) : 1f;
 
         static string NameOf(int hash) { lock (s_Names) return s_Names.TryGetValue(hash, out var n) ? n : null; }
 
