@@ -7,7 +7,7 @@ namespace ElroMex.Example
 {
     // The Unity player's animation system for every character in the scene, as far as the example's input needs it:
     // the stand-in Animator has no transitions and fires no animation events, so this takes the transitions the
-    // triggers lead to from a ready state (jump, attack, heavy attack, loadout), idle/run, the fall and landing, and
+    // triggers lead to from a ready state (jump, attack, heavy attack, loadout), idle/run, the fall and landing, the ledge catch, and
     // the end of a state that does not loop (back to Idle), and calls the animation events the clips carry: the jump
     // clip's EVENT_JUMP at its start and the morph clip's EVENT_TRANSFORM_HUD halfway through the Outro. The monster
     // plays the Outro of its sub-state machine (the morph clip in reverse). Then the hitbox frames (CombatAnimation),
@@ -37,9 +37,12 @@ namespace ElroMex.Example
             float time = Mathf.Abs(animator.GetCurrentAnimatorStateInfo(0).normalizedTime);
             bool ready = System.Array.IndexOf(State.Ready, state) >= 0;
             bool grounded = animator.GetBool(Character.Property.Boolean.Grounded);
+            bool ledge = animator.GetBool(Character.Property.Boolean.Ledge);
             string name = "[frame " + Time.frameCount + "] " + character.Transform.name + ": ";
 
-            if (ready && Take(animator, Trigger.Jump))
+            if (ledge && state != State.LedgeCatch)
+                animator.Play(State.LedgeCatch);
+            else if (ready && Take(animator, Trigger.Jump))
             {
                 animator.Play(State.JumpStart);
                 character.gameObject.SendMessage("EVENT_JUMP");
@@ -64,7 +67,7 @@ namespace ElroMex.Example
                 character.gameObject.SendMessage("EVENT_TRANSFORM_HUD", SendMessageOptions.DontRequireReceiver);
             else if (state == State.JumpStart && !grounded)
                 animator.Play(State.JumpIdle);
-            else if ((state == State.JumpIdle && grounded) || (time >= 1f && System.Array.IndexOf(Looping, state) < 0))
+            else if ((state == State.JumpIdle && grounded) || (state == State.LedgeCatch && !ledge) || (time >= 1f && System.Array.IndexOf(Looping, state) < 0))
                 animator.Play(State.Idle);
             else if (ready)
                 animator.Play(animator.GetFloat(Character.Property.Float.VelocityX) > 0f ? State.Run : State.Idle);

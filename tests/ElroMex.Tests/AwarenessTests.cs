@@ -272,8 +272,13 @@ namespace ElroMex.Tests
             var bell = UnityEngine.Object.FindObjectOfType<AlarmBell>().GetComponent<GameObjectEntity>().Entity;
             Assert.True(Harness.Until(60, () => Has<Objective>(guard)));
             var run = Get<Objective>(guard);
-            Assert.True(run.Type.HasFlag(OBJECTIVETYPE.RAISE_ALARM | OBJECTIVETYPE.RUN));
+            Assert.True(run.Type.HasFlag(OBJECTIVETYPE.RAISE_ALARM | OBJECTIVETYPE.RUN | OBJECTIVETYPE.MUST_BE_READY));
             Assert.Equal(bell, run.Entity);
+            // It runs to the bell (x -16), ready in its animator's Idle or Run, and rings it; the player, standing in its
+            // way, is set on the platform above.
+            player.Transform.position = new Vector3(0.5f, 4f, 0f);
+            Assert.True(Harness.Until(1200, () => MoraleSystem.m_LastAlarmSounded > 0f));
+            Assert.InRange(guard.Transform.position.x, -18f, -14f);
         }
 
         [Fact]

@@ -96,11 +96,10 @@ namespace ElroMex.Tests
             Assert.Equal(1.25f, body.sharedMaterial.friction);   // standing still holds with full friction
 
             // Under the pass-through platform (x -5.5..1.5, top 4), clear of the characters on it:
-            // the jump clip's event lifts the body through it.
+            // the jump trigger leads to Jump Start, whose clip's event lifts the body through it.
             Keyboard.current.Press(Key.Space);                     // held: the full height
             Harness.Frames(1);
-            Assert.True(Triggered(player, Trigger.Jump));
-            AnimationEvent(player, "EVENT_JUMP");
+            Assert.Equal(State.JumpStart, player.CurrentAnimatorStateID());
             Harness.Frames(2);
             Assert.InRange(player.GuardMeter, 0.9f, 0.95f);        // half an action's guard (0.1) off, regenerating again
             Harness.Frames(4);
@@ -147,16 +146,15 @@ namespace ElroMex.Tests
             Keyboard.current.Release(Key.Space);
             Assert.False(player.IsClimbing);
             Assert.Equal(1.5f, body.gravityScale);
-            Assert.True(Triggered(player, Trigger.Jump));
+            Assert.Equal(State.JumpStart, player.CurrentAnimatorStateID());
 
             // The level's ledge block: jumping up beside it, the body catches its top and hangs there.
+            Assert.True(Harness.Until(120, () => player.Grounded));   // the jump off the ladder lands first
             var ledge = GameObject.Find("Ledge").GetComponent<Collider2D>().bounds;
             player.Transform.position = new Vector3(ledge.min.x - 0.5f, 0f, 0f);
             Harness.Press(Key.D, 2);
             Harness.Frames(120);   // no catch within two seconds of the last ledge break
             Harness.Press(Key.Space, 1, settle: 1);
-            AnimationEvent(player, "EVENT_JUMP");
-            player.Animator.Play(State.JumpIdle);
             for (int i = 0; i < 60 && !player.LedgeCaught; i++) Harness.Frames(1);
             Assert.True(player.LedgeCaught);
             Assert.True(player.Animator.GetBool(Character.Property.Boolean.Ledge));
@@ -191,13 +189,14 @@ namespace ElroMex.Tests
             BootLevel();
             var player = Player;
 
+            // The attack trigger leads to the attack; the heavy attack's waits for its end, unless the clip clears it.
             Mouse.current.Press(MouseButton.Left);
             Harness.Frames(1);
             Mouse.current.Release(MouseButton.Left);
             Mouse.current.Press(MouseButton.Right);
             Harness.Frames(1);
             Mouse.current.Release(MouseButton.Right);
-            Assert.True(Triggered(player, Trigger.Attack));
+            Assert.Equal(State.BasicComboAttack1, player.CurrentAnimatorStateID());
             Assert.True(Triggered(player, Trigger.HeavyAttack));
             AnimationEvent(player, "EVENT_CLEAR_INPUTS");
             Assert.False(Triggered(player, Trigger.Attack) || Triggered(player, Trigger.HeavyAttack));
@@ -352,30 +351,31 @@ namespace ElroMex.Tests
             Assert.Equal(12.5f, player.CurrentXP, 3);              // a quarter of the health lost: 1/8 of the XP to morph
             player.CurrentXP = 100f;
 
+            // The loadout trigger leads to the Outro; halfway through, the morph clip's HUD event makes the monster.
             Keyboard.current.Press(Key.Tab);
-            Harness.Frames(3);
-            Assert.True(Triggered(player, Trigger.Loadout));
-            player.Animator.Play(State.Outro);
-            Harness.Frames(10);
-            AnimationEvent(player, "EVENT_TRANSFORM_HUD");
+            Assert.True(Harness.Until(60, () => player.CharacterID == CharacterID.MONSTER));
             float morphed = Time.time;
-            Assert.Equal(CharacterID.MONSTER, player.CharacterID);
+            Assert.Equal(State.Outro, player.CurrentAnimatorStateID());
             Assert.Equal(player.MaxHealth, player.Health);
             Assert.Equal(1f, MusicManager.Parameters.PlayerForm);
-            player.Animator.Play(State.Idle);                       // the outro ends: the new form's intro plays
+            // The outro ends in the swap its state's exit makes: the monster's loadout and its intro.
+            Assert.True(Harness.Until(60, () => player.CurrentLoadout == 1));
             Keyboard.current.Release(Key.Tab);
-            Assert.Equal(1, player.CurrentLoadout);
             Assert.Equal(State.Intro, player.CurrentAnimatorStateID());
             Assert.False(Triggered(player, Trigger.Loadout));
             for (int i = 0; i < 90 && !MoraleEventCast(player, -25f, MoraleEvent.CONDITION.TRANSFORM); i++) Harness.Frames(1);
             Assert.InRange(Time.time - morphed, 1f, 1.05f);         // the morph scares the guards a second later
             Assert.InRange(MusicManager.Parameters.MonsterProgress, 0.95f, 0.99f);   // XP drains in monster form
 
-            player.Animator.Play(State.Idle);
-            player.CurrentXP = 0.01f;                              // drained: back to human when ready
+            // Drained: back to human when ready, through the monster's Outro, the morph played in reverse.
+            player.CurrentXP = 0.01f;
             Harness.Frames(3);
             Assert.Equal(0f, player.CurrentXP);
-            Assert.True(Triggered(player, Trigger.Loadout));
+            Assert.True(Harness.Until(240, () => player.CharacterID == CharacterID.PRISONER));
+            Assert.True(player.Animator.GetCurrentAnimatorStateInfo(0).speed < 0f);
+            Assert.True(Harness.Until(60, () => player.CurrentLoadout == 0));
+            Assert.Equal(State.Intro, player.CurrentAnimatorStateID());
+            Assert.Equal(CharacterID.PRISONER, player.CharacterID);
         }
 
         [Fact]

@@ -364,7 +364,6 @@ namespace ElroMex.Tests
             // The ambush: loadout, the dialog shows, the attack, then the hit.
             EngineLoop.Build(() => { dialog = new GameObject("Dialog"); dialog.SetActive(false); });
             Find("Gate Frame").GetComponent<CutsceneTriggers>().HunterCutscene(guard.gameObject, dialog, 0.1f);
-            guard.Animator.Play(Character.State.Idle);   // the controller's default state; no clip moves it on
             for (int i = 0; i < 900 && !hit; i++) Harness.Frames(1);
             Assert.True(dialog.activeSelf);
             Assert.True(hit);
