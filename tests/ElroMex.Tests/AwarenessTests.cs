@@ -376,6 +376,8 @@ namespace ElroMex.Tests
             Assert.Equal(used[0].attackDuration, Get<AttackCooldown>(guard).Duration, 1);
             float distance = math.abs(guard.Transform.position.x - player.Transform.position.x);
             Assert.True(distance <= used[0].maxDistance + player.CombatSize + 1f, "struck from " + distance);
+            // A blow lands: the attack box a swing feeds takes the player's health.
+            Assert.True(Harness.Until(300, () => player.Health < player.MaxHealth));
 
             // Both guards on the player: they take ranks, the nearer one the front row.
             var guards = new[] { Guard("Guard"), Guard("Sentry") };

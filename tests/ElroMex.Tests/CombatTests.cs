@@ -77,7 +77,8 @@ namespace ElroMex.Tests
             var guard = Guard;
             float health = guard.Health, stamina = Player.Stamina;
 
-            Strike(Player, guard, Blow(5f, 5f));
+            Strike(Player, guard, Blow(5f, 5f, AttackFlag.PARALYZE));
+            float struck = Time.time;
             Harness.Frames(3);
 
             Assert.True(guard.Health < health, "the guard took the blow");
@@ -88,6 +89,12 @@ namespace ElroMex.Tests
             Harness.Frames(12);
             Assert.Equal(1f, guard.Animator.GetFloat(PlaybackSpeed));
             Assert.True(guard.RigidBody.velocity.y > 0.5f, "thrown up by the blow's force once the freeze ends");
+            // The paralysis: as its stagger clip (1 s) ends, the target's animation stands still for 3 s.
+            Assert.True(Harness.Until(60, () => guard.Animator.speed == 0f));
+            Assert.InRange(Time.time - struck, 0.9f, 1.05f);
+            float frozen = Time.time;
+            Assert.True(Harness.Until(240, () => guard.Animator.speed == 1f));
+            Assert.InRange(Time.time - frozen, 2.95f, 3.05f);
         }
 
         // The guard path: a blow on the guard box is blocked (no damage, the guard meter drops, guardhit), while a

@@ -107,6 +107,10 @@ namespace ElroMex.Tests
             Assert.Equal(NavigationDataGenerator.Entry.Method.JUMP, em.GetComponentData<EntryData>(E(guard)).method);
             Assert.Equal(-7f, guard.Transform.position.x, 0);
             Assert.True(guard.JumpVector.x < 0f && guard.JumpVector.y >= 0.3f);
+            // The jump clip's event throws it up and over: it leaves the ground and lands on the ledge (top y 5).
+            Assert.True(Harness.Until(60, () => guard.Transform.position.y > 1f));
+            Assert.True(Harness.Until(240, () => guard.Grounded && em.GetComponentData<Location>(E(guard)).platformId == 1));
+            Assert.Equal(5f, guard.Transform.position.y, 1);
         }
 
         [Fact]
@@ -214,11 +218,18 @@ namespace ElroMex.Tests
             em.SetComponentData(E(guard), new JoystickData());
             Assert.True(Harness.Until(70, () => em.GetComponentData<JoystickData>(E(guard)).Value.x == -1f));
 
-            em.AddComponentData(E(guard), new PatrolLoadout { Value = guard.CurrentLoadout });
-            em.AddComponentData(E(guard), new Alerted { Duration = 5f });
+            // An alerted huntress on her patrol loadout presses TRANSFORM; its trigger leads to the Outro, whose exit swaps
+            // her to the crossbow.
+            Enemy huntress = null;
+            EngineLoop.Build(() => huntress = Scenes.NewHuntress(-3f));
+            Harness.Frames(3);
+            em.AddComponentData(E(huntress), new PatrolLoadout { Value = huntress.CurrentLoadout });
+            em.AddComponentData(E(huntress), new Alerted { Duration = 5f });
             Harness.Frames(1);
-            Assert.True(em.HasComponent<CooldownData>(E(guard)));
-            Assert.True(guard.InputState.HasFlag(INPUTFLAG.TRANSFORM));
+            Assert.True(em.HasComponent<CooldownData>(E(huntress)));
+            Assert.True(huntress.InputState.HasFlag(INPUTFLAG.TRANSFORM));
+            Assert.Equal(0, huntress.CurrentLoadout);
+            Assert.True(Harness.Until(90, () => huntress.CurrentLoadout == 1));
 
             em.AddComponentData(E(guard), new OverrideData { Type = OVERRIDETYPE.SHUFFLE | OVERRIDETYPE.FOOTING | OVERRIDETYPE.SORTORDER, Shuffle = 1, Footing = 1.5f, SortOrder = 9 });
             Harness.Frames(60);
