@@ -7,11 +7,11 @@ namespace ElroMex.Example
 {
     // The Unity player's animation system for every character in the scene, as far as the example's input needs it:
     // the stand-in Animator has no transitions and fires no animation events, so this takes the transitions the
-    // triggers lead to from a ready state (jump, attack, heavy attack, loadout), idle/run, the fall and landing, the ledge catch, and
-    // the end of a state that does not loop (back to Idle), and calls the animation events the clips carry: the jump
-    // clip's EVENT_JUMP at its start and the morph clip's EVENT_TRANSFORM_HUD halfway through the Outro. The monster
-    // plays the Outro of its sub-state machine (the morph clip in reverse). Then the hitbox frames (CombatAnimation),
-    // and a log line when an alarm bell rings. Run after every frame.
+    // triggers lead to from a ready state (jump, attack, heavy attack, loadout), idle/run, the fall, the landing and
+    // the ledge catch, and the end of a state that does not loop (back to Idle); and it calls the animation events
+    // the clips carry: the jump clip's EVENT_JUMP at its start and the morph clip's EVENT_TRANSFORM_HUD halfway
+    // through the Outro. The monster plays the Outro of its sub-state machine (the morph clip in reverse). Then the
+    // hitbox frames (CombatAnimation), and a log line when an alarm bell rings. Run after every frame.
     static class PlayerAnimation
     {
         static readonly int[] Looping = { State.Idle, State.Run, State.RunTransition, State.Shuffle, State.JumpIdle, State.GuardIdle, State.GuardWalk, State.LedgeCatch, State.KnockbackLoop };

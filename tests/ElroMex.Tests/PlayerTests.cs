@@ -17,8 +17,8 @@ using Trigger = ElroMex.Character.Property.Event;
 namespace ElroMex.Tests
 {
     // The player character (issue 12: J06-J12), driven through the controls from the level scene. The
-    // stand-in Animator takes no transitions and fires no animation events: where a clip would, the
-    // tests play the state the trigger leads to and send the clip's event by name, as Unity does.
+    // example's animation step takes the transitions and fires the events it knows (jump, attack, ledge,
+    // morph); where another clip would, the tests play its state and send its event by name, as Unity does.
     public class PlayerTests
     {
         static PlayerController Player => PlayerController.Instance;
