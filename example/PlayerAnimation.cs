@@ -67,7 +67,8 @@ namespace ElroMex.Example
                 character.gameObject.SendMessage("EVENT_TRANSFORM_HUD", SendMessageOptions.DontRequireReceiver);
             else if (state == State.JumpStart && !grounded)
                 animator.Play(State.JumpIdle);
-            else if ((state == State.JumpIdle && grounded) || (state == State.LedgeCatch && !ledge) || (time >= 1f && System.Array.IndexOf(Looping, state) < 0))
+            else if ((state == State.JumpIdle && grounded) || (state == State.LedgeCatch && !ledge)
+                || (state != 0 && time >= 1f && System.Array.IndexOf(Looping, state) < 0))
                 animator.Play(State.Idle);
             else if (ready)
                 animator.Play(animator.GetFloat(Character.Property.Float.VelocityX) > 0f ? State.Run : State.Idle);
