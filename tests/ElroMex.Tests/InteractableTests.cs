@@ -7,6 +7,7 @@ using Unity.Entities;
 using UnityEngine;
 using UnityEngine.Events;
 using UnityEngine.InputSystem;
+using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 using Xunit;
 
@@ -307,9 +308,16 @@ namespace ElroMex.Tests
         [Fact]
         public void J36_MobsComeOnlyForTheMonsterFormAtShrinkingIntervals()
         {
-            // Enemies removed with a previous test's scene never died; the count starts afresh as in a new session.
-            Enemy.AliveCount = 0;
+            // Three levels played through first: their guards go with them without dying and leave the count.
             Boot();
+            for (int level = 9; level <= 11; level++)
+            {
+                var exit = Object.FindObjectsOfType<CutsceneTriggers>().First(t => t.name == "Exit Cutscene");
+                Harness.Field<CutsceneTriggers.EnterZoneEvent>(exit, "m_OnPlayerEnterZone").Event.Invoke();
+                Harness.Frames(6 * 60 + 10);
+                Harness.Press(Key.Escape, 2, settle: 120);
+                Assert.Equal("Level" + level, SceneManager.GetActiveScene().name);
+            }
             Harness.Frames(120);
             Assert.Empty(Reinforcements());
 

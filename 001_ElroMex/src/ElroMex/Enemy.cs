@@ -14,7 +14,7 @@ namespace ElroMex
     {
         /// <summary>
         /// Enemies alive in the level. Each one counts itself when it wakes and uncounts itself
-        /// when it dies; minions uncount themselves when they start.
+        /// when it dies, or when it goes without dying; minions uncount themselves when they start.
         /// </summary>
         public static int AliveCount;
 
@@ -24,6 +24,7 @@ namespace ElroMex
         public float m_ShuffleDistance = 0.5f;
 
         bool m_Disintegrating;
+        bool m_Uncounted;
 
         protected override void Awake()
         {
@@ -39,6 +40,14 @@ namespace ElroMex
         void OnEnemyDeath(Character character)
         {
             if (!HasEntityData<MinionData>())
+                AliveCount--;
+            m_Uncounted = true;
+        }
+
+        protected override void OnDestroy()
+        {
+            base.OnDestroy();
+            if (!m_Uncounted && GetComponent<MinionComponent>() == null)
                 AliveCount--;
         }
 
