@@ -66,6 +66,13 @@ namespace ElroMex.Tests
             finally { EngineLoop.FrameDeltaTime = 1f / 60f; }
         }
 
+        // Active and not under a CanvasGroup faded out.
+        static bool Shown(GameObject go)
+        {
+            var group = go.GetComponentInParent<CanvasGroup>();
+            return go.activeInHierarchy && (group == null || group.alpha > 0f);
+        }
+
         static string[] Labels(Lifebar lifebar) => Harness.Field<Text[]>(lifebar.GetComponentInChildren<AbilityPetal>(), "m_Labels").Select(t => t.text).ToArray();
 
         static bool EffectShown(int id) => Object.FindObjectsOfType<SpriteRenderer>().Any(r => r.name == "Effect" + id + "(Clone)");
@@ -192,11 +199,13 @@ namespace ElroMex.Tests
 
             Seconds(2.5f);   // on the ground, the bleed, then the death screen after half a second
             Assert.Equal(1f, MusicManager.Parameters.PlayerDead);
-            Assert.True(lifebar.Death.activeInHierarchy);
+            Assert.True(Shown(lifebar.Death), "the death screen shows");
+            Assert.False(Shown(lifebar.LifeMeter.gameObject), "the HUD faded out");
             var tip = lifebar.Death.GetComponentInChildren<Text>().text;
             Assert.Contains(tip, ((TextAsset)Resources.Load("tips")).text.Split('\n'));
             Seconds(6.5f);
             Assert.Equal(1f, lifebar.BlackFade.color.a);
+            Assert.True(Shown(lifebar.BlackFade.gameObject));
             Assert.True(System.IO.File.Exists(System.IO.Path.Combine(Application.persistentDataPath, "playerprefs.json")), "PlayerPrefs saved");
 
             lifebar.Death.GetComponentInChildren<Button>().onClick.Invoke();
@@ -231,6 +240,7 @@ namespace ElroMex.Tests
             Assert.Contains("Impale", Harness.Field<Text>(special, "m_Label").text);
             Assert.NotEqual("", Harness.Field<Text>(special, "m_Icon").text);
             Assert.Same(lifebar.Portraits[0].Visibility[(int)player.GetEntityData<Visibility>().Value], lifebar.Portrait.sprite);
+            Assert.Equal(0f, lifebar.XpBar.fillAmount);   // XP 0 of 100
 
             Strike(Guard, player, Blow(4f, 0.5f));
             Harness.Frames(30);

@@ -127,11 +127,12 @@ namespace ElroMex
         // the ability petal, the guard colour and a portrait; the rest is what the HUD writes to.
         static Lifebar NewLifebar()
         {
-            var root = new GameObject("Lifebar", typeof(RectTransform), typeof(CanvasGroup), typeof(Animator));
+            var root = new GameObject("Lifebar", typeof(RectTransform), typeof(Animator));
             var lifebar = root.AddComponent<Lifebar>();
-            var t = root.transform;
-
-            NewUI<Image>(t, "red_splash");
+            NewUI<Image>(root.transform, "red_splash");
+            // The HUD part, which Die fades out through its CanvasGroup; the death screen and the
+            // black fade sit beside it.
+            var t = NewUI<CanvasGroup>(root.transform, "Group").transform;
 
             var petal = NewUI<AbilityPetal>(t, "AbilityPetal");
             var labels = new Text[4];
@@ -164,9 +165,11 @@ namespace ElroMex
 
             lifebar.HUD = NewUI<Image>(t, "HUD");
             lifebar.XpBar = NewUI<Image>(t, "XpBar");
+            lifebar.XpBar.fillAmount = 0f;
             lifebar.XpBar_Pulse = NewUI<Image>(t, "XpBar_Pulse");
             lifebar.Prisoner = NewUI<Image>(t, "Prisoner");
             lifebar.Prisoner_Progress = NewUI<Image>(t, "Prisoner_Progress");
+            lifebar.Prisoner_Progress.fillAmount = 0f;
             lifebar.Monster_Pulse = NewUI<Image>(t, "Monster_Pulse");
             lifebar.KeyProgress = NewUI<Image>(t, "KeyProgress");
             lifebar.KeyCountSprites = NewSprites("Keys", 4);
@@ -182,12 +185,12 @@ namespace ElroMex
             lifebar.Portrait = NewUI<Image>(t, "Portrait");
             lifebar.Portraits = new[] { new Lifebar.PortraitData { Name = "", Visibility = NewSprites("Portrait", 4) } };
 
-            lifebar.Death = NewUI<RectTransform>(t, "Death").gameObject;
+            lifebar.Death = NewUI<RectTransform>(root.transform, "Death").gameObject;
             // The death screen: a random tip and the way back to the title (BlackOut).
             NewUI<Text>(lifebar.Death.transform, "Tip").gameObject.AddComponent<DeathTip>();
             NewUI<Button>(lifebar.Death.transform, "Return").onClick.AddListener(lifebar.BlackOut);
             lifebar.Death.SetActive(false);
-            lifebar.BlackFade = NewUI<Image>(t, "BlackFade");
+            lifebar.BlackFade = NewUI<Image>(root.transform, "BlackFade");
             lifebar.BlackFade.gameObject.SetActive(false);
 
             var prompt = NewUI<RectTransform>(t, "InteractablePrompt");
