@@ -306,6 +306,14 @@ namespace ElroMex.Tests
             Harness.Press(Key.Space, 1, settle: 2);
             Assert.Null(Object.FindObjectOfType<TutorialPrompt>());
             Assert.Equal(1f, Time.timeScale);
+
+            // Escape answers a prompt too, without opening the pause menu on its release.
+            player.Prompt(new Sprite { name = "Tutorial" });
+            Harness.Frames(5);
+            Harness.Press(Key.Escape, 1, settle: 2);
+            Assert.Null(Object.FindObjectOfType<TutorialPrompt>());
+            Assert.False(PauseMenu.IsOpen);
+            Assert.Equal(1f, Time.timeScale);
         }
 
         [Fact]

@@ -11,6 +11,7 @@ namespace ElroMex
         Action m_OnClose;
         InputHistory m_Input;
         int m_OpenedFrame;
+        bool m_CloseOnRelease;
 
         public static TutorialPrompt Create(Sprite sprite, Action onClose)
         {
@@ -29,11 +30,19 @@ namespace ElroMex
         }
 
         // A press in the frame the prompt opened is the one that opened it, not an answer.
+        // OPTIONS (Escape, Start) pauses on its release, so that answer closes the prompt only
+        // once it is let go; inputs are still off when the release's Pause is read.
         void OnInput(INPUTFLAG input)
         {
             if (input == 0 || (input & INPUTFLAG.NEGATIVE) != 0) return;
             if (Time.frameCount == m_OpenedFrame) return;
-            Close();
+            if ((input & INPUTFLAG.OPTIONS) != 0) m_CloseOnRelease = true;
+            else Close();
+        }
+
+        void Update()
+        {
+            if (m_CloseOnRelease && (m_Input.CurrentState & INPUTFLAG.OPTIONS) == 0) Close();
         }
 
         void Close()
