@@ -384,8 +384,9 @@ namespace ElroMex.Tests
                 Harness.Frames(2);
                 var label = Menu.Find("New Game").GetComponentInChildren<Text>();
                 Assert.Equal("新游戏", label.text);
-                Assert.Equal("Quit", Menu.Find("Quit").GetComponentInChildren<Text>().text);   // not in the table
-                Assert.Equal("Impale", ProgressionSelections.Abilities[0][0].GetName());
+                Assert.Equal("退出", Menu.Find("Quit").GetComponentInChildren<Text>().text);   // menu_quit in the table
+                Assert.Equal("穿刺", ProgressionSelections.Abilities[0][0].GetName());
+                Assert.Equal("提高护甲上限。", Resources.Load<PassiveData>("Passives/Prisoner_Combat_Tough_Skin_I").GetDescription());
                 Application.systemLanguage = SystemLanguage.ChineseTraditional;   // a blank entry keeps the authored text
                 LoadMenu();
                 Assert.Equal("New Game", Menu.Find("New Game").GetComponentInChildren<Text>().text);

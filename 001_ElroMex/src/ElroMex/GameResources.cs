@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Reflection;
 using ElroMex.Localization;
 using PlayfulSystems.ProgressBar;
@@ -35,9 +36,30 @@ namespace ElroMex
             Resources.Register("ReticleConfig", NewHaloLightConfig("ReticleConfig"));
             Resources.Register("tips", new TextAsset(TIPS) { name = "tips" });
 
-            Resources.Register("Localization/Translations", NewTranslationTable("Translations"));
-            Resources.Register("Localization/Abilities", NewTranslationTable("Abilities"));
-            Resources.Register("Localization/Passives", NewTranslationTable("Passives"));
+            // Key, English, Chinese: the keys the scenes (TranslateText) and the registered
+            // abilities and passives (GetName, GetDescription) look up.
+            Resources.Register("Localization/Translations", NewTranslationTable("Translations",
+                "menu_quit", "Quit", "退出"));
+            Resources.Register("Localization/Abilities", NewTranslationTable("Abilities",
+                "Prisoner_Impale_name", "Impale", "穿刺",
+                "Prisoner_Impale_desc", "Run an enemy through with a single thrust.", "一击刺穿敌人。",
+                "Prisoner_Assimilate_name", "Assimilate", "同化",
+                "Prisoner_Assimilate_desc", "Consume a body lying nearby.", "吞噬附近的一具尸体。",
+                "Prisoner_Disguise_name", "Disguise", "伪装",
+                "Prisoner_Disguise_desc", "Take on a guard's likeness and walk among the guards unnoticed.", "化作守卫的模样，混在守卫之中而不被察觉。",
+                "Monster_Shove_name", "Shove", "推撞",
+                "Monster_Shove_desc", "Shove enemies away with brute force.", "用蛮力把敌人推开。",
+                "Prisoner_Vanish_name", "Vanish", "消失",
+                "Prisoner_Vanish_desc", "Turn invisible for a few seconds.", "隐身数秒。"));
+            Resources.Register("Localization/Passives", NewTranslationTable("Passives",
+                "Prisoner_Combat_Tough_Skin_I_name", "Tough Skin", "坚韧皮肤",
+                "Prisoner_Combat_Tough_Skin_I_desc", "Raises your maximum armor.", "提高护甲上限。",
+                "Prisoner_Agility_RegenerativeArmor_name", "Regenerative Armor", "再生护甲",
+                "Prisoner_Agility_RegenerativeArmor_desc", "Armor comes back after a few seconds without taking damage.", "一段时间未受伤害后，护甲会逐渐恢复。",
+                "Monster_Combat_Unholy_Pact_III_name", "Unholy Pact", "邪恶契约",
+                "Monster_Combat_Unholy_Pact_III_desc", "In monster form energy regenerates twice as fast, but you resist less damage.", "怪物形态下能量恢复速度翻倍，但伤害抗性降低。",
+                "Monster_Combat_Murderous_Strength_II_name", "Murderous Strength", "杀戮之力",
+                "Monster_Combat_Murderous_Strength_II_desc", "In monster form your attacks knock enemies farther back.", "怪物形态下，你的攻击能把敌人击退得更远。"));
 
             // The starting abilities (ProgressionSelections.Clear); LoadAll("Abilities") finds them too.
             RegisterAbility("Abilities/Prisoner", "Prisoner_Impale", "Impale");
@@ -94,11 +116,23 @@ namespace ElroMex
             return config;
         }
 
-        // An empty table: every lookup falls back to the key or to the asset's own text.
-        static TranslationTableData NewTranslationTable(string name)
+        // A table with an English and a Chinese entry for each key (the Chinese variants share
+        // one column). The entries are in place before Awake builds the lookup, as when the asset loads.
+        static TranslationTableData NewTranslationTable(string name, params string[] entries)
         {
-            var table = ScriptableObject.CreateInstance<TranslationTableData>();
-            table.name = name;
+            TranslationTableData table = null;
+            EngineLoop.Build(() =>
+            {
+                table = ScriptableObject.CreateInstance<TranslationTableData>();
+                table.name = name;
+                var translations = new List<TranslationTableData.SerializedTranslation>();
+                for (int i = 0; i < entries.Length; i += 3)
+                {
+                    translations.Add(new TranslationTableData.SerializedTranslation(entries[i], SystemLanguage.English, entries[i + 1]));
+                    translations.Add(new TranslationTableData.SerializedTranslation(entries[i], SystemLanguage.Chinese, entries[i + 2]));
+                }
+                SetField(table, "m_Translations", translations);
+            });
             return table;
         }
 
