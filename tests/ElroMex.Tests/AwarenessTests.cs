@@ -313,6 +313,22 @@ namespace ElroMex.Tests
             Assert.InRange(Get<Morale>(guard).Value, 53.5f, 54.5f);
         }
 
+        [Fact]
+        public void J24_ADeathInSightFrightensTheAlliesWhoSeeIt()
+        {
+            Harness.Boot(8);
+            var guard = Guard("Guard");
+            var sentry = Guard("Sentry");
+            Harness.Frames(2);
+            Assert.Equal(100f, Get<Morale>(sentry).Value);
+
+            // The sentry, facing left, watches the patrol die: 20 morale, scaled by its bravery.
+            guard.OnHitReceived(9999f, 0f, Vector2.zero, PlayerController.Instance);
+            Harness.Frames(3);   // the event waits out its cooldown (0.033 s) before it is read
+            float loss = 20f * math.lerp(2f, 0f, Get<Personality>(sentry).Bravery);
+            Assert.InRange(100f - Get<Morale>(sentry).Value, loss - 0.5f, loss + 0.5f);
+        }
+
         // ---- J25 patrol ----
 
         [Fact]

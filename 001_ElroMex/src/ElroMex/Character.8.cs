@@ -423,6 +423,8 @@ namespace ElroMex
                 manager.SetComponentData(self, data);
             }
             this.UpdateEntityData(new Dead());
+            // The death frightens the allies who see it.
+            CastMoraleEvent(-20, Components.MoraleEvent.CONDITION.NEED_LOS | Components.MoraleEvent.CONDITION.SHARE_TEAM | Components.MoraleEvent.CONDITION.TRIGGER_TEST | Components.MoraleEvent.CONDITION.DEATH, 20);
 
             IsGuarding = false;
             if (LedgeCaught)
