@@ -472,6 +472,27 @@ namespace ElroMex.Tests
         }
 
         [Fact]
+        public void J11_TheEtherealPhaseDashesSilentlyForHalfASecond()
+        {
+            BootLevel();
+            var player = Player;
+            float x = player.Transform.position.x, guard = player.GuardMeter, start = Time.time;
+            var color = player.SpriteRenderer.color;
+            AnimationEvent(player, "EVENT_GO_ETHEREAL");
+            Assert.True(player.HasEntityData<Ethereal>() && player.HasEntityData<Silent>());
+            Assert.Equal(new Color(1f, 0f, 0f, 0.75f), player.SpriteRenderer.color);
+            Harness.Frames(10);
+            Assert.NotNull(GameObject.Find(player.name + " phantom"));
+            Assert.True(player.GuardMeter < guard);
+
+            for (int i = 0; i < 60 && player.IsEthereal; i++) Harness.Frames(1);
+            Assert.InRange(Time.time - start, 0.45f, 0.55f);
+            Assert.False(player.IsEthereal || player.HasEntityData<Ethereal>() || player.HasEntityData<Silent>());
+            Assert.True(player.Transform.position.x > x + 5f, "dashed the way it faces");
+            Assert.Equal(color, player.SpriteRenderer.color);
+        }
+
+        [Fact]
         public void J11_AHidingSpotHidesAndHoldsUntilThePlayerIsCarriedOutOfRange()
         {
             BootLevel();

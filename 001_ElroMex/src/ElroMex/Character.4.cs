@@ -217,6 +217,11 @@ namespace ElroMex
             Invoke("EVENT_STOP_INVISIBLE", 8);
         }
 
+        /// <summary>
+        /// The phase ends itself after half a second, or when the guard meter runs out.
+        /// </summary>
+        public void EVENT_GO_ETHEREAL() => IsEthereal = true;
+
         public void EVENT_HIDE()
         {
             // Guards keep hide and unhide idempotent, so no second morale event fires and no
