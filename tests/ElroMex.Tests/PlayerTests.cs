@@ -123,7 +123,7 @@ namespace ElroMex.Tests
             var body = player.RigidBody;
 
             // On a gamepad the stick's x is the entity's joystick. The ladder at x 1: down next to it
-            // mounts it, a jump leaves it.
+            // mounts it, the stick up climbs it, a jump leaves it.
             var pad = InputSystem.AddDevice<Gamepad>();
             try
             {
@@ -133,15 +133,21 @@ namespace ElroMex.Tests
                 for (int i = 0; i < 300 && player.Transform.position.x < 0f; i++) Harness.Frames(1);
                 pad.SetLeftStick(Vector2.zero);
                 Harness.Frames(20);
+                Harness.Press(Key.S, 2);
+                Harness.Frames(1);
+                Assert.True(player.IsClimbing);
+                Assert.Equal(LayerMask.NameToLayer("Ladder"), body.gameObject.layer);
+                Assert.Equal(0f, body.gravityScale);
+                Assert.Equal(1f, player.Transform.position.x, 2);
+                Assert.True(player.Animator.GetBool(Character.Property.Boolean.Climbing));
+                float y = player.Transform.position.y;
+                pad.SetLeftStick(Vector2.up);
+                Harness.Frames(20);
+                pad.SetLeftStick(Vector2.zero);
+                Assert.InRange(player.Transform.position.y, y + 1f, y + 1.5f);   // 4 units a second, up
+                Assert.True(player.IsClimbing);
             }
             finally { InputSystem.RemoveDevice(pad); }
-            Harness.Press(Key.S, 2);
-            Harness.Frames(1);
-            Assert.True(player.IsClimbing);
-            Assert.Equal(LayerMask.NameToLayer("Ladder"), body.gameObject.layer);
-            Assert.Equal(0f, body.gravityScale);
-            Assert.Equal(1f, player.Transform.position.x, 2);
-            Assert.True(player.Animator.GetBool(Character.Property.Boolean.Climbing));
             Keyboard.current.Press(Key.Space);
             Harness.Frames(1);
             Keyboard.current.Release(Key.Space);
@@ -419,8 +425,10 @@ namespace ElroMex.Tests
             AnimationEvent(player, "EVENT_ACCUSE_TARGET", 0.5f);
             Assert.Contains(Harness.All<SuspiciousActivity>(), a => a.Target == guard.Entity && a.Filter == SuspiciousActivity.TEAMFILTER.NONE_BUT && a.Team == TEAM.HUNTER && a.Amount == 0.5f);
 
-            Harness.Frames(3);                                      // the guard meter runs dry on the ground
-            Assert.False(player.IsDisguised);
+            Harness.Frames(30);                                     // the disguise drains the guard meter 1 a second
+            Assert.True(player.IsDisguised);
+            Assert.InRange(player.GuardMeter, 0.4f, 0.6f);
+            Assert.True(Harness.Until(40, () => !player.IsDisguised));   // and drops when it runs dry on the ground
             Assert.Equal(CharacterID.PRISONER, player.CharacterID);
             Assert.False(player.HasEntityData<DisguiseData>());
             Assert.Equal(0f, MusicManager.Parameters.IsConcealed);
@@ -438,6 +446,7 @@ namespace ElroMex.Tests
 
             AnimationEvent(player, "EVENT_SET_DISGUISE", new AnimationEvent { objectReferenceParameter = Scenes.NewDisguise("GuardDisguise", TEAM.HUNTER, CharacterID.GUARD) });
             player.Animator.Play(State.Dodge);
+            for (int i = 0; i < 5; i++) AnimationEvent(player, "EVENT_SPEND_STAMINA");   // the dodge empties the meter
             Harness.Frames(5);
             Assert.Equal(0f, player.GuardMeter);
             Assert.True(player.IsDisguised);

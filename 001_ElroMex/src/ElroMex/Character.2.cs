@@ -498,9 +498,9 @@ namespace ElroMex
 
             if (IsDisguised)
             {
-                // At least GUARD_DECAY_RATE is drained each step, and more at higher speed: 0.5 *
+                // At least GUARD_DECAY_RATE is drained per second, and more at higher speed: 0.5 *
                 // |round(vx)| / 9 per second.
-                var delt = math.max(GUARD_DECAY_RATE, dT * (0.5f * math.abs((math.round(RigidBody.velocity.x)) / 9f)));
+                var delt = math.max(dT * GUARD_DECAY_RATE, dT * (0.5f * math.abs((math.round(RigidBody.velocity.x)) / 9f)));
                 m_GuardMeter -= delt;
                 if (delt > 0f)
                 {
@@ -529,8 +529,8 @@ namespace ElroMex
 
             if (IsClimbing)
             {
-                float climbAmount = m_JoystickInput.y;
-                m_Transform.position += new Vector3(0, m_JoystickInput.y * 4f * Time.deltaTime, 0);
+                float climbAmount = -m_JoystickInput.y;
+                m_Transform.position += new Vector3(0, climbAmount * 4f * Time.deltaTime, 0);
 
                 m_Animator.SetFloat(Property.Float.VelocityY, climbAmount);
                 return;
