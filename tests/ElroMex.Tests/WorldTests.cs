@@ -417,6 +417,18 @@ namespace ElroMex.Tests
             Assert.True(lights.activeSelf);
         }
 
+        [Fact]
+        public void J42_TheDisableHookFiresOncePerDisable()
+        {
+            Harness.Boot(Scenes.GameScene);
+            Harness.Frames(2);
+            int calls = 0;
+            Find("Sign").GetComponent<CutsceneTriggers>().OnDisableListener.AddListener(() => calls++);
+            Find("Sign").SetActive(false);
+            Harness.Frames(1);
+            Assert.Equal(1, calls);
+        }
+
         // ---- J44 ----
         [Fact]
         public void J44_CharacterDataMirrorsThePlayer_ArmorRegenerates_EntitiesGoWithTheScene()

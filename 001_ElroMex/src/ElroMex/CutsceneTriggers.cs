@@ -166,7 +166,6 @@ namespace ElroMex
         {
             StopUpdates();
             m_OnDisable?.Invoke();
-            OnDisableListener?.Invoke();
         }
 
         void StartUpdates()
