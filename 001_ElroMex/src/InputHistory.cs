@@ -895,6 +895,11 @@ public class InputHistory : MonoBehaviour
                     left = (INPUTFLAG)((Keyboard.current[m_KeyControls[INPUTFLAG.LEFT]].isPressed ? 8 : 0) | (Keyboard.current[m_KeyControls[INPUTFLAG.RIGHT]].isPressed ? 4 : 0));
                 }
             }
+            // The on-screen buttons enter as a held, pressed and released button does.
+            currentState |= m_MobileHeld;
+            inputs |= m_MobilePressed;
+            released |= m_MobileReleased;
+            m_MobilePressed = m_MobileReleased = 0;
             Pause = ((CurrentGamepad != null && CurrentGamepad[GamepadButton.Start].wasReleasedThisFrame) || (Keyboard.current != null && (Keyboard.current[Key.Escape].wasReleasedThisFrame || Keyboard.current[Key.Enter].wasReleasedThisFrame)));
 			HideHUD = Keyboard.current != null && Keyboard.current[Key.H].wasReleasedThisFrame;
 			ResetScene = Keyboard.current != null && Keyboard.current[Key.Backspace].wasReleasedThisFrame;
@@ -933,11 +938,16 @@ public class InputHistory : MonoBehaviour
         m_AnalogLeft = left;
         m_AnalogRight = right;
     }
+    private static INPUTFLAG m_MobileHeld, m_MobilePressed, m_MobileReleased;
     public static void MobileButtonDown(INPUTFLAG button)
     {
+        m_MobileHeld |= button;
+        m_MobilePressed |= button;
     }
     public static void MobileButtonUp(INPUTFLAG button)
     {
+        m_MobileHeld &= ~button;
+        m_MobileReleased |= button;
     }
 
     public INPUTFLAG CurrentState => m_AnalogLeft | m_AnalogRight | m_Buttons | m_DPad;

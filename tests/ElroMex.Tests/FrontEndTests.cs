@@ -201,6 +201,31 @@ namespace ElroMex.Tests
         }
 
         [Fact]
+        public void J03_AnOnScreenButtonIsHeldPressedAndReleasedLikeAKey()
+        {
+            Harness.Boot(Scenes.GameScene);
+            Harness.Frames(3);
+            var input = InputHistory.Instance;
+            var events = new List<INPUTFLAG>();
+            input.Subscribe(events.Add);
+            MobileInput button = null;
+            EngineLoop.Build(() => Scenes.SetField(button = new GameObject("Jump", typeof(RectTransform)).AddComponent<MobileInput>(), "m_InputDown", INPUTFLAG.JUMP));
+
+            button.OnPointerDown(null);
+            Harness.Frames(1);
+            Assert.Contains(INPUTFLAG.JUMP, events);
+            Assert.True(input.CurrentState.HasFlag(INPUTFLAG.JUMP));
+            Assert.True(PlayerController.Instance.Animator.GetBool(Character.Property.Event.Jump));
+            Harness.Frames(1);
+            Assert.True(input.CurrentState.HasFlag(INPUTFLAG.JUMP));       // held
+            button.OnPointerUp(null);
+            Harness.Frames(1);
+            Assert.Contains(INPUTFLAG.NEGATIVE | INPUTFLAG.JUMP, events);
+            Assert.False(input.CurrentState.HasFlag(INPUTFLAG.JUMP));
+            Assert.Single(events, e => e == INPUTFLAG.JUMP);
+        }
+
+        [Fact]
         public void J03_ControlsIniLinesThatDoNotParseAreSkipped()
         {
             Harness.Boot(Scenes.GameScene);
