@@ -85,8 +85,10 @@ namespace ElroMex.Tests
             Assert.Equal(Harness.EntityOf(Find<AlarmBell>("AlarmBell")), Manager.GetComponentData<CurrentInteractable>(PlayerEntity).Entity);
 
             // Walking back right: the key is nearest again, then nothing is in range, then the lever.
+            // Each change takes down the old tip; the HUD's prompt shows the current one.
             var labels = new List<string>();
-            var tips = new Dictionary<string, int>();
+            var tips = new Dictionary<string, string>();
+            var hud = Player.Lifebar;
             bool componentWhileNone = false;
             Keyboard.current.Press(Key.D);
             for (int i = 0; i < 90 && !(Player.CurrentInteractable is Toggleable); i++)
@@ -94,14 +96,14 @@ namespace ElroMex.Tests
                 Harness.Frames(1);
                 var label = Player.CurrentInteractable?.Label ?? "none";
                 if (labels.LastOrDefault() != label) labels.Add(label);
-                tips[label] = Object.FindObjectsOfType<TutorialTip>().Length;
+                tips[label] = string.Join("+", Object.FindObjectsOfType<TutorialTip>().Select(t => t.GetComponent<Text>().text))
+                    + " / " + (hud.InteractablePrompt.activeSelf ? hud.InteractableLabel.text : "no prompt");
                 if (label == "none") componentWhileNone |= Manager.HasComponent<CurrentInteractable>(PlayerEntity);
             }
             Keyboard.current.Release(Key.D);
             Assert.Equal(new[] { "Ring Bell", "Pickup Key", "none", "Pull Lever" }, labels);
             Assert.False(componentWhileNone);
-            // Leaving the key's range takes down the tip that showed it.
-            Assert.Equal(tips["Pickup Key"] - 1, tips["none"]);
+            Assert.Equal(new[] { "Pickup Key / Pickup Key", " / no prompt", "Pull Lever / Pull Lever" }, new[] { tips["Pickup Key"], tips["none"], tips["Pull Lever"] });
         }
 
         [Fact]

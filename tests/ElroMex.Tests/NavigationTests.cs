@@ -286,6 +286,9 @@ namespace ElroMex.Tests
                 Harness.Frames(30);
                 Assert.True(guard.JoystickInput.x < 0f);
                 Assert.True(guard.Transform.position.x < x - 1f);
+                // Walking on past the hiding spot and the warp door, its prompt follows the nearest: the old one goes.
+                Assert.True(Harness.Until(120, () => guard.CurrentInteractable?.Label == "Pull Lever"));
+                Assert.Equal(new[] { "<color=cyan>P2</color>", "<color=red>P1</color>", "Pull Lever" }, UnityEngine.Object.FindObjectsOfType<TutorialTip>().Select(t => t.GetComponent<UnityEngine.UI.Text>().text));
                 pad2.Press(GamepadButton.RightShoulder);
                 Harness.Frames(2);
                 Assert.True(guard.InputState.HasFlag(INPUTFLAG.GUARD));

@@ -132,17 +132,18 @@ namespace ElroMex
             {
                 if (value != m_Interactable)
                 {
+                    if (m_Interactable != null && ActiveTooltip)
+                    {
+                        ActiveTooltip.Clear();
+                    }
                     if (value != null)
                     {
                         // The tooltip stays up until the interactable changes, since its duration
                         // is float.MaxValue.
                         ActiveTooltip = SpawnTutorialTip(m_BodySize.y + 0.5f, value.Label, 8388608, float.MaxValue);
                     }
-                    else if (m_Interactable != null && ActiveTooltip)
-                    {
-                        ActiveTooltip.Clear();
-                    }
                     m_Interactable = value;
+                    m_Lifebar.AssignInteractable(value);
                 }
             }
         }

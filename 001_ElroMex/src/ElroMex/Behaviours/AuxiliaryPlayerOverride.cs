@@ -142,10 +142,13 @@ namespace ElroMex.Behaviours
                     // Tutorial tip for interaction
                     if (Owner.CurrentInteractable != PreviousInteractableC)
                     {
-                        // A tip is spawned only when the interactable changes, not every frame.
-                        // Switching from one interactable to another spawns a new tip without
-                        // clearing the old one.
+                        // A tip is spawned only when the interactable changes, not every frame,
+                        // and the old one is cleared first.
                         PreviousInteractableC = Owner.CurrentInteractable;
+                        if (PreviousInteractableTip != null)
+                        {
+                            PreviousInteractableTip.Clear();
+                        }
                         if (PreviousInteractableC != null)
                         {
                             PreviousInteractableTip = Owner.SpawnTutorialTip ( 2.5f
@@ -154,10 +157,6 @@ namespace ElroMex.Behaviours
                                                                              , float.MaxValue
                                                                              , false
                                                                              );
-                        }
-                        else if (PreviousInteractableTip != null)
-                        {
-                            PreviousInteractableTip.Clear();
                         }
                     }
                     
