@@ -299,6 +299,39 @@ namespace ElroMex.Tests
             finally { ProgressionSelections.Abilities[0][2] = null; }
         }
 
+        // Capped at one live minion: the next cast kills the older one. The player records each minion with
+        // the ability as its source, and unsummoning sends the living one off once it stands idle.
+        [Fact]
+        public void J08_ASummonOverItsCapKillsTheOlderMinion_AndUnsummonSendsTheLivingOneOff()
+        {
+            var summon = ScriptableObject.CreateInstance<AbilityData>();
+            summon.name = summon.DisplayName = "Summon";
+            summon.SpawnObject = Scenes.NewMinionPrefab("Minion");
+            summon.MinSpawnCount = summon.MaxSpawnCount = summon.MaxActiveSpawns = 1;
+            ProgressionSelections.Abilities[0][2] = summon;
+            try
+            {
+                BootLevel();
+                var player = Player;
+                for (int i = 0; i < 3; i++)
+                {
+                    Harness.Press(Key.Digit3, 1, settle: 20);       // no clip: the cast summons at once
+                }
+                var minions = player.Minions.Select(m => m.Character).ToArray();
+                Assert.Equal(3, minions.Length);
+                Assert.All(player.Minions, m => Assert.Equal((Character.Minion.SOURCE.ABILITY, summon.HashCode), (m.Source, m.SourceID)));
+                Assert.True(minions[0].Health <= 0f && minions[1].Health <= 0f);
+                Assert.True(minions[2].Health > 0f);
+
+                minions[2].Animator.Play(State.Idle);                 // summoned, it stands idle (no clip moves it there)
+                player.UnsummonMinions();
+                Harness.Frames(2);
+                Assert.True(minions[2].QueueForDestroy);
+                Assert.True(minions[2].Animator.GetBool("loadout"));
+            }
+            finally { ProgressionSelections.Abilities[0][2] = null; }
+        }
+
         [Fact]
         public void J08_CanCastNeedsEnergyAboveTheCostTheCooldownAndItsConditions()
         {

@@ -849,6 +849,11 @@ namespace ElroMex
 
 					var minion = Instantiate(minionObject, m_Transform.parent);
 
+					// The ability caps its live summons; every minion is recorded as this character's.
+					if (hasAbility)
+						ability.OnSummonCreated(this, minionObject.GetInstanceID());
+					(Minions ??= new List<Minion>()).Add(new Minion(minion.GetComponent<Character>(), minionObject.GetInstanceID(), hasAbility ? ability.HashCode : 0, hasAbility ? Minion.SOURCE.ABILITY : Minion.SOURCE.NONE));
+
 					var comp = minion.GetComponent<GravityEffector2D>();
 					if (comp)
 					{
