@@ -71,6 +71,22 @@ namespace ElroMex.Tests
             Assert.Equal(-12f, em.GetComponentData<PatrolData>(E(guard)).origin.x, 1);
         }
 
+        // Following a target that is gone, 3 to 10 units away: the order is dropped and the other
+        // guards' orders still run (the sentry's short wait completes).
+        [Fact]
+        public void J27_AFollowOrderOnAGoneTargetIsDroppedAndTheOtherOrdersRunOn()
+        {
+            var guard = Boot();
+            var sentry = UnityEngine.Object.FindObjectsOfType<Enemy>().First(e => e.Transform.name == "Sentry");
+            var gone = em.CreateEntity();
+            em.DestroyEntity(gone);
+            em.AddComponentData(E(guard), new Objective { Type = OBJECTIVETYPE.FOLLOW_FOR_DURATION, Entity = gone, Position = new float2(guard.Transform.position.x - 6f, 0f), Location = Location.Null, Distance = 1f, Duration = 30f });
+            em.AddComponentData(E(sentry), new Objective { Type = OBJECTIVETYPE.WAIT_FOR_DURATION, Duration = 0.01f });
+            Harness.Frames(3);
+            Assert.False(em.HasComponent<Objective>(E(guard)));
+            Assert.False(em.HasComponent<Objective>(E(sentry)));
+        }
+
         [Fact]
         public void J28_GuardOnTheLedgeDropsToTheGroundThroughTravelAndEntryData()
         {

@@ -295,12 +295,12 @@ namespace ElroMex
                         if (canUseStep)
                         {
                             // Haste is needed when the gap is 10 or more. From 3 up to 10, it is
-                            // needed only if the followed entity is moving fast.
+                            // needed only if the followed entity still exists and is moving fast.
                             if (distanceX >= 10f)
                             {
                                 m_NeedHaste.Add(entity);
                             }
-                            else if (distanceX >= 3f)
+                            else if (distanceX >= 3f && EntityManager.Exists(objective.Entity))
                             {
                                 var history = EntityManager.GetBuffer<History>(objective.Entity);
                                 var personality = EntityManager.GetComponentData<Personality>(entity);
