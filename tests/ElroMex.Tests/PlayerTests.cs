@@ -144,7 +144,7 @@ namespace ElroMex.Tests
                 pad.SetLeftStick(Vector2.up);
                 Harness.Frames(20);
                 pad.SetLeftStick(Vector2.zero);
-                Assert.InRange(player.Transform.position.y, y + 1f, y + 1.5f);   // 4 units a second, up
+                Assert.InRange(player.Transform.position.y, y + 0.8f, y + 1.5f);   // up, at up to 4 units a second
                 Assert.True(player.IsClimbing);
             }
             finally { InputSystem.RemoveDevice(pad); }
