@@ -71,6 +71,22 @@ namespace ElroMex.Tests
             Assert.Equal(-12f, em.GetComponentData<PatrolData>(E(guard)).origin.x, 1);
         }
 
+        // Following a target that is gone, 3 to 10 units away: the order is dropped and the other
+        // guards' orders still run (the sentry's short wait completes).
+        [Fact]
+        public void J27_AFollowOrderOnAGoneTargetIsDroppedAndTheOtherOrdersRunOn()
+        {
+            var guard = Boot();
+            var sentry = UnityEngine.Object.FindObjectsOfType<Enemy>().First(e => e.Transform.name == "Sentry");
+            var gone = em.CreateEntity();
+            em.DestroyEntity(gone);
+            em.AddComponentData(E(guard), new Objective { Type = OBJECTIVETYPE.FOLLOW_FOR_DURATION, Entity = gone, Position = new float2(guard.Transform.position.x - 6f, 0f), Location = Location.Null, Distance = 1f, Duration = 30f });
+            em.AddComponentData(E(sentry), new Objective { Type = OBJECTIVETYPE.WAIT_FOR_DURATION, Duration = 0.01f });
+            Harness.Frames(3);
+            Assert.False(em.HasComponent<Objective>(E(guard)));
+            Assert.False(em.HasComponent<Objective>(E(sentry)));
+        }
+
         [Fact]
         public void J28_GuardOnTheLedgeDropsToTheGroundThroughTravelAndEntryData()
         {
@@ -297,6 +313,9 @@ namespace ElroMex.Tests
                 Harness.Frames(30);
                 Assert.True(guard.JoystickInput.x < 0f);
                 Assert.True(guard.Transform.position.x < x - 1f);
+                // Walking on past the hiding spot and the warp door, its prompt follows the nearest: the old one goes.
+                Assert.True(Harness.Until(120, () => guard.CurrentInteractable?.Label == "Pull Lever"));
+                Assert.Equal(new[] { "<color=cyan>P2</color>", "<color=red>P1</color>", "Pull Lever" }, UnityEngine.Object.FindObjectsOfType<TutorialTip>().Select(t => t.GetComponent<UnityEngine.UI.Text>().text));
                 pad2.Press(GamepadButton.RightShoulder);
                 Harness.Frames(2);
                 Assert.True(guard.InputState.HasFlag(INPUTFLAG.GUARD));
