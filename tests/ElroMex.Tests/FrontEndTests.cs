@@ -215,7 +215,7 @@ namespace ElroMex.Tests
             Harness.Frames(1);
             Assert.Contains(INPUTFLAG.JUMP, events);
             Assert.True(input.CurrentState.HasFlag(INPUTFLAG.JUMP));
-            Assert.True(PlayerController.Instance.Animator.GetBool(Character.Property.Event.Jump));
+            Assert.Equal(Character.State.JumpStart, PlayerController.Instance.CurrentAnimatorStateID());
             Harness.Frames(1);
             Assert.True(input.CurrentState.HasFlag(INPUTFLAG.JUMP));       // held
             button.OnPointerUp(null);

@@ -155,7 +155,7 @@ namespace ElroMex.Tests
             Assert.Equal(State.JumpStart, player.CurrentAnimatorStateID());
 
             // The level's ledge block: jumping up beside it, the body catches its top and hangs there.
-            Assert.True(Harness.Until(120, () => player.Grounded));   // the jump off the ladder lands first
+            Assert.True(Harness.Until(30, () => !player.Grounded) && Harness.Until(120, () => player.Grounded));   // the jump off the ladder lands first
             var ledge = GameObject.Find("Ledge").GetComponent<Collider2D>().bounds;
             player.Transform.position = new Vector3(ledge.min.x - 0.5f, 0f, 0f);
             Harness.Press(Key.D, 2);
@@ -322,11 +322,10 @@ namespace ElroMex.Tests
                 Assert.True(minions[0].Health <= 0f && minions[1].Health <= 0f);
                 Assert.True(minions[2].Health > 0f);
 
-                minions[2].Animator.Play(State.Idle);                 // summoned, it stands idle (no clip moves it there)
                 player.UnsummonMinions();
                 Harness.Frames(2);
                 Assert.True(minions[2].QueueForDestroy);
-                Assert.True(minions[2].Animator.GetBool("loadout"));
+                Assert.Equal(State.Outro, minions[2].CurrentAnimatorStateID());
             }
             finally { ProgressionSelections.Abilities[0][2] = null; }
         }
