@@ -539,16 +539,48 @@ namespace ElroMex.Tests
             Assert.Null(GameObject.Find("Lick(Clone)"));
             Assert.Equal(1f, player.Stamina);
 
-            // Harvest: only from a ready state; the prisoner's life goes to the actor.
+            // Up on the platform (the jump clip's event lifts the body) and left to the creature (x -2) and the prisoner
+            // (x -4.5): each in reach is the one F interacts with.
+            var creature = UnityEngine.Object.FindObjectOfType<FeedAndEvolve>();
             var prisoner = UnityEngine.Object.FindObjectOfType<Harvestable>().GetComponent<Character>();
             player.OnHitReceived(8f, 0f, Vector2.zero, guard);
             player.m_MaxArmor = 10;                                 // room for armour (a passive would give it)
             float health = player.Health;
+            WalkTo(0f);
+            Keyboard.current.Press(Key.Space);
+            Harness.Frames(1);
+            AnimationEvent(player, "EVENT_JUMP");
+            Harness.Frames(30);
+            Keyboard.current.Release(Key.Space);
+            Harness.Frames(60);
+            Assert.Equal(4f, player.Transform.position.y, 1);
+            Keyboard.current.Press(Key.A);
+            Assert.True(Harness.Until(120, () => player.CurrentInteractable == (object)creature.GetComponent<Character>()));
+            Keyboard.current.Release(Key.A);
+            Harness.Frames(10);
+
+            // Feed: the creature siphons the player's XP and evolves at 30.
+            player.Animator.Play(State.Idle);
+            player.CurrentXP = 40f;
+            Harness.Press(Key.F, 1, settle: 1);
+            Assert.Equal(State.Interact, player.CurrentAnimatorStateID());
+            Harness.Frames(150);
+            Assert.Equal(0f, player.CurrentXP);
+            Assert.Equal(10f, creature.Xp, 1);
+            Harness.Frames(60);
+            Assert.InRange(UnityEngine.Object.FindObjectsOfType<Character>().Count(c => c.name == "Evolution(Clone)"), 1, 3);
+
+            // Harvest: only from a ready state; the prisoner's life goes to the actor.
+            player.Animator.Play(State.Idle);
+            Keyboard.current.Press(Key.A);
+            Assert.True(Harness.Until(120, () => player.CurrentInteractable == (object)prisoner));
+            Keyboard.current.Release(Key.A);
+            Harness.Frames(10);
             player.Animator.Play(State.JumpIdle);
-            prisoner.Interact(player);
+            Harness.Press(Key.F, 1, settle: 1);
             Assert.NotEqual(State.Interact, player.CurrentAnimatorStateID());
             player.Animator.Play(State.Idle);
-            prisoner.Interact(player);
+            Harness.Press(Key.F, 1, settle: 1);
             Assert.Equal(State.Interact, player.CurrentAnimatorStateID());
             AnimationEvent(player, "EVENT_INTERACT_SIGNAL");
             Harness.Frames(2);
@@ -558,17 +590,6 @@ namespace ElroMex.Tests
             Assert.False(prisoner.HasEntityData<ElroMex.Components.Interactable>());
             Harness.Frames(90);
             Assert.True(prisoner == null);
-
-            // Feed: the creature siphons the player's XP and evolves at 30.
-            var creature = UnityEngine.Object.FindObjectOfType<FeedAndEvolve>();
-            player.Animator.Play(State.Idle);
-            player.CurrentXP = 40f;
-            creature.GetComponent<Character>().Interact(player);
-            Harness.Frames(150);
-            Assert.Equal(0f, player.CurrentXP);
-            Assert.Equal(10f, creature.Xp, 1);
-            Harness.Frames(60);
-            Assert.InRange(UnityEngine.Object.FindObjectsOfType<Character>().Count(c => c.name == "Evolution(Clone)"), 1, 3);
         }
 
         [Fact]
