@@ -1,4 +1,4 @@
-// Stand-in for FMOD.Studio (plain, no sound): EventInstance and Bus handles whose state is held and can be read back.
+// Stand-in for FMOD.Studio (plain, no sound): EventInstance and Bus handles whose state is held and can be read back; a started instance stops by itself after a nominal length.
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -17,21 +17,35 @@ namespace FMOD.Studio
         public ATTRIBUTES_3D Attributes;
         public Transform AttachedTo;
         public readonly Dictionary<string, float> Parameters = new Dictionary<string, float>();
+        public float StartedAt;
+
+        // The stand-in's events carry no length: a started sound plays this long, then stops by itself as a one-shot does.
+        public const float NominalLength = 1f;
+        public EventState Ended()
+        {
+            if (Playback == PLAYBACK_STATE.PLAYING && Time.unscaledTime >= StartedAt + NominalLength)
+            {
+                Playback = PLAYBACK_STATE.STOPPED;
+                if (Released) Freed = true;
+            }
+            return this;
+        }
     }
 
-    // A handle: the default value is invalid. Started sounds "play" until stop() or RuntimeManager.EndPlaying; a released instance is freed
-    // (isValid() turns false) once it is stopped, or at once if it is not playing.
+    // A handle: the default value is invalid. Started sounds "play" until stop() or the end of their nominal length; a released instance
+    // is freed (isValid() turns false) once it is stopped, or at once if it is not playing.
     public struct EventInstance
     {
         internal readonly EventState state;
         internal EventInstance(EventState s) { state = s; }
 
-        public bool isValid() { return state != null && !state.Freed; }
+        public bool isValid() { return state != null && !state.Ended().Freed; }
 
         public RESULT start()
         {
             if (!isValid()) return RESULT.ERR_INVALID_HANDLE;
             state.Playback = PLAYBACK_STATE.PLAYING;
+            state.StartedAt = Time.unscaledTime;
             return RESULT.OK;
         }
 

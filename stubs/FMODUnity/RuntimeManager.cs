@@ -1,4 +1,4 @@
-// Stand-in for FMODUnity.RuntimeManager and RuntimeUtils (plain, no sound): instances, buses per path, one-shots recorded; the host ends playing sounds.
+// Stand-in for FMODUnity.RuntimeManager and RuntimeUtils (plain, no sound): instances, buses per path, one-shots recorded.
 using System;
 using System.Collections.Generic;
 using FMOD;
@@ -11,7 +11,6 @@ namespace FMODUnity
     {
         private static readonly Dictionary<string, BusState> buses = new Dictionary<string, BusState>();
         private static readonly Dictionary<Guid, string> paths = new Dictionary<Guid, string>();
-        private static readonly List<EventState> instances = new List<EventState>();
 
         // Every PlayOneShot call, in order: the event path and the position.
         public static readonly List<(string Path, Vector3 Position)> PlayedOneShots = new List<(string, Vector3)>();
@@ -32,21 +31,7 @@ namespace FMODUnity
         {
             paths.TryGetValue(guid, out var path);
             var state = new EventState { Id = guid, Path = path ?? guid.ToString() };
-            instances.RemoveAll(s => s.Freed);
-            instances.Add(state);
             return new EventInstance(state);
-        }
-
-        // Host API (not FMOD's): the sound of every playing instance of the event reaches its end, as a
-        // one-shot's does by itself; the instance stops, and is freed if it was released.
-        public static void EndPlaying(string path)
-        {
-            foreach (var state in instances)
-            {
-                if (state.Path != path || state.Playback != PLAYBACK_STATE.PLAYING) continue;
-                state.Playback = PLAYBACK_STATE.STOPPED;
-                if (state.Released) state.Freed = true;
-            }
         }
 
         public static EventInstance CreateInstance(string path)
@@ -76,7 +61,6 @@ namespace FMODUnity
         {
             buses.Clear();
             paths.Clear();
-            instances.Clear();
             PlayedOneShots.Clear();
         }
     }

@@ -217,9 +217,6 @@ namespace ElroMex.Tests
             var guard = Guard("Guard");
             Walk(Key.D, 0f);
             Assert.True(Harness.Until(900, () => Has<TargetData>(guard)));
-            // The spotting lines (about a second long) reach their end, as the sound would.
-            FMODUnity.RuntimeManager.EndPlaying("event:/NPC/Speech/Threat_Detected");
-            FMODUnity.RuntimeManager.EndPlaying("event:/NPC/Speech/Begin_Pursuit");
 
             // The player keeps 9-13 units ahead, so the guard runs flat out for many seconds.
             SoundNotification call = default;

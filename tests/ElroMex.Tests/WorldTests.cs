@@ -250,7 +250,7 @@ namespace ElroMex.Tests
             var taunt = player.EVENT_PLAY_AUDIO(Sound("event:/VO/Taunt", Speech, 3));
             Assert.True(taunt.isValid());
             Assert.False(player.EVENT_PLAY_AUDIO(Sound("event:/VO/Grunt", Speech, 1)).isValid());
-            RuntimeManager.EndPlaying("event:/VO/Taunt");
+            Harness.Frames(60);                                     // the taunt's (nominal) second runs out
             var grunt = player.EVENT_PLAY_AUDIO(Sound("event:/VO/Grunt", Speech, 1));
             Assert.True(grunt.isValid());
             var scream = player.EVENT_PLAY_AUDIO(Sound("event:/VO/Scream", Speech, 1));
