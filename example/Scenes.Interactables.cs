@@ -12,7 +12,8 @@ namespace ElroMex.Example
     {
         // The level's interactables and spawning, around the player and behind the door:
         //   wall -20 | gate (1 key) -19 | bell -16 | key -14 | player -12 | lever -8 | warp door -4 | ... | door 15 | warp exit 17.5 | wall 20
-        // Spawners stand at -19 and 19: the bell wakes a wave of reinforcements, and mobs come for the monster form.
+        // Spawners stand at -19 and 19: the bell wakes a wave of reinforcements, mobs come for the monster form, and the
+        // lieutenant (level 12) summons replacements there.
         // Every interactable carries the Position authoring component the scene holds for it.
         static void BuildInteractables(GameObject door, GameObject bell, PlayerController player)
         {
@@ -54,6 +55,8 @@ namespace ElroMex.Example
             SetField(warp, "m_Destination", exit);
 
             var spawners = new[] { NewSpawner("SpawnerLeft", -19f), NewSpawner("SpawnerRight", 19f) };
+            var lieutenant = UnityEngine.Object.FindObjectOfType<FootmanLieutenantController>();
+            if (lieutenant != null) SetField(lieutenant, "m_SpawnLocations", spawners);
             var reinforcement = EngineLoop.BuildPrefab(() =>
             {
                 var guard = NewCharacter<Enemy>("Reinforcement", Vector2.zero, HunterLayer, TEAM.HUNTER, CharacterID.GUARD, new Type[0], NewLoadout("Guard", false));

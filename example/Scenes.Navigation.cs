@@ -58,7 +58,7 @@ namespace ElroMex.Example
         }
 
         // ---- J31: a footman lieutenant as his prefab holds him: sight, the rally ability, and the guard
-        // prefab he summons (two of them) at his own position, with no spawn points.
+        // prefab he summons (two of them) at his own position; his replacements come from the level's spawners.
         static Enemy NewLieutenant(float x)
         {
             var lieutenant = NewCharacter<Enemy>("Lieutenant", new Vector2(x, 0f), HunterLayer, TEAM.HUNTER, CharacterID.GUARD, new Type[0], NewLoadout("Lieutenant", false));
@@ -69,7 +69,6 @@ namespace ElroMex.Example
             SetField(controller, "m_FootmanShield", footman);
             SetField(controller, "m_Footman", footman);
             SetField(controller, "m_Rally", NewAbility("Lieutenant_Rally", "Rally"));
-            SetField(controller, "m_SpawnLocations", new Spawner[0]);
             return lieutenant;
         }
 

@@ -232,7 +232,8 @@ namespace ElroMex.Tests
         {
             var lieutenant = Boot(Scenes.LieutenantScene, "Lieutenant");
             Harness.Frames(10);
-            var guards = UnityEngine.Object.FindObjectsOfType<Enemy>().Where(e => e.Transform.name.StartsWith("Footman")).ToArray();
+            Enemy[] Footmen() => UnityEngine.Object.FindObjectsOfType<Enemy>().Where(e => e.Transform.name.StartsWith("Footman")).ToArray();
+            var guards = Footmen();
             Assert.True(em.HasComponent<Fearless>(E(lieutenant)));
             Assert.Equal(2, guards.Length);
             foreach (var g in guards)
@@ -243,13 +244,22 @@ namespace ElroMex.Tests
                 Assert.InRange(math.abs(order.Position.x - lieutenant.Transform.position.x), 1.5f, 3.5f);
             }
 
-            // Once he has a target, the charge order sends the guards to flank the player.
+            // Once he spots the player and his spotting line ends, he voices the charge, which sends the guards to flank the player.
             var player = PlayerController.Instance;
-            lieutenant.SetTarget(player);
+            var speech = Harness.Field<System.Collections.Generic.Dictionary<FMODAudioEvent.Data.AudioCategory, (int, FMOD.Studio.EventInstance)>>(lieutenant, "m_AudioEvents");
+            string Voiced() { speech[FMODAudioEvent.Data.AudioCategory.SPEECH].Item2.getDescription(out var line); line.getPath(out var path); return path; }
+            Assert.True(Harness.Until(600, () => em.HasComponent<TargetData>(E(lieutenant))));
+            Assert.True(Harness.Until(600, () => Voiced() == "event:/NPC/Speech/Captain/Captain_Order_Charge"));
             Assert.True(Harness.Until(600, () => guards.All(g => math.abs(em.GetComponentData<Objective>(E(g)).Position.x - player.Transform.position.x) < 4f)));
             var sides = guards.Select(g => math.sign(em.GetComponentData<Objective>(E(g)).Position.x - player.Transform.position.x)).ToArray();
             Assert.Contains(-1f, sides);
             Assert.Contains(1f, sides);
+
+            // Losing a guard, he voices the summons and a replacement comes from the spawner out of view (x 19).
+            guards[0].OnHitReceived(9999f, 0f, Vector2.zero, player);
+            Assert.True(Harness.Until(600, () => Voiced() == "event:/NPC/Speech/Captain/Captain_Summon_Emergency"));
+            Assert.True(Harness.Until(300, () => Footmen().Length == 3));
+            Assert.Equal(19f, Footmen().Except(guards).Single().Transform.position.x, 0);
         }
 
         // Boots the level with no pad, then player one's pad, then a second pad for player two.
