@@ -193,12 +193,13 @@ namespace ElroMex.Example
             onDeath.AddListener(() => gateHooks.Common_SetActiveAfterDelay(key, true, 0.5f));
             SetField(gateHooks, "m_OnCharacterDeath", new CutsceneTriggers.CharacterDeathEvent { Target = guard, Event = onDeath });
 
-            // The way out at the far right, past the warp exit: entering it ends the level and brings up
-            // the skill screen.
+            // The way out at the far right, past the warp exit: entering it completes the level for the player
+            // and brings up the skill screen.
             var exit = new GameObject("Exit Cutscene", typeof(RectTransform), typeof(Canvas), typeof(CanvasGroup));
             exit.transform.position = new Vector3(19.4f, 1f, 0f);
             var exitHooks = exit.AddComponent<CutsceneTriggers>();
             var onEnter = new UnityEngine.Events.UnityEvent();
+            onEnter.AddListener(playerRoot.GetComponentInChildren<PlayerController>().LevelComplete);
             onEnter.AddListener(exitHooks.ExitLevelToSkillSelection);
             SetField(exitHooks, "m_OnPlayerEnterZone", new CutsceneTriggers.EnterZoneEvent { Target = playerRoot, Event = onEnter, Size = new Vector2(1.2f, 4f), Active = true, OneTime = true });
 

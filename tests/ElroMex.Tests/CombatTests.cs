@@ -334,6 +334,7 @@ namespace ElroMex.Tests
             var exit = Object.FindObjectsOfType<CutsceneTriggers>().First(t => t.name == "Exit Cutscene");
             Harness.Field<CutsceneTriggers.EnterZoneEvent>(exit, "m_OnPlayerEnterZone").Event.Invoke();   // the player walks into the way out
             Assert.Equal(1f, MusicManager.Parameters.LevelComplete);
+            Assert.True(oldPlayer.AnalyticsStatsSubmitted);   // the player's completion ran
 
             Harness.Frames(6 * 60 + 10);   // held for six (unscaled) seconds, then the skill screen comes up over the level
             Assert.NotNull(Object.FindObjectOfType<LevelUpMenu>());
