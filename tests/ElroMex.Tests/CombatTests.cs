@@ -199,7 +199,11 @@ namespace ElroMex.Tests
             Assert.Equal(1f, lifebar.BlackFade.color.a);
             Assert.True(System.IO.File.Exists(System.IO.Path.Combine(Application.persistentDataPath, "playerprefs.json")), "PlayerPrefs saved");
 
-            lifebar.Death.GetComponentInChildren<Button>().onClick.Invoke();
+            // Return is selected: Enter presses it and the fade to the title starts over. Enter's release also opens
+            // the pause menu (the dead player's inputs stay live), which holds the fade until Escape closes it.
+            Harness.Press(Key.Enter, 1, settle: 1);
+            Assert.True(lifebar.BlackFade.color.a < 0.01f);
+            Harness.Press(Key.Escape, 1, settle: 1);
             Seconds(13.5f);
             Assert.Equal(Scenes.MainMenuScene, SceneManager.GetActiveScene().buildIndex);
         }

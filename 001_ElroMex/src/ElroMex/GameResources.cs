@@ -185,7 +185,9 @@ namespace ElroMex
             lifebar.Death = NewUI<RectTransform>(t, "Death").gameObject;
             // The death screen: a random tip and the way back to the title (BlackOut).
             NewUI<Text>(lifebar.Death.transform, "Tip").gameObject.AddComponent<DeathTip>();
-            NewUI<Button>(lifebar.Death.transform, "Return").onClick.AddListener(lifebar.BlackOut);
+            var returnButton = NewUI<Button>(lifebar.Death.transform, "Return");
+            returnButton.onClick.AddListener(lifebar.BlackOut);
+            SetField(lifebar.Death.AddComponent<DefaultMenuOption>(), "m_DefaultOption", returnButton);
             lifebar.Death.SetActive(false);
             lifebar.BlackFade = NewUI<Image>(t, "BlackFade");
             lifebar.BlackFade.gameObject.SetActive(false);
