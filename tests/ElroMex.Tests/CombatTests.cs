@@ -90,6 +90,28 @@ namespace ElroMex.Tests
             Assert.True(guard.RigidBody.velocity.y > 0.5f, "thrown up by the blow's force once the freeze ends");
         }
 
+        // The knock-back bounce: the body's collision reaches the character on its child, so a knocked-back guard
+        // spiked into the ground at 20 or more rebounds.
+        [Fact]
+        public void J06_AKnockedBackGuardSpikedIntoTheGroundBounces()
+        {
+            BootLevel();
+            var guard = Guard;
+            Player.Transform.position = guard.Transform.position - new Vector3(1f, 0f, 0f);
+            Harness.Frames(2);
+            var up = Blow(1f, 5f);
+            up.force = new Vector2(1200f, 1200f);
+            up.direction = new Vector2Pair { x = Vector2.up, y = Vector2.up };
+            Strike(Player, guard, up);
+            Assert.True(Harness.Until(30, () => guard.Transform.position.y > 0.5f));
+            guard.Animator.Play(Character.State.KnockbackLoop);   // where the knockback trigger leads
+            var down = up;
+            down.direction = new Vector2Pair { x = Vector2.down, y = Vector2.down };
+            Strike(Player, guard, down);
+            Assert.True(Harness.Until(30, () => guard.CurrentAnimatorStateID() == Character.State.KnockbackBounce));
+            Assert.True(guard.RigidBody.velocity.y > 20f, "thrown back up");
+        }
+
         // The guard path: a blow on the guard box is blocked (no damage, the guard meter drops, guardhit), while a
         // guard-breaking blow gets through at half damage.
         [Fact]
