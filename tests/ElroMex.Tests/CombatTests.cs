@@ -183,6 +183,13 @@ namespace ElroMex.Tests
             Assert.Equal(13, arrow.gameObject.layer);
             Assert.Equal(0f, arrow.m_Damage);
             Assert.True(EffectShown(2), "the projectile's hit effect");
+
+            // Shot the other way, an arrow flies into the shut door (x 14.75), turns solid there and lodges in it.
+            Guard.EVENT_PROJECTILE_1(Shot(Guard, false));
+            var lodged = Object.FindObjectsOfType<Projectile>().Single(p => p != arrow);
+            Assert.True(Harness.Until(90, () => lodged.gameObject.layer == 14));
+            Assert.False(lodged.m_RigidBody.simulated);
+            Assert.InRange(lodged.transform.position.x, 13.5f, 15.25f);
         }
 
         // Spent arrows stay; 30 s after landing, an arrow out of view is removed while 100 or more are about.

@@ -247,7 +247,8 @@ namespace UnityEngine
         }
 
         // A dynamic body whose box overlaps a static or kinematic solid (its transform or collider was moved into it)
-        // is pushed out along the axis of least penetration and stops moving into it, as Unity's solver separates them.
+        // is pushed out along the axis of least penetration and stops moving into it, as Unity's solver separates them;
+        // the velocity it loses is the contact's normal impulse.
         static void PushOut(Rigidbody2D body, List<Shape> shapes)
         {
             foreach (var own in shapes)
@@ -268,6 +269,7 @@ namespace UnityEngine
                             Shift(body, shapes, push);
                             Vector2 v = body.velocity;
                             body.velocity = new Vector2(push.x * v.x < 0f ? 0f : v.x, push.y * v.y < 0f ? 0f : v.y);
+                            s_Impulses[PairKey(own.Collider, other.Collider)] = (v - body.velocity).magnitude * body.mass;
                         }
                 }
             }
@@ -356,8 +358,9 @@ namespace UnityEngine
                 }
 
             var messages = new List<(Pair pair, string phase)>();
-            foreach (var kv in s_Pairs) if (!now.ContainsKey(kv.Key)) messages.Add((kv.Value, "Exit"));
-            foreach (var kv in now) messages.Add((kv.Value, s_Pairs.ContainsKey(kv.Key) ? "Stay" : "Enter"));
+            // A pair whose trigger flag changed (a collider's isTrigger was set) ends its old contact and starts a new one.
+            foreach (var kv in s_Pairs) if (!now.TryGetValue(kv.Key, out var pair) || pair.Trigger != kv.Value.Trigger) messages.Add((kv.Value, "Exit"));
+            foreach (var kv in now) messages.Add((kv.Value, s_Pairs.TryGetValue(kv.Key, out var was) && was.Trigger == kv.Value.Trigger ? "Stay" : "Enter"));
             s_Pairs.Clear();
             foreach (var kv in now) s_Pairs[kv.Key] = kv.Value;
 
