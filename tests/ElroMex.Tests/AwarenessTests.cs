@@ -248,9 +248,11 @@ namespace ElroMex.Tests
             MoraleSystem.m_LastAlarmSounded = -20f;
             var guard = Guard("Guard");
             var player = PlayerController.Instance;
-            // What the vanish ability's animation event calls; the player walks up unseen.
+            // What the vanish ability's animation event calls; the player walks up unseen onto the raised platform
+            // (x -5.5..1.5, top 4), from where the guard below sees it (its feet to the guard's).
             player.EVENT_GO_INVISIBLE();
             Walk(Key.D, 0f);
+            player.Transform.position = new Vector3(-0.25f, 4f, 0f);
 
             // Each vanish the guard sees costs it 20 morale, scaled by its bravery (0.6): 16, less what
             // the two guards' auras give back meanwhile (up to 2 in half a second). Unseen ones cost nothing.

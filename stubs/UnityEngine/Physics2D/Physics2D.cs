@@ -52,17 +52,19 @@ namespace UnityEngine
         public static int RaycastNonAlloc(Vector2 origin, Vector2 direction, RaycastHit2D[] results, float distance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers) =>
             Copy(Cast(origin, direction, distance, Vector2.zero, LegacyFilter(layerMask)), results);
 
+        // A line that only touches a surface at its end point (feet resting on the ground) passes: Unity keeps a resting
+        // body a contact offset above what it rests on, which these bodies do not.
         public static RaycastHit2D Linecast(Vector2 start, Vector2 end, int layerMask = DefaultRaycastLayers)
         {
-            var hits = Cast(start, end - start, (end - start).magnitude, Vector2.zero, LegacyFilter(layerMask));
+            var hits = Cast(start, end - start, (end - start).magnitude - Skin, Vector2.zero, LegacyFilter(layerMask));
             return hits.Count > 0 ? hits[0] : default;
         }
 
         public static int Linecast(Vector2 start, Vector2 end, ContactFilter2D contactFilter, RaycastHit2D[] results) =>
-            Copy(Cast(start, end - start, (end - start).magnitude, Vector2.zero, contactFilter), results);
+            Copy(Cast(start, end - start, (end - start).magnitude - Skin, Vector2.zero, contactFilter), results);
 
         public static int LinecastNonAlloc(Vector2 start, Vector2 end, RaycastHit2D[] results, int layerMask = DefaultRaycastLayers) =>
-            Copy(Cast(start, end - start, (end - start).magnitude, Vector2.zero, LegacyFilter(layerMask)), results);
+            Copy(Cast(start, end - start, (end - start).magnitude - Skin, Vector2.zero, LegacyFilter(layerMask)), results);
 
         // The angle is ignored: the cast box stays axis-aligned like every other shape here.
         public static int BoxCast(Vector2 origin, Vector2 size, float angle, Vector2 direction, ContactFilter2D contactFilter, RaycastHit2D[] results, float distance = float.PositiveInfinity) =>
