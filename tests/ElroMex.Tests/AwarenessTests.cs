@@ -248,8 +248,8 @@ namespace ElroMex.Tests
             MoraleSystem.m_LastAlarmSounded = -20f;
             var guard = Guard("Guard");
             var player = PlayerController.Instance;
-            // What the vanish ability's animation event calls; the player walks up unseen onto the raised platform
-            // (x -5.5..1.5, top 4), from where the guard below sees it (its feet to the guard's).
+            // What the vanish ability's animation event calls; the player walks up unseen and is put on the raised
+            // platform (x -5.5..1.5, top 4), from where the guard below sees it (a line from its feet to the guard's).
             player.EVENT_GO_INVISIBLE();
             Walk(Key.D, 0f);
             player.Transform.position = new Vector3(-0.25f, 4f, 0f);
