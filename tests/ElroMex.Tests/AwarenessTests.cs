@@ -217,9 +217,6 @@ namespace ElroMex.Tests
             var guard = Guard("Guard");
             Walk(Key.D, 0f);
             Assert.True(Harness.Until(900, () => Has<TargetData>(guard)));
-            // The spotting lines (about a second long) reach their end, as the sound would.
-            FMODUnity.RuntimeManager.EndPlaying("event:/NPC/Speech/Threat_Detected");
-            FMODUnity.RuntimeManager.EndPlaying("event:/NPC/Speech/Begin_Pursuit");
 
             // The player keeps 9-13 units ahead, so the guard runs flat out for many seconds.
             SoundNotification call = default;
@@ -251,9 +248,11 @@ namespace ElroMex.Tests
             MoraleSystem.m_LastAlarmSounded = -20f;
             var guard = Guard("Guard");
             var player = PlayerController.Instance;
-            // What the vanish ability's animation event calls; the player walks up unseen.
+            // What the vanish ability's animation event calls; the player walks up unseen and is put on the raised
+            // platform (x -5.5..1.5, top 4), from where the guard below sees it (a line from its feet to the guard's).
             player.EVENT_GO_INVISIBLE();
             Walk(Key.D, 0f);
+            player.Transform.position = new Vector3(-0.25f, 4f, 0f);
 
             // Each vanish the guard sees costs it 20 morale, scaled by its bravery (0.6): 16, less what
             // the two guards' auras give back meanwhile (up to 2 in half a second). Unseen ones cost nothing.
@@ -274,9 +273,7 @@ namespace ElroMex.Tests
             var run = Get<Objective>(guard);
             Assert.True(run.Type.HasFlag(OBJECTIVETYPE.RAISE_ALARM | OBJECTIVETYPE.RUN | OBJECTIVETYPE.MUST_BE_READY));
             Assert.Equal(bell, run.Entity);
-            // It runs to the bell (x -16), ready in its animator's Idle or Run, and rings it; the player, standing in its
-            // way, is set on the platform above.
-            player.Transform.position = new Vector3(0.5f, 4f, 0f);
+            // It runs to the bell (x -16), ready in its animator's Idle or Run, and rings it.
             Assert.True(Harness.Until(1200, () => MoraleSystem.m_LastAlarmSounded > 0f));
             Assert.InRange(guard.Transform.position.x, -18f, -14f);
         }

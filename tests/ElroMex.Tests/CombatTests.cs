@@ -104,6 +104,28 @@ namespace ElroMex.Tests
             Assert.InRange(Time.time - frozen, 2.95f, 3.05f);
         }
 
+        // The knock-back bounce: the body's collision reaches the character on its child, so a knocked-back guard
+        // spiked into the ground at 20 or more rebounds.
+        [Fact]
+        public void J06_AKnockedBackGuardSpikedIntoTheGroundBounces()
+        {
+            BootLevel();
+            var guard = Guard;
+            Player.Transform.position = guard.Transform.position - new Vector3(1f, 0f, 0f);
+            Harness.Frames(2);
+            var up = Blow(1f, 5f);
+            up.force = new Vector2(1200f, 1200f);
+            up.direction = new Vector2Pair { x = Vector2.up, y = Vector2.up };
+            Strike(Player, guard, up);
+            Assert.True(Harness.Until(30, () => guard.Transform.position.y > 0.5f));
+            guard.Animator.Play(Character.State.KnockbackLoop);   // where the knockback trigger leads
+            var down = up;
+            down.direction = new Vector2Pair { x = Vector2.down, y = Vector2.down };
+            Strike(Player, guard, down);
+            Assert.True(Harness.Until(30, () => guard.CurrentAnimatorStateID() == Character.State.KnockbackBounce));
+            Assert.True(guard.RigidBody.velocity.y > 20f, "thrown back up");
+        }
+
         // The guard path: a blow on the guard box is blocked (no damage, the guard meter drops, guardhit), while a
         // guard-breaking blow gets through at half damage.
         [Fact]
@@ -175,6 +197,13 @@ namespace ElroMex.Tests
             Assert.Equal(13, arrow.gameObject.layer);
             Assert.Equal(0f, arrow.m_Damage);
             Assert.True(EffectShown(2), "the projectile's hit effect");
+
+            // Shot the other way, an arrow flies into the shut door (x 14.75), turns solid there and lodges in it.
+            Guard.EVENT_PROJECTILE_1(Shot(Guard, false));
+            var lodged = Object.FindObjectsOfType<Projectile>().Single(p => p != arrow);
+            Assert.True(Harness.Until(90, () => lodged.gameObject.layer == 14));
+            Assert.False(lodged.m_RigidBody.simulated);
+            Assert.InRange(lodged.transform.position.x, 13.5f, 15.25f);
         }
 
         // Spent arrows stay; 30 s after landing, an arrow out of view is removed while 100 or more are about.
@@ -215,7 +244,11 @@ namespace ElroMex.Tests
             Assert.True(Shown(lifebar.BlackFade.gameObject));
             Assert.True(System.IO.File.Exists(System.IO.Path.Combine(Application.persistentDataPath, "playerprefs.json")), "PlayerPrefs saved");
 
-            lifebar.Death.GetComponentInChildren<Button>().onClick.Invoke();
+            // Return is selected: Enter presses it and the fade to the title starts over. Enter's release also opens
+            // the pause menu (the dead player's inputs stay live), which holds the fade until Escape closes it.
+            Harness.Press(Key.Enter, 1, settle: 1);
+            Assert.True(lifebar.BlackFade.color.a < 0.01f);
+            Harness.Press(Key.Escape, 1, settle: 1);
             Seconds(13.5f);
             Assert.Equal(Scenes.MainMenuScene, SceneManager.GetActiveScene().buildIndex);
         }
@@ -351,6 +384,7 @@ namespace ElroMex.Tests
             var exit = Object.FindObjectsOfType<CutsceneTriggers>().First(t => t.name == "Exit Cutscene");
             Harness.Field<CutsceneTriggers.EnterZoneEvent>(exit, "m_OnPlayerEnterZone").Event.Invoke();   // the player walks into the way out
             Assert.Equal(1f, MusicManager.Parameters.LevelComplete);
+            Assert.True(oldPlayer.AnalyticsStatsSubmitted);   // the player's completion ran
 
             Harness.Frames(6 * 60 + 10);   // held for six (unscaled) seconds, then the skill screen comes up over the level
             Assert.NotNull(Object.FindObjectOfType<LevelUpMenu>());

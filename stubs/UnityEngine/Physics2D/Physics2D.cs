@@ -52,17 +52,19 @@ namespace UnityEngine
         public static int RaycastNonAlloc(Vector2 origin, Vector2 direction, RaycastHit2D[] results, float distance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers) =>
             Copy(Cast(origin, direction, distance, Vector2.zero, LegacyFilter(layerMask)), results);
 
+        // A line that only touches a surface at its end point (feet resting on the ground) passes: Unity keeps a resting
+        // body a contact offset above what it rests on, which these bodies do not.
         public static RaycastHit2D Linecast(Vector2 start, Vector2 end, int layerMask = DefaultRaycastLayers)
         {
-            var hits = Cast(start, end - start, (end - start).magnitude, Vector2.zero, LegacyFilter(layerMask));
+            var hits = Cast(start, end - start, (end - start).magnitude - Skin, Vector2.zero, LegacyFilter(layerMask));
             return hits.Count > 0 ? hits[0] : default;
         }
 
         public static int Linecast(Vector2 start, Vector2 end, ContactFilter2D contactFilter, RaycastHit2D[] results) =>
-            Copy(Cast(start, end - start, (end - start).magnitude, Vector2.zero, contactFilter), results);
+            Copy(Cast(start, end - start, (end - start).magnitude - Skin, Vector2.zero, contactFilter), results);
 
         public static int LinecastNonAlloc(Vector2 start, Vector2 end, RaycastHit2D[] results, int layerMask = DefaultRaycastLayers) =>
-            Copy(Cast(start, end - start, (end - start).magnitude, Vector2.zero, LegacyFilter(layerMask)), results);
+            Copy(Cast(start, end - start, (end - start).magnitude - Skin, Vector2.zero, LegacyFilter(layerMask)), results);
 
         // The angle is ignored: the cast box stays axis-aligned like every other shape here.
         public static int BoxCast(Vector2 origin, Vector2 size, float angle, Vector2 direction, ContactFilter2D contactFilter, RaycastHit2D[] results, float distance = float.PositiveInfinity) =>
@@ -247,7 +249,8 @@ namespace UnityEngine
         }
 
         // A dynamic body whose box overlaps a static or kinematic solid (its transform or collider was moved into it)
-        // is pushed out along the axis of least penetration and stops moving into it, as Unity's solver separates them.
+        // is pushed out along the axis of least penetration and stops moving into it, as Unity's solver separates them;
+        // the velocity it loses is the contact's normal impulse.
         static void PushOut(Rigidbody2D body, List<Shape> shapes)
         {
             foreach (var own in shapes)
@@ -268,6 +271,7 @@ namespace UnityEngine
                             Shift(body, shapes, push);
                             Vector2 v = body.velocity;
                             body.velocity = new Vector2(push.x * v.x < 0f ? 0f : v.x, push.y * v.y < 0f ? 0f : v.y);
+                            s_Impulses[PairKey(own.Collider, other.Collider)] = (v - body.velocity).magnitude * body.mass;
                         }
                 }
             }
@@ -356,8 +360,9 @@ namespace UnityEngine
                 }
 
             var messages = new List<(Pair pair, string phase)>();
-            foreach (var kv in s_Pairs) if (!now.ContainsKey(kv.Key)) messages.Add((kv.Value, "Exit"));
-            foreach (var kv in now) messages.Add((kv.Value, s_Pairs.ContainsKey(kv.Key) ? "Stay" : "Enter"));
+            // A pair whose trigger flag changed (a collider's isTrigger was set) ends its old contact and starts a new one.
+            foreach (var kv in s_Pairs) if (!now.TryGetValue(kv.Key, out var pair) || pair.Trigger != kv.Value.Trigger) messages.Add((kv.Value, "Exit"));
+            foreach (var kv in now) messages.Add((kv.Value, s_Pairs.TryGetValue(kv.Key, out var was) && was.Trigger == kv.Value.Trigger ? "Stay" : "Enter"));
             s_Pairs.Clear();
             foreach (var kv in now) s_Pairs[kv.Key] = kv.Value;
 
