@@ -7,15 +7,21 @@ namespace ElroMex.Example
 {
     // The Unity player's animation system for every character in the scene, as far as the example's input needs it:
     // the stand-in Animator has no transitions and fires no animation events, so this takes the transitions the
-    // triggers lead to from a ready state (jump, attack, heavy attack, loadout), idle/run, the fall, the landing and
-    // the ledge catch, and the end of a state that does not loop (back to Idle); and it calls the animation events
-    // the clips carry: the jump clip's EVENT_JUMP at its start and the morph clip's EVENT_TRANSFORM_HUD halfway
-    // through the Outro. The monster plays the Outro of its sub-state machine (the morph clip in reverse). Then the
-    // hitbox frames (CombatAnimation), and a log line when an alarm bell rings. Run after every frame.
+    // triggers lead to from a ready state (jump, attack, heavy attack, loadout, an ability's special), idle/run, the
+    // fall, the landing and the ledge catch, and the end of a state that does not loop (back to Idle); and it calls the
+    // animation events the clips carry: the jump clip's EVENT_JUMP at its start, and the events of the table below as
+    // the playing clip passes their time. The monster plays the Outro of its sub-state machine (the morph clip in
+    // reverse). Then the hitbox frames (CombatAnimation), and a log line when an alarm bell rings. Run after every frame.
     static class PlayerAnimation
     {
         static readonly int[] Looping = { State.Idle, State.Run, State.RunTransition, State.Shuffle, State.JumpIdle, State.GuardIdle, State.GuardWalk, State.LedgeCatch, State.KnockbackLoop };
-        static readonly HashSet<Character> s_Morphed = new HashSet<Character>();
+        // The clips' animation events the example's jobs need: clip, event, normalized time.
+        static readonly (string Clip, string Name, float Time)[] Events =
+        {
+            ("Outro", "EVENT_TRANSFORM_HUD", 0.5f),         // the morph clip's HUD event, halfway through
+            ("Prisoner_Vanish", "EVENT_GO_INVISIBLE", 0.5f),
+        };
+        static readonly HashSet<(Character, int)> s_Fired = new HashSet<(Character, int)>();
         static float s_Rang = MoraleSystem.m_LastAlarmSounded;
 
         public static void Step()
@@ -39,6 +45,7 @@ namespace ElroMex.Example
             bool grounded = animator.GetBool(Character.Property.Boolean.Grounded);
             bool ledge = animator.GetBool(Character.Property.Boolean.Ledge);
             string name = "[frame " + Time.frameCount + "] " + character.Transform.name + ": ";
+            int special = System.Array.FindIndex(Trigger.Specials, animator.GetBool);
 
             if (ledge && state != State.LedgeCatch)
                 animator.Play(State.LedgeCatch);
@@ -63,8 +70,12 @@ namespace ElroMex.Example
                 animator.Play(character.CharacterID == CharacterID.MONSTER ? Scenes.MonsterOutro : "Outro");
                 Debug.Log(name + "Outro");
             }
-            else if (state == State.Outro && time >= 0.5f && s_Morphed.Add(character))
-                character.gameObject.SendMessage("EVENT_TRANSFORM_HUD", SendMessageOptions.DontRequireReceiver);
+            else if (ready && special >= 0 && Take(animator, Trigger.Specials[special]))
+            {
+                animator.ResetTrigger(Trigger.Special);
+                animator.Play("Placeholder_Special_" + (special + 1).ToString("00"));
+                Debug.Log(name + "Special " + (special + 1) + " (" + animator.GetCurrentAnimatorClipInfo(0)[0].clip.name + ")");
+            }
             else if (state == State.JumpStart && !grounded)
                 animator.Play(State.JumpIdle);
             else if ((state == State.JumpIdle && grounded) || (state == State.LedgeCatch && !ledge)
@@ -72,7 +83,23 @@ namespace ElroMex.Example
                 animator.Play(State.Idle);
             else if (ready)
                 animator.Play(animator.GetFloat(Character.Property.Float.VelocityX) > 0f ? State.Run : State.Idle);
-            if (character.CurrentAnimatorStateID() != State.Outro) s_Morphed.Remove(character);
+            Fire(character, name);
+        }
+
+        // The events of the playing clip, each once as the clip passes its time.
+        static void Fire(Character character, string name)
+        {
+            var clips = character.Animator.GetCurrentAnimatorClipInfo(0);
+            float time = Mathf.Abs(character.Animator.GetCurrentAnimatorStateInfo(0).normalizedTime);
+            for (int i = 0; i < Events.Length; i++)
+            {
+                if (clips.Length == 0 || clips[0].clip.name != Events[i].Clip) s_Fired.Remove((character, i));
+                else if (time >= Events[i].Time && s_Fired.Add((character, i)))
+                {
+                    character.gameObject.SendMessage(Events[i].Name, SendMessageOptions.DontRequireReceiver);
+                    Debug.Log(name + Events[i].Name);
+                }
+            }
         }
 
         static bool Take(Animator animator, int trigger)
