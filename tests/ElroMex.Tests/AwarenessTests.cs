@@ -246,39 +246,48 @@ namespace ElroMex.Tests
         [Fact]
         public void J24_VanishingBeforeTheGuardBreaksItsMoraleAndItRunsToRaiseTheAlarm()
         {
-            Harness.Boot(8);
-            // The bell's last ring, as at a fresh start (a static that other tests' rings leave behind).
-            MoraleSystem.m_LastAlarmSounded = -20f;
-            var guard = Guard("Guard");
-            var player = PlayerController.Instance;
-            // What the vanish ability's animation event calls; the player walks up unseen.
-            player.EVENT_GO_INVISIBLE();
-            Walk(Key.D, 0f);
-
-            // Each vanish the guard sees costs it 20 morale, scaled by its bravery (0.6): 16, less what
-            // the two guards' auras give back meanwhile (up to 2 in half a second). Unseen ones cost nothing.
-            for (int i = 0; i < 30 && !Has<Terrified>(guard); i++)
+            // The skill tree's Vanish, bound to the left shift + jump slot (key 3).
+            ProgressionSelections.Abilities[0][2] = Resources.Load<AbilityData>("Abilities/Prisoner/Prisoner_Vanish");
+            try
             {
-                float before = Get<Morale>(guard).Value;
-                player.EVENT_GO_INVISIBLE();
-                Harness.Frames(30);
-                Assert.Empty(Harness.All<MoraleEvent>());
-                float now = Get<Morale>(guard).Value;
-                Assert.True(now >= before || (before - now > 13.9f && before - now < 16.1f) || now <= 2f, before + " -> " + now);
-            }
-            Assert.True(Has<Terrified>(guard));
-            Assert.True(Get<Terrified>(guard).Duration > 5f);
+                Harness.Boot(8);
+                // The bell's last ring, as at a fresh start (a static that other tests' rings leave behind).
+                MoraleSystem.m_LastAlarmSounded = -20f;
+                var guard = Guard("Guard");
+                var player = PlayerController.Instance;
+                // The cast plays the vanish clip, whose event turns the player invisible halfway (30 frames); it walks up unseen.
+                Harness.Press(Key.Digit3, 1, settle: 31);
+                Assert.True(player.IsInvisible);
+                Walk(Key.D, 0f);
 
-            var bell = UnityEngine.Object.FindObjectOfType<AlarmBell>().GetComponent<GameObjectEntity>().Entity;
-            Assert.True(Harness.Until(60, () => Has<Objective>(guard)));
-            var run = Get<Objective>(guard);
-            Assert.True(run.Type.HasFlag(OBJECTIVETYPE.RAISE_ALARM | OBJECTIVETYPE.RUN | OBJECTIVETYPE.MUST_BE_READY));
-            Assert.Equal(bell, run.Entity);
-            // It runs to the bell (x -16), ready in its animator's Idle or Run, and rings it; the player, standing in its
-            // way, is set on the platform above.
-            player.Transform.position = new Vector3(0.5f, 4f, 0f);
-            Assert.True(Harness.Until(1200, () => MoraleSystem.m_LastAlarmSounded > 0f));
-            Assert.InRange(guard.Transform.position.x, -18f, -14f);
+                // Each vanish the guard sees costs it 20 morale, scaled by its bravery (0.6): 16, less what
+                // the two guards' auras give back meanwhile (4 a second). Unseen ones cost nothing.
+                for (int i = 0; i < 30 && !Has<Terrified>(guard); i++)
+                {
+                    Harness.Press(Key.Digit3, 1, settle: 27);
+                    float before = Get<Morale>(guard).Value;
+                    Harness.Frames(6);
+                    Assert.Empty(Harness.All<MoraleEvent>());
+                    float now = Get<Morale>(guard).Value;
+                    Assert.True(now >= before || (before - now > 13.9f && before - now < 16.1f) || now <= 2f, before + " -> " + now);
+                    Harness.Frames(30);   // the clip ends, back to Idle, ready for the next cast
+                }
+                Assert.True(Has<Terrified>(guard));
+                Assert.True(Get<Terrified>(guard).Duration > 5f);
+
+                var bell = UnityEngine.Object.FindObjectOfType<AlarmBell>().GetComponent<GameObjectEntity>().Entity;
+                // Ordered to the bell once done with what it was at (here it may be watching where it last saw the player).
+                Assert.True(Harness.Until(600, () => Has<Objective>(guard) && Get<Objective>(guard).Type.HasFlag(OBJECTIVETYPE.RAISE_ALARM)));
+                var run = Get<Objective>(guard);
+                Assert.True(run.Type.HasFlag(OBJECTIVETYPE.RAISE_ALARM | OBJECTIVETYPE.RUN | OBJECTIVETYPE.MUST_BE_READY));
+                Assert.Equal(bell, run.Entity);
+                // It runs to the bell (x -16), ready in its animator's Idle or Run, and rings it; the player, standing in its
+                // way, is set on the platform above.
+                player.Transform.position = new Vector3(0.5f, 4f, 0f);
+                Assert.True(Harness.Until(1200, () => MoraleSystem.m_LastAlarmSounded > 0f));
+                Assert.InRange(guard.Transform.position.x, -18f, -14f);
+            }
+            finally { ProgressionSelections.Abilities[0][2] = null; }
         }
 
         [Fact]

@@ -274,7 +274,7 @@ namespace ElroMex.Tests
 
                 Harness.Press(Key.Digit3, 1, settle: 1);
                 Assert.Equal(5, summon.CooldownRemaining);
-                Assert.True(Triggered(player, Trigger.Special) && Triggered(player, Trigger.Specials[2]));
+                Assert.Equal(Animator.StringToHash("Placeholder_Special_03"), player.CurrentAnimatorStateID());   // the special trigger's state
                 var overrides = (AnimatorOverrideController)player.Animator.runtimeAnimatorController;
                 Assert.Same(summon.Animation, overrides["Placeholder_Special_03"]);
 
@@ -575,7 +575,7 @@ namespace ElroMex.Tests
             WalkTo(guard.Transform.position.x - 2.5f);
 
             Harness.Press(Key.Digit2, 1, settle: 1);                // left shift + heavy attack: Assimilate
-            Assert.True(Triggered(player, Trigger.Specials[1]));
+            Assert.Equal(Animator.StringToHash("Placeholder_Special_02"), player.CurrentAnimatorStateID());
             AnimationEvent(player, "EVENT_ABSORB_BODY");
             Assert.Equal(0f, player.Stamina, 3);
             var lick = GameObject.Find("Lick(Clone)");
