@@ -491,6 +491,30 @@ namespace ElroMex.Tests
             Assert.Equal(CharacterID.GUARD, player.CharacterID);
         }
 
+        [Fact]
+        public void J10_AnAccusationWithADoorAheadCallsTheDisguiseTeamToTheDoor()
+        {
+            BootThroughMenu();
+            var player = Player;
+            Harness.Press(Key.D, 60, settle: 20);                   // the warp door takes the player behind the door
+            Harness.Press(Key.F, 2, settle: 20);
+            Harness.Press(Key.A, 1, settle: 1);                     // facing the door, 2.25 away
+            Assert.Equal(17.5f, player.Transform.position.x, 1);
+            Harness.Press(Key.Digit4, 1, settle: 1);                // Disguise; its clip takes the guard's likeness
+            Assert.Equal(Animator.StringToHash("Placeholder_Special_04"), player.CurrentAnimatorStateID());
+            AnimationEvent(player, "EVENT_SET_DISGUISE", new AnimationEvent { objectReferenceParameter = Scenes.NewDisguise("GuardDisguise", TEAM.HUNTER, CharacterID.GUARD) });
+
+            AnimationEvent(player, "EVENT_ACCUSE_TARGET", 0.5f);
+            var call = Assert.Single(Harness.All<SoundNotification>());
+            Assert.Equal((SoundNotification.FLAGS.SUSPICIOUS | SoundNotification.FLAGS.COME_HERE, TEAM.HUNTER, 15f), (call.Flags, call.Team, call.Range));
+            var at = call.LastKnownLocation.Position;
+            Assert.InRange(at.x, 17f, 18f);
+            Assert.Empty(Harness.All<SuspiciousActivity>());
+            Harness.Frames(40);                                     // the guard in range hears it and goes to the door
+            Assert.Equal(at, Guard.GetEntityData<LastKnownTargetLocationData>().Position);
+            Assert.Equal(at - new float2(1f, 0f), Guard.GetEntityData<Objective>().Position);
+        }
+
         // ---- J11 vanish ----
 
         [Fact]

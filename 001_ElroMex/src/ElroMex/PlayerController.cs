@@ -845,7 +845,7 @@ namespace ElroMex
                         Position = GetEntityData<Position>().Value.xy
                     }
                 };
-                CastAlertableAudio(soundNotif, 0.25f);
+                CastAlertableAudio(soundNotif, 0.25f, gizmoOnly: false);
                 return;
             }
             // An existing Accuse target takes priority. Otherwise the first character from another
