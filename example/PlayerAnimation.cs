@@ -8,10 +8,11 @@ namespace ElroMex.Example
     // The Unity player's animation system for every character in the scene, as far as the example's input needs it:
     // the stand-in Animator has no transitions and fires no animation events, so this takes the transitions the
     // triggers lead to from a ready state (jump, attack, heavy attack, loadout, an ability's special), idle/run, the
-    // fall, the landing and the ledge catch, and the end of a state that does not loop (back to Idle); and it calls the
-    // animation events the clips carry: the jump clip's EVENT_JUMP at its start, and the events of the table below as
-    // the playing clip passes their time. The monster plays the Outro of its sub-state machine (the morph clip in
-    // reverse). Then the hitbox frames (CombatAnimation), and a log line when an alarm bell rings. Run after every frame.
+    // fall, the landing and the ledge catch, and the end of a state that does not loop, played through or in reverse
+    // back past its start (back to Idle); and it calls the animation events the clips carry: the jump clip's
+    // EVENT_JUMP at its start, and the events of the table below as the playing clip passes their time. The monster
+    // plays the Outro of its sub-state machine (the morph clip in reverse). Then the hitbox frames (CombatAnimation),
+    // and a log line when an alarm bell rings. Run after every frame.
     static class PlayerAnimation
     {
         static readonly int[] Looping = { State.Idle, State.Run, State.RunTransition, State.Shuffle, State.JumpIdle, State.GuardIdle, State.GuardWalk, State.LedgeCatch, State.KnockbackLoop };
@@ -40,7 +41,9 @@ namespace ElroMex.Example
         {
             var animator = character.Animator;
             int state = character.CurrentAnimatorStateID();
-            float time = Mathf.Abs(animator.GetCurrentAnimatorStateInfo(0).normalizedTime);
+            var info = animator.GetCurrentAnimatorStateInfo(0);
+            float time = Mathf.Abs(info.normalizedTime);
+            bool back = info.normalizedTime * info.speed < 0f; // played in reverse back past its start
             bool ready = System.Array.IndexOf(State.Ready, state) >= 0;
             bool grounded = animator.GetBool(Character.Property.Boolean.Grounded);
             bool ledge = animator.GetBool(Character.Property.Boolean.Ledge);
@@ -79,7 +82,7 @@ namespace ElroMex.Example
             else if (state == State.JumpStart && !grounded)
                 animator.Play(State.JumpIdle);
             else if ((state == State.JumpIdle && grounded) || (state == State.LedgeCatch && !ledge)
-                || (state != 0 && time >= 1f && System.Array.IndexOf(Looping, state) < 0))
+                || (state != 0 && (time >= 1f || back) && System.Array.IndexOf(Looping, state) < 0))
                 animator.Play(State.Idle);
             else if (ready)
                 animator.Play(animator.GetFloat(Character.Property.Float.VelocityX) > 0f ? State.Run : State.Idle);

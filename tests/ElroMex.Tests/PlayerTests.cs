@@ -389,9 +389,10 @@ namespace ElroMex.Tests
             Assert.Equal(12.5f, player.CurrentXP, 3);              // a quarter of the health lost: 1/8 of the XP to morph
             player.CurrentXP = 100f;
 
-            // The loadout trigger leads to the Outro; halfway through, the morph clip's HUD event makes the monster.
+            // The loadout trigger leads to the Outro, played at the charge's pace (a third of its speed at first); halfway
+            // through, the morph clip's HUD event makes the monster.
             Keyboard.current.Press(Key.Tab);
-            Assert.True(Harness.Until(60, () => player.CharacterID == CharacterID.MONSTER));
+            Assert.True(Harness.Until(120, () => player.CharacterID == CharacterID.MONSTER));
             float morphed = Time.time;
             Assert.Equal(State.Outro, player.CurrentAnimatorStateID());
             Assert.Equal(player.MaxHealth, player.Health);
@@ -414,6 +415,23 @@ namespace ElroMex.Tests
             Assert.True(Harness.Until(60, () => player.CurrentLoadout == 0));
             Assert.Equal(State.Intro, player.CurrentAnimatorStateID());
             Assert.Equal(CharacterID.PRISONER, player.CharacterID);
+        }
+
+        // Let go during the Outro: the charge plays back to its start and ends in Idle, before the HUD event.
+        [Fact]
+        public void J09_LettingGoOfTransformInTheOutroUndoesTheCharge()
+        {
+            BootLevel();
+            var player = Player;
+            player.OnHitReceived(5f, 0f, Vector2.zero, Guard);
+            float health = player.Health;
+            player.CurrentXP = 100f;
+            Keyboard.current.Press(Key.Tab);
+            Assert.True(Harness.Until(60, () => player.CurrentAnimatorStateID() == State.Outro));
+            Harness.Frames(30);
+            Keyboard.current.Release(Key.Tab);
+            Assert.True(Harness.Until(60, () => player.CurrentAnimatorStateID() == State.Idle));
+            Assert.Equal((CharacterID.PRISONER, 0, health), (player.CharacterID, player.CurrentLoadout, player.Health));   // no HUD event: no heal
         }
 
         [Fact]

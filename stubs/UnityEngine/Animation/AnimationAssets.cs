@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine AnimationClip, AnimationEvent, RuntimeAnimatorController, AnimatorOverrideController, StateMachineBehaviour, AnimatorStateInfo, AnimatorClipInfo (working, no playback): a controller holds its default state, its states' speeds and its float parameters' defaults.
+// Stand-in for UnityEngine AnimationClip, AnimationEvent, RuntimeAnimatorController, AnimatorOverrideController, StateMachineBehaviour, AnimatorStateInfo, AnimatorClipInfo (working, no playback): a controller holds its default state, its states' speeds and speed multiplier parameters, and its float parameters' defaults.
 using System.Collections.Generic;
 
 namespace UnityEngine
@@ -27,6 +27,7 @@ namespace UnityEngine
         AnimationClip[] m_Clips = new AnimationClip[0];
         StateMachineBehaviour[] m_Behaviours = new StateMachineBehaviour[0];
         readonly Dictionary<int, float> m_Speeds = new Dictionary<int, float>(), m_Floats = new Dictionary<int, float>();
+        readonly Dictionary<int, int> m_Multipliers = new Dictionary<int, int>();
         int m_DefaultState;
 
         protected RuntimeAnimatorController() { }
@@ -40,9 +41,11 @@ namespace UnityEngine
         }
 
         // Host API (the editor's state machine): the state an animator enters when given the controller, a state's
-        // speed (1 unless set; a name with a dot is a state of a sub-state machine) and a float parameter's default.
+        // speed (1 unless set; a name with a dot is a state of a sub-state machine), the float parameter a state's speed
+        // is multiplied by (none unless set) and a float parameter's default.
         public string defaultState { set => m_DefaultState = Animator.StringToHash(value); }
         public void SetStateSpeed(string state, float speed) => m_Speeds[Animator.StringToHash(state)] = speed;
+        public void SetStateSpeedMultiplier(string state, string parameter) => m_Multipliers[Animator.StringToHash(state)] = Animator.StringToHash(parameter);
         public void SetDefaultFloat(string name, float value) => m_Floats[Animator.StringToHash(name)] = value;
 
         public virtual AnimationClip[] animationClips => (AnimationClip[])m_Clips.Clone();
@@ -52,6 +55,7 @@ namespace UnityEngine
         internal virtual int DefaultState => m_DefaultState;
         internal virtual float StateSpeed(int hash) => m_Speeds.TryGetValue(hash, out var speed) ? speed : 1f;
         internal virtual float DefaultFloat(int id) => m_Floats.TryGetValue(id, out var value) ? value : 0f;
+        internal virtual bool SpeedMultiplier(int hash, out int parameter) => m_Multipliers.TryGetValue(hash, out parameter);
         internal virtual AnimationClip Effective(AnimationClip original) => original;
     }
 
@@ -113,6 +117,7 @@ namespace UnityEngine
         internal override int DefaultState => m_Controller != null ? m_Controller.DefaultState : 0;
         internal override float StateSpeed(int hash) => m_Controller != null ? m_Controller.StateSpeed(hash) : 1f;
         internal override float DefaultFloat(int id) => m_Controller != null ? m_Controller.DefaultFloat(id) : 0f;
+        internal override bool SpeedMultiplier(int hash, out int parameter) { parameter = 0; return m_Controller != null && m_Controller.SpeedMultiplier(hash, out parameter); }
         internal override AnimationClip Effective(AnimationClip original)
         {
             int i = System.Array.FindIndex(OriginalClips, c => ReferenceEquals(c, original));

@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.Animator (working, no playback): parameters by hash, the controller's default state on being given a controller, the current state set by Play with a clock on Time.time at the state's speed, state behaviours told of state changes.
+// Stand-in for UnityEngine.Animator (working, no playback): parameters by hash, the controller's default state on being given a controller, the current state set by Play with a clock on Time.time at the state's speed (times its multiplier parameter), state behaviours told of state changes.
 using System.Collections.Generic;
 
 namespace UnityEngine
@@ -50,7 +50,7 @@ namespace UnityEngine
         public int GetInteger(int id) => m_Integers.TryGetValue(id, out var v) ? v : 0;
         public bool GetBool(int id) => m_Bools.TryGetValue(id, out var v) && v;
         public bool GetBool(string name) => GetBool(StringToHash(name));
-        public void SetFloat(int id, float value) => m_Floats[id] = value;
+        public void SetFloat(int id, float value) { Advance(0f); m_Floats[id] = value; }
         public void SetInteger(int id, int value) => m_Integers[id] = value;
         public void SetBool(int id, bool value) => m_Bools[id] = value;
         public void SetBool(string name, bool value) => SetBool(StringToHash(name), value);
@@ -101,11 +101,11 @@ namespace UnityEngine
             foreach (var b in behaviours) b.OnStateEnter(this, Info(m_State, m_StateTime), 0);
         }
 
-        // The state clock follows Time.time (scaled) times speed and the state's speed; Update(dt) adds dt on top.
+        // The state clock follows Time.time (scaled) times speed, the state's speed and its multiplier; Update(dt) adds dt on top.
         void Advance(float extra)
         {
             float now = Time.time;
-            m_StateTime += (System.Math.Max(0f, now - m_LastClock) + extra) * m_Speed * StateSpeed(m_State);
+            m_StateTime += (System.Math.Max(0f, now - m_LastClock) + extra) * m_Speed * StateSpeed(m_State) * Multiplier(m_State);
             m_LastClock = now;
         }
 
@@ -123,6 +123,7 @@ namespace UnityEngine
         }
 
         float StateSpeed(int hash) => m_Controller != null ? m_Controller.StateSpeed(hash) : 1f;
+        float Multiplier(int hash) => m_Controller != null && m_Controller.SpeedMultiplier(hash, out int parameter) ? GetFloat(parameter) : 1f;
 
         static string NameOf(int hash) { lock (s_Names) return s_Names.TryGetValue(hash, out var n) ? n : null; }
 
