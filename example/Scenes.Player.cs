@@ -36,9 +36,10 @@ namespace ElroMex.Example
             // Project physics settings: a character passing through platforms (layer 17) ignores them.
             Physics2D.IgnoreLayerCollision(17, LayerMask.NameToLayer("Passable_Terrain"));
             Physics2D.IgnoreLayerCollision(17, LayerMask.NameToLayer("Passable_Foreground"));
-            // Neutral characters (12) pass the player's and the guards' bodies.
-            Physics2D.IgnoreLayerCollision(NeutralLayer, MonsterLayer);
-            Physics2D.IgnoreLayerCollision(NeutralLayer, HunterLayer);
+            // Characters' bodies (Monster 8, Hunter 9, Neutral 12) pass each other, those of their own layer too.
+            foreach (var a in new[] { MonsterLayer, HunterLayer, NeutralLayer })
+                foreach (var b in new[] { MonsterLayer, HunterLayer, NeutralLayer })
+                    Physics2D.IgnoreLayerCollision(a, b);
 
             SetField(player, "m_SkipIntroOnSpawn", true);
             // The lick effect: an effect that deals nothing, whose clip calls InvokeAction.

@@ -45,12 +45,18 @@ namespace ElroMex.Tests
             return Suspicion.Get(ref buffer, target.Entity).Value;
         }
 
-        // Walks the player right until a guard has it as its target; that guard.
+        // Walks the player right until a guard has it as its target, letting go within 3 of a guard (bodies pass each
+        // other, so it stops short of the guard, not inside it); that guard.
         static Enemy WalkRightUntilAGuardTargetsThePlayer()
         {
             Keyboard.current.Press(Key.D);
             Enemy guard = null;
-            Assert.True(Harness.Until(600, () => (guard = UnityEngine.Object.FindObjectsOfType<Enemy>().FirstOrDefault(e => Has<TargetData>(e))) != null));
+            var enemies = UnityEngine.Object.FindObjectsOfType<Enemy>();
+            Assert.True(Harness.Until(600, () =>
+            {
+                if (enemies.Any(e => math.abs(e.Transform.position.x - PlayerController.Instance.Transform.position.x) < 3f)) Keyboard.current.Release(Key.D);
+                return (guard = enemies.FirstOrDefault(e => Has<TargetData>(e))) != null;
+            }));
             Keyboard.current.Release(Key.D);
             return guard;
         }

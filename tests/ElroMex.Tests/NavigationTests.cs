@@ -273,6 +273,7 @@ namespace ElroMex.Tests
 
             // Once he spots the player and his spotting line ends, he voices the charge, which sends the guards to flank the player.
             var player = PlayerController.Instance;
+            player.Health = player.MaxHealth = 100f; // the footmen reach it and strike: it outlasts their blows until the summons
             var speech = Harness.Field<System.Collections.Generic.Dictionary<FMODAudioEvent.Data.AudioCategory, (int, FMOD.Studio.EventInstance)>>(lieutenant, "m_AudioEvents");
             string Voiced() { speech[FMODAudioEvent.Data.AudioCategory.SPEECH].Item2.getDescription(out var line); line.getPath(out var path); return path; }
             Assert.True(Harness.Until(600, () => em.HasComponent<TargetData>(E(lieutenant))));
@@ -287,6 +288,23 @@ namespace ElroMex.Tests
             Assert.True(Harness.Until(600, () => Voiced() == "event:/NPC/Speech/Captain/Captain_Summon_Emergency"));
             Assert.True(Harness.Until(300, () => Footmen().Length == 3));
             Assert.Equal(19f, Footmen().Except(guards).Single().Transform.position.x, 0);
+        }
+
+        [Fact]
+        public void J31_AfterTheFlankOrderTheFootmenStandOneOnEachSideOfThePlayer()
+        {
+            var lieutenant = Boot(Scenes.LieutenantScene, "Lieutenant");
+            var player = PlayerController.Instance;
+            player.Health = player.MaxHealth = 100f; // it outlasts the footmen's blows until the charge
+            var footmen = UnityEngine.Object.FindObjectsOfType<Enemy>().Where(e => e.Transform.name.StartsWith("Footman")).ToArray();
+            Harness.Press(Key.D, 30); // the player walks right to about x -9 and waits there, the footmen on its right
+            Assert.True(footmen.All(f => f.Transform.position.x > player.Transform.position.x));
+
+            // The charge order (he no longer wants his guards by him) sends them to flank the player: they walk through its
+            // body and the lieutenant's, one to each side.
+            var orders = lieutenant.GetComponent<FootmanLieutenantController>();
+            Assert.True(Harness.Until(900, () => !Harness.Field<bool>(orders, "m_WantGuards")));
+            Assert.True(Harness.Until(600, () => footmen.Any(f => f.Transform.position.x < player.Transform.position.x - 1f) && footmen.Any(f => f.Transform.position.x > player.Transform.position.x + 1f)));
         }
 
         // Boots the level with no pad, then player one's pad, then a second pad for player two.
