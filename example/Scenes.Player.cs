@@ -37,8 +37,9 @@ namespace ElroMex.Example
             Physics2D.IgnoreLayerCollision(17, LayerMask.NameToLayer("Passable_Terrain"));
             Physics2D.IgnoreLayerCollision(17, LayerMask.NameToLayer("Passable_Foreground"));
             // Characters' bodies (Monster 8, Hunter 9, Neutral 12) pass each other, those of their own layer too.
-            foreach (var a in new[] { MonsterLayer, HunterLayer, NeutralLayer })
-                foreach (var b in new[] { MonsterLayer, HunterLayer, NeutralLayer })
+            var characterLayers = new[] { MonsterLayer, HunterLayer, NeutralLayer };
+            foreach (var a in characterLayers)
+                foreach (var b in characterLayers)
                     Physics2D.IgnoreLayerCollision(a, b);
 
             SetField(player, "m_SkipIntroOnSpawn", true);
