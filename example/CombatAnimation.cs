@@ -49,7 +49,7 @@ namespace ElroMex.Example
             if (swinging && s_Fed.Add(attack))
             {
                 var data = character is PlayerController && state == Character.State.BasicComboAttack1 ? Swing : Blow;
-                float reach = state == Character.State.HeavyAttack0 ? 2.5f : 1.5f;
+                float reach = state == Character.State.HeavyAttack0 ? 2.75f : 1.5f;
                 attack.Feed(new Vector2(reach, 1.5f), new Vector2(character.Facing.Value * (reach / 2f + 0.25f), 1.25f), Scenes.AttackBox, ++s_Swing, HitboxManager.HitboxType.HURT, data);
                 Debug.Log("[frame " + Time.frameCount + "] " + character.Transform.name + ": attack box fed");
             }

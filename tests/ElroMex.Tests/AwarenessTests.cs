@@ -421,6 +421,35 @@ namespace ElroMex.Tests
         }
 
         [Fact]
+        public void J26_TheRearRankGuardsHeavySwungFromItsStanceLands()
+        {
+            Harness.Boot(8);
+            var player = PlayerController.Instance;
+            player.Health = player.MaxHealth = 1000f; // it outlasts both guards' blows
+            Walk(Key.D, 2f);
+            var front = Guard("Guard");
+            var rear = Guard("Sentry");
+
+            // Ranked on the player's side, the rear guard starts a heavy from its stance (2.5 plus the player's size).
+            Func<Enemy, bool> heavy = g => g.CurrentAnimatorStateID() == Character.State.HeavyAttack0;
+            Func<float> distance = () => math.abs(rear.Transform.position.x - player.Transform.position.x);
+            bool swinging = true;
+            Assert.True(Harness.Until(900, () =>
+            {
+                bool starts = heavy(rear) && !swinging;
+                swinging = heavy(rear);
+                return starts && Get<RankData>(rear).row == 1 && distance() < 3.55f;
+            }));
+            Assert.Equal(0, Get<RankData>(front).row);
+            Assert.True(distance() > 3.3f, "swung from " + distance());
+            // It lands: the player's health falls while the rear guard's attack box, not the front guard's, is live.
+            float health = player.Health;
+            Assert.True(Harness.Until(60, () => !heavy(rear) || player.Health < health));
+            Func<Enemy, bool> striking = g => g.GetComponent<HitboxManager>().Hitboxes[ElroMex.Example.Scenes.AttackBox].Collider.enabled;
+            Assert.True(striking(rear) && !striking(front), "the rear guard's heavy lands, the front guard standing by");
+        }
+
+        [Fact]
         public void J26_TheHuntressTakesUpHerCrossbowAndShootsFromAfar()
         {
             Harness.Boot(8);
