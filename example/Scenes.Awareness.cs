@@ -17,7 +17,7 @@ namespace ElroMex.Example
             SetField(ArmGuard(guard), "m_DontGreet", true);
             guard.gameObject.AddComponent<AlarmBellUserComponent>();
 
-            var sentry = NewGuard("Sentry", 12f, new PatrolData(new float2(12f, 0f), 0f, -1f));
+            var sentry = NewGuard("Sentry", 12f, new PatrolData(new float2(12f, 1f), 0f, -1f));
 
             var area = new GameObject("RestrictedArea").AddComponent<RestrictedArea>();
             area.transform.position = new Vector3(13.5f, 2f, 0f);
@@ -40,7 +40,7 @@ namespace ElroMex.Example
         // A huntress as her prefab holds her: a guard with a sword and a crossbow loadout and her combat controller.
         public static Enemy NewHuntress(float x)
         {
-            var huntress = NewGuard("Huntress", x, new PatrolData(new float2(x, 0f), 0f, -1f));
+            var huntress = NewGuard("Huntress", x, new PatrolData(new float2(x, 1f), 0f, -1f));
             SetField(huntress, "m_Loadouts", new[] { NewLoadout("Huntress_Sword", false), NewLoadout("Huntress_Crossbow", false) });
             var controller = huntress.gameObject.AddComponent<ElroMex.AI.HuntressCombatController>();
             SetField(controller, "m_SwordAbilities", new AbilityData[0]);

@@ -48,7 +48,7 @@ namespace ElroMex.Example
             gateScript.closeDoor = "event:/SFX/Gate_Close";
 
             var exit = new GameObject("WarpExit").transform;
-            exit.position = new Vector3(17.5f, 0f, 0f);
+            exit.position = new Vector3(17.5f, 1f, 0f);
             var warp = NewInteractable<WarpDoor>("WarpDoor", -4f);
             SetField(warp, "m_Label", "Enter");
             SetField(warp, "m_MaxOccupants", 1);
@@ -108,7 +108,7 @@ namespace ElroMex.Example
         static Spawner NewSpawner(string name, float x)
         {
             var spawner = new GameObject(name).AddComponent<Spawner>();
-            spawner.transform.position = new Vector3(x, 0f, 0f);
+            spawner.transform.position = new Vector3(x, 1f, 0f);
             return spawner;
         }
 

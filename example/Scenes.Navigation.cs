@@ -63,7 +63,7 @@ namespace ElroMex.Example
         {
             var lieutenant = NewCharacter<Enemy>("Lieutenant", new Vector2(x, 0f), HunterLayer, TEAM.HUNTER, CharacterID.GUARD, new Type[0], NewLoadout("Lieutenant", false));
             SetField(lieutenant.gameObject.AddComponent<SimpleLineOfSightComponent>(), "m_SerializedData", new SimpleLineOfSightData { angle = 180f, distance = 10f });
-            var footman = EngineLoop.BuildPrefab(() => NewGuard("Footman", 0f, new PatrolData(new Unity.Mathematics.float2(0f, 0f), 0f, 1f)).transform.parent.gameObject);
+            var footman = EngineLoop.BuildPrefab(() => NewGuard("Footman", 0f, new PatrolData(new Unity.Mathematics.float2(0f, 1f), 0f, 1f)).transform.parent.gameObject);
             var controller = lieutenant.gameObject.AddComponent<FootmanLieutenantController>();
             SetField(controller, "m_NumGuards", 2);
             SetField(controller, "m_FootmanShield", footman);

@@ -230,7 +230,7 @@ namespace ElroMex.Tests
             {
                 float gx = guard.Transform.position.x, ahead = math.sign(player.Transform.position.x - gx) * 13f;
                 if (math.abs(player.Transform.position.x - gx) < 9f)
-                    player.Transform.position = new Vector3(math.abs(gx + ahead) > 19f ? gx - ahead : gx + ahead, 0f, 0f);
+                    player.Transform.position = new Vector3(math.abs(gx + ahead) > 19f ? gx - ahead : gx + ahead, 1f, 0f);
                 // A call-out marks where the target is (a sighting marks where the guard stood).
                 call = Harness.All<SoundNotification>().FirstOrDefault(s => s.Owner != Entity.Null && math.abs(s.LastKnownLocation.Position.x - player.Transform.position.x) < 1f);
                 return call.Owner != Entity.Null;
@@ -260,11 +260,11 @@ namespace ElroMex.Tests
                 var player = PlayerController.Instance;
                 // The cast plays the vanish clip, whose event turns the player invisible halfway (30 frames); it walks up unseen
                 // and is put on the raised platform (x -5.5..1.5, top 4), from where the guard below sees it (a line from its
-                // feet to the guard's).
+                // root to the guard's, each 1 above the feet).
                 Harness.Press(Key.Digit3, 1, settle: 31);
                 Assert.True(player.IsInvisible);
                 Walk(Key.D, 0f);
-                player.Transform.position = new Vector3(-0.25f, 4f, 0f);
+                player.Transform.position = new Vector3(-0.25f, 5f, 0f);
 
                 // Each vanish the guard sees costs it 20 morale, scaled by its bravery (0.6): 16, less what
                 // the two guards' auras give back meanwhile (4 a second). Unseen ones cost nothing.
@@ -378,7 +378,7 @@ namespace ElroMex.Tests
             var guard = Guard("Guard");
             Harness.Frames(2);
             // Thrown onto the ledge (x -11..-7, top 5).
-            guard.Transform.position = new Vector3(-9f, 5f, 0f);
+            guard.Transform.position = new Vector3(-9f, 6f, 0f);
             Assert.True(Harness.Until(120, () => Has<Objective>(guard)));
             var back = Get<Objective>(guard);
             Assert.True(back.Type.HasFlag(OBJECTIVETYPE.GOTO));
@@ -417,7 +417,7 @@ namespace ElroMex.Tests
             // Its footing steps toward its lane while it keeps standing on the floor.
             Assert.True(Harness.Until(60, () => nearer[0].Footing > 0f));
             Harness.Frames(60);
-            Assert.True(nearer[0].Transform.position.y > -0.01f && nearer[0].Health > 0f);
+            Assert.True(nearer[0].Transform.position.y > 0.99f && nearer[0].Health > 0f);
         }
 
         [Fact]

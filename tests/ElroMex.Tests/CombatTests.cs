@@ -117,7 +117,7 @@ namespace ElroMex.Tests
             up.force = new Vector2(1200f, 1200f);
             up.direction = new Vector2Pair { x = Vector2.up, y = Vector2.up };
             Strike(Player, guard, up);
-            Assert.True(Harness.Until(30, () => guard.Transform.position.y > 0.5f));
+            Assert.True(Harness.Until(30, () => guard.Transform.position.y > 1.5f));
             guard.Animator.Play(Character.State.KnockbackLoop);   // where the knockback trigger leads
             var down = up;
             down.direction = new Vector2Pair { x = Vector2.down, y = Vector2.down };

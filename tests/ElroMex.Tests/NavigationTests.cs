@@ -91,7 +91,7 @@ namespace ElroMex.Tests
         public void J28_GuardOnTheLedgeDropsToTheGroundThroughTravelAndEntryData()
         {
             var guard = Boot();
-            guard.Transform.position = new Vector3(-13f, 5f, 0f);
+            guard.Transform.position = new Vector3(-13f, 6f, 0f);
             Harness.Frames(3);
             Assert.Equal(new Location(1, 2), em.GetComponentData<Location>(E(guard)));
 
@@ -106,14 +106,14 @@ namespace ElroMex.Tests
             Assert.True(Harness.Until(240, () => !em.HasComponent<EntryData>(E(guard)) && em.GetComponentData<Location>(E(guard)).platformId == 0));
             Assert.True(Harness.Until(240, () => !em.HasComponent<Objective>(E(guard))));
             Harness.Frames(60);
-            Assert.Equal(0f, guard.Transform.position.y, 1);
+            Assert.Equal(1f, guard.Transform.position.y, 1);
         }
 
         [Fact]
         public void J28_GuardBelowTheLedgeWalksToTheLinkAndJumps()
         {
             var guard = Boot();
-            guard.Transform.position = new Vector3(-4f, 0f, 0f);
+            guard.Transform.position = new Vector3(-4f, 1f, 0f);
             Harness.Frames(2);
             em.AddComponentData(E(guard), Objective.GoTo(new float2(-13f, 5f), At(-13f, 5f)));
 
@@ -124,9 +124,9 @@ namespace ElroMex.Tests
             Assert.Equal(-7f, guard.Transform.position.x, 0);
             Assert.True(guard.JumpVector.x < 0f && guard.JumpVector.y >= 0.3f);
             // The jump clip's event throws it up and over: it leaves the ground and lands on the ledge (top y 5).
-            Assert.True(Harness.Until(60, () => guard.Transform.position.y > 1f));
+            Assert.True(Harness.Until(60, () => guard.Transform.position.y > 2f));
             Assert.True(Harness.Until(240, () => guard.Grounded && em.GetComponentData<Location>(E(guard)).platformId == 1));
-            Assert.Equal(5f, guard.Transform.position.y, 1);
+            Assert.Equal(6f, guard.Transform.position.y, 1);
         }
 
         [Fact]
@@ -183,7 +183,7 @@ namespace ElroMex.Tests
             foreach (var s in scents) Assert.Equal(E(player), em.GetComponentData<Scent>(s).Owner);
             Assert.Equal(INPUTFLAG.ABILITY1, em.GetComponentData<ScentTracker>(E(guard)).Input);
 
-            guard.Transform.position = new Vector3(-7f, 0f, 0f);
+            guard.Transform.position = new Vector3(-7f, 1f, 0f);
             Assert.True(Harness.Until(20, () => em.HasComponent<Objective>(E(guard))));
             Assert.Equal(OBJECTIVEISSUER.SCENT_TRACKER, em.GetComponentData<Objective>(E(guard)).Issuer);
             Assert.True(Harness.Until(80, () => em.HasComponent<Accuse>(E(guard))));
@@ -229,7 +229,7 @@ namespace ElroMex.Tests
         {
             var guard = Boot();
             em.RemoveComponent<PatrolData>(E(guard));
-            guard.Transform.position = new Vector3(18.5f, 0f, 0f);
+            guard.Transform.position = new Vector3(18.5f, 1f, 0f);
             guard.FlipX = false;
             em.SetComponentData(E(guard), new JoystickData());
             Assert.True(Harness.Until(70, () => em.GetComponentData<JoystickData>(E(guard)).Value.x == -1f));
@@ -305,6 +305,79 @@ namespace ElroMex.Tests
             var orders = lieutenant.GetComponent<FootmanLieutenantController>();
             Assert.True(Harness.Until(900, () => !Harness.Field<bool>(orders, "m_WantGuards")));
             Assert.True(Harness.Until(600, () => footmen.Any(f => f.Transform.position.x < player.Transform.position.x - 1f) && footmen.Any(f => f.Transform.position.x > player.Transform.position.x + 1f)));
+        }
+
+        // A commander as a boss scene holds him, placed in the level (at x, his post facing `direction`): a guard with
+        // the commander's orders, his two rallies, three archers and two halberdiers (guard prefabs) that come from the
+        // level's spawners, and the archers' post behind him.
+        Enemy BootCommander(int scene, float x, float direction)
+        {
+            Boot(scene);
+            Enemy commander = null;
+            GameObject Squad(string name) => EngineLoop.BuildPrefab(() => Scenes.NewGuard(name, 0f, new PatrolData(new float2(0f, 1f), 0f, 1f)).transform.parent.gameObject);
+            AbilityData Rally(string name) { var rally = ScriptableObject.CreateInstance<AbilityData>(); rally.name = rally.DisplayName = name; rally.Animation = new AnimationClip { name = name }; return rally; }
+            EngineLoop.Build(() =>
+            {
+                commander = Scenes.NewGuard("Commander", x, new PatrolData(new float2(x, 1f), 0f, direction));
+                var post = new GameObject("ArcherPost").transform;
+                post.position = new Vector3(x - 3f * direction, 1f, 0f);
+                var orders = commander.gameObject.AddComponent<CommanderController>();
+                foreach (var (field, value) in new (string, object)[] { ("m_Archer", Squad("Archer")), ("m_NumArchers", 3), ("m_Halberdier", Squad("Halberdier")), ("m_NumHalberdiers", 2),
+                    ("m_ArcherPost", post), ("m_Rally1", Rally("Commander_Rally1")), ("m_Rally2", Rally("Commander_Rally2")), ("m_SpawnLocations", UnityEngine.Object.FindObjectsOfType<Spawner>()) })
+                    Scenes.SetField(orders, field, value);
+            });
+            PlayerController.Instance.Health = PlayerController.Instance.MaxHealth = 1000f; // it outlasts the blows
+            return commander;
+        }
+
+        [Fact]
+        public void J31_CommanderInALaneBelowZeroKeepsThePlayerAsHisTargetAndOrdersTheArchersVolley()
+        {
+            var commander = BootCommander(Scenes.LieutenantScene, 2f, -1f);
+            // He stands in a lane below 0, as the third row of the ranks on a target (-1.2) puts him.
+            em.AddComponentData(E(commander), new OverrideData { Type = OVERRIDETYPE.FOOTING, Footing = -1.2f });
+            var speech = Harness.Field<System.Collections.Generic.Dictionary<FMODAudioEvent.Data.AudioCategory, (int, FMOD.Studio.EventInstance)>>(commander, "m_AudioEvents");
+            var heard = new System.Collections.Generic.HashSet<string>();
+            bool Heard(string line)
+            {
+                if (speech.TryGetValue(FMODAudioEvent.Data.AudioCategory.SPEECH, out var voice)) { voice.Item2.getDescription(out var description); description.getPath(out var path); heard.Add(path); }
+                return heard.Contains(line);
+            }
+
+            // The player walks right into his view. He keeps it as his target, and his place on the grid, for 5 s.
+            Harness.Press(Key.D, 60);
+            Assert.True(Harness.Until(300, () => em.HasComponent<TargetData>(E(commander))));
+            for (int i = 0; i < 300; i++)
+            {
+                Harness.Frames(1);
+                Heard(null);
+                Assert.True(em.HasComponent<TargetData>(E(commander)), "target lost at frame " + Time.frameCount);
+                Assert.True(em.GetComponentData<Location>(E(commander)).platformId >= 0, "off the grid at frame " + Time.frameCount + ", y " + commander.Transform.position.y);
+            }
+            Assert.True(commander.Footing < -1f);
+            // He calls the archers and orders their volley.
+            Assert.True(Harness.Until(600, () => Heard("event:/NPC/Speech/Captain/Captain_Order_Attack")));
+            Assert.Contains("event:/NPC/Speech/Captain/Captain_Call_Archers", heard);
+        }
+
+        [Fact]
+        public void J31_BraceSoldiersTurnsAShufflingHalberdierFacingAwayTowardThePlayerAndNotTheCommander()
+        {
+            // Facing right at his post, he takes the player (x -12, unseen) to stand on his right: his halberdiers take
+            // their places on his right (x 6 and 6.2) and shuffle there.
+            var commander = BootCommander(Scenes.GameScene, 2f, 1f);
+            Enemy[] Halberdiers() => UnityEngine.Object.FindObjectsOfType<Enemy>().Where(e => e.Transform.name.StartsWith("Halberdier")).ToArray();
+            Assert.True(Harness.Until(900, () => Halberdiers().Length == 2 && Halberdiers().All(h => h.Shuffle && math.abs(h.Transform.position.x - 6.1f) < 0.5f)));
+            em.RemoveComponent<PatrolData>(E(commander));   // his post no longer turns him
+            Assert.Equal(1, commander.Facing.Value);
+
+            // One faces away from the player: it is turned toward it, and the commander keeps his facing.
+            var halberdier = Halberdiers()[0];
+            halberdier.FlipX = false;
+            Assert.Equal(1, halberdier.Facing.Value);
+            Harness.Frames(10);
+            Assert.Equal(1, commander.Facing.Value);
+            Assert.Equal(-1, halberdier.Facing.Value);
         }
 
         // Boots the level with no pad, then player one's pad, then a second pad for player two.

@@ -110,7 +110,7 @@ namespace ElroMex.Tests
             Keyboard.current.Release(Key.Space);
             Harness.Frames(60);
             Assert.True(player.Grounded);
-            Assert.Equal(4f, player.Transform.position.y, 1);     // landed on top of the platform
+            Assert.Equal(5f, player.Transform.position.y, 1);     // landed on top of the platform
             Assert.Equal(LayerMask.NameToLayer("Monster"), body.gameObject.layer);
         }
 
@@ -157,7 +157,7 @@ namespace ElroMex.Tests
             // The level's ledge block: jumping up beside it, the body catches its top and hangs there.
             Assert.True(Harness.Until(30, () => !player.Grounded) && Harness.Until(120, () => player.Grounded));   // the jump off the ladder lands first
             var ledge = GameObject.Find("Ledge").GetComponent<Collider2D>().bounds;
-            player.Transform.position = new Vector3(ledge.min.x - 0.5f, 0f, 0f);
+            player.Transform.position = new Vector3(ledge.min.x - 0.5f, 1f, 0f);
             Harness.Press(Key.D, 2);
             Harness.Frames(120);   // no catch within two seconds of the last ledge break
             Harness.Press(Key.Space, 1, settle: 1);
@@ -365,7 +365,7 @@ namespace ElroMex.Tests
         public void J08_AnAiFightersPresetsTakeTheNextSlotsAndTheReadyPresetFires()
         {
             BootLevel();
-            var fighter = UnityEngine.Object.Instantiate(Scenes.NewPresetFighterPrefab(), new Vector3(-16f, 0f, 0f), Quaternion.identity).GetComponent<Character>();
+            var fighter = UnityEngine.Object.Instantiate(Scenes.NewPresetFighterPrefab(), new Vector3(-16f, 1f, 0f), Quaternion.identity).GetComponent<Character>();
             Harness.Frames(1);
             float start = Time.time;
             Assert.Equal(new[] { "Fighter_Pounce", "Fighter_Taunt", "Fighter_Special" }, fighter.Abilities.Select(a => a.Animation.name));
@@ -655,7 +655,7 @@ namespace ElroMex.Tests
             Harness.Frames(31);
             Keyboard.current.Release(Key.Space);
             Harness.Frames(60);
-            Assert.Equal(4f, player.Transform.position.y, 1);
+            Assert.Equal(5f, player.Transform.position.y, 1);
             Keyboard.current.Press(Key.A);
             Assert.True(Harness.Until(120, () => player.CurrentInteractable == (object)creature.GetComponent<Character>()));
             Keyboard.current.Release(Key.A);
@@ -699,7 +699,7 @@ namespace ElroMex.Tests
             var player = Player;
             var corpses = new Character[] { Guard, UnityEngine.Object.FindObjectsOfType<Enemy>().First(e => e.transform.parent.name == "Sentry") };
             foreach (var corpse in corpses) corpse.OnHitReceived(9999f, 0f, Vector2.zero, player);
-            player.Transform.position = new Vector3(9f, 0f, 0f);    // between the two, within 5 units of each
+            player.Transform.position = new Vector3(9f, 1f, 0f);    // between the two, within 5 units of each
             Harness.Frames(60);                                     // the bodies come to rest
 
             Harness.Press(Key.Digit2, 1, settle: 1);                // a cast: its clip's events spend energy once

@@ -175,8 +175,8 @@ namespace ElroMex
                         {
                             if (!facing && character.Shuffle)
                             {
-                                m_AI.JoystickInput = new float2(character.Facing.Value * -1f);
-                                m_AI.UpdateDirection();
+                                character.JoystickInput = new float2(character.Facing.Value * -1f);
+                                character.UpdateDirection();
                             }
                             character.CanBlock = false;
                             character.IsGuarding = false;
