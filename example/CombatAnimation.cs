@@ -40,7 +40,7 @@ namespace ElroMex.Example
                 Debug.Log("[frame " + Time.frameCount + "] " + character.Transform.name + ": health " + health + " -> " + character.Health);
             s_Health[character] = character.Health;
             if (character.Health > 0f && !body.Collider.enabled)
-                body.Feed(new Vector2(1f, 2.5f), new Vector2(0f, 1.25f), Scenes.BodyBox, 1, HitboxManager.HitboxType.TRIGGER, default);
+                body.Feed(new Vector2(1f, 2.5f), new Vector2(0f, 0.25f), Scenes.BodyBox, 1, HitboxManager.HitboxType.TRIGGER, default);
 
             var attack = manager.Hitboxes[Scenes.AttackBox];
             int state = character.CurrentAnimatorStateID();
@@ -50,7 +50,7 @@ namespace ElroMex.Example
             {
                 var data = character is PlayerController && state == Character.State.BasicComboAttack1 ? Swing : Blow;
                 float reach = state == Character.State.HeavyAttack0 ? 2.75f : 1.5f;
-                attack.Feed(new Vector2(reach, 1.5f), new Vector2(character.Facing.Value * (reach / 2f + 0.25f), 1.25f), Scenes.AttackBox, ++s_Swing, HitboxManager.HitboxType.HURT, data);
+                attack.Feed(new Vector2(reach, 1.5f), new Vector2(character.Facing.Value * (reach / 2f + 0.25f), 0.25f), Scenes.AttackBox, ++s_Swing, HitboxManager.HitboxType.HURT, data);
                 Debug.Log("[frame " + Time.frameCount + "] " + character.Transform.name + ": attack box fed");
             }
             else if (!swinging && s_Fed.Remove(attack))
