@@ -29,6 +29,16 @@ namespace ElroMex.Tests
 
         static Entity E(Character c) { c.GetEntity(out var e, out _); return e; }
 
+        // The path of the speech line a character voiced last, or null before its first.
+        static string Voiced(Character speaker)
+        {
+            var speech = Harness.Field<System.Collections.Generic.Dictionary<FMODAudioEvent.Data.AudioCategory, (int, FMOD.Studio.EventInstance)>>(speaker, "m_AudioEvents");
+            if (!speech.TryGetValue(FMODAudioEvent.Data.AudioCategory.SPEECH, out var voice)) return null;
+            voice.Item2.getDescription(out var line);
+            line.getPath(out var path);
+            return path;
+        }
+
         static Location At(float x, float y) => NavigationDataGenerator.instance.GetLocation(new float2(x, y), Location.Null);
 
         [Fact]
@@ -274,10 +284,8 @@ namespace ElroMex.Tests
             // Once he spots the player and his spotting line ends, he voices the charge, which sends the guards to flank the player.
             var player = PlayerController.Instance;
             player.Health = player.MaxHealth = 100f; // the footmen reach it and strike: it outlasts their blows until the summons
-            var speech = Harness.Field<System.Collections.Generic.Dictionary<FMODAudioEvent.Data.AudioCategory, (int, FMOD.Studio.EventInstance)>>(lieutenant, "m_AudioEvents");
-            string Voiced() { speech[FMODAudioEvent.Data.AudioCategory.SPEECH].Item2.getDescription(out var line); line.getPath(out var path); return path; }
             Assert.True(Harness.Until(600, () => em.HasComponent<TargetData>(E(lieutenant))));
-            Assert.True(Harness.Until(600, () => Voiced() == "event:/NPC/Speech/Captain/Captain_Order_Charge"));
+            Assert.True(Harness.Until(600, () => Voiced(lieutenant) == "event:/NPC/Speech/Captain/Captain_Order_Charge"));
             Assert.True(Harness.Until(600, () => guards.All(g => math.abs(em.GetComponentData<Objective>(E(g)).Position.x - player.Transform.position.x) < 4f)));
             var sides = guards.Select(g => math.sign(em.GetComponentData<Objective>(E(g)).Position.x - player.Transform.position.x)).ToArray();
             Assert.Contains(-1f, sides);
@@ -285,7 +293,7 @@ namespace ElroMex.Tests
 
             // Losing a guard, he voices the summons and a replacement comes from the spawner out of view (x 19).
             guards[0].OnHitReceived(9999f, 0f, Vector2.zero, player);
-            Assert.True(Harness.Until(600, () => Voiced() == "event:/NPC/Speech/Captain/Captain_Summon_Emergency"));
+            Assert.True(Harness.Until(600, () => Voiced(lieutenant) == "event:/NPC/Speech/Captain/Captain_Summon_Emergency"));
             Assert.True(Harness.Until(300, () => Footmen().Length == 3));
             Assert.Equal(19f, Footmen().Except(guards).Single().Transform.position.x, 0);
         }
@@ -315,7 +323,6 @@ namespace ElroMex.Tests
             Boot(scene);
             Enemy commander = null;
             GameObject Squad(string name) => EngineLoop.BuildPrefab(() => Scenes.NewGuard(name, 0f, new PatrolData(new float2(0f, 1f), 0f, 1f)).transform.parent.gameObject);
-            AbilityData Rally(string name) { var rally = ScriptableObject.CreateInstance<AbilityData>(); rally.name = rally.DisplayName = name; rally.Animation = new AnimationClip { name = name }; return rally; }
             EngineLoop.Build(() =>
             {
                 commander = Scenes.NewGuard("Commander", x, new PatrolData(new float2(x, 1f), 0f, direction));
@@ -323,7 +330,7 @@ namespace ElroMex.Tests
                 post.position = new Vector3(x - 3f * direction, 1f, 0f);
                 var orders = commander.gameObject.AddComponent<CommanderController>();
                 foreach (var (field, value) in new (string, object)[] { ("m_Archer", Squad("Archer")), ("m_NumArchers", 3), ("m_Halberdier", Squad("Halberdier")), ("m_NumHalberdiers", 2),
-                    ("m_ArcherPost", post), ("m_Rally1", Rally("Commander_Rally1")), ("m_Rally2", Rally("Commander_Rally2")), ("m_SpawnLocations", UnityEngine.Object.FindObjectsOfType<Spawner>()) })
+                    ("m_ArcherPost", post), ("m_Rally1", Scenes.NewAbility("Commander_Rally1", "Commander_Rally1")), ("m_Rally2", Scenes.NewAbility("Commander_Rally2", "Commander_Rally2")), ("m_SpawnLocations", UnityEngine.Object.FindObjectsOfType<Spawner>()) })
                     Scenes.SetField(orders, field, value);
             });
             PlayerController.Instance.Health = PlayerController.Instance.MaxHealth = 1000f; // it outlasts the blows
@@ -336,11 +343,10 @@ namespace ElroMex.Tests
             var commander = BootCommander(Scenes.LieutenantScene, 2f, -1f);
             // He stands in a lane below 0, as the third row of the ranks on a target (-1.2) puts him.
             em.AddComponentData(E(commander), new OverrideData { Type = OVERRIDETYPE.FOOTING, Footing = -1.2f });
-            var speech = Harness.Field<System.Collections.Generic.Dictionary<FMODAudioEvent.Data.AudioCategory, (int, FMOD.Studio.EventInstance)>>(commander, "m_AudioEvents");
             var heard = new System.Collections.Generic.HashSet<string>();
             bool Heard(string line)
             {
-                if (speech.TryGetValue(FMODAudioEvent.Data.AudioCategory.SPEECH, out var voice)) { voice.Item2.getDescription(out var description); description.getPath(out var path); heard.Add(path); }
+                heard.Add(Voiced(commander));
                 return heard.Contains(line);
             }
 
