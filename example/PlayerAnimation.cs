@@ -8,11 +8,12 @@ namespace ElroMex.Example
     // The Unity player's animation system for every character in the scene, as far as the example's input needs it:
     // the stand-in Animator has no transitions and fires no animation events, so this takes the transitions the
     // triggers lead to from a ready state (jump, attack, heavy attack, loadout, an ability's special), idle/run, the
-    // fall, the landing and the ledge catch, and the end of a state that does not loop, played through or in reverse
-    // back past its start (back to Idle); and it calls the animation events the clips carry: the jump clip's
-    // EVENT_JUMP at its start, and the events of the table below as the playing clip passes their time. The monster
-    // plays the Outro of its sub-state machine (the morph clip in reverse). Then the hitbox frames (CombatAnimation),
-    // and a log line when an alarm bell rings. Run after every frame.
+    // fall, the landing, the ledge catch and, with upaction, the ledge climb (moving the body as the clip would), and
+    // the end of a state that does not loop, played through or in reverse back past its start (back to Idle); and it
+    // calls the animation events the clips carry: the jump clip's EVENT_JUMP at its start, and the events of the table
+    // below as the playing clip passes their time. The monster plays the Outro of its sub-state machine (the morph
+    // clip in reverse). Then the hitbox frames (CombatAnimation), and a log line when an alarm bell rings. Run after
+    // every frame.
     static class PlayerAnimation
     {
         static readonly int[] Looping = { State.Idle, State.Run, State.RunTransition, State.Shuffle, State.JumpIdle, State.GuardIdle, State.GuardWalk, State.LedgeCatch, State.KnockbackLoop };
@@ -21,6 +22,7 @@ namespace ElroMex.Example
         {
             ("Outro", "EVENT_TRANSFORM_HUD", 0.5f),         // the morph clip's HUD event, halfway through
             ("Prisoner_Vanish", "EVENT_GO_INVISIBLE", 0.5f),
+            ("Ledge Climb", "EVENT_LEDGE_CLIMB", 0.9f),     // lets go of the ledge once the body is over it
         };
         static readonly HashSet<(Character, int)> s_Fired = new HashSet<(Character, int)>();
         static float s_Rang = MoraleSystem.m_LastAlarmSounded;
@@ -50,8 +52,13 @@ namespace ElroMex.Example
             string name = "[frame " + Time.frameCount + "] " + character.Transform.name + ": ";
             int special = System.Array.FindIndex(Trigger.Specials, animator.GetBool);
 
-            if (ledge && state != State.LedgeCatch)
+            if (ledge && state != State.LedgeCatch && state != State.LedgeClimb)
                 animator.Play(State.LedgeCatch);
+            else if (ledge && state == State.LedgeCatch && animator.GetBool(Character.Property.Boolean.UpAction))
+            {
+                animator.Play(State.LedgeClimb);
+                Debug.Log(name + "Ledge Climb");
+            }
             else if (ready && Take(animator, Trigger.Jump))
             {
                 animator.Play(State.JumpStart);
@@ -84,6 +91,8 @@ namespace ElroMex.Example
             else if ((state == State.JumpIdle && grounded) || (state == State.LedgeCatch && !ledge)
                 || (state != 0 && (time >= 1f || back) && System.Array.IndexOf(Looping, state) < 0))
                 animator.Play(State.Idle);
+            else if (state == State.LedgeClimb)   // the clip's motion: up 1.2 over its first half, then 1.5 onto the ledge
+                character.Transform.position += (Vector3)(time < 0.5f ? new Vector2(0f, 2.4f) : new Vector2(character.Facing.Value * 3f, 0f)) * Time.deltaTime / info.length;
             else if (ready)
                 animator.Play(animator.GetFloat(Character.Property.Float.VelocityX) > 0f ? State.Run : State.Idle);
             Fire(character, name);

@@ -157,20 +157,29 @@ namespace ElroMex.Tests
             // The level's ledge block: jumping up beside it, the body catches its top and hangs there.
             Assert.True(Harness.Until(30, () => !player.Grounded) && Harness.Until(120, () => player.Grounded));   // the jump off the ladder lands first
             var ledge = GameObject.Find("Ledge").GetComponent<Collider2D>().bounds;
-            player.Transform.position = new Vector3(ledge.min.x - 0.5f, 1f, 0f);
-            Harness.Press(Key.D, 2);
+            player.Transform.position = new Vector3(ledge.min.x - 1.5f, 1f, 0f);
             Harness.Frames(120);   // no catch within two seconds of the last ledge break
+            Keyboard.current.Press(Key.D);
             Harness.Press(Key.Space, 1, settle: 1);
-            for (int i = 0; i < 60 && !player.LedgeCaught; i++) Harness.Frames(1);
-            Assert.True(player.LedgeCaught);
-            Assert.True(player.Animator.GetBool(Character.Property.Boolean.Ledge));
+            Assert.True(Harness.Until(60, () => player.Transform.position.y > 3f));   // leaping at the block, then let go
+            Keyboard.current.Release(Key.D);
+            Assert.True(Harness.Until(60, () => player.LedgeCaught));
+            Harness.Frames(20);                                     // snatched to the ledge's top corner, hanging there
+            Assert.True(player.LedgeCaught && player.Animator.GetBool(Character.Property.Boolean.Ledge));
             Assert.Equal(0f, body.gravityScale);
             Assert.Equal(Vector2.zero, body.velocity);
-            Harness.Frames(20);                                     // snatched to the ledge's top corner
             Assert.InRange(player.Transform.position.y, ledge.max.y - 0.3f, ledge.max.y + 0.05f);
             Assert.InRange(player.Transform.position.x, ledge.min.x - 1f, ledge.min.x + 0.5f);
-            AnimationEvent(player, "EVENT_LEDGE_CLIMB");
-            Assert.False(player.LedgeCaught || player.Animator.GetBool(Character.Property.Boolean.Ledge));
+
+            // Holding the climb direction plays Ledge Climb: its motion carries the body over the corner and its
+            // event lets go of the ledge, so the player stands on top.
+            Keyboard.current.Press(Key.D);
+            Assert.True(Harness.Until(5, () => player.CurrentAnimatorStateID() == State.LedgeClimb));
+            Assert.True(Harness.Until(90, () => player.CurrentAnimatorStateID() != State.LedgeClimb));
+            Keyboard.current.Release(Key.D);
+            Assert.True(player.Grounded && !player.LedgeCaught);
+            Assert.Equal(ledge.max.y + 1f, player.Transform.position.y, 0.1f);
+            Assert.True(player.Transform.position.x > ledge.min.x);
         }
 
         [Fact]
