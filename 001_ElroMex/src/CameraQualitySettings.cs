@@ -42,7 +42,7 @@ public class CameraQualitySettings : MonoBehaviour
                 }
             }
 
-            Shader.DisableKeyword("PACK_DATA_ON");
+            Shader.EnableKeyword("PACK_DATA_ON");
         }
     }
 }

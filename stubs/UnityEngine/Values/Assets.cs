@@ -21,6 +21,7 @@ namespace UnityEngine
             }
         }
 
+        public static void EnableKeyword(string keyword) => s_Keywords.Add(keyword);
         public static void DisableKeyword(string keyword) => s_Keywords.Remove(keyword);
     }
 
