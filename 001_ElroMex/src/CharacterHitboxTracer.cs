@@ -42,6 +42,7 @@ public class CharacterHitboxTracer : MonoBehaviour
 			if (pair.Value.Renderer != null)
 				Destroy(pair.Value.Renderer.gameObject);
 		}
+		m_TrackedHitboxes.Clear();
 	}
 
 	private void FixedUpdate()
