@@ -315,7 +315,7 @@ namespace ElroMex.AI
                 m_Character.UpdateEntityData(new Objective{Distance = 20, Duration = 1, Location = targetLocation, Position = (Vector2) Player.Transform.position, Type = OBJECTIVETYPE.GOTO | OBJECTIVETYPE.WAIT_FOR_DURATION | OBJECTIVETYPE.RUN | OBJECTIVETYPE.SEARCH_AREA});
             }
             
-            if (!targeting)
+            if (!targeting || !manager.Exists(target.Value))
             {
                 LastSeenPlayer += Time.deltaTime * 5f;
                 return;
