@@ -383,15 +383,13 @@ namespace ElroMex {
 						// must not be kept beyond it.
 						if (!m_TargetSurroundings.TryGetValue(targetEnt, out var targetSurroundings))
 						{
-							NavigationSystem.instance.SeekPlatform(targetLocation, facing.Value, 15f, out visibleTarget, true, true, Allocator.Persistent);
-							NavigationSystem.instance.SeekPlatform(targetLocation, -facing.Value, 15f, out invisibleTarget, true, true, Allocator.Persistent);
-							m_TargetSurroundings[targetEnt] = (invisibleTarget, visibleTarget);
+							NavigationSystem.instance.SeekPlatform(targetLocation, 1, 15f, out var rightTarget, true, true, Allocator.Persistent);
+							NavigationSystem.instance.SeekPlatform(targetLocation, -1, 15f, out var leftTarget, true, true, Allocator.Persistent);
+							targetSurroundings = (leftTarget, rightTarget);
+							m_TargetSurroundings[targetEnt] = targetSurroundings;
 						}
-						else
-						{
-							invisibleTarget = targetSurroundings.Item1;
-							visibleTarget = targetSurroundings.Item2;
-						}
+						invisibleTarget = facing.Value < 0 ? targetSurroundings.Item2 : targetSurroundings.Item1;
+						visibleTarget = facing.Value < 0 ? targetSurroundings.Item1 : targetSurroundings.Item2;
 						
 						var visibleTargetAllies = 0;
 						var invisibleTargetAllies = 0;
@@ -441,7 +439,7 @@ namespace ElroMex {
 						
 						// A slow, lightly covered target is rushed by aggressive enemies, who run
 						// 1 to 3 tiles past it plus its rounded velocity, clamped to the platform.
-						if (estimatedVelocity <= 5f && tAllyRatio <= 0.5f && personality.Aggression >= 0.5f)
+						if (math.abs(estimatedVelocity) <= 5f && tAllyRatio <= 0.5f && personality.Aggression >= 0.5f)
 						{
 							var offset = facing.Value * UnityEngine.Random.Range(1, 4) + UnityEngine.Mathf.RoundToInt(estimatedVelocity);
 							var farPoint = new Components.Location(targetLocation.platformId, math.clamp(targetLocation.tileId + offset, 0, facingExits.maxTileID));
@@ -498,10 +496,10 @@ namespace ElroMex {
 			m_Velocity.Clear();
 			foreach (var surroundings in m_TargetSurroundings.Values)
 			{
-				var invisibleTarget = surroundings.Item1;
-				var visibleTarget = surroundings.Item2;
-				invisibleTarget.Dispose();
-				visibleTarget.Dispose();
+				var leftTarget = surroundings.Item1;
+				var rightTarget = surroundings.Item2;
+				leftTarget.Dispose();
+				rightTarget.Dispose();
 			}
 			m_TargetSurroundings.Clear();
 		}
