@@ -358,7 +358,9 @@ namespace ElroMex.Tests
             ability.CastConditions = AbilityData.CONDITIONS.NEED_DISGUISE;
             Assert.False(ability.CanCast(player));
             ability.CastConditions = AbilityData.CONDITIONS.STANDARD;
-            ability.DisguiseBehavior = AbilityData.DISGUISEBEHAVIOR.NO_CAST;
+            ability.DisguiseBehavior = AbilityData.DISGUISEBEHAVIOR.NO_CAST;   // no cast while disguised
+            Assert.True(ability.CanCast(player));
+            player.IsDisguised = true;
             Assert.False(ability.CanCast(player));
             ability.DisguiseBehavior = AbilityData.DISGUISEBEHAVIOR.STANDARD;
             ability.CastCooldown = 5;

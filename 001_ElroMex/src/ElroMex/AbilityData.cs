@@ -131,8 +131,8 @@ namespace ElroMex
         }
         
         /// <summary>
-        /// With MaxActiveSpawns 0 nothing is tracked. At the limit the oldest tracked spawn takes
-        /// 9999 damage and is consumed after a delay. It stays in the lists until
+        /// With MaxActiveSpawns 0 nothing is tracked. At the limit the oldest tracked spawn, if it
+        /// was tracked with a character, takes 9999 damage and is consumed after a delay. It stays in the lists until
         /// RemoveTrackedSpawn. Tracking the same object twice throws, since Dictionary.Add rejects
         /// duplicate keys.
         /// </summary>
@@ -142,7 +142,7 @@ namespace ElroMex
             if(Spawns == null)                  Spawns = new List<int>(16);
             if(SpawnedCharacters == null)       SpawnedCharacters = new Dictionary<int, Character>(16);
 
-            if(Spawns.Count >= MaxActiveSpawns && SpawnedCharacters.TryGetValue(Spawns[0], out var c))
+            if(Spawns.Count >= MaxActiveSpawns && SpawnedCharacters.TryGetValue(Spawns[0], out var c) && c != null)
             {
                 c.OnHitReceived(9999, 0, Vector2.zero, c);
                 c.StartDelayedConsumption(1);
@@ -168,7 +168,7 @@ namespace ElroMex
                    minions[i].SourceID == HashCode && minions[i].ID == templateID)
                 {
                     count += 1;
-                    if(count >= MaxActiveSpawns)
+                    if(count >= MaxActiveSpawns && minions[i].Character != null)
                     {
                         minions[i].Character.OnHitReceived(9999, 0, Vector2.zero, owner);
                         minions[i].Character.StartDelayedConsumption(1);
@@ -198,7 +198,7 @@ namespace ElroMex
             if(CastConditions.HasFlag(CONDITIONS.GROUND_ONLY))      can &= character.Grounded;
             if(CastConditions.HasFlag(CONDITIONS.AIR_ONLY))         can &= !character.Grounded;
             if(CastConditions.HasFlag(CONDITIONS.NEED_DISGUISE))    can &= character.m_Identity != null;
-            if(DisguiseBehavior == DISGUISEBEHAVIOR.NO_CAST)        can &= character.IsDisguised;
+            if(DisguiseBehavior == DISGUISEBEHAVIOR.NO_CAST)        can &= !character.IsDisguised;
             if(CastCooldown > 0)    can &= Time.time - LastCast > CastCooldown;
             return can;
         }
