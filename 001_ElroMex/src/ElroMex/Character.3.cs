@@ -105,7 +105,7 @@ namespace ElroMex
 						//This can happen if the climbable is within the character.  
 						//To do this, we need to cast another cast at the heigh of our chin to see if we hit anything at a straight distance
 						if (!LedgeCaught &&
-							Physics2D.RaycastNonAlloc((Vector2)m_Transform.position + m_Collider.offset + new Vector2(0, m_BodySize.y / 2), new Vector2(m_Facing.Value, 1f), m_RaycastResults, 1f, layermask) > 0)
+							Physics2D.RaycastNonAlloc((Vector2)m_Transform.position + m_Collider.offset + new Vector2(0, m_BodySize.y / 2), new Vector2(m_Facing.Value, 0f), m_RaycastResults, 1f, layermask) > 0)
 						{
 							Vector2 origin = m_RaycastResults[0].point;
 							int hitlayer = m_RaycastResults[0].collider.gameObject.layer;
@@ -145,7 +145,7 @@ namespace ElroMex
 											layermask) > 0)
 										{
 											//If we've hit then we can make sure we've detected the correct ledge by shooting the point detected down and testing
-											Vector2 catchpoint = new Vector2(m_LedgecastResults[0].point.x,
+											Vector2 catchpoint = new Vector2(m_LedgecastResults[0].point.x - m_Facing.Value * m_BodySize.x / 2f,
 												m_RaycastResults[0].point.y);
 
 											m_LedgecastResults[0] = m_NullRaycast;
@@ -928,9 +928,10 @@ namespace ElroMex
 
 						summonEnvelope--;
 
-						if (i == amount - 1 && summonEnvelope <= 0)
+						if (summonEnvelope <= 0)
 						{
-							Destroy(minion);
+							if (i == amount - 1)
+								Destroy(minion);
 							break;
 						}
 					}
