@@ -358,9 +358,10 @@ namespace ElroMex
             // Any reticle still active from an earlier angled attack is cleaned up first, with
             // false meaning the live input source is read.
             m_AngleActionCleanup?.Invoke(false);
+            m_AngleActionCleanup = null;
 
             // This only runs with an AttackAngleData asset and a backing entity. Otherwise no
-            // reticle is made and the cleanup delegate stays as it was.
+            // reticle is made and no cleanup delegate is left set.
             if ((angle = (e.objectReferenceParameter as AttackAngleData)) != null && GetEntity(out Entity entity, out EntityManager manager))
             {
                 Entity reticleEntity = manager.CreateEntity(ReticleRendererSystem.Archetype);
@@ -458,6 +459,7 @@ namespace ElroMex
             if(m_AngleActionCleanup != null)
             {
                 m_AngleActionCleanup(true);
+                m_AngleActionCleanup = null;
             }
             else
             {
