@@ -750,7 +750,7 @@ namespace ElroMex
                                     // a few frames.
                                     var entityCommandBuffer = new EntityCommandBuffer(Allocator.TempJob);
                                     MoveObjectECS.MoveObject(
-                                        BurstCompatibleComponentData.TryGet<BurstableObjectReference>(EntityManager, enemy.Entity, out var reference) ? reference.Value : 0,
+                                        BurstCompatibleComponentData.TryGet<BurstableObjectReference>(EntityManager, m_Entity.Entity, out var reference) ? reference.Value : 0,
                                         (enemy.transform.position - cachedPosition).normalized,
                                         entityCommandBuffer
                                     );
