@@ -194,16 +194,16 @@ namespace ElroMex
         /// </summary>
         public virtual void OnHitReceived(float dmg, float str, Vector2 force, Character from = null)
         {
+            var fromId = from != null ? from.NetworkId : default;
             if (networkObject == null)
             {
-                // from.NetworkId is read unconditionally, so a null attacker throws here despite
-                // the null default.
-                onhit(new RpcArgs(new object[] { dmg, str, force, from.NetworkId }, default(RPCInfo)));
+                // A null attacker is passed on with the default id.
+                onhit(new RpcArgs(new object[] { dmg, str, force, fromId }, default(RPCInfo)));
                 return;
             }
 
             if (networkObject.IsOwner)
-                SendRPC(RPCAction.OnHit, Receivers.All, dmg, str, force, from.NetworkId);
+                SendRPC(RPCAction.OnHit, Receivers.All, dmg, str, force, fromId);
         }
         public virtual void OnGuardReceived(Vector3 attackerPosition, Vector2 force, float atkStrength)
         {
