@@ -915,9 +915,9 @@ namespace ElroMex
             {
                 if (m_FrictionMode != value)
                 {
-                    // A mode that is the same as the current one is ignored. This setter never
-                    // writes m_FrictionMode, so the check compares against whatever value the
-                    // field already holds.
+                    // A mode that is the same as the current one is ignored. The new mode is
+                    // stored before the material is applied, so later checks compare against it.
+                    m_FrictionMode = value;
                     switch (value)
                     {
                         case PhysMatMode.DEFAULT:
