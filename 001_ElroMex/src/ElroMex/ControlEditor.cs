@@ -85,6 +85,8 @@ namespace ElroMex
             else m_JoyLabel.text = " ";
 
 
+            m_KeyButton.interactable = true;
+            m_JoyButton.interactable = true;
             m_KeyButton.onClick.RemoveAllListeners();
             m_KeyButton.onClick.AddListener( () => { StartCoroutine( ListenForKey() ); } );
             m_JoyButton.onClick.RemoveAllListeners();
