@@ -76,6 +76,7 @@ namespace ElroMex
                 symbol = Symbolify(m_Control, out prev);
             m_Icon.text = symbol;
             m_Label.text = "<color=red>" + (AssignedLabel = Ability.GetName()) + "</color>";
+            LastCast = false; LastCooldown = 0;
             gameObject.SetActive( WantUpdate = true );
         }
 
