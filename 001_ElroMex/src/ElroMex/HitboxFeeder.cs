@@ -378,9 +378,9 @@ namespace ElroMex
             switch (feeder.Type)
             {
                 case HitboxManager.HitboxType.MOVEMENT_ONLY:
-                    // Checks each component separately, so a negative velocity also counts as "not
-                    // moving".
-                    if (math.all(velo < 0.1f))
+                    // Checks each component's magnitude separately, so only a small speed on both
+                    // axes counts as "not moving".
+                    if (math.all(math.abs(velo) < 0.1f))
                         return false;
                     break;
 
