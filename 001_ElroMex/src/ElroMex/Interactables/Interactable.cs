@@ -104,6 +104,10 @@ namespace ElroMex.Interactables
                     {
                         m_Entity.EntityManager.RemoveComponent<Components.Interactable>(m_Entity.Entity);
                     }
+                    if (m_Entity.EntityManager.HasComponent<Location>(m_Entity.Entity))
+                    {
+                        m_Entity.EntityManager.RemoveComponent<Location>(m_Entity.Entity);
+                    }
                 }
             }
 			catch(Exception e)
