@@ -261,7 +261,7 @@ namespace ElroMex
 
 				m_MaxArmorBar.anchorMin = new Vector2(0.5f, 1.0f);
 				m_MaxArmorBar.anchorMax = new Vector2(0.5f, 1.0f);
-				m_MaxArmorBar.anchoredPosition = new Vector2(24, 12);
+				m_MaxArmorBar.anchoredPosition = new Vector2(24, -12);
 				m_MaxArmorBar.sizeDelta = new Vector2(105, 6);
 
 				m_ArmorBar.anchorMin = new Vector2(0.5f, 1.0f);
@@ -271,7 +271,7 @@ namespace ElroMex
 
 				m_VolatileArmorBar.anchorMin = new Vector2(0.5f, 1.0f);
 				m_VolatileArmorBar.anchorMax = new Vector2(0.5f, 1.0f);
-				m_VolatileArmorBar.anchoredPosition = new Vector2(24, 12);
+				m_VolatileArmorBar.anchoredPosition = new Vector2(24, -12);
 				m_VolatileArmorBar.sizeDelta = new Vector2(105, 6);
 
 				m_Text.anchorMin = new Vector2(0.5f, 0.0f);
