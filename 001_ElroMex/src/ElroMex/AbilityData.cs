@@ -209,11 +209,11 @@ namespace ElroMex
 
         /// <summary>
         /// The key is the asset name plus "_name", looked up for the system language. DisplayName
-        /// is the fallback when the table isn't loaded or lacks the key.
+        /// is the fallback when the table isn't loaded, lacks the key or holds a blank entry.
         /// </summary>
         public string GetName()
         {
-            if(Translations == null || Translations.Get($"{name}_name", Application.systemLanguage, out var result) == false)
+            if(Translations == null || Translations.Get($"{name}_name", Application.systemLanguage, out var result) == false || string.IsNullOrWhiteSpace(result))
             {
                 return DisplayName;
             }
@@ -226,7 +226,7 @@ namespace ElroMex
         /// </summary>
         public string GetDescription()
         {
-            if(Translations == null || Translations.Get($"{name}_desc", Application.systemLanguage, out var result) == false)
+            if(Translations == null || Translations.Get($"{name}_desc", Application.systemLanguage, out var result) == false || string.IsNullOrWhiteSpace(result))
             {
                 return Description;
             }

@@ -38,7 +38,7 @@ namespace ElroMex
         /// </summary>
         public string GetName()
         {
-            if(Translations == null || Translations.Get($"{name}_name", Application.systemLanguage, out var result) == false)
+            if(Translations == null || Translations.Get($"{name}_name", Application.systemLanguage, out var result) == false || string.IsNullOrWhiteSpace(result))
             {
                 return DisplayName;
             }
@@ -48,7 +48,7 @@ namespace ElroMex
         
         public string GetDescription()
         {
-            if(Translations == null || Translations.Get($"{name}_desc", Application.systemLanguage, out var result) == false)
+            if(Translations == null || Translations.Get($"{name}_desc", Application.systemLanguage, out var result) == false || string.IsNullOrWhiteSpace(result))
             {
                 return Description;
             }

@@ -11,7 +11,7 @@ namespace ElroMex.Localization {
     void OnEnable()
     {
       var table = TranslationTableData.Instance;
-      if (table.Get(m_KeyID, Application.systemLanguage, out var localized))
+      if (table.Get(m_KeyID, Application.systemLanguage, out var localized) && !string.IsNullOrWhiteSpace(localized))
       {
         GetComponent<Text>().text = localized;
         return;
