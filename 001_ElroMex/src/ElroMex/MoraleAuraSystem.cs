@@ -123,7 +123,7 @@ namespace ElroMex
 
             // The job must wait on both the async chunk gather and upstream writers, because it
             // reads the gathered array and writes Morale.
-            var outputDeps = m_MoraleJob.ScheduleParallel(m_Affectors, JobHandle.CombineDependencies(combinedDeps, inputDeps));
+            var outputDeps = m_MoraleJob.Schedule(m_Affectors, JobHandle.CombineDependencies(combinedDeps, inputDeps));
 
             return outputDeps;
         }
