@@ -627,9 +627,9 @@ namespace ElroMex
 				// so several fleeing enemies do not stack on one tile; clamped to the platform's
 				// tiles.
 				endLocation.tileId = math.clamp(endLocation.tileId - (entity.Index % 3 * (int)facing.Value), 0, results.maxTileID);
-				if(results.exits.Length > 0)
+				if(m_SafeExits.Count > 0)
 				{
-					Goto(entity, results.exits[0].destination, OBJECTIVETYPE.RUN | OBJECTIVETYPE.WITH_HASTE);
+					Goto(entity, m_SafeExits[0].destination, OBJECTIVETYPE.RUN | OBJECTIVETYPE.WITH_HASTE);
 				}
 				else if(personality.Aggression >= 0.65f ||
 					(personality.Bravery >= 0.65f &&
@@ -657,10 +657,10 @@ namespace ElroMex
 				}
 				else
 				{
-					if(results.exits.Length > 0 &&
+					if(m_SafeExits.Count > 0 &&
 						UnityEngine.Random.Range(0f, 0.8f) > personality.Intelligence)
 					{
-						Goto(entity, results.exits[0].destination, OBJECTIVETYPE.RUN);
+						Goto(entity, m_SafeExits[0].destination, OBJECTIVETYPE.RUN);
 					}
 					else if(endLocation != location)
 					{
@@ -674,10 +674,10 @@ namespace ElroMex
 			}
 			else
 			{
-				if(results.exits.Length > 0 &&
+				if(m_SafeExits.Count > 0 &&
 					UnityEngine.Random.Range(0f, 1f) <= 0.334f)
 				{
-					Goto(entity, results.exits[0].destination, OBJECTIVETYPE.RUN);
+					Goto(entity, m_SafeExits[0].destination, OBJECTIVETYPE.RUN);
 				}
 				else
 				{
