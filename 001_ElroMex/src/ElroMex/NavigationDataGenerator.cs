@@ -111,7 +111,10 @@ namespace ElroMex
             DetectLedges();
 
             if (newTiles)
+            {
+                CalculateTileHeight();
                 PerformEditorChanges();
+            }
 
             if (newEntries)
             {
@@ -559,6 +562,9 @@ namespace ElroMex
                 }
             }
 
+            if (platform.Count > 0)
+                m_Platforms.Add(new Platform() { tiles = platform });
+
             Physics2D.queriesStartInColliders = query;
 
             foreach (var collider in disabledColliders)
@@ -706,6 +712,7 @@ namespace ElroMex
 
             foreach (var platformA in m_Platforms)
             {
+                platformA.adjacent.Clear();
                 foreach (Tile T1 in platformA.tiles)
                 {
                     for (int otherIdx = 0; otherIdx < m_Platforms.Count; otherIdx++)
@@ -922,7 +929,7 @@ namespace ElroMex
                 if (found != null)
                 {
                     current_platform.pathTo[goalIdx] = entr;
-                    return found;
+                    return entr;
                 }
             }
             return null;
