@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using Unity.Entities;
 using ElroMex.Components;
 using Unity.Mathematics;
@@ -217,6 +218,8 @@ namespace ElroMex
 
             // Alarm bells raise everyone first, then extend existing alerts, then dispatch
             // responders.
+            var alertedByBell = new HashSet<Entity>();
+            var dispatchedResponders = new HashSet<Entity>();
             Entities.WithNone<CooldownData>().WithAllReadOnly<AlarmBellAlert>().ForEach((Entity alarmEntity, ref Position alarmPosition, ref Location alarmLocation) =>
             {
                 var aPos = alarmPosition.Value.xy;
@@ -225,6 +228,8 @@ namespace ElroMex
                 // lack one, and at least 0.5 alertness for 60 seconds.
                 Entities.WithAllReadOnly<Enemy>().WithNone<Alerted>().ForEach((Entity entity, ref Position position, ref Alertness alertness, ref Location location) =>
                 {
+                    if (alertedByBell.Add(entity) == false)
+                        return;
                     if (EntityManager.HasComponent<LastKnownTargetLocationData>(entity) == false)
                     {
                         PostUpdateCommands.AddComponent(entity,new LastKnownTargetLocationData() { Location = location, Position = position.Value.xy } );
@@ -245,11 +250,12 @@ namespace ElroMex
                 if (alarmLocation.tileId >= 0 && alarmLocation.platformId >= 0)
                 {
 
-                    // Idle responders only; this uses EntityManager directly inside the iteration
-                    // rather than the command buffer.
+                    // Idle responders only; the objective is queued on the command buffer.
                     Entities.WithAllReadOnly<AlarmResponder>().WithNone<Dead, TargetData, Objective>().ForEach((Entity entity) =>
                     {
-                        EntityManager.AddComponentData(entity, new Objective()
+                        if (dispatchedResponders.Add(entity) == false)
+                            return;
+                        PostUpdateCommands.AddComponent(entity, new Objective()
                         {
                             Distance = 5,
                             Position = aPos,
