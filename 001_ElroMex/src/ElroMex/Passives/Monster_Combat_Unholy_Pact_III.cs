@@ -14,6 +14,7 @@ namespace ElroMex.Passives
 
         int m_Id;
         bool m_Active;
+        System.Action m_FormChangeHandler;
 
         public void Init(PassiveData data)
         {
@@ -25,12 +26,15 @@ namespace ElroMex.Passives
         public void Apply(Character character)
         {
             m_Owner = character;
-            m_Owner.Hooks.OnLoadoutChange += OnFormChange;
+            m_FormChangeHandler = OnFormChange;
+            m_Owner.Hooks.OnLoadoutChange += m_FormChangeHandler;
         }
 
         public void Remove()
         {
-            // Only the damage resistance multiplier is removed here.
+            // Both multipliers are removed and the loadout handler is detached.
+            m_Owner.Hooks.OnLoadoutChange -= m_FormChangeHandler;
+            m_Owner.Stats.EnergyRegenerationBonus.RemoveMultiplier(m_Id);
             m_Owner.Stats.DamageResistance.RemoveMultiplier(m_Id);
         }
 
