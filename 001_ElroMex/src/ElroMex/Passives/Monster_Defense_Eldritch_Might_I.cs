@@ -13,6 +13,7 @@ namespace ElroMex.Passives
 		float     m_DmgResBonus;
 		int       m_Id;
 		bool      m_Active;
+		System.Action m_FormChangeHandler;
 
 		public void Init(PassiveData data)
 		{
@@ -23,12 +24,14 @@ namespace ElroMex.Passives
 		public void Apply(Character character)
 		{
 			this.m_Owner                      =  character;
-			this.m_Owner.Hooks.OnLoadoutChange += this.OnFormChange;
+			this.m_FormChangeHandler          =  this.OnFormChange;
+			this.m_Owner.Hooks.OnLoadoutChange += this.m_FormChangeHandler;
 		}
 
 		public void Remove()
 		{
-			// Removes the multiplier under this perk's id.
+			// Detaches the loadout handler and removes the multiplier under this perk's id.
+			this.m_Owner.Hooks.OnLoadoutChange -= this.m_FormChangeHandler;
 			this.m_Owner.Stats.DamageResistance.RemoveMultiplier(this.m_Id);
 		}
 

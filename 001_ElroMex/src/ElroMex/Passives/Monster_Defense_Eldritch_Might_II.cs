@@ -12,6 +12,7 @@ namespace ElroMex.Passives
 		float     m_DmgResBonus;
 		bool     m_Active;
 		int       m_Id;
+		System.Action m_FormChangeHandler;
 		public void Init(PassiveData data)
 		{
 			m_DmgResBonus = data.FloatParameters[0];
@@ -21,12 +22,14 @@ namespace ElroMex.Passives
 		public void Apply(Character character)
 		{
 			this.m_Owner                      =  character;
-			this.m_Owner.Hooks.OnLoadoutChange += this.OnFormChange;
+			this.m_FormChangeHandler          =  this.OnFormChange;
+			this.m_Owner.Hooks.OnLoadoutChange += this.m_FormChangeHandler;
 		}
 
 		public void Remove()
 		{
-			// Removes the multiplier stored under this perk's hash id.
+			// Detaches the loadout handler and removes the multiplier stored under this perk's hash id.
+			this.m_Owner.Hooks.OnLoadoutChange -= this.m_FormChangeHandler;
 			this.m_Owner.Stats.DamageResistance.RemoveMultiplier(this.m_Id);
 		}
 

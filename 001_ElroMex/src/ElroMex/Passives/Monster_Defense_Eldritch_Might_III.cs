@@ -13,6 +13,7 @@ namespace ElroMex.Passives
 		float            m_MovementPenalty;
 		bool            m_Active;
 		int              m_Id;
+		System.Action    m_FormChangeHandler;
 
 		public void Init(PassiveData data)
 		{
@@ -29,11 +30,13 @@ namespace ElroMex.Passives
 			// The struct is copied into a local so the lambda holds one copy; m_Active changes
 			// apply to that copy, not to the stored struct.
 			Monster_Defense_Eldritch_Might_III self = this;
-			this.m_Owner.Hooks.OnLoadoutChange += () => self.OnFormChange();
+			this.m_FormChangeHandler = () => self.OnFormChange();
+			this.m_Owner.Hooks.OnLoadoutChange += this.m_FormChangeHandler;
 		}
 
 		public void Remove()
 		{
+			this.m_Owner.Hooks.OnLoadoutChange -= this.m_FormChangeHandler;
 			this.m_Owner.Stats.DamageResistance.RemoveMultiplier(this.m_Id);
 			this.m_Owner.Stats.MovementSpeedBonus.RemoveMultiplier(this.m_Id);
 		}
