@@ -10,6 +10,9 @@ namespace ElroMex.Passives
 		Character m_Owner;
 		float     m_APBonus;
 		int       m_VolArmorBonus;
+		System.Action<Character> m_GrantAPHandler;
+		System.Action<Character> m_GrantVolatileArmorHandler;
+		System.Action            m_GuardHandler;
 
 		public void Init(PassiveData data)
 		{
@@ -20,19 +23,22 @@ namespace ElroMex.Passives
 		public void Apply(Character character)
 		{
 			this.m_Owner                     =  character;
+			this.m_GrantAPHandler            =  this._GrantAP;
+			this.m_GrantVolatileArmorHandler =  this._GrantVolatileArmor;
+			this.m_GuardHandler              =  this.GrantAP;
 			
 			// Each hit gives stamina and volatile armor; a guard gives stamina.
-			this.m_Owner.Hooks.OnAttackHit   += this._GrantAP;
-			this.m_Owner.Hooks.OnAttackHit   += this._GrantVolatileArmor;
-			this.m_Owner.Hooks.OnGuard       += this.GrantAP;
+			this.m_Owner.Hooks.OnAttackHit   += this.m_GrantAPHandler;
+			this.m_Owner.Hooks.OnAttackHit   += this.m_GrantVolatileArmorHandler;
+			this.m_Owner.Hooks.OnGuard       += this.m_GuardHandler;
 		}
 
 		public void Remove()
 		{
 			// The same handlers are removed that Apply added.
-			this.m_Owner.Hooks.OnAttackHit   -= this._GrantAP;
-			this.m_Owner.Hooks.OnAttackHit   -= this._GrantVolatileArmor;
-			this.m_Owner.Hooks.OnGuard       -= this.GrantAP;
+			this.m_Owner.Hooks.OnAttackHit   -= this.m_GrantAPHandler;
+			this.m_Owner.Hooks.OnAttackHit   -= this.m_GrantVolatileArmorHandler;
+			this.m_Owner.Hooks.OnGuard       -= this.m_GuardHandler;
 		}
 
 		void GrantAP()
