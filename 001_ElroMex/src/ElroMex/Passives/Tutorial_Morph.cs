@@ -10,6 +10,13 @@ namespace ElroMex.Passives
         private string m_Line;
         private INPUTFLAG m_Buttons;
         private bool m_Active;
+        private Hook m_Hook;
+
+        private sealed class Hook
+        {
+            public Tutorial_Morph Owner;
+            public void OnLateUpdate() { Owner.OnLateUpdate(); }
+        }
         
         public void Init(PassiveData data)
         {
@@ -23,9 +30,11 @@ namespace ElroMex.Passives
         public void Apply(Character character)
         {
             m_Player = character as PlayerController;
-            // Subscribes the method group of this struct copy; the OnLateUpdate handler works on
-            // that boxed copy.
-            m_Player.Hooks.OnLateUpdate += OnLateUpdate;
+            // Subscribes through a shared hook object; the OnLateUpdate handler works on the copy
+            // it holds.
+            m_Hook = new Hook();
+            m_Hook.Owner = this;
+            m_Player.Hooks.OnLateUpdate += m_Hook.OnLateUpdate;
         }
 
         private void OnLateUpdate()
@@ -40,8 +49,9 @@ namespace ElroMex.Passives
         public void Remove()
         {
             m_Active = false;
-            // Removing a new delegate made from this copy may not match the one added in Apply.
-            m_Player.Hooks.OnLateUpdate -= OnLateUpdate;
+            m_Hook.Owner.m_Active = false;
+            // Removes the delegate of the shared hook object added in Apply.
+            m_Player.Hooks.OnLateUpdate -= m_Hook.OnLateUpdate;
         }
     }
 }
