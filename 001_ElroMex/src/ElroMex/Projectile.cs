@@ -172,7 +172,8 @@ namespace ElroMex
             if (m_SetRotationByVelocity)
                 SetRotationByVelocity( direction );
 
-            m_Renderer.color = owner.DefaultColor;
+            if (owner)
+                m_Renderer.color = owner.DefaultColor;
             // This replaces any velocity change made by the AddForce above, so only the force
             // applied over the next physics step moves the projectile.
             m_RigidBody.velocity = direction * 0.1f;
@@ -434,7 +435,8 @@ namespace ElroMex
 
         protected virtual void OnHit( Character target, HitboxType hitboxType )
         {
-            Owner.OnAttackHit( m_Strength, 0, target );
+            if (Owner)
+                Owner.OnAttackHit( m_Strength, 0, target );
         }
 
         protected virtual void OnCollisionEnter2D( Collision2D collision )

@@ -12,7 +12,8 @@ namespace ElroMex
         {
             base.OnHit(target, hitboxType);
 
-            Owner.GetComponent<CutsceneTriggers>()?.OnHit?.Invoke( );
+            if (Owner)
+                Owner.GetComponent<CutsceneTriggers>()?.OnHit?.Invoke( );
         }
     }
 }
