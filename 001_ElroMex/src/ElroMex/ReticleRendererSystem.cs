@@ -114,9 +114,10 @@ namespace ElroMex
                float2 dir = position.Value.xy + (float2)( new Vector2( range * facing.Value, 0.0f ) ).Rotate( facing.Value * angle );
                if( reticle.RaycastType != ACTIVERETICLERAYCAST.NONE )
                {
-                   // The trigger setting is saved and then put back, and this path leaves it as it
-                   // was, so the cast uses the current global setting.
+                   // The trigger setting is saved, set from the reticle for the cast, and then put
+                   // back.
                    bool hitTrigger = Physics2D.queriesHitTriggers;
+                   Physics2D.queriesHitTriggers = reticle.RaycastHitTriggers == RaycastHitTriggers.Yes;
                    int raycastCount = Physics2D.LinecastNonAlloc( position.Value.xy, dir, m_RaycastResult, reticle.Layermask );
                    Physics2D.queriesHitTriggers = hitTrigger;
                    if ( raycastCount > 0 )
@@ -218,7 +219,7 @@ namespace ElroMex
             Entities.WithNone<SheetAnimation>().WithAny<IsReticle>().ForEach(
                 ( ref RenderLight reticle, ref Alpha alpha ) =>
                 {
-                    if( m_LastAlpha != alpha.Value*0.5f )
+                    if( m_LastAlpha != alpha.Value )
                     {
                         // Zero alpha skips the draw completely, and the cached alpha is left
                         // unchanged.
