@@ -272,9 +272,10 @@ namespace ElroMex
 
 					if (scent.Team != Tracker.Team.Value && scent.Lifetime > last)
 					{
-						distSq = math.distancesq(Position[i].Value.xy, Tracker.Position.Value.xy);
-						if (distSq < 36f)
+						var candidateDistSq = math.distancesq(Position[i].Value.xy, Tracker.Position.Value.xy);
+						if (candidateDistSq < 36f)
 						{
+							distSq = candidateDistSq;
 							last = scent.Lifetime;
 							bestScentIndex = i;
 						}
@@ -388,10 +389,13 @@ namespace ElroMex
 			// The previous frame's jobs still read arrays that must be disposed first.
 			lastDeps.Complete();
 
-			// With no scent at all there is nothing to track. Trackers stay in the list until a
-			// frame that has scents.
+			// With no scent at all there is nothing to track. Trackers collected this frame are
+			// dropped; they are collected again next frame.
 			if (m_ScentQuery.CalculateEntityCount() <= 0)
+			{
+				m_Trackers.Clear();
 				return inputDeps;
+			}
 
 			var dependency = inputDeps;
 
