@@ -131,6 +131,7 @@ namespace ElroMex
                     i++;
                 });
                 m_Index.Clear();
+                int dataOffset = m_Data.Length;
                 i = 0;
 
                 Entities.WithAllReadOnly<Enemy>().WithNone<TargetData, Berserk, Dead>().ForEach((Entity entity, ref Team team, ref SimpleLineOfSightData sightData, ref SuspicionData suspicion, ref Location location, ref Position position, ref Facing facing) => {
@@ -328,6 +329,7 @@ namespace ElroMex
 
                                     int ind = m_Index.IndexOf(i);
                                     if (ind >= 0) {
+                                        ind += dataOffset;
                                         var data = m_Data[ind];
                                         if (dist < data.distance) {
                                             data.targetEntity = targetEntity[j];
