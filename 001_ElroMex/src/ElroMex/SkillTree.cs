@@ -181,6 +181,7 @@ namespace ElroMex
             Loadout = (Loadout + 1) % m_Trees.Length;
             m_Trees[Loadout].SetActive(true);
             m_TreeLabel.text = m_Trees[Loadout].name;
+            UpdateBindLabels();
         }
         public void Select(UpgradeSelectionButton upgrade)
         {
