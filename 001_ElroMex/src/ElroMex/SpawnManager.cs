@@ -58,14 +58,14 @@ namespace ElroMex
             public bool Evaluate(int limit, float deltaTime)
             {
                 // Don't spawn anything if we are in the wrong form.
-                if ( Flag(options, SPAWN_OPTIONS.MONSTER_FORM) || 
+                if ( (Flag(options, SPAWN_OPTIONS.MONSTER_FORM) && target.CurrentLoadout == 0) || 
                     (Flag(options, SPAWN_OPTIONS.ON_TRANSFORM) && target.CurrentLoadout == 0))  return false;
 
                 // HUMAN_FORM spawns only while the target's CurrentLoadout is 0.
                 if ( Flag(options, SPAWN_OPTIONS.HUMAN_FORM) && target.CurrentLoadout != 0)     return false;
 
                 // Check to see if we can spawn anything just to save memory
-                if(Enemy.AliveCount - enemies.Length >= limit)                      return false;
+                if(Enemy.AliveCount + enemies.Length > limit)                       return false;
 
                 // Check timers
                 if(time > 0)
@@ -178,6 +178,7 @@ namespace ElroMex
                 int dir = UnityEngine.Random.Range(-1, 2);
                 Spawner spawner = null;
 
+                if (m_Target != null)
                 switch (dir)
                 {
                     case -1:
