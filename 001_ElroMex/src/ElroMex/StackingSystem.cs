@@ -167,7 +167,7 @@ namespace ElroMex
                     FireGroup fireGroup = (hasFireGroup) ? EntityManager.GetSharedComponentData<FireGroup>(entity) : default;
 
                     // check in case one entity is too far away to use this ranking data
-                    if(lastDist - values[j].floatValue > 4f)
+                    if(values[j].floatValue - lastDist > 4f)
                     {
                         prevRank = new RankData(-1, -1, rank.formation, rank.order);
                         order2 = 0;
@@ -462,9 +462,9 @@ namespace ElroMex
         public void Unstack(Enemy enemy, float speed)
         {
             enemy.StanceOffset = 0;
-            // Unlike the stack methods, the step here uses the signed speed, so a negative speed
-            // moves footing away from 0.
-            enemy.Footing = math.clamp(Mathf.MoveTowards(enemy.Footing, 0, math.clamp(speed, -1f, 1f)), -1.2f, 1f);
+            // As in the stack methods, the step uses the size of the speed, so footing always
+            // moves toward 0.
+            enemy.Footing = math.clamp(Mathf.MoveTowards(enemy.Footing, 0, math.clamp(math.abs(speed), -1f, 1f)), -1.2f, 1f);
             // Unlike the stack methods, footing is not doubled, so the sorting order only ranges
             // from 6 to 8 here.
             enemy.SortingOrder = 7 - (int)math.round(enemy.Footing);
