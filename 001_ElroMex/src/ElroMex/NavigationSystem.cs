@@ -124,6 +124,7 @@ namespace ElroMex
         protected override void OnDestroy()
         {
             base.OnDestroy();
+            m_LocationJob.Complete();
             m_LocationBuckets.Dispose();
 
             if(instance == this)

@@ -43,6 +43,7 @@ namespace ElroMex
         protected override void OnStopRunning()
         {
             base.OnStopRunning();
+            m_Dependencies.Complete();
             m_TestLOS.Dispose();
             m_Apply.Dispose();
         }
