@@ -758,7 +758,7 @@ namespace ElroMex
                             + rightDir * (math.cos(math.sin(-Time.time * 5) * 10 * ((i / 4f) / distance)) * (1f - progress))) -
                             Vector3.forward * (2 * ((float)i * progress / segments - 0.5f)));
                     }
-                    renderer.SetPosition(i, (Vector3)((i / 4f - (1f - segmentRem)) * progress * targetDirection) -
+                    renderer.SetPosition(i, (Vector3)((i / 4f - (1f - segmentRem) / 4f) * progress * targetDirection) -
                         Vector3.forward * (2 * ((float)i * progress / segments - 0.5f)));
                 }
             }
