@@ -153,10 +153,9 @@ namespace ElroMex
 
         /// <summary>
         /// lastLocation is the cell this call was reached from, which keeps the crawl from stepping
-        /// back. With the default argument, a tile at (0,0,0) returns its quick result without
-        /// crawling.
+        /// back. Without it, the tile is treated as the start of the crawl wherever it lies.
         /// </summary>
-        private int GetIndex(Vector3Int location, object tileMap, Vector3Int lastLocation = default(Vector3Int))
+        private int GetIndex(Vector3Int location, object tileMap, Vector3Int? lastLocation = null)
         {
             int QuickEval(Vector3Int offset)
             {
