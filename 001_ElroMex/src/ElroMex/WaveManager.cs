@@ -151,6 +151,7 @@ namespace ElroMex {
           Spawner spawner = null;
 
           // Random.Range with ints excludes the upper bound, so where is -1, 0 or 1.
+          if (target != null)
           switch(where)
           {
             default:
@@ -365,7 +366,8 @@ namespace ElroMex {
               enemy.OnDeath += (c) => totalCount--;
             } else
             {
-              minimumCount--;
+              if (unit.countedTowardsWaveCompletion)
+                minimumCount--;
               totalCount--;
             }
 
