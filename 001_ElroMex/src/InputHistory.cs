@@ -890,9 +890,9 @@ public class InputHistory : MonoBehaviour
                 if (m_ActiveInputDevice == INPUTTYPE.KBM)
                 {
                     // The 8 and 4 here mirror GetAnalog's X bits, so keyboard left and right
-                    // report the same flags as a gamepad stick. This line indexes m_KeyControls
-                    // directly, so LEFT and RIGHT must always be bound or it throws.
-                    left = (INPUTFLAG)((Keyboard.current[m_KeyControls[INPUTFLAG.LEFT]].isPressed ? 8 : 0) | (Keyboard.current[m_KeyControls[INPUTFLAG.RIGHT]].isPressed ? 4 : 0));
+                    // report the same flags as a gamepad stick. LEFT or RIGHT without a key
+                    // binding reads as not pressed.
+                    left = (INPUTFLAG)((m_KeyControls.TryGetValue(INPUTFLAG.LEFT, out var leftKey) && Keyboard.current[leftKey].isPressed ? 8 : 0) | (m_KeyControls.TryGetValue(INPUTFLAG.RIGHT, out var rightKey) && Keyboard.current[rightKey].isPressed ? 4 : 0));
                 }
             }
             // The on-screen buttons enter as a held, pressed and released button does.
