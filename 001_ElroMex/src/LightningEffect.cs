@@ -121,8 +121,8 @@ public class LightningEffect : MonoBehaviour, UpdaterInterface
         m_AddLight.Update(0f);
         m_MulLight.Update(0f);
 
-        // Cleared before exit so a new strike can start; if disabled mid-strike this is never
-        // reached and the value stays set.
+        // Cleared before exit so a new strike can start; if disabled mid-strike OnDisable clears
+        // it instead.
         routine = null;
         yield break;
     }
@@ -131,5 +131,14 @@ public class LightningEffect : MonoBehaviour, UpdaterInterface
     { UpdateManager.AddItem(this); }
 
     public void OnDisable()
-    { UpdateManager.RemoveItem(this); }
+    {
+        UpdateManager.RemoveItem(this);
+        if (routine != null)
+        {
+            StopCoroutine(routine);
+            routine = null;
+            m_AddLight.Update(0f);
+            m_MulLight.Update(0f);
+        }
+    }
 }
