@@ -15,6 +15,11 @@ public class RandomButtonPress : MonoBehaviour
         m_Owner = GetComponentInChildren<Character>();
     }
 
+    private void OnDisable()
+    {
+        CancelInvoke("Press");
+    }
+
     private void Press()
     {
         m_Owner.InputListener(m_Button);
