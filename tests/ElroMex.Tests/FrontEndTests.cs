@@ -249,6 +249,21 @@ namespace ElroMex.Tests
         }
 
         [Fact]
+        public void J03_LeftOnAMouseButtonLeavesTheKeysWorking()
+        {
+            Harness.Boot(Scenes.GameScene);
+            Harness.Frames(1);
+            File.WriteAllLines(DataFile("controls.ini"), new[] { "LEFT=MouseButton.Forward", "RIGHT=Key.D", "JUMP=Key.J" });
+            SceneManager.LoadScene(Scenes.GameScene);
+            Harness.Frames(2);
+            var events = new List<INPUTFLAG>();
+            InputHistory.Instance.Subscribe(events.Add);
+            Harness.Press(Key.J, 1, settle: 2);          // the keyboard is active with no key for LEFT
+            InputHistory.LoadDefaults();
+            Assert.Contains(INPUTFLAG.JUMP, events);
+        }
+
+        [Fact]
         public void J04_RebindingReplacesTheBindingAndRewritesControlsIni()
         {
             Harness.Boot(Scenes.MainMenuScene);
