@@ -316,6 +316,24 @@ namespace ElroMex.Tests
         }
 
         [Fact]
+        public void J04_LeavingTheControlsDuringACaptureLeavesTheButtonUsable()
+        {
+            Harness.Boot(Scenes.MainMenuScene);
+            Harness.Frames(2);
+            Click("Controls Button");
+            var keyButton = Menu.Find("Controls").Find("JUMP").Find("Key").GetComponent<Button>();
+            keyButton.OnSubmit(null);
+            Harness.Frames(10);
+            Assert.False(keyButton.interactable);
+            Click("Settings Button");                        // the capture is cut short
+            Harness.Frames(2);
+            Click("Controls Button");
+            Harness.Frames(2);
+            Assert.True(keyButton.interactable);
+            Assert.Equal("_", keyButton.GetComponentInChildren<Text>().text);
+        }
+
+        [Fact]
         public void J05_EscapePausesHHidesTheHudAndPromptsWaitForAPress()
         {
             Harness.Boot(Scenes.GameScene);
