@@ -156,6 +156,22 @@ namespace ElroMex.Tests
         }
 
         [Fact]
+        public void J28_RegeneratedDataKeepsTheLastRunOfTilesAndRoutesByTheFirstHop()
+        {
+            Boot();
+            var nav = NavigationDataGenerator.instance;
+            nav.startY = 2f; nav.endY = 3f;                  // one row: the ground is the run the scan ends on
+            nav.RegenerateTileData(true, true);
+            Assert.Single(nav.Platforms);
+            nav.startY = 0f; nav.endY = 12f;
+            nav.RegenerateTileData(true, true);
+            Assert.Equal(4, nav.Platforms.Count);
+            // Every stored route starts with a link that leaves its own platform.
+            foreach (var platform in nav.Platforms)
+                Assert.All(platform.pathTo, entry => Assert.True(entry == null || platform.adjacent.Contains(entry)));
+        }
+
+        [Fact]
         public void J28_CharactersAreLocatedAndVisibilityFollowsALightModifier()
         {
             var guard = Boot();
