@@ -104,6 +104,17 @@ namespace ElroMex.Tests
             Assert.InRange(Time.time - frozen, 2.95f, 3.05f);
         }
 
+        [Fact]
+        public void J13_AHitWithoutAnAttackerStillLands()
+        {
+            BootLevel();
+            var guard = Guard;
+            float health = guard.Health;
+            guard.OnHitReceived(5f, 0f, Vector2.zero);       // as an ownerless projectile passes it on
+            Harness.Frames(3);
+            Assert.True(guard.Health < health);
+        }
+
         // The knock-back bounce: the body's collision reaches the character on its child, so a knocked-back guard
         // spiked into the ground at 20 or more rebounds.
         [Fact]
