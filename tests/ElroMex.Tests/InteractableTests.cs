@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using ElroMex.Components;
+using ElroMex.Example;
 using ElroMex.Interactables;
 using FMODUnity;
 using Unity.Entities;
@@ -305,6 +306,27 @@ namespace ElroMex.Tests
             Harness.Frames(5);
             Assert.Equal(new[] { "wave 0", "wave 1", "all" }, reported);
             Assert.Equal(1, Harness.Field<Dictionary<string, object>>(Player, "m_PlayerStats")["waves_completed"]);
+        }
+
+        [Fact]
+        public void J36_AWaveWithNoTargetSpawnsAndAnUncountedPropDoesNotEndIt()
+        {
+            Boot();
+            var waves = Harness.Field<WaveManager>(Find<AlarmBell>("AlarmBell"), "m_GuardsToAnswerAlarm");
+            Scenes.SetField(waves, "m_Target", null);                // the target is optional
+            var wave = Harness.Field<WaveManager.Wave[]>(waves, "m_Waves")[0];
+            var prop = EngineLoop.BuildPrefab(() => new GameObject("Prop"));   // no Enemy on it
+            wave.units = new[] { wave.units[0], new WaveManager.Wave.Unit { characters = new[] { prop }, unitObjective = new UnitObjective() } };
+            var reported = new List<int>();
+            waves.OnWaveComplete.AddListener(reported.Add);
+
+            RingBell();
+            Harness.Frames(40);
+            var spawned = Reinforcements();
+            Assert.Equal(2, spawned.Length);
+            spawned[0].OnHitReceived(100f, 0f, Vector2.zero, Player);
+            Harness.Frames(5);
+            Assert.Equal(new[] { 0 }, reported);                     // one counted guard still stands
         }
 
         [Fact]
