@@ -102,6 +102,34 @@ namespace ElroMex.Tests
             Assert.False(Has<TargetData>(guard));
         }
 
+        // A berserk's first frame without a target can be the frame a guard picks the nearer of two hostiles.
+        [Fact]
+        public void J21_AGuardPickingBetweenTwoTargetsLeavesABerserksPickAlone()
+        {
+            Harness.Boot(8);
+            var player = PlayerController.Instance;
+            var guard = Guard("Guard");
+            var sentry = Guard("Sentry");
+            var ahead = new Vector3(guard.Facing.Value, 0f, 0f);
+            player.Transform.position = guard.Transform.position + 2.5f * ahead;
+            sentry.Transform.position = guard.Transform.position + 5f * ahead;
+            Harness.Frames(3);
+            // The sentry turns berserk on the player's side, and the guard already suspects both to the full.
+            Set(sentry, new Team { Value = TEAM.MONSTER });
+            Manager.AddComponentData(sentry.Entity, new Berserk());
+            var buffer = Manager.GetBuffer<Suspicion>(guard.Entity);
+            buffer.Add(new Suspicion { Target = player.Entity, Value = 1f, Cooldown = 5f });
+            buffer.Add(new Suspicion { Target = sentry.Entity, Value = 1f, Cooldown = 5f });
+            Set(guard, new SuspicionData { Value = 1f, Cooldown = 5f });
+            // Both stand in plain sight.
+            Set(sentry, new Visibility { Value = VISIBILITY.NORMAL });
+            Set(player, new Visibility { Value = VISIBILITY.NORMAL });
+            Assert.True(Harness.Until(8, () => Has<TargetData>(guard)));
+            Harness.Frames(1);
+            Assert.Equal(player.Entity, Get<TargetData>(guard).Value);
+            Assert.Equal(guard.Entity, Get<TargetData>(sentry).Value);      // not itself
+        }
+
         // ---- J22 awareness ----
 
         [Fact]
