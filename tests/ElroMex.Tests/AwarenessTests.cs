@@ -505,5 +505,20 @@ namespace ElroMex.Tests
             Assert.Equal(new[] { 1f, 2.5f }, Enumerable.Range(0, moves.Length).Select(i => moves[i].maxDistance));
             Assert.All(Enumerable.Range(0, moves.Length), i => Assert.Equal(0f, moves[i].cooldown));
         }
+
+        [Fact]
+        public void J26_TheHuntressLetsGoOfATargetThatIsGone()
+        {
+            Harness.Boot(8);
+            Enemy huntress = null;
+            EngineLoop.Build(() => huntress = ElroMex.Example.Scenes.NewHuntress(-3f));
+            Harness.Frames(3);
+            var sentry = Guard("Sentry");
+            Manager.AddComponentData(huntress.Entity, new TargetData(sentry.Entity));
+            Harness.Frames(3);
+            UnityEngine.Object.Destroy(sentry.transform.parent.gameObject);   // removed from the level while targeted
+            Harness.Frames(30);
+            Assert.False(Has<TargetData>(huntress));
+        }
     }
 }
