@@ -370,6 +370,22 @@ namespace ElroMex.Tests
             Assert.True(ability.CanCast(player));
         }
 
+        // The clip's begin and end events of one angled attack, then straight away another's.
+        [Fact]
+        public void J08_TwoAngledAttacksInARowEachMakeAndCleanUpTheirReticle()
+        {
+            BootLevel();
+            var player = Player;
+            var angled = new AnimationEvent { objectReferenceParameter = ScriptableObject.CreateInstance<AttackAngleData>(), animatorStateInfo = player.Animator.GetCurrentAnimatorStateInfo(0) };
+            var reticle = typeof(Character).Assembly.GetType("ElroMex.Components.ActiveReticle");
+            AnimationEvent(player, "EVENT_ANGLED_BEGIN", angled);
+            AnimationEvent(player, "EVENT_ANGLED_END", angled);
+            AnimationEvent(player, "EVENT_ANGLED_BEGIN", angled);   // the first attack's cleanup does not run again
+            Assert.True(Manager.HasComponent(player.Entity, reticle));
+            AnimationEvent(player, "EVENT_ANGLED_END", angled);
+            Assert.False(Manager.HasComponent(player.Entity, reticle));
+        }
+
         // An AI fighter's prefab: its preset, taunt and special each take the next ability slot, and the
         // preset forced when ready pulses its input once the longest cooldown has passed.
         [Fact]
