@@ -1,4 +1,4 @@
-// Stand-in for the missing half of Unity.Entities.RetainBlobAssetSystem (working) and the CodeGeneratedJobForEach parameter providers its 002 half calls.
+// Stand-in for the missing half of Unity.Entities.RetainBlobAssetSystem (working) and the CodeGeneratedJobForEach parameter providers its other half, Unity.Entities/RetainBlobAssetSystem.cs, calls.
 using System.Collections.Generic;
 using Unity.Entities.CodeGeneratedJobForEach;
 using Unity.Jobs;
