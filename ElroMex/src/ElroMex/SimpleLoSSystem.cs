@@ -232,25 +232,23 @@ namespace ElroMex
                                             else
                                                 areaModifier = 1.0f;
 
-                                            float areaos = areaModifier;
-
-                                            float krawangiLaginya = math.clamp(math.abs(math.abs(EntityManager.GetComponentData<CharacterData>(entity).velocity.x) - math.abs(targetData[j].velocity.x)) / 9.0f , 0.5f, 1.0f);
+                                            float relativeSpeedFactor = math.clamp(math.abs(math.abs(EntityManager.GetComponentData<CharacterData>(entity).velocity.x) - math.abs(targetData[j].velocity.x)) / 9.0f , 0.5f, 1.0f);
 
                                             float distanceMod = 1.0f - Mathf.InverseLerp(0.0f, sightData.distance * VisibilityModifier[targetVisibility[j].Value], math.max(3.0f, dist));
-                                            float raiser = alerted ? 0.75f * distanceMod * krawangiLaginya : math.lerp(0.25f, 0.5f, math.abs(targetData[j].velocity.x) / 9.0f) * distanceMod;
+                                            float raiser = alerted ? 0.75f * distanceMod * relativeSpeedFactor : math.lerp(0.25f, 0.5f, math.abs(targetData[j].velocity.x) / 9.0f) * distanceMod;
                                             Personality personal = EntityManager.GetComponentData<Personality>(entity);
                                             float originalSus = suspicious.Value;
 
                                             float calc = (dist < detectionRange ? 1.0f : deltaTime * raiser) * (personal.Paranoia * 2.0f);
 
                                             Alertness alertness = EntityManager.GetComponentData<Alertness>(entity);
-                                            suspicious.Value += calc * 0.5f * areaos;
+                                            suspicious.Value += calc * 0.5f * areaModifier;
                                             if(isEthereal && dist < 6.0f) {
                                                 suspicious.Value = alertness.Value = 1.0f;
                                             }
                                             suspicious.Cooldown = 5.0f;
                                             if (suspicious.Value >= 0.5f) {
-                                                alertness.Value += calc * 0.5f * areaos;
+                                                alertness.Value += calc * 0.5f * areaModifier;
                                                 alertness.Cooldown = 1.0f;
                                                 PostUpdateCommands.SetComponent(entity, alertness);
                                             }

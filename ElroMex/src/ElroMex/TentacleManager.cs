@@ -493,7 +493,7 @@ namespace ElroMex
             public Vector2 lastWhipPosition;
             public float step;
             public float length;
-            public float f;
+            public float visibility;
             public float facing;
 
             [NativeDisableParallelForRestriction, ReadOnly]
@@ -526,9 +526,9 @@ namespace ElroMex
                     float f2 = math.pow(norm, 2);
                     float curveResult = EvaluateCurve(mainCurve, norm) * facing;
                     // The rotation in degrees combines a travelling cosine wave with the curve's
-                    // bend, signed by index. Everything is scaled by f² (the visibility) and
+                    // bend, signed by index. Everything is scaled by the visibility squared and
                     // damped completely while HitReceivedTimer is 1.
-                    direction = VectorExtensions.Rotate(direction, (1f - HitReceivedTimer) * (f * f) * 
+                    direction = VectorExtensions.Rotate(direction, (1f - HitReceivedTimer) * (visibility * visibility) * 
                         (math.cos((math.frac(sineSeed + norm) * (Mathf.PI * math.lerp(1f, 3f, f2))))
                         * (math.lerp(3f, 15f, f2) * norm) - math.sign(index) * step * curveResult));
                     // The owner's velocity is subtracted in proportion to norm, so the tip trails
@@ -542,7 +542,7 @@ namespace ElroMex
                         // The Z term runs from about -1 at the root to +1 at the tip (at full
                         // visibility). It sets the depth order along the line; zOffset is added on
                         // top.
-                        m_Positions[i] = (Vector3)Vector2.Lerp(lastPosition, p, t) - Vector3.forward * (2 * (f * f * norm - 0.5f))
+                        m_Positions[i] = (Vector3)Vector2.Lerp(lastPosition, p, t) - Vector3.forward * (2 * (visibility * visibility * norm - 0.5f))
                             + new Vector3(0, 0, zOffset);
                     }
                     else
@@ -555,7 +555,7 @@ namespace ElroMex
                         whipTargetDirection = VectorExtensions.Rotate(whipTargetDirection, math.sign(targetDirection.x)
                             * (whipInUse ? math.lerp(1.5f, 1f, p) : -0.75f));
                         lastWhipPosition += whipTargetDirection * length;
-                        m_Positions[i] = (Vector3)Vector2.Lerp(lastPosition, lastWhipPosition, p) - Vector3.forward * (2 * (f * f * norm - 0.5f))
+                        m_Positions[i] = (Vector3)Vector2.Lerp(lastPosition, lastWhipPosition, p) - Vector3.forward * (2 * (visibility * visibility * norm - 0.5f))
                             + new Vector3(0, 0, zOffset);
                     }
                 }
@@ -826,8 +826,8 @@ namespace ElroMex
                 Disposables.Add(nativePoints);
                 // Owners with HideOutOfCombat grow and shrink along with that component's progress
                 // instead of on a fixed timer.
-                bool hasHealthComponent = m_Owner.HasEntityData<HideOutOfCombat>();
-                if (hasHealthComponent)
+                bool hasHideOutOfCombat = m_Owner.HasEntityData<HideOutOfCombat>();
+                if (hasHideOutOfCombat)
                 {
                     var l = 1f - m_Owner.GetEntityData<HideOutOfCombat>().Progress;
                     while (m_Owner.Health > 0.0f && l < 1f && predicate.Invoke(m_Owner))
@@ -870,7 +870,7 @@ namespace ElroMex
                 {
                     var lastFacing = m_Owner.Facing.Value;
                     ApplyPositions();
-                    float visibility = hasHealthComponent ? math.max(0.1f, 1f - m_Owner.GetEntityData<HideOutOfCombat>().Progress) : 1f;
+                    float visibility = hasHideOutOfCombat ? math.max(0.1f, 1f - m_Owner.GetEntityData<HideOutOfCombat>().Progress) : 1f;
                     UpdateWhip();
                     Display(visibility, tendrilLength);
                     yield return m_FixedYield;
@@ -896,7 +896,7 @@ namespace ElroMex
                 m_Owner.Hooks.OnIncomingDanger -= OnIncomingDanger;
                 m_Owner.Hooks.OnReceivingDamage -= OnReceivingDamageHook;
                 ApplyPositions();
-                if (hasHealthComponent)
+                if (hasHideOutOfCombat)
                 {
                     var l = 1f - m_Owner.GetEntityData<HideOutOfCombat>().Progress;
                     while ((step -= Time.fixedDeltaTime * 3f) > 0f && l > 0f)
@@ -970,10 +970,10 @@ namespace ElroMex
                         attackData,
                         m_WhipEvent);
                 }
-                // f is visibility (0..1) and height is the full tendril length. Scheduling is
+                // visibility is 0..1 and height is the full tendril length. Scheduling is
                 // skipped while the previous job is still running, and that frame keeps the old
                 // points.
-                void Display(float f, float height)
+                void Display(float visibility, float height)
                 {
                     if (job.IsCompleted == false)
                     {
@@ -991,7 +991,7 @@ namespace ElroMex
                     float tendrilResolution = 360f / segments;
                     // Each of the 96 segments covers height/96 scaled by visibility. For example,
                     // a height of 6 at full visibility gives 0.0625 per segment.
-                    float length = height / segments * f;
+                    float length = height / segments * visibility;
                     float xSign = math.sign(whipInUse ? whipTargetDirection.x : direction.x);
                     var texScale = renderer.sharedMaterial.mainTextureScale;
                     // A sign of 0 (straight up or straight at the owner) falls back to the facing,
@@ -1010,7 +1010,7 @@ namespace ElroMex
                     job = new WhipSegmentJob
                     {
                         direction = direction, 
-                        f = f,
+                        visibility = visibility,
                         facing = facing, 
                         index = index, 
                         length = length,
