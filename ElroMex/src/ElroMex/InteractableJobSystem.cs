@@ -594,13 +594,12 @@ namespace ElroMex
                             // A device or character on platform -1 matches any platform.
                             if (location1 == device_location.platformId || device_location.platformId == -1 || location1 == -1)
                             {
-                                var test1 = math.distancesq(pos1 * weight, device_position.Value.xy * weight);
-                                var test = test1;
+                                var distanceSq = math.distancesq(pos1 * weight, device_position.Value.xy * weight);
                                 // Range is compared squared against the weighted squared distance,
                                 // and a character never picks itself.
-                                if (test1 <= (device_interactable.Range * device_interactable.Range) && test < smol && device_entities[k] != entities[i])
+                                if (distanceSq <= (device_interactable.Range * device_interactable.Range) && distanceSq < smol && device_entities[k] != entities[i])
                                 {
-                                    smol = test;
+                                    smol = distanceSq;
                                     closest = device_entities[k];
                                 }
 

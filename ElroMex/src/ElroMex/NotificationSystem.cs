@@ -56,7 +56,6 @@ namespace ElroMex
 
                             if (requestDistance < data.Range)
                             {
-                                var targetDistance = requestDistance;
                                 // Distance from this guard to its current target, used to decide
                                 // whether the call is closer than what it is already chasing.
                                 var playerTargetDistance = distance(position.Value.xy, EntityManager.GetComponentData<Position>(EntityManager.GetComponentData<TargetData>(entity).Value).Value.xy);
@@ -64,7 +63,7 @@ namespace ElroMex
                                 // Overwrites the objective when there is none or the call is
                                 // nearer than the target; the right side of the || is false here
                                 // because this block only runs for COME_HERE.
-                                if (EntityManager.HasComponent<Objective>(entity) == false || targetDistance < playerTargetDistance ||
+                                if (EntityManager.HasComponent<Objective>(entity) == false || requestDistance < playerTargetDistance ||
                                     data.Flags.HasFlag(SoundNotification.FLAGS.COME_HERE) == false && ((EntityManager.GetComponentData<Objective>(entity).Type.HasFlag(OBJECTIVETYPE.PROGRESSIVE) == false || EntityManager.GetComponentData<Objective>(entity).Issuer == OBJECTIVEISSUER.SEARCHING)))
                                 {
                                     // Walks to one step past the heard position along its
