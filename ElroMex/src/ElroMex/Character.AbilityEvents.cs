@@ -392,7 +392,7 @@ namespace ElroMex
                     Range            = angle.ReticleDistance,
                     RaycastType      = angle.RaycastMode,
                     Layermask        = angle.LayerMask,
-                    RaycastHitTriggers = angle.RaycastHitsTriggers ? 1 : 0
+                    RaycastHitTriggers = angle.RaycastHitsTriggers ? RaycastHitTriggers.Yes : 0
                 });
 
                 // The cleanup destroys the reticle and records the final aim into
@@ -812,15 +812,15 @@ namespace ElroMex
             switch (team)
             {
                 case TEAM.HUNTER:
-                    gameObject.layer = m_DefaultLayer = 9;
+                    gameObject.layer = m_DefaultLayer = (int)ElroMex.Layer.Hunter;
                     break;
 
                 case TEAM.MONSTER:
-                    gameObject.layer = m_DefaultLayer = 8;
+                    gameObject.layer = m_DefaultLayer = (int)ElroMex.Layer.Monster;
                     break;
 
                 case TEAM.NEUTRAL:
-                    gameObject.layer = m_DefaultLayer = 12;
+                    gameObject.layer = m_DefaultLayer = (int)ElroMex.Layer.Neutral;
                     break;
             }
         }
@@ -922,7 +922,7 @@ namespace ElroMex
 
         public void EVENT_FORCE_JOYSTICK_INPUT(float multiplier)
         {
-            DangerInput = multiplier * (float)Facing.Value;
+            DangerInput = multiplier * Facing.Value;
         }
 
         public void EVENT_SPEND_STAMINA()

@@ -64,7 +64,7 @@ namespace ElroMex.Passives
             // coroutine is the only writer.
             float rageProgress = 0f;
 
-            player.gameObject.layer = 12;
+            player.gameObject.layer = (int)ElroMex.Layer.Neutral;
             player.EVENT_SET_TEAM(0);
             player.GetComponent<HitboxManager>().EnableCollisions(TEAM.NEUTRAL);
             player.CreateObject(m_Shield, player.SpriteTransform).name = "Shield";
