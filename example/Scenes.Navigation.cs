@@ -8,7 +8,7 @@ namespace ElroMex.Example
 {
     public static partial class Scenes
     {
-        // Level 12 also holds a footman lieutenant (J31) who summons and orders his guards.
+        // Level 12 also holds a footman lieutenant who summons and orders his guards.
         public const int LieutenantScene = 12;
 
         static void BuildNavigation()
@@ -18,7 +18,7 @@ namespace ElroMex.Example
                 NewLieutenant(-4f);
         }
 
-        // ---- J28: a ledge over the left of the level (x -15.5..-10.5, top y 5) as the second platform ----
+        // ---- a ledge over the left of the level (x -15.5..-10.5, top y 5) as the second platform ----
         // The navigation data holds it as the editor bakes it: tiles one unit apart, a ledge at each end,
         // and, of the links FindEntryTiles makes between it and the ground, a jump up from four tiles out
         // and a fall down to two tiles out at each end (the generator's Awake calculates the paths).
@@ -57,7 +57,7 @@ namespace ElroMex.Example
             Link(ledge, ledge.tiles[4], 0, Ground(-9), NavigationDataGenerator.Entry.Method.FALL);
         }
 
-        // ---- J31: a footman lieutenant as his prefab holds him: sight, the rally ability, and the guard
+        // ---- a footman lieutenant as his prefab holds him: sight, the rally ability, and the guard
         // prefab he summons (two of them) at his own position; his replacements come from the level's spawners.
         static Enemy NewLieutenant(float x)
         {
@@ -72,7 +72,7 @@ namespace ElroMex.Example
             return lieutenant;
         }
 
-        // ---- J32: player two as the scene holds them: an auxiliary InputHistory over an enemy who
+        // ---- player two as the scene holds them: an auxiliary InputHistory over an enemy who
         // carries the AuxiliaryPlayerOverride. Tests add it over a living enemy.
         public static InputHistory NewPlayerTwo(Enemy enemy)
         {

@@ -31,7 +31,7 @@ namespace ElroMex.Example
             NewCutscenes(playerRoot, guard);
         }
 
-        // ---- J37: the tilemap grid with its layers and a block of themed wall/floor tiles ----
+        // ---- the tilemap grid with its layers and a block of themed wall/floor tiles ----
         static void NewThemedTerrain()
         {
             var grid = new GameObject("Tilemap Grid", typeof(Grid));
@@ -78,7 +78,7 @@ namespace ElroMex.Example
             return tile;
         }
 
-        // ---- J38/J40: lights, lighting passes and the camera's helpers ----
+        // ---- lights, lighting passes and the camera's helpers ----
         static void NewLighting(GameObject camera, PlayerController player)
         {
             var mainCamera = camera.GetComponent<Camera>();
@@ -148,7 +148,7 @@ namespace ElroMex.Example
             return light;
         }
 
-        // ---- J41: the footstep clips and a stone floor the player walks onto ----
+        // ---- the footstep clips and a stone floor the player walks onto ----
         static void NewAudio()
         {
             var audio = new GameObject("Audio").AddComponent<AudioManager>();
@@ -161,7 +161,7 @@ namespace ElroMex.Example
             SetField(stone.AddComponent<FootstepTypeZone>(), "m_Type", FootstepTypeZone.GROUNDTYPE.STONE);
         }
 
-        // ---- J39: the player's tendrils, beside its sprite ----
+        // ---- the player's tendrils, beside its sprite ----
         static void NewTendrils(Transform playerRoot)
         {
             var tendrils = NewChild(playerRoot, "Tendrils");
@@ -171,7 +171,7 @@ namespace ElroMex.Example
             SetField(manager, "m_TendrilCurves", new[] { new AnimationCurve(new Keyframe(0f, 0f), new Keyframe(1f, 1f)) });
         }
 
-        // ---- J42: scripted scene hooks ----
+        // ---- scripted scene hooks ----
         static void NewCutscenes(Transform playerRoot, Enemy guard)
         {
             // A sign in view at the start: seeing it sets the objective.
@@ -222,7 +222,7 @@ namespace ElroMex.Example
             SetField(toggle, field, date);
         }
 
-        // ---- J40: the main menu's showcase camera pans over a slowly zooming backdrop ----
+        // ---- the main menu's showcase camera pans over a slowly zooming backdrop ----
         static void BuildMenuCameras()
         {
             var camera = new GameObject("Main Camera", typeof(Camera), typeof(PanCamera)) { tag = "MainCamera" };
