@@ -34,7 +34,7 @@ namespace Unity.Mathematics
         {
             if (max <= min) return min;
             ulong range = (ulong)((long)max - min);
-            return (int)((long)min + (long)((NextState() * range) >> 32));
+            return (int)(min + (long)((NextState() * range) >> 32));
         }
     }
 }
