@@ -25,7 +25,7 @@ namespace ElroMex.Example
             return new RuntimeAnimatorController(all, ScriptableObject.CreateInstance<CharacterAnimatorBehavior>());
         }
 
-        const int NeutralLayer = 12;
+        const int NeutralLayer = (int)Layer.Neutral;
 
         // The player's part of the level: a ladder (x 1) up to a pass-through platform (x -5.5..1.5,
         // top y 4) that holds a harvestable prisoner (x -4.5) and a creature that feeds and evolves
