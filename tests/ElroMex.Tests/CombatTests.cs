@@ -14,7 +14,7 @@ using static HitboxManager;
 
 namespace ElroMex.Tests
 {
-    // Combat, death, HUD and progression (issue 13: J13-J18, J20). The stand-in Animator fires no animation
+    // Combat, death, HUD and progression (J13-J18, J20). The stand-in Animator fires no animation
     // events, so the tests feed the hitboxes (HitboxFeeder.Feed) and call the EVENT_* methods as the clips would.
     public class CombatTests : System.IDisposable
     {
@@ -186,7 +186,7 @@ namespace ElroMex.Tests
         // from a unit beside the shooter on that side.
         static AnimationEvent Shot(Character shooter, bool leftwards)
         {
-            int facing = (int)shooter.Facing.Value;
+            int facing = shooter.Facing.Value;
             int x = leftwards ? -32 * facing : 32 * facing;
             return new AnimationEvent { intParameter = (48 << 16) | (x & 0xFFFF), floatParameter = leftwards == (facing < 0) ? 0f : 180f };
         }

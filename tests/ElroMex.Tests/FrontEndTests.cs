@@ -15,7 +15,7 @@ using Xunit;
 
 namespace ElroMex.Tests
 {
-    // Front end, settings, input, save and localization: J01-J05, J19, J43 (issue 11).
+    // Front end, settings, input, save and localization: J01-J05, J19, J43.
     public class FrontEndTests
     {
         static string DataFile(string name) => Path.Combine(Application.persistentDataPath, name);

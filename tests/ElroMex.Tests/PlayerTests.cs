@@ -16,7 +16,7 @@ using Trigger = ElroMex.Character.Property.Event;
 
 namespace ElroMex.Tests
 {
-    // The player character (issue 12: J06-J12), driven through the controls from the level scene. The
+    // The player character (J06-J12), driven through the controls from the level scene. The
     // example's animation step takes the transitions and fires the events it knows (jump, attack, ledge,
     // morph); where another clip would, the tests play its state and send its event by name, as Unity does.
     public class PlayerTests
