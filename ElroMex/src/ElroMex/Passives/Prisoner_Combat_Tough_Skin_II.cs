@@ -10,13 +10,8 @@ namespace ElroMex.Passives
 	{
 		Character m_Owner;
 		float     m_Amount;
-		DamageRelay m_Relay;
+		Character.CharacterHooks.ActionNRef<Character, float> m_ResistHandler;
 
-		sealed class DamageRelay
-		{
-			public Prisoner_Combat_Tough_Skin_II Passive;
-			public void ResistDamage(Character perpetrator, ref float damage) { Passive.ResistDamage(perpetrator, ref damage); }
-		}
 		public void Init(PassiveData data)
 		{
 			// The parameter is a percent; 25 becomes 0.25.
@@ -26,13 +21,13 @@ namespace ElroMex.Passives
 		public void Apply(Character character)
 		{
 			this.m_Owner                        =  character;
-			this.m_Relay                        =  new DamageRelay { Passive = this };
-			this.m_Owner.Hooks.OnReceivingDamage += this.m_Relay.ResistDamage;
+			this.m_ResistHandler                =  this.ResistDamage;
+			this.m_Owner.Hooks.OnReceivingDamage += this.m_ResistHandler;
 		}
 
 		public void Remove()
 		{
-			this.m_Owner.Hooks.OnReceivingDamage -= this.m_Relay.ResistDamage;
+			this.m_Owner.Hooks.OnReceivingDamage -= this.m_ResistHandler;
 		}
 
 		void ResistDamage(Character perpetrator, ref float damage)
