@@ -20,6 +20,9 @@ namespace ElroMex
         /// game time.
         /// </summary>
         float m_LastSpeechPlayedInSeconds = 0f;
+        // Guards an alarm bell has already raised, and responders it has already sent, this update.
+        readonly HashSet<Entity> m_AlertedByBell = new HashSet<Entity>();
+        readonly HashSet<Entity> m_DispatchedResponders = new HashSet<Entity>();
         protected override void OnUpdate()
         {
             var delta = Time.DeltaTime;
@@ -217,8 +220,8 @@ namespace ElroMex
 
             // Alarm bells raise everyone first, then extend existing alerts, then dispatch
             // responders.
-            var alertedByBell = new HashSet<Entity>();
-            var dispatchedResponders = new HashSet<Entity>();
+            m_AlertedByBell.Clear();
+            m_DispatchedResponders.Clear();
             Entities.WithNone<CooldownData>().WithAllReadOnly<AlarmBellAlert>().ForEach((Entity alarmEntity, ref Position alarmPosition, ref Location alarmLocation) =>
             {
                 var aPos = alarmPosition.Value.xy;
@@ -227,7 +230,7 @@ namespace ElroMex
                 // lack one, and at least 0.5 alertness for 60 seconds.
                 Entities.WithAllReadOnly<Enemy>().WithNone<Alerted>().ForEach((Entity entity, ref Position position, ref Alertness alertness, ref Location location) =>
                 {
-                    if (alertedByBell.Add(entity) == false)
+                    if (m_AlertedByBell.Add(entity) == false)
                         return;
                     if (EntityManager.HasComponent<LastKnownTargetLocationData>(entity) == false)
                     {
@@ -252,7 +255,7 @@ namespace ElroMex
                     // Idle responders only; the objective is queued on the command buffer.
                     Entities.WithAllReadOnly<AlarmResponder>().WithNone<Dead, TargetData, Objective>().ForEach((Entity entity) =>
                     {
-                        if (dispatchedResponders.Add(entity) == false)
+                        if (m_DispatchedResponders.Add(entity) == false)
                             return;
                         PostUpdateCommands.AddComponent(entity, new Objective()
                         {
