@@ -132,9 +132,9 @@ namespace ElroMex
         
         /// <summary>
         /// With MaxActiveSpawns 0 nothing is tracked. At the limit the oldest tracked spawn, if it
-        /// was tracked with a character, takes 9999 damage and is consumed after a delay. It stays in the lists until
-        /// RemoveTrackedSpawn. Tracking the same object twice throws, since Dictionary.Add rejects
-        /// duplicate keys.
+        /// was tracked with a character, takes 9999 damage and is consumed after a delay. It stays
+        /// in the lists until RemoveTrackedSpawn. Tracking the same object twice throws, since
+        /// Dictionary.Add rejects duplicate keys.
         /// </summary>
         public void AddTrackedSpawn(GameObject gameObject, Character character = null)
         {

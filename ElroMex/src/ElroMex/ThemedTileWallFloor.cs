@@ -184,8 +184,6 @@ namespace ElroMex
             int TileHeight(int ind) => (int)m_Tiles[ind].GetSprite().rect.height;
 
             int origin = QuickEval(new Vector3Int(0, 0, 0));
-            if (location == lastLocation)
-                return origin;
 
             switch(origin)
             {
