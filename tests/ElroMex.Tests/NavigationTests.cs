@@ -97,6 +97,35 @@ namespace ElroMex.Tests
             Assert.False(em.HasComponent<Objective>(E(sentry)));
         }
 
+        // An order with a break on aggro that ends with no target in sight keeps the follow-up that a target would
+        // have cancelled (here terror): broken by restored morale, a watch run out, a follow run out.
+        [Fact]
+        public void J27_AnOrderThatEndsWithoutATargetKeepsItsTerrorFollowUp()
+        {
+            var guard = Boot();
+            var sentry = UnityEngine.Object.FindObjectsOfType<Enemy>().First(e => e.Transform.name == "Sentry");
+            const OBJECTIVETYPE terror = OBJECTIVETYPE.BREAK_IF_AGGRO | OBJECTIVETYPE.BECOME_TERRIFIED;
+            var orders = new[]
+            {
+                new Objective { Type = terror | OBJECTIVETYPE.WAIT_FOR_DURATION | OBJECTIVETYPE.BREAK_IF_MORALE_RESTORED, Duration = 30f },
+                new Objective { Type = terror | OBJECTIVETYPE.WATCH_LOCATION, Duration = 0.05f },
+                new Objective { Type = terror | OBJECTIVETYPE.FOLLOW_FOR_DURATION, Entity = E(sentry), Duration = 0.05f },
+            };
+            foreach (var order in orders)
+            {
+                var objective = order;
+                objective.Position = new float2(guard.Transform.position.x, 0f);
+                objective.Location = Location.Null;
+                objective.Distance = 1f;
+                objective.FloatValue = 30f;
+                em.AddComponentData(E(guard), objective);
+                Assert.True(Harness.Until(10, () => em.HasComponent<Terrified>(E(guard))), order.Type.ToString());
+                em.RemoveComponent<Terrified>(E(guard));
+                em.SetComponentData(E(guard), new Morale { Value = 100f });
+                if (em.HasComponent<Objective>(E(guard))) em.RemoveComponent<Objective>(E(guard));
+            }
+        }
+
         [Fact]
         public void J28_GuardOnTheLedgeDropsToTheGroundThroughTravelAndEntryData()
         {

@@ -13,6 +13,8 @@ namespace ElroMex
     internal class FollowObjectiveSystem : ComponentSystem
     {
         private static OBJECTIVETYPE CompletionTriggers = OBJECTIVETYPE.GOTO | OBJECTIVETYPE.BREAK_IF_AGGRO | OBJECTIVETYPE.BREAK_IF_MORALE_RESTORED | OBJECTIVETYPE.FOLLOW_FOR_DURATION | OBJECTIVETYPE.WAIT_FOR_DURATION | OBJECTIVETYPE.BREAK_IF_TERRIFIED | OBJECTIVETYPE.WATCH_LOCATION;
+        // A normal finish clears these, so the completion pass does not take it for a break.
+        private static OBJECTIVETYPE BreakFlags = OBJECTIVETYPE.BREAK_IF_AGGRO | OBJECTIVETYPE.BREAK_IF_MORALE_RESTORED | OBJECTIVETYPE.BREAK_IF_TERRIFIED | OBJECTIVETYPE.CANCEL_AUDIO_IF_BROKEN;
         public static Dictionary<Entity, FMODAudioEvent.Data> ObjectiveAudio { get; private set; } = new Dictionary<Entity, FMODAudioEvent.Data>(64);
 
         private List<(Entity, Objective)> m_Completed = new List<(Entity, Objective)>(32);
@@ -59,7 +61,8 @@ namespace ElroMex
 
                 if (objective.Type.HasFlag(OBJECTIVETYPE.FOLLOW_FOR_DURATION) && UpdateFollowObjective(entity, ref objective, delta))
                 {
-                    m_Completed.Add(m_Update[0]);
+                    objective.Type &= ~BreakFlags;
+                    m_Completed.Add((entity, objective));
                 }
 
                 m_Update.RemoveAt(0);
@@ -347,9 +350,14 @@ namespace ElroMex
 
             if (objective.Type.HasFlag(OBJECTIVETYPE.WATCH_LOCATION))
             {
-                // Watch time counts down every frame, even when not in range.
+                // Watch time counts down every frame, even when not in range. Running out is a
+                // normal finish, queued once.
                 if ((objective.Duration -= delta) <= 0f)
+                {
+                    objective.Type &= ~BreakFlags;
                     m_Completed.Add((entity, objective));
+                    return;
+                }
             }
 
             // Strict objectives go no further. Past this point they neither update, complete nor
@@ -379,10 +387,10 @@ namespace ElroMex
 
             if (!isComplete)
             {
-                // The break flags are assigned inside the condition. Only those evaluated before
-                // the first true result are set.
-                var isBroken = (breakIfTerrified = objective.Type.HasFlag(OBJECTIVETYPE.BREAK_IF_TERRIFIED)) && EntityManager.HasComponent<Terrified>(entity)
-                || (breakIfAggro = objective.Type.HasFlag(OBJECTIVETYPE.BREAK_IF_AGGRO)) && hasTarget
+                // The break flags are assigned inside the condition. Only the break that fired
+                // first is set.
+                var isBroken = (breakIfTerrified = objective.Type.HasFlag(OBJECTIVETYPE.BREAK_IF_TERRIFIED) && EntityManager.HasComponent<Terrified>(entity))
+                || (breakIfAggro = objective.Type.HasFlag(OBJECTIVETYPE.BREAK_IF_AGGRO) && hasTarget)
                 || (breakIfMoraleRestored = objective.Type.HasFlag(OBJECTIVETYPE.BREAK_IF_MORALE_RESTORED) && morale.Value >= objective.IntValue);
 
                 if (!isBroken) return;
