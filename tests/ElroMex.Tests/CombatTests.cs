@@ -217,6 +217,27 @@ namespace ElroMex.Tests
             Assert.InRange(lodged.transform.position.x, 13.5f, 15.25f);
         }
 
+        // An arrow that meets its owner's target before it arms gets no second trigger: once armed, the overlap
+        // check against the target, on another team, lands the hit.
+        [Fact]
+        public void J14_AnArrowThatArmsInsideItsOwnersTargetHitsIt()
+        {
+            BootLevel();
+            var player = Player;
+            var body = Box(player, Scenes.BodyBox);
+            body.Feed(new Vector2(1f, 2.5f), new Vector2(0f, 1.25f), Scenes.BodyBox, ++s_Animation, HitboxType.TRIGGER, default);
+            float health = player.Health;
+            Guard.UpdateEntityData(new TargetData { Value = player.Entity });
+
+            Guard.EVENT_PROJECTILE_1(Shot(Guard, true));
+            var arrow = Object.FindObjectOfType<Projectile>();
+            arrow.m_TimeToArm = 0.1f;
+            arrow.m_RigidBody.isKinematic = true;
+            arrow.transform.position = body.Collider.bounds.center;
+            Harness.Frames(20);
+            Assert.True(player.Health < health, "the armed arrow hit the player");
+        }
+
         // Spent arrows stay; 30 s after landing, an arrow out of view is removed while 100 or more are about.
         [Fact]
         public void J14_SpentArrowsOutOfViewAreCleanedUpPastAHundred()

@@ -208,8 +208,8 @@ namespace ElroMex
                         {
                             var aimTarget = Owner.GetEntityData<TargetData>();
                             // Tests the overlap only against the owner's current target, and only
-                            // when that target is on the same team as this projectile.
-                            if (Owner.GetEntityData<Team>(aimTarget.Value).Value == m_Team && Owner.TryGetEntityComponent<HitboxManager>(aimTarget.Value, out var hitboxManager))
+                            // when that target is on another team than this projectile.
+                            if (Owner.GetEntityData<Team>(aimTarget.Value).Value != m_Team && Owner.TryGetEntityComponent<HitboxManager>(aimTarget.Value, out var hitboxManager))
                             {
                                 var targetHitboxes = hitboxManager.Hitboxes;
                                 for (int i = 0, length = targetHitboxes.Length; i < length; i++)
