@@ -328,11 +328,15 @@ namespace ElroMex.Tests
             Assert.Equal(DateTime.Today.Month == 12, Find("Garland") != null);
             Assert.Equal(DateTime.Today.Month != 12, Find("Plain Banner") != null);
 
-            // The guard's death slides the gate up and shows the key half a second later.
+            // The guard's death slides the gate up and shows the key half a second of game time later: not while
+            // the game is paused.
             var player = PlayerController.Instance;
             Guard.OnHitReceived(9999f, 0f, Vector2.zero, player);
             Harness.Frames(20);
+            Time.timeScale = 0f;
+            Harness.Frames(50);
             Assert.Null(Find("Gate Frame/Key"));
+            Time.timeScale = 1f;
             Harness.Frames(50);
             Assert.NotNull(Find("Gate Frame/Key"));
             Assert.Equal(new Vector3(10f, 3f, 0f), Find("Gate Frame/Gate").transform.position);

@@ -669,7 +669,7 @@ namespace ElroMex
             }
             else
             {
-                yield return new WaitForSecondsRealtime(seconds);
+                yield return new WaitForSeconds(seconds);
             }   
 
             // The target may have been destroyed while waiting.
